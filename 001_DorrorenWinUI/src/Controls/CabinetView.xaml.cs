@@ -871,7 +871,7 @@ public sealed partial class CabinetView : UserControl, IDisposable
     {
         // Read once when a display is built, so later changes to the setting do not reach existing
         // digits.
-        if (_settings.VisualEffectsQuality == ProcessingQuality.Off || !_settings.SegmentGlow)
+        if (_settings.VisualEffectsQuality == VisualEffectsQuality.Off || !_settings.SegmentGlow)
             return 0;
         return _settings.SegmentGlowIntensity;
     }

@@ -9,7 +9,7 @@ namespace Dorroren.Tests.Views;
 public class SegmentDigitPatternTests
 {
     [Fact]
-    public void SevenLightsEverySegmentButDAndEAndG()
+    public void DigitSevenLightsOnlyABC()
     {
         // "7" on a seven-segment LED is a, b, c (0x07); the decimal point bit does not light a segment.
         Assert.Equal(new[] { true, true, true, false, false, false, false },
