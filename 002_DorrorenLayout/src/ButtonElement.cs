@@ -31,6 +31,12 @@ public sealed record ButtonElement : LayoutElement
 
     public string? SubCaption { get; init; }
 
+    /// <summary>Where the caption sits on the button; null means <see cref="Alignment.ButtonSnap"/>.</summary>
+    public Alignment? CaptionAlign { get; init; }
+
+    /// <summary>Where the sub-caption sits; null means <see cref="Alignment.ButtonSnap"/>.</summary>
+    public Alignment? SubCaptionAlign { get; init; }
+
     /// <summary>Null means the button is not lamped (e.g. a switch bitmap).</summary>
     public LampBinding? Lamp { get; init; }
 
