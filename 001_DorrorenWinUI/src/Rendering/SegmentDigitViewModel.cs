@@ -2,8 +2,10 @@
  * What one seven-segment LED digit shows: which segments (a to g) and the decimal point are lit,
  * the brush for each, the lit colour and the glow strength. The machine drives its LED digits
  * with raw segment bytes (bit 0 = a ... bit 6 = g, bit 7 = decimal point), so a view model is
- * built straight from such a byte. SegmentDigitView draws it.
+ * built straight from such a byte. A layout's display picks an LED colour (its style) or gives its
+ * own lit and unlit colours. SegmentDigitView draws it.
  */
+using Dorroren.Layout;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
 
@@ -59,6 +61,27 @@ public sealed class SegmentDigitViewModel
     /// <summary>A digit in the default red from a raw segment byte (bit 7 is the decimal point).</summary>
     public static SegmentDigitViewModel From(byte segments, int glow) =>
         new(segments, (segments & 0x80) != 0, DefaultLit, Ghost(DefaultLit), glow);
+
+    /// <summary>
+    /// A layout display's digit: <paramref name="litHex"/> and <paramref name="unlitHex"/> win over
+    /// the style's colour; the decimal point shows when <paramref name="dp"/> or bit 7 asks for it.
+    /// </summary>
+    public static SegmentDigitViewModel From(byte value, bool dp, SegmentLedStyle style, string? litHex, string? unlitHex, int glow)
+    {
+        Color lit = HexColor.Parse(litHex, StyleColour(style));
+        Color unlit = HexColor.Parse(unlitHex, Ghost(lit));
+        return new(value, dp || (value & 0x80) != 0, lit, unlit, glow);
+    }
+
+    /// <summary>The lit colour of each LED style.</summary>
+    private static Color StyleColour(SegmentLedStyle style) => style switch
+    {
+        SegmentLedStyle.Green => Color.FromArgb(255, 0x3C, 0xFF, 0x4A),
+        SegmentLedStyle.Amber => Color.FromArgb(255, 0xFF, 0xB0, 0x1E),
+        SegmentLedStyle.Blue => Color.FromArgb(255, 0x3A, 0x9B, 0xFF),
+        SegmentLedStyle.White => Color.FromArgb(255, 0xF2, 0xF2, 0xF2),
+        _ => DefaultLit,
+    };
 
     /// <summary>Segments a to g lit by bits 0 to 6 of a raw segment byte.</summary>
     internal static bool[] SegmentsOf(byte segments)
