@@ -74,7 +74,7 @@ public sealed class SegmentDigitViewModel
     }
 
     /// <summary>The lit colour of each LED style.</summary>
-    private static Color StyleColour(SegmentLedStyle style) => style switch
+    internal static Color StyleColour(SegmentLedStyle style) => style switch
     {
         SegmentLedStyle.Green => Color.FromArgb(255, 0x3C, 0xFF, 0x4A),
         SegmentLedStyle.Amber => Color.FromArgb(255, 0xFF, 0xB0, 0x1E),
