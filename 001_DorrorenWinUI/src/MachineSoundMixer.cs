@@ -5,7 +5,7 @@
  * audio output calls MixInto once per buffer from its own thread; the director calls the rest from
  * another, so all voice changes go through one lock.
  */
-namespace Dorroren.Core;
+namespace Dorroren.WinUI;
 
 /// <summary>Software mixer for the machine-sound clips, added onto the game's audio buffers.</summary>
 public sealed class MachineSoundMixer
@@ -49,6 +49,9 @@ public sealed class MachineSoundMixer
     public long BuffersMixed => Interlocked.Read(ref _buffersMixed);
     /// <summary>Buffers left untouched because machine sounds were off.</summary>
     public long BuffersSuppressed => Interlocked.Read(ref _buffersSuppressed);
+
+    /// <summary>Loops currently running.</summary>
+    public int ActiveLoops { get { lock (_sync) return _loops.Count; } }
 
     /// <summary>Play <paramref name="sample"/> once (ignored while disabled).</summary>
     public void PlayOneShot(short[] sample)
