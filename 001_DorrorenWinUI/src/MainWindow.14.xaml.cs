@@ -166,7 +166,6 @@ public sealed partial class MainWindow : Window
 
     private readonly List<EditorElement> _selected = new();
     private readonly SolidColorBrush _adornerSelected = new(Windows.UI.Color.FromArgb(255, 240, 180, 41));
-    private double _appliedChromeScale = 1.0;
     private readonly List<HashSet<string>> _groups = new();
     private readonly List<Line> _guideLines = new();
     /// <summary>

@@ -203,23 +203,6 @@ public sealed partial class MainWindow : Window
         return await confirm.ShowAsync() == ContentDialogResult.Primary;
     }
 
-    // Returns true when the user agreed to replace the existing sound ROM.
-    private async Task<bool> ConfirmReplaceSoundRomAsync(string existingSound)
-    {
-        ContentDialog replaceConfirm = new()
-        {
-            Title = "Replace sound ROM?",
-            Content = "This layout already has a sound ROM " +
-                      $"({existingSound}). Replace it " +
-                      "with the file you chose?",
-            PrimaryButtonText = "Replace",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = RootGrid.XamlRoot
-        };
-        return await replaceConfirm.ShowAsync() == ContentDialogResult.Primary;
-    }
-
     /// <summary>
     /// canvasRect is the selection in canvas coordinates. The whole body is inside one try block,
     /// so any exception, including one from cropping or AddAsset, becomes a status message and

@@ -477,13 +477,4 @@ public sealed partial class MainWindow : Window
         StatusText.Text = "Logging settings saved (applies on next machine build).";
         UpdateLoggingMenuIndicator();
     }
-
-    /// <summary>
-    /// Identical to ShowContentDialogAsync: a single OK box with the given title and text.
-    /// </summary>
-    private async Task ShowMessageDialogAsync(string title, string message)
-    {
-        var ok = new ContentDialog { Title = title, Content = message, CloseButtonText = "OK", XamlRoot = RootGrid.XamlRoot };
-        await ok.ShowAsync();
-    }
 }
