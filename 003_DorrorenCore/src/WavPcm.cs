@@ -1,74 +1,141 @@
 /*
- * Loads a RIFF WAVE file as mono 16-bit samples (8- and 16-bit PCM, channels averaged) and levels
- * a clip's loudness in place to a target RMS, limited by a peak ceiling and a maximum gain.
+ * Reads RIFF/WAVE files into mono 16-bit PCM at the machine-sound mixing rate, and levels clips to a
+ * common loudness. Handles integer PCM (8, 16, 24, 32 bit) and 32-bit IEEE float, any channel count
+ * (averaged to mono) and any sample rate (linearly resampled). WAVE_FORMAT_EXTENSIBLE files are read
+ * by their sub-format. Anything else is refused with an InvalidDataException.
  */
+using System.Buffers.Binary;
+
 namespace Dorroren.Core;
 
-/// <summary>Reading and levelling PCM sound clips.</summary>
+/// <summary>WAV decoding and loudness normalisation for the machine-sound clips.</summary>
 public static class WavPcm
 {
-    /// <summary>Reads a PCM .wav file as mono 16-bit samples; throws <see cref="InvalidDataException"/> on anything else.</summary>
-    public static short[] Load(string path)
+    /// <summary>The rate every clip is converted to (and the mixer plays at).</summary>
+    public const int SampleRate = 44100;
+
+    private const ushort FormatPcm = 1;
+    private const ushort FormatFloat = 3;
+    private const ushort FormatExtensible = 0xFFFE;
+
+    /// <summary>Decode the WAV file at <paramref name="path"/>.</summary>
+    public static short[] Load(string path) => Decode(File.ReadAllBytes(path));
+
+    /// <summary>Decode WAV bytes to mono 16-bit samples at <see cref="SampleRate"/>.</summary>
+    public static short[] Decode(ReadOnlySpan<byte> wav)
     {
-        using var reader = new BinaryReader(File.OpenRead(path));
-        if (new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Not a RIFF file.");
-        reader.ReadInt32();
-        if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Not a WAVE file.");
-        int channels = 0, bits = 0;
-        while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
+        if (wav.Length < 12 || !wav[..4].SequenceEqual("RIFF"u8) || !wav.Slice(8, 4).SequenceEqual("WAVE"u8))
+            throw new InvalidDataException("Not a RIFF/WAVE file.");
+
+        ushort format = 0, channels = 0, bits = 0;
+        int rate = 0;
+        ReadOnlySpan<byte> data = default;
+        bool haveFmt = false, haveData = false;
+        var pos = 12;
+        while (pos + 8 <= wav.Length)
         {
-            var id = new string(reader.ReadChars(4));
-            var size = reader.ReadInt32();
-            var next = reader.BaseStream.Position + size + (size & 1);
-            if (id == "fmt ")
+            var id = wav.Slice(pos, 4);
+            var size = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(wav.Slice(pos + 4, 4)), (uint)(wav.Length - pos - 8));
+            var body = wav.Slice(pos + 8, size);
+            if (id.SequenceEqual("fmt "u8) && size >= 16)
             {
-                if (reader.ReadInt16() != 1) throw new InvalidDataException("Only PCM WAVE files are supported.");
-                channels = reader.ReadInt16();
-                reader.ReadBytes(6 + 2);
-                bits = reader.ReadInt16();
+                format = BinaryPrimitives.ReadUInt16LittleEndian(body);
+                channels = BinaryPrimitives.ReadUInt16LittleEndian(body[2..]);
+                rate = BinaryPrimitives.ReadInt32LittleEndian(body[4..]);
+                bits = BinaryPrimitives.ReadUInt16LittleEndian(body[14..]);
+                if (format == FormatExtensible && size >= 26)
+                    format = BinaryPrimitives.ReadUInt16LittleEndian(body[24..]); // first two bytes of the sub-format GUID
+                haveFmt = true;
             }
-            else if (id == "data")
+            else if (id.SequenceEqual("data"u8))
             {
-                if (channels <= 0 || bits is not (8 or 16)) throw new InvalidDataException("Unsupported WAVE format.");
-                var data = reader.ReadBytes(size);
-                var frameBytes = channels * bits / 8;
-                var samples = new short[data.Length / frameBytes];
-                for (var f = 0; f < samples.Length; f++)
-                {
-                    var sum = 0;
-                    for (var c = 0; c < channels; c++)
-                    {
-                        var at = f * frameBytes + c * bits / 8;
-                        sum += bits == 16 ? BitConverter.ToInt16(data, at) : (data[at] - 128) << 8;
-                    }
-                    samples[f] = (short)(sum / channels);
-                }
-                return samples;
+                data = body;
+                haveData = true;
             }
-            reader.BaseStream.Position = next;
+            pos += 8 + size + (size & 1); // chunks are word-aligned
         }
-        throw new InvalidDataException("WAVE file has no data.");
+
+        if (!haveFmt || !haveData) throw new InvalidDataException("WAV file lacks a fmt or data chunk.");
+        if (channels == 0 || rate <= 0) throw new InvalidDataException("WAV file has no channels or no sample rate.");
+        var ok = (format == FormatPcm && bits is 8 or 16 or 24 or 32) || (format == FormatFloat && bits == 32);
+        if (!ok) throw new InvalidDataException($"Unsupported WAV encoding (format {format}, {bits} bits).");
+
+        var bytesPerSample = bits / 8;
+        var frames = data.Length / (bytesPerSample * channels);
+        var mono = new double[frames];
+        for (var f = 0; f < frames; f++)
+        {
+            double sum = 0;
+            for (var c = 0; c < channels; c++)
+                sum += ReadSample(data.Slice((f * channels + c) * bytesPerSample, bytesPerSample), format, bits);
+            mono[f] = sum / channels;
+        }
+
+        return ToShorts(Resample(mono, rate, SampleRate));
     }
 
     /// <summary>
-    /// Scales <paramref name="samples"/> in place towards <paramref name="targetRms"/> (full scale = 1),
-    /// never past <paramref name="peak"/> of full scale nor by more than <paramref name="maxGainDb"/>;
-    /// returns the gain applied (1 for silence).
+    /// Scale <paramref name="samples"/> in place so their RMS level is <paramref name="targetRms"/>
+    /// (0..1 of full scale), but never so loud that the peak passes <paramref name="peakCeiling"/>
+    /// of full scale, and never by more than <paramref name="maxGainDb"/> decibels. Returns the
+    /// linear gain applied (1 for silence).
     /// </summary>
-    public static double NormaliseLoudness(short[] samples, double targetRms, double peak, double maxGainDb)
+    public static double NormaliseLoudness(short[] samples, double targetRms, double peakCeiling, double maxGainDb)
     {
-        double sumSquares = 0;
-        var maxAbs = 0;
+        if (samples.Length == 0) return 1.0;
+        double squares = 0;
+        var peak = 0;
         foreach (var s in samples)
         {
-            sumSquares += (double)s * s;
-            maxAbs = Math.Max(maxAbs, Math.Abs((int)s));
+            squares += (double)s * s;
+            peak = Math.Max(peak, Math.Abs((int)s));
         }
-        if (maxAbs == 0) return 1.0;
-        var rms = Math.Sqrt(sumSquares / samples.Length) / 32768.0;
-        var gain = Math.Min(targetRms / rms, Math.Min(peak * 32767.0 / maxAbs, Math.Pow(10, maxGainDb / 20.0)));
+        var rms = Math.Sqrt(squares / samples.Length) / 32768.0;
+        if (rms <= 0 || peak == 0) return 1.0;
+
+        var gain = targetRms / rms;
+        gain = Math.Min(gain, peakCeiling * 32768.0 / peak);
+        gain = Math.Min(gain, Math.Pow(10, maxGainDb / 20.0));
         for (var i = 0; i < samples.Length; i++)
             samples[i] = (short)Math.Clamp(Math.Round(samples[i] * gain), short.MinValue, short.MaxValue);
         return gain;
+    }
+
+    /// <summary>One sample scaled to -1..1.</summary>
+    private static double ReadSample(ReadOnlySpan<byte> b, ushort format, ushort bits)
+    {
+        if (format == FormatFloat) return Math.Clamp(BinaryPrimitives.ReadSingleLittleEndian(b), -1f, 1f);
+        return bits switch
+        {
+            8 => (b[0] - 128) / 128.0, // 8-bit WAV is unsigned
+            16 => BinaryPrimitives.ReadInt16LittleEndian(b) / 32768.0,
+            24 => ((b[2] << 24) | (b[1] << 16) | (b[0] << 8)) / 2147483648.0,
+            _ => BinaryPrimitives.ReadInt32LittleEndian(b) / 2147483648.0,
+        };
+    }
+
+    private static double[] Resample(double[] input, int fromRate, int toRate)
+    {
+        if (fromRate == toRate || input.Length == 0) return input;
+        var length = (int)((long)input.Length * toRate / fromRate);
+        var output = new double[length];
+        var step = (double)fromRate / toRate;
+        for (var i = 0; i < length; i++)
+        {
+            var at = i * step;
+            var i0 = (int)at;
+            var i1 = Math.Min(i0 + 1, input.Length - 1);
+            var t = at - i0;
+            output[i] = input[i0] * (1 - t) + input[i1] * t;
+        }
+        return output;
+    }
+
+    private static short[] ToShorts(double[] samples)
+    {
+        var result = new short[samples.Length];
+        for (var i = 0; i < samples.Length; i++)
+            result[i] = (short)Math.Clamp(Math.Round(samples[i] * 32768.0), short.MinValue, short.MaxValue);
+        return result;
     }
 }
