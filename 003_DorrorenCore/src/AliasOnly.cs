@@ -14,6 +14,8 @@ namespace Dorroren.Core
 
 namespace Dorroren.Core.Audit { /// <summary>Marks the namespace (imported, nothing used).</summary>
     public static class AuditNamespace; }
+namespace Dorroren.Core.Diagnostics { /// <summary>Marks the namespace (imported, nothing used).</summary>
+    public static class DiagnosticsNamespace; }
 namespace Dorroren.Core.Emulation { /// <summary>Marks the namespace (imported, nothing used).</summary>
     public static class EmulationNamespace; }
 namespace Dorroren.Core.Extensions { /// <summary>Marks the namespace (imported, nothing used).</summary>

@@ -5,7 +5,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.Tracing;
 
-namespace Dorroren.Core.Diagnostics;
+namespace Dorroren.Core;
 
 /// <summary>Queues the runtime's garbage collections as they happen.</summary>
 public sealed class GcEventProbe : EventListener
