@@ -38,9 +38,11 @@ public abstract record LayoutElement
 
     public double Y { get; init; }
 
-    public double Width { get; init; }
+    /// <summary>Settable as well as init: the editor sizes new full-canvas layers after creating them.</summary>
+    public double Width { get; set; }
 
-    public double Height { get; init; }
+    /// <summary>Settable as well as init, like <see cref="Width"/>.</summary>
+    public double Height { get; set; }
 
     /// <summary>Shown while editing, hidden when the cabinet is played.</summary>
     public bool HideInViewMode { get; init; }

@@ -55,8 +55,8 @@ public sealed record StatsPanelElement : LayoutElement
 
     public ReadoutStyle Style { get; init; }
 
-    /// <summary>Null means the kind's default caption setting.</summary>
-    public bool? ShowCaption { get; init; }
+    /// <summary>Whether the panel draws its caption; classic meters turn it off.</summary>
+    public bool ShowCaption { get; init; } = true;
 
     public SegmentLedStyle LedStyle { get; init; }
 
@@ -126,9 +126,11 @@ public sealed record SegmentDisplayElement : LayoutElement
 
     public int Digits { get; init; }
 
-    public bool? ReverseDigits { get; init; }
+    /// <summary>Digits are wired right to left.</summary>
+    public bool ReverseDigits { get; init; }
 
-    public bool? Bezel { get; init; }
+    /// <summary>Draws the display in an LED panel bezel.</summary>
+    public bool Bezel { get; init; }
 
     /// <summary>1-based digit that shows the decimal point; 0 means none.</summary>
     public int DecimalDigit { get; init; }
