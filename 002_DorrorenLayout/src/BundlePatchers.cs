@@ -146,7 +146,8 @@ public static class BundleSoundRomWriter
             var profileEntry = zip.GetEntry(BundleEntries.Profile);
             var profileJson = profileEntry is null ? null : LayoutBundleReader.ReadText(profileEntry);
 
-            // The old sound ROM is the one the profile names, else the one the Sound binding pins.
+            // A bundle has one sound board: the ROM the profile names, the one the Sound binding
+            // pins and any ROM named as sound all give way to the new one.
             var roms = layout["roms"] as JsonArray ?? new JsonArray();
             layout["roms"] = roms;
             var soundBinding = roms.OfType<JsonObject>().FirstOrDefault(r => (string?)r["role"] == nameof(RomRole.Sound));
@@ -155,6 +156,7 @@ public static class BundleSoundRomWriter
             foreach (var entry in zip.Entries.Where(e => BundleEntries.IsRomName(e.FullName) && !e.FullName.Contains('/')).ToList())
             {
                 if (string.Equals(entry.FullName, oldName, StringComparison.OrdinalIgnoreCase)
+                    || LayoutBundle.LooksLikeSound(entry.FullName)
                     || (oldSha is not null && string.Equals(AssetHash.Sha256Hex(LayoutBundleReader.ReadBytes(entry)), oldSha, StringComparison.OrdinalIgnoreCase)))
                 {
                     entry.Delete();

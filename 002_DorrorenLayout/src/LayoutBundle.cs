@@ -94,7 +94,8 @@ public sealed class LayoutBundle
     private string? ProfileSoundRomName() =>
         string.IsNullOrWhiteSpace(ProfileJson) ? null : BundleSoundRomWriter.ReadSoundRom(ProfileJson);
 
-    private static bool LooksLikeSound(string name)
+    /// <summary>True for a ROM entry named as a sound ROM ("snd" or "sound" in its name).</summary>
+    internal static bool LooksLikeSound(string name)
     {
         var lower = name.ToLowerInvariant();
         return lower.Contains("snd") || lower.Contains("sound");
