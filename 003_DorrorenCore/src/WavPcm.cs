@@ -24,7 +24,7 @@ public static class WavPcm
             {
                 if (reader.ReadInt16() != 1) throw new InvalidDataException("Only PCM WAVE files are supported.");
                 channels = reader.ReadInt16();
-                reader.ReadBytes(6 + 2);
+                reader.ReadBytes(4 + 4 + 2); // sample rate, byte rate, block align
                 bits = reader.ReadInt16();
             }
             else if (id == "data")
