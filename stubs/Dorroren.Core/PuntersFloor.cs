@@ -66,8 +66,7 @@ public sealed class PuntersFloor
                 var taken = _takenOver.Contains(spec.Name);
                 var seated = !taken && spec.Profile.SoakDrivable && seats > 0;
                 if (seated) seats--;
-                var activity = taken ? "Taken over" : seated ? "Punter seated (stand-in engine: no spins)" : "Idle";
-                result.Add(new FloorMachineStatus(spec.Name, seated, taken, m.GamesPlayed, m.CreditPence, m.WageredTenP, m.WinningsTenP, activity));
+                result.Add(new FloorMachineStatus(spec.Name, seated, taken, m.GamesPlayed));
             }
             return result;
         }

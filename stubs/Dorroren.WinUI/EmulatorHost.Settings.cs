@@ -96,7 +96,7 @@ public sealed partial class EmulatorHost
     public DipVerifyRoundtrip RunDipVerifyRoundtrip()
     {
         if (_gameRom is null)
-            return new DipVerifyRoundtrip(false, "No ROM is loaded, so there is nothing to verify.", "", null);
+            return new DipVerifyRoundtrip(false, "No ROM is loaded, so there is nothing to verify.", "", new DipVerifyRomResult());
         var config = new DipVerifyConfig { OnlyDipByte = SnapshotDipSwitches().PackedValue, Soak = new SoakConfig { TargetSpins = 0 } };
         var rom = DipVerifyRunner.VerifyRom(_gameRom, Profile with { Dip = DipPlan }, RomSha, RomName, config, 1, _ => { }, CancellationToken.None);
         return new DipVerifyRoundtrip(true, StandInNote + "; nothing was measured.", "", rom);
@@ -208,4 +208,4 @@ public sealed partial class EmulatorHost
 }
 
 /// <summary>The outcome of <see cref="EmulatorHost.RunDipVerifyRoundtrip"/>.</summary>
-public sealed record DipVerifyRoundtrip(bool Available, string Message, string ReportPath, DipVerifyRomResult? Rom);
+public sealed record DipVerifyRoundtrip(bool Available, string Message, string ReportPath, DipVerifyRomResult Rom);
