@@ -30,6 +30,8 @@ namespace Dorroren.Core.Jamma { /// <summary>Marks the namespace (imported, noth
     public static class JammaNamespace; }
 namespace Dorroren.Core.Persistence { /// <summary>Marks the namespace (imported, nothing used).</summary>
     public static class PersistenceNamespace; }
+namespace Dorroren.Core.Rng { /// <summary>Marks the namespace (imported, nothing used).</summary>
+    public static class RngNamespace; }
 namespace Dorroren.Core.Slots { /// <summary>Marks the namespace (imported, nothing used).</summary>
     public static class SlotsNamespace; }
 namespace Dorroren.Core.Volatile { /// <summary>Marks the namespace (imported, nothing used).</summary>
