@@ -28,11 +28,10 @@ public sealed partial class WinBankPanel : UserControl
     /// <summary>Glow strength for the digits (percent); read when the digits are next drawn.</summary>
     public int GlowIntensity { get; set; }
 
-    /// <summary>Null or true shows the caption; false hides it.</summary>
-    public bool? ShowCaption
+    public bool ShowCaption
     {
         get => Caption?.Visibility == Visibility.Visible;
-        set { if (Caption is { } c) c.Visibility = value == false ? Visibility.Collapsed : Visibility.Visible; }
+        set { if (Caption is { } c) c.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
     }
 
     public string? CaptionText
