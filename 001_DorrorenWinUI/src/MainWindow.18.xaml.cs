@@ -24,7 +24,7 @@ using Dorroren.Core.Soak;
 using Dorroren.Layout;
 using Dorroren.WinUI.Embedder;
 using Dorroren.WinUI.Interop;
-using LayoutDocument = Dorroren.Layout.LayoutDocument;
+using LayoutDocument = Dorroren.WinUI.Rendering.LayoutDocument;
 using Dorroren.WinUI.Validation;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
