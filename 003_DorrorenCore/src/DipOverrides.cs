@@ -17,6 +17,7 @@ public sealed class DipPlanOverride
     public string? PayoutOff { get; set; }
 
     /// <summary>True when the override changes nothing.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public bool IsEmpty =>
         Cost is null && Prize is null && PrizeLadder is null && PayoutOn is null && PayoutOff is null;
 

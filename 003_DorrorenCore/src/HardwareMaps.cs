@@ -10,6 +10,7 @@ namespace Dorroren.Core;
 public readonly record struct LampAddress(int Port, int Bit)
 {
     /// <summary>The bit as a mask on its port byte.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public byte Mask => (byte)(1 << (Bit & 7));
 }
 

@@ -76,4 +76,23 @@ public class DipPlanTests
         Assert.Equal([8, 4], plan.PrizeLadders[3]);
         Assert.True(new DipPlanOverride().IsEmpty);
     }
+
+    [Fact]
+    public void OverrideStoreKeepsEditsPerRomAcrossReopen()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "dip-overrides.json");
+        try
+        {
+            new DipOverrideStore(path).Set("ABC", new DipPlanOverride { PayoutOn = "Cash" });
+            var reopened = new DipOverrideStore(path);
+            Assert.Equal("Cash", reopened.Get("abc")!.PayoutOn);
+            Assert.Null(reopened.Get("other"));
+            reopened.Clear("ABC");
+            Assert.Null(new DipOverrideStore(path).Get("ABC"));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
+        }
+    }
 }
