@@ -174,14 +174,14 @@ public sealed partial class MainWindow : Window
             Name = string.IsNullOrWhiteSpace(name) ? "Photo-real" : name,
             Elements = new LayoutElement[]
             {
-                new ImageElement
+                new StaticImageElement
                 {
                     X = 0,
                     Y = 0,
                     Width = image.Width,
                     Height = image.Height,
-                    Asset = image.AssetId,
-                    MaintainAspectRatio = true,
+                    Image = image.AssetId,
+                    Fit = ImageFit.Fit,
                 },
             },
         };

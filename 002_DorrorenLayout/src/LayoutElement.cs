@@ -27,7 +27,6 @@ namespace Dorroren.Layout;
 [JsonDerivedType(typeof(StaticImageElement), "image")]
 [JsonDerivedType(typeof(BackgroundElement), "background")]
 [JsonDerivedType(typeof(GlassOverlayElement), "glassOverlay")]
-[JsonDerivedType(typeof(ImageElement), "photoImage")]
 public abstract record LayoutElement
 {
     public string Id { get; init; } = "";

@@ -204,11 +204,3 @@ public sealed record GlassOverlayElement : LayoutElement
     /// <summary>0–1.</summary>
     public double Opacity { get; init; } = 1.0;
 }
-
-/// <summary>A picture placed by the photo-skin import: an asset drawn with or without its aspect kept.</summary>
-public sealed record ImageElement : LayoutElement
-{
-    public string Asset { get; init; } = "";
-
-    public bool MaintainAspectRatio { get; init; }
-}
