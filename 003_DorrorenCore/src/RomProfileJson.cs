@@ -122,7 +122,7 @@ public static class RomProfileWriter
 }
 
 /// <summary>Writes a byte array as a JSON array of numbers and reads it back (also accepts base64 text).</summary>
-public sealed class ByteListJsonConverter : JsonConverter<byte[]>
+internal sealed class ByteListJsonConverter : JsonConverter<byte[]>
 {
     public override byte[]? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
