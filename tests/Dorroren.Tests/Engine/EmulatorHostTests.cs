@@ -19,7 +19,6 @@ public sealed class EmulatorHostTests : IDisposable
     [Fact]
     public void CoinReachesTheSoundDirectorThroughThePumpAndAPressPlaysNothing()
     {
-        WriteClip("Coin Dropping.wav");
         using var host = new EmulatorHost(Rom, null, Path.Combine(_dir, "battery.nvram"), null, null, null);
         host.Start();
         var director = new MachineSoundDirector(host.MachineSounds, new MachineSoundBank(), host.Cabinet, host.SlideFromBankDisplay, host.PayoutFromTubes);
@@ -72,18 +71,5 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.NotNull(host.BatteryNotice);
         host.TryCaptureSnapshot(out var snap);
         Assert.Equal(0, snap.Bank);
-    }
-
-    /// <summary>Writes a short 16-bit mono clip where the sound bank looks for it.</summary>
-    private static void WriteClip(string name)
-    {
-        var dir = Path.Combine(AppContext.BaseDirectory, "MachineSounds");
-        Directory.CreateDirectory(dir);
-        using var w = new BinaryWriter(File.Create(Path.Combine(dir, name)));
-        short[] samples = [.. Enumerable.Range(0, 400).Select(i => (short)(8000 * Math.Sin(i / 4.0)))];
-        w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(22050); w.Write(44100); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(samples.Length * 2);
-        foreach (var s in samples) w.Write(s);
     }
 }
