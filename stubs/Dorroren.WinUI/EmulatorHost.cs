@@ -174,12 +174,6 @@ public sealed partial class EmulatorHost : IDisposable
         lock (_sync) _machine.ReleaseButton(button);
     }
 
-    /// <summary>The buttons held down now.</summary>
-    public IReadOnlyCollection<CabinetButton> HeldButtons
-    {
-        get { lock (_sync) return _machine.HeldButtons.ToArray(); }
-    }
-
     /// <summary>Inserts a coin; a coin the machine's loom does not take is refused and <see cref="CoinRefused"/> is called.</summary>
     public void InsertCoin(CoinDenomination coin)
     {
@@ -393,7 +387,7 @@ public sealed partial class EmulatorHost : IDisposable
         {
             if (_disposed) return;
             _disposed = true;
-            GeorgeEngaged = false;
+            DisengageGeorge();
             if (_ownsBattery && !BatterySaveOnDisposeSuppressed)
             {
                 CabinetBattery.Save(_machine, BatteryPath);
