@@ -1,7 +1,7 @@
 /*
  * Appends readable entries to crash.log, one block per call, for unhandled errors and the
  * breadcrumb's reports. Each block opens with a 72-character rule, a local timestamp and the
- * source, then an optional message and the exception text.
+ * source, then an optional message and the exception text; Info writes a short event entry.
  */
 using System.IO;
 using System.Text;
@@ -16,6 +16,31 @@ internal static class CrashLog
     /// move the log.
     /// </summary>
     private static readonly string Path = System.IO.Path.Combine(AppContext.BaseDirectory, "crash.log");
+
+    /// <summary>
+    /// Appends an informational entry (not an error): the rule and timestamp, the event name and
+    /// message, then one "key: value" line per field.
+    /// </summary>
+    public static void Info(string eventName, string message, IReadOnlyDictionary<string, string?>? fields = null)
+    {
+        try
+        {
+            var builder = new StringBuilder();
+            builder.Append('=', 72).AppendLine();
+            builder.Append('[').Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("] ");
+            builder.Append(eventName).Append(": ").AppendLine(message);
+            foreach (var (key, value) in fields ?? new Dictionary<string, string?>())
+                builder.Append("  ").Append(key).Append(": ").AppendLine(value ?? "<null>");
+            lock (SyncRoot)
+            {
+                File.AppendAllText(Path, builder.ToString(), Encoding.UTF8);
+            }
+        }
+        catch
+        {
+            // Logging must never fail the caller.
+        }
+    }
 
     public static void AppendUnhandled(
         string source,

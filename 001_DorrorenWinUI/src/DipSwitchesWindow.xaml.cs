@@ -1018,6 +1018,43 @@ public sealed partial class DipSwitchesWindow : Window
 		return grid;
 	}
 
+	/// <summary>
+	/// The measured price of each DIP 1 / 2 cost setting beside the current cost label; a measured
+	/// price that reads differently from its label is emphasised.
+	/// </summary>
+	private UIElement BuildPriceSection(WinPlanReport report)
+	{
+		var panel = new StackPanel { Spacing = 6 };
+		panel.Children.Add(new TextBlock
+		{
+			FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
+			Text = "Price of play (measured in the emulator)",
+		});
+		if (!HasAnyPrice(report))
+		{
+			panel.Children.Add(Caption(
+				"Not measured - the game could not be brought to a paid play, so the cost labels are left as set."));
+			return panel;
+		}
+
+		var grid = ThreeColumnGrid();
+		AddHeaderCell(grid, 0, 0, "DIP 1 / 2");
+		AddHeaderCell(grid, 0, 1, "Measured");
+		AddHeaderCell(grid, 0, 2, "Current label");
+		var current = _host.DipPlan.CostOptions;
+		for (var i = 0; i < 4; i++)
+		{
+			grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			var measured = report.PricePenceByCost![i] is { } pence ? FormatPrice(pence) : "-";
+			AddCell(grid, i + 1, 0, TwoSwitchCombos[i]);
+			AddCell(grid, i + 1, 1, measured, emphasise: measured != "-" && measured != current[i]);
+			AddCell(grid, i + 1, 2, current[i]);
+		}
+
+		panel.Children.Add(grid);
+		return panel;
+	}
+
 	private UIElement BuildPercentageSection(WinPlanReport report)
 	{
 		var panel = new StackPanel { Spacing = 6 };

@@ -37,6 +37,12 @@ public partial class EditorElement : ObservableObject
     /// <summary>The record the working copy started from.</summary>
     public LayoutElement Source { get; set; }
 
+    /// <summary>The element as it stands now: the working record the property panel reads.</summary>
+    public LayoutElement Current => Source;
+
+    /// <summary>Repaints the property panel from <see cref="Current"/>; set by the panel on each build.</summary>
+    public Action? Revert { get; set; }
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DisplayLabel))]
     private string _name;

@@ -68,6 +68,13 @@ internal static class KeyChordInput
     }
 
     /// <summary>
+    /// Why a chord cannot be bound, or null when it may be: a chord the application reserves is
+    /// refused with the key mapper's wording. A lone modifier is never refused.
+    /// </summary>
+    public static string? Refusal(VirtualKey key, VirtualKeyModifiers modifiers) =>
+        IsReservedChord(key, modifiers) ? DescribeChord(key, modifiers) + " is reserved by DORROREN." : null;
+
+    /// <summary>
     /// All out values get defaults before the first return, so callers can read them on every
     /// outcome. Modifiers stay None for Ignored and Cancelled, conflictLabel is set only for
     /// Conflict, and chord is set only for Accepted.

@@ -329,6 +329,17 @@ internal sealed partial class PuntersWindow : Window
         });
     }
 
+    /// <summary>
+    /// A user close stops the polling timer and a running floor (off the UI thread). After a
+    /// take-over the timer is already stopped and the floor with it, so nothing is stopped twice.
+    /// </summary>
+    private void OnWindowClosed(object sender, WindowEventArgs args)
+    {
+        if (!_refreshTimer.IsEnabled) return;
+        _refreshTimer.Stop();
+        if (_started) Task.Run(_floor.Stop);
+    }
+
     private void OnRefreshTick(object sender, object e)
     {
         RefreshRows();
