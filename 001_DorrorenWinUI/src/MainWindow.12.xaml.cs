@@ -634,7 +634,7 @@ namespace Dorroren.WinUI
         {
             var fill = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 240, 180, 41));
             var stroke = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 21, 17, 11));
-            foreach (Handle handle in Enum.GetValues<Handle>())
+            foreach (Handle handle in Enum.GetValues<Handle>().Distinct())
             {
                 var control = new Dorroren.WinUI.Controls.CursorHandle
                 {

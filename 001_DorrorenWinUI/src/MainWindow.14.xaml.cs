@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<(int Code, int Export), CoinDenomination> _coinKeyMap = new();
 
     // Physical key code held down per button, with the time of the key-down.
-    private readonly Dictionary<int, (EmulatorHost Host, CabinetButton Button, DateTime Pressed)> _heldButtonKeys = new();
+    private readonly Dictionary<int, (EmulatorHost Host, CabinetButton Button, DateTime DownAt)> _heldButtonKeys = new();
     private readonly HashSet<int> _heldCoinKeys = new();
     private readonly List<KeyboardAccelerator> _layoutAccelerators = new();
     // Key chords handled by OnLayoutKeyDownFallback.

@@ -65,7 +65,16 @@ public sealed partial class MainWindow : Window
 		SE,
 		S,
 		SW,
-		W
+		W,
+		// The resize code names the same eight handles by corner and side as well.
+		TL = NW,
+		TR = NE,
+		BR = SE,
+		BL = SW,
+		Top = N,
+		Right = E,
+		Bottom = S,
+		Left = W
 	}
 
 	private delegate nint SubclassProc(nint hWnd, uint uMsg, nuint wParam, nint lParam, nuint uIdSubclass, nuint dwRefData);

@@ -33,7 +33,7 @@ public sealed partial class MainWindow
         RegisterOpenNewAccelerators();
         RegisterWelcomeAccelerators();
         AddAppKey(VirtualKey.F1, VirtualKeyModifiers.None, () => OpenHelp("welcome"));
-        AddAppKey(VirtualKey.OemComma, VirtualKeyModifiers.Control, () => OnMenuSettings(this, new()));
+        AddAppKey((VirtualKey)188, VirtualKeyModifiers.Control, () => OnMenuSettings(this, new()));
     }
 
     /// <summary>Binds <paramref name="key"/> + <paramref name="modifiers"/> to <paramref name="action"/>
