@@ -339,4 +339,12 @@ public sealed partial class MainWindow : Window
             CancelExtractMode();
         }
     }
+
+    /// <summary>Machine > Clear RAM, the toolbar button and Ctrl+Shift+R: the confirmed wipe above.</summary>
+    private Task ConfirmAndClearRamAsync(bool explicitRequest) => ClearMachineRamAndResetAsync(explicitRequest);
+
+    private Task<bool> ConfirmDiscardAsync() => ConfirmDiscardUnsavedChangesAsync();
+
+    private Task<bool> ConfirmDialogAsync(string title, string message, string primary, string close) =>
+        ConfirmAsync(title, message, primary, close);
 }

@@ -158,4 +158,11 @@ public sealed partial class MainWindow : Window
         // shows what was actually written.
         await ValidateAndOpenBundleAsync(saveFile.Path);
     }
+
+    /// <summary>File > New, Welcome > New and Ctrl+N: the blank-layout dialog.</summary>
+    private Task NewAsync() => CreateLayoutAsync();
+
+    private async void OnMenuFileNewClub(object sender, RoutedEventArgs e) => await BuildClubAsync();
+
+    private Task<int?> PromptPlayerCountAsync() => PromptSeatCountAsync();
 }

@@ -264,4 +264,7 @@ public sealed partial class MainWindow : Window
         // Round-trip: open what we just wrote, proving it loads through the .dorroren path.
         await ValidateAndOpenBundleAsync(saveFile.Path);
     }
+
+    /// <summary>File > New from ROM: builds a starter layout around a picked game ROM.</summary>
+    private Task NewFromRomAsync() => AddNewGameAsync();
 }

@@ -257,5 +257,9 @@ namespace Dorroren.WinUI
             OfferUpdate(manifest);
             await PromptAndApplyUpdateAsync();
         }
+
+        private void OnMenuDevFactoryResetAll(object sender, RoutedEventArgs e) => ResetLayouts(sender, e);
+
+        private void OnMenuHelpAbout(object sender, RoutedEventArgs e) => ShowAbout(sender, e);
     }
 }

@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
 
         // Profiles the same ROM again with certify set to false; a missing result, draft or draft
         // JSON ends the flow with null.
-        var draft = await RunProfilerWithProgressAsync(fileName, romBytes, references, certify: false);
+        var draft = await RunProfilerWithProgressAsync(fileName, romBytes, references, runSoak: false);
         if (draft?.Draft == null || draft.DraftJson == null)
         {
             return null;

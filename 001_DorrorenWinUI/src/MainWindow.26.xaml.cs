@@ -384,4 +384,11 @@ public sealed partial class MainWindow
         await dialog.ShowAsync();
     }
 
+    /// <summary>Welcome > Arcade and the arcade relaunch fallback: the arcade set-up dialog.</summary>
+    private Task ShowArcadeDialogAsync() => OnLaunchArcadeAsync();
+
+    /// <summary>Save As on a club writes a relinked copy under fresh ids.</summary>
+    private Task SaveAsClubAsync() => OnSaveClubCopyAsync();
+
+    private Task ShowCliCommandsDialogAsync() => OnShowSoakCommandsAsync();
 }

@@ -477,4 +477,19 @@ public sealed partial class MainWindow : Window
         StatusText.Text = "Logging settings saved (applies on next machine build).";
         UpdateLoggingMenuIndicator();
     }
+
+    private async void OnMenuDevLogging(object sender, RoutedEventArgs e) => await OnLogging();
+
+    private Task ShowErrorDialogAsync(string title, string message) => ShowMessageDialogAsync(title, message);
+
+    private Task ShowInfoAsync(string title, string message) => ShowMessageDialogAsync(title, message);
+
+    private Task ShowRestoreErrorAsync(string message) => ShowContentDialogAsync("Restore failed", message);
+
+    /// <summary>Shows a dialog built elsewhere, anchored to the root grid when it has no XamlRoot yet.</summary>
+    private async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
+    {
+        dialog.XamlRoot ??= RootGrid.XamlRoot;
+        return await dialog.ShowAsync();
+    }
 }
