@@ -43,6 +43,14 @@ namespace Dorroren.WinUI;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    private const double PlayPanelMinSize = 80;
+    private EditorElement? _statsPanelVm;
+    private CursorHandle? _playGrip;
+    private bool _playResizing;
+    private Windows.Foundation.Point _playResizeStartPointer;
+    private Windows.Foundation.Rect _playResizeStartRect;
+    private Dorroren.WinUI.PacDrive.PacDriveController? _pacDrive;
+
     /// <summary>
     /// The manifest of the layout this window has open, held by the active node context.
     /// </summary>
@@ -73,6 +81,41 @@ public sealed partial class MainWindow : Window
         get => _active.CurrentFilePath;
         set => _active.CurrentFilePath = value;
     }
+
+    /// <summary>
+    /// The cabinet, document, render and editor state below belong to one node and forward to the
+    /// active context in the same way, so a station swap (WithNode) swaps them all.
+    /// </summary>
+    private EmulatorHost _host { get => _active.Host; set => _active.Host = value; }
+    private LayoutDocument _document { get => _active.Document; set => _active.Document = value; }
+    private MachineSoundDirector? _machineSoundDirector { get => _active.MachineSoundDirector; set => _active.MachineSoundDirector = value; }
+    private CabinetEffects? _cabinetEffects { get => _active.CabinetEffects; set => _active.CabinetEffects = value; }
+    private CabinetSnapshot? _lastSmootherSample { get => _active.LastSmootherSample; set => _active.LastSmootherSample = value; }
+    private CabinetSnapshot? _currSnapshot { get => _active.CurrSnapshot; set => _active.CurrSnapshot = value; }
+    private long _lastRenderWallUs { get => _active.LastRenderWallUs; set => _active.LastRenderWallUs = value; }
+    private bool _hasLastRenderWallUs { get => _active.HasLastRenderWallUs; set => _active.HasLastRenderWallUs = value; }
+    private WinPlanPanel? _winPlanPanel { get => _active.WinPlanPanel; set => _active.WinPlanPanel = value; }
+    private WinPlanArrangement _winPlanArrangement { get => _active.WinPlanArrangement; set => _active.WinPlanArrangement = value; }
+    private IReadOnlyList<LampBinding> _winPlanRowLamps { get => _active.WinPlanRowLamps; set => _active.WinPlanRowLamps = value; }
+    private IReadOnlyList<LampBinding> _winPlanValueLamps { get => _active.WinPlanValueLamps; set => _active.WinPlanValueLamps = value; }
+    private byte _lastDipForWinPlan { get => _active.LastDipForWinPlan; set => _active.LastDipForWinPlan = value; }
+    private DiagnosticsPanel? _diagnosticsPanel { get => _active.StatsPanel; set => _active.StatsPanel = value; }
+    private string _activeSkinId { get => _active.ActiveSkinId; set => _active.ActiveSkinId = value; }
+    private LayoutManifest? _workingManifest { get => _active.WorkingManifest; set => _active.WorkingManifest = value; }
+    private UIElement? _glassOverlay { get => _active.GlassOverlay; set => _active.GlassOverlay = value; }
+    private List<Action<CabinetSnapshot>>? _pendingUpdaters { get => _active.PendingUpdaters; set => _active.PendingUpdaters = value; }
+    private ReelView? _pendingReelView { get => _active.PendingReelView; set => _active.PendingReelView = value; }
+    private ReelView? _draggingReel { get => _active.DraggingReel; set => _active.DraggingReel = value; }
+    private double _lastReelDragY { get => _active.LastReelDragY; set => _active.LastReelDragY = value; }
+    private ReelMotionSmoother _reelSmoother => _active.ReelSmoother;
+    private ReelInertia _reelInertia => _active.ReelInertia;
+    private double[] _renderPositions => _active.RenderPositions;
+    private double[] _renderVelocities => _active.RenderVelocities;
+    private Dictionary<string, (ReelView ReelView, int ReelIndex)> _reelViewById => _active.ReelViewById;
+    private System.Collections.ObjectModel.ObservableCollection<EditorElement> _editorElements => _active.EditorElements;
+    private Dictionary<string, FrameworkElement> _controlById => _active.ControlById;
+    private Dictionary<string, Rectangle> _adornerById => _active.AdornerById;
+    private Dictionary<string, List<Action<CabinetSnapshot>>> _updatersById => _active.UpdatersById;
 
     /// <summary>
     /// The hardware catalogue the layout editor picks from, resolved from the startup profile.

@@ -34,6 +34,8 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _suppressPropertyPanel;
+
     /// <summary>
     /// The type-specific properties for the single selected element, appended after the
     /// common X/Y/W/H/BringToFront/Delete controls.

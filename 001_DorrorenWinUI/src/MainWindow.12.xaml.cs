@@ -44,6 +44,27 @@ namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window
     {
+        private const int OverlayHandleZIndex = 2000;
+        private const double ProbeFrameEmaAlpha = 0.05;
+        private const double ProbeFrameOverrunRatio = 1.5;
+        private const double ProbeFrameOverrunFloorUs = 4_000;
+        private const long ProbeResumeGapUs = 250_000;
+        private const long ProbeMotionWindowUs = 500_000;
+        private const long ProbeHeartbeatUs = 1_000_000;
+        private const int ProbeMaxLines = 100_000;
+        private long _probeLastFrameUs;
+        private long _probeLastMotionUs;
+        private long _probeLastPublishUs;
+        private long _probeParkStartUs;
+        private long _probeHeartbeatDueUs;
+        private double _probeFrameEmaUs;
+        private int _probeHeartbeatFrames;
+        private int _probeHeartbeatMovingFrames;
+        private int _probeLinesWritten;
+        private bool _probeLogFailed;
+        private StreamWriter? _probeLog;
+        private PuntersWindow? _puntersWindow;
+
         /// <summary>
         /// Spinner whose arrows step by 1 and page keys by 8; the tooltip repeats the header.
         /// </summary>

@@ -31,6 +31,14 @@ namespace Dorroren.WinUI;
 /// <summary>The main window: cabinet emulator with the layout designer attached.</summary>
 public sealed partial class MainWindow : Window
 {
+    /// <summary>The bundle name a sound ROM is stored under when its own name will not do.</summary>
+    private const string DefaultSoundRomName = "sound.bin";
+    private SpoilersWindow? _spoilersWindow;
+    private bool _suppressSkinSelector;
+    /// <summary>An embedded browser that can be told to draw through GDI while a long dialog runs; none is attached yet.</summary>
+    private IForceGdiTarget? _browser;
+    private interface IForceGdiTarget { void SetForceGdi(bool on); }
+
     // --- cabinet style ---
 
     private void OnSkinSelectorChanged(object sender, SelectionChangedEventArgs e)

@@ -44,6 +44,20 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const uint WM_ENTERSIZEMOVE = 0x0231;
+    private const uint WM_DISPLAYCHANGE = 0x007E;
+    private nint _hwnd;
+    private bool _arcadeChild;
+    private bool _oneWindowClub;
+    private bool _renderFaulted;
+    private bool _renderingPaused;
+    private System.Runtime.GCLatencyMode? _priorLatencyMode;
+    private LampBankViewModel[]? _lampBanks;
+    private bool _lampMatrixShown;
+    private byte[]? _lastLamps;
+    private bool _stablePainted;
+    private bool _lastIsStable;
+
     private void OnWelcomeClearRecentClick(object sender, RoutedEventArgs e)
     {
         // Clears the stored list, saves it, then rebuilds both the Open Recent menu and the

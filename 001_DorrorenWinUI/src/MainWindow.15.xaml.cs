@@ -34,6 +34,13 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private double _menuBarNaturalWidth;
+    private double _titleGlyphNaturalWidth;
+    private bool _syncingZoom;
+    private SubclassProc? _windowProc;
+    private MachineInfoWindow? _machineInfoWindow;
+    private RomProfileEditorWindow? _romProfileEditorWindow;
+
     /// <summary>
     /// Releases a held cabinet button, keeping it down for at least 50 ms so the machine sees the press.
     /// </summary>

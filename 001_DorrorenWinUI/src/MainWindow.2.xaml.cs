@@ -34,6 +34,16 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private const double DimGlowOpacity = 0.5;
+    private const double StickerCostFontSize = 14;
+    private const double StickerPlayFontSize = 10;
+    private Brush? _borderLitBrush;
+    private Brush? _borderDimBrush;
+    private long _learnFrameCounter;
+    private bool _learnModeActive;
+    /// <summary>Index of the station whose stats panel shows; -1 shows none (the master is active).</summary>
+    private int _visibleStationStatsIndex = -1;
+
     /// <summary>The PRICE OF PLAY sticker: the DIP-selected cost above the play label, scaling with the window.</summary>
     private Border BuildPriceSticker(PriceOfPlayElement element)
     {

@@ -33,6 +33,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _saveOnExitPromptOpen;
+    private bool _updateApplyInProgress;
+
     /// <summary>
     /// Does nothing when no update is offered or an apply is already running; the in-progress flag
     /// is set only after the user confirms.

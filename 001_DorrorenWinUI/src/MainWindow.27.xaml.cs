@@ -28,6 +28,10 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private CancellationTokenSource? _dipVerifyCts;
+    /// <summary>The latest progress a DIP verification worker reported; the UI timer applies it.</summary>
+    private (string Phase, int Done, int Total)? _dipVerifyProgress;
+
     private async Task OnDipVerify()
     {
         // Without a host there is no machine to copy, so no dialog is shown and the pause/resume

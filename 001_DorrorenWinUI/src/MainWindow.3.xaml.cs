@@ -33,6 +33,14 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _kioskMode;
+    private bool? _kioskStatsOverride;
+    private bool _simulateLowCash;
+    private bool _testSwitchKeyHeld;
+    private DateTime _testSwitchKeyDownAt;
+    private SettingsWindow? _settingsWindow;
+    private SnapshotsWindow? _snapshotsWindow;
+
     /// <summary>
     /// Row building is left to WinPlanPanel; this passes the active machine's master-box flag and
     /// the window's lamp collections for rows and values along with the DIP switches.

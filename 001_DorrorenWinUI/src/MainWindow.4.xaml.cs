@@ -41,6 +41,18 @@ namespace Dorroren.WinUI;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    private const uint DWM_BB_ENABLE = 0x1;
+    private const uint DWM_BB_BLURREGION = 0x2;
+    private const double MinDockWidth = 160;
+    private const double MaxDockWidth = 640;
+    private Border? _draggingDock;
+    private bool _dockDragIsLeft;
+    private double _dockDragStartX;
+    private double _dockDragStartWidth;
+    private DipOverrideStore _dipStore = null!;
+    private DipSwitchesWindow? _dipWindow;
+    private OperatorSwitchesWindow? _operatorWindow;
+
     /// <summary>
     /// Sets the flag on the body view and on every station view so that all cabinet views draw
     /// their canvas background the same way.

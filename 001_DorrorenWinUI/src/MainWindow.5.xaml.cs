@@ -38,6 +38,18 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>Opacity of a hidden-in-play element while the designer shows it.</summary>
+    private const double HiddenInPlayOpacity = 0.4;
+    private bool _gridSnap;
+    private bool _dragging;
+    private bool _dragMoved;
+    private Windows.Foundation.Point _dragLast;
+    private List<(EditorElement element, Geom geom)>? _dragBefore;
+    private Rectangle? _marquee;
+    private bool _marqueeActive;
+    private Windows.Foundation.Point _marqueeStart;
+    private TextBox? _nameBox;
+
     // Registers the pending view updaters under the new element's id.
     // Each element also gets a transparent, hit-testable adorner sized to the
     // item.

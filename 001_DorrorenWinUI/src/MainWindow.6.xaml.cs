@@ -31,6 +31,10 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const double GalleryTileWidth = 200;
+    private const double GalleryTileHeight = 150;
+    private LayoutElement? _formatClipboard;
+
     // ----------------------------------------------------------------- gallery
     //
     // The WelcomeOverlay and the GalleryOverlay are built in XAML and shown

@@ -27,6 +27,10 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const int OverlayFurnitureZIndex = 1000;
+    private int _activeGuideCount;
+    private bool _snapToGuides;
+
     // Plain three-reel face for machines without a list button: accent gradient
     // behind a dark frame holding three symbol cells (or blank cells).
     private static FrameworkElement BuildClassicThumbnail(string? accentHex, BitmapImage? symbol)

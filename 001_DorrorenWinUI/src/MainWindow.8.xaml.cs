@@ -35,6 +35,10 @@ namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window
     {
+        private const string DrawnSkinName = "Classic";
+        private const string KioskArgument = "--kiosk";
+        private KeyMappingWindow? _keyMappingWindow;
+
 
         /// <summary>
         /// An extract dropdown whose flyout is rebuilt every time it opens, so it

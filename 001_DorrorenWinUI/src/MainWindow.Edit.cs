@@ -26,6 +26,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private Func<LayoutElement>? _draggingToolboxFactory;
+    private Button? _extractToolVisual;
+
     // === Toolbox palette: new elements appear centred on tap, or at the drop point when dragged ===
 
     private void PopulateToolbox()

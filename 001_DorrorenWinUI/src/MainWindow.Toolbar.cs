@@ -23,6 +23,12 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private const double FallbackSeparatorWidth = 12;
+    private const double FallbackZoomWidth = 96;
+    private bool _toolbarOverflowReady;
+    private bool _toolbarOverflowSuppress;
+    private bool _toolbarRefreshQueued;
+
     /// <summary>
     /// Keep the editor's command caption readable at narrow widths by moving overflowing
     /// commands into the chevron (caption drawer).

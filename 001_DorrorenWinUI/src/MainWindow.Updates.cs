@@ -20,6 +20,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private UpdateManifest? _offeredUpdate;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _updateTimer;
+
     /// <summary>
     /// Subscribe the main window to the periodic / startup update check. Safe to call
     /// once on app start; timers run on the main window's dispatcher queue.

@@ -28,6 +28,22 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private NodeContext _masterContext = null!;
+    private CabinetView? _activeStation;
+    private IReadOnlyList<LayoutBundle>? _clubStationBundles;
+    private bool _isFullscreen;
+    private bool _desktopMachine;
+    private DispatcherTimer? _fullscreenHintTimer;
+    private HelpWindow? _helpWindow;
+    private FrameworkElement? _turntableMasterFrame;
+    private Grid? _turntableClubGrid;
+    private TranslateTransform? _turntableTransform;
+    private int _turntableStationCols;
+    private double _turntableRowWidth;
+    private double _turntableFrameWidth;
+    private int _turntableTo;
+    private double _turntableProgress;
+
     /// <summary>
     /// Writes the host's diagnostics to a file beside the app, then reveals it
     /// in Explorer when the settings ask for that. Not available in public

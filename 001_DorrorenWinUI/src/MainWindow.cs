@@ -41,6 +41,20 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>Id of the drawn (Classic) cabinet style, which has no manifest skin entry.</summary>
+    private const string DrawnSkinId = "drawn";
+    private const string SkinArgument = "--skin";
+    private const int MaxRecentFiles = 10;
+    private bool _layoutOpen;
+    private bool _isMultiNodeMaster;
+    private bool _maintainAspect;
+    private bool _windowRestoreDone;
+    private bool _resizing;
+    private Handle _resizeHandle;
+    private Windows.Foundation.Point _resizeStartPointer;
+    private Windows.Foundation.Rect _resizeStartRect;
+    private Geom _resizeBefore;
+
     // ---- Single-node resize math ----------------------------------------
     private void OnHandleMoved(object sender, PointerRoutedEventArgs e)
     {

@@ -36,6 +36,13 @@ namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
+        private byte[]? _startupGameRom;
+        private byte[]? _startupSoundRom;
+        private byte[]? _startupGamePageBRom;
+        private string _startupBatteryPath = string.Empty;
+        private RomProfile? _startupProfile;
+        private byte? _startupDipSwitches;
+
         private LayoutDocument LoadBundleDocument(string bundlePath)
         {
             this._currentFilePath = bundlePath;

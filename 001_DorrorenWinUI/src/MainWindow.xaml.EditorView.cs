@@ -20,6 +20,8 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private const double AdornerStrokeThickness = 1.5;
+
     /// <summary>
     /// The last scale applied to the strokes. Because it starts at 1, nothing is rewritten until
     /// EditorChromeScale first differs from 1.

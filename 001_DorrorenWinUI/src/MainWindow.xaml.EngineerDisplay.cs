@@ -14,6 +14,14 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private const int EngineerDisplayWidth = 16;
+    private const int EngineerMissingFramesToHide = 120;
+    private bool _engineerDisplayAvailable;
+    private int _engineerMissingFrames;
+    private int _engineerBlankFrames;
+    private string? _lastEngineerText;
+    private string? _engineerTextThisFrame;
+
     private void InitEngineerDisplay()
     {
         MenuEngineerDisplay.IsChecked = _settings.ShowEngineerDisplay;

@@ -31,6 +31,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private bool _extractModeActive;
+    private PendingExtract? _pendingExtract;
+
     // --- Cabinet-photo extraction tool ---------------------------------------------------
 
     /// <summary>
@@ -267,8 +270,8 @@ public sealed partial class MainWindow
         CommitPropertyPanel();
         // When the target is part of the selection, every selected element gets the same crop;
         // otherwise only the target is edited.
-        List<EditorElement> targets = _selectedElements.Contains(target)
-            ? _selectedElements.Cast<EditorElement>().ToList()
+        List<EditorElement> targets = _selected.Contains(target)
+            ? _selected.Cast<EditorElement>().ToList()
             : [target];
         (string AssetId, (int CropX, int CropY, uint CropWidth, uint CropHeight) Crop)[]? crops = await CropAllAsync();
         // No element is edited when any crop came back empty.

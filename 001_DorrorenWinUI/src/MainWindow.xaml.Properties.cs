@@ -16,6 +16,8 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private NumberBox? _xBox, _yBox, _wBox, _hBox;
+
     private void AddHideInViewModeRow(EditorElement vm)
     {
         CheckBox hide = new()

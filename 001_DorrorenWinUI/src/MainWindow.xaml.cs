@@ -27,6 +27,20 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const uint WM_SIZING = 0x0214;
+    private const int WMSZ_LEFT = 1, WMSZ_RIGHT = 2, WMSZ_TOP = 3, WMSZ_TOPLEFT = 4, WMSZ_TOPRIGHT = 5, WMSZ_BOTTOM = 6;
+    private bool _arcadeChromeless;
+    private bool _arcadeMenuShown;
+    private bool _arcadeToolbarShown;
+    private bool _editMode;
+    private bool _autosaveDirty;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _autosaveTimer;
+    private double _resizeAspect;
+    private double _masterCanvasAspect;
+    private string? _multiNodeBundlePath;
+    private List<double>? _slaveStationAspects;
+    private string? _startupLoadError;
+
     /// <summary>
     /// The cabinet that should receive gestures and control updates: the
     /// active station when there is one, otherwise the body view.
