@@ -135,4 +135,14 @@ public sealed partial class MainWindow : Window
 	[DllImport("gdi32.dll")]
 	[return: MarshalAs(UnmanagedType.Bool)]
 	private static extern bool DeleteObject(nint hObject);
+
+	private const uint WM_NCLBUTTONDOWN = 0x00A1;
+	private const nuint HTCAPTION = 2;
+
+	[DllImport("user32.dll")]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	private static extern bool ReleaseCapture();
+
+	[DllImport("user32.dll")]
+	private static extern nint SendMessage(nint hWnd, uint msg, nuint wParam, nint lParam);
 }

@@ -824,4 +824,271 @@ public sealed partial class MainWindow
         // and at position 4 (centre 1050) to 800.
         return Math.Clamp(centre - _turntableFrameWidth / 2, 0, Math.Max(0, _turntableRowWidth - _turntableFrameWidth));
     }
+
+    // --- One-window club: node frames, the active node, station stats, start and teardown -----
+
+    /// <summary>
+    /// Wraps a node's view in a thin frame with an accent underbar; the underbar marks the active
+    /// node, and a press anywhere in the frame makes that node active.
+    /// </summary>
+    private FrameworkElement MakeNodeFrame(CabinetView view)
+    {
+        var underbar = new Border
+        {
+            Height = 4,
+            Background = NodeAccentBrush,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Visibility = Visibility.Collapsed,
+        };
+        _nodeUnderbars[view] = underbar;
+        var content = new Grid();
+        content.Children.Add(view);
+        content.Children.Add(underbar);
+        var frame = new Border
+        {
+            BorderBrush = NodeBorderBrush,
+            BorderThickness = new Thickness(1),
+            Margin = new Thickness(4),
+            Child = content,
+        };
+        // Handled presses (cabinet buttons) still select the node.
+        frame.AddHandler(UIElement.PointerPressedEvent,
+            new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => SetActiveView(view)), true);
+        return frame;
+    }
+
+    /// <summary>
+    /// Makes the node shown by <paramref name="view"/> the active one: its context receives
+    /// gestures, keys and menu commands, its frame shows the underbar and its stats panel shows.
+    /// </summary>
+    private void SetActiveView(CabinetView view)
+    {
+        int index = _stationViews.IndexOf(view);
+        _active = index >= 0 ? _stationContexts[index] : _masterContext;
+        _activeStation = index >= 0 ? view : null;
+        _visibleStationStatsIndex = index;
+        foreach (var (nodeView, underbar) in _nodeUnderbars)
+        {
+            underbar.Visibility = nodeView == view && IsClub ? Visibility.Visible : Visibility.Collapsed;
+        }
+        UpdateStatsPanelVisibility();
+        UpdateStatusBar();
+    }
+
+    /// <summary>
+    /// Gives every station a stats panel of its own, stacked under the master's panel in the
+    /// right-hand dock; only the active station's panel shows.
+    /// </summary>
+    private void BuildClubStatsDock()
+    {
+        if (StatsPanel.Parent is not Panel dock || _stationStatsPanels.Count > 0)
+        {
+            return;
+        }
+        int slot = dock.Children.IndexOf(StatsPanel);
+        dock.Children.RemoveAt(slot);
+        var stack = new StackPanel { Spacing = 8 };
+        Grid.SetRow(stack, Grid.GetRow(StatsPanel));
+        stack.Children.Add(StatsPanel);
+        for (int i = 0; i < _stationContexts.Count; i++)
+        {
+            var panel = new DiagnosticsPanel { Visibility = Visibility.Collapsed };
+            _stationContexts[i].StatsPanel = panel;
+            _stationStatsPanels.Add(panel);
+            stack.Children.Add(panel);
+        }
+        dock.Children.Insert(slot, new ScrollViewer { Content = stack });
+    }
+
+    /// <summary>Points each station panel's buttons at its own station and seeds its drift watermarks.</summary>
+    private void WireClubStationStatsPanels()
+    {
+        foreach (NodeContext station in _stationContexts)
+        {
+            if (station.StatsPanel is not { } panel)
+            {
+                continue;
+            }
+            EmulatorHost host = station.Host;
+            panel.EmptyCashboxRequested += () => host.EmptyCashbox();
+            panel.ClearLosingStreakRequested += () => host.ResetLosingStreak();
+            panel.RestoreLosingStreakRequested += (current, longest) => host.RestoreLosingStreak(current, longest);
+            try
+            {
+                if (DriftWatermarkStore.Load(host.BatteryPath) is { } watermarks)
+                {
+                    panel.SeedLifetimeDriftWatermarks(watermarks);
+                }
+            }
+            catch { /* best-effort, as for the master */ }
+        }
+    }
+
+    /// <summary>Starts every station host after the master has started.</summary>
+    private void StartClubStations()
+    {
+        foreach (NodeContext station in _stationContexts)
+        {
+            station.Host.Start();
+        }
+    }
+
+    /// <summary>
+    /// Disposes the club's hosts (saving their batteries) and forgets the stations; the master
+    /// context becomes the active one again.
+    /// </summary>
+    private void TeardownClub()
+    {
+        _active = _masterContext;
+        _activeStation = null;
+        foreach (NodeContext station in _stationContexts)
+        {
+            station.Host.Dispose();
+        }
+        _stationContexts.Clear();
+        _stationHosts.Clear();
+        _stationViews.Clear();
+        _stationStatsPanels.Clear();
+        _nodeUnderbars.Clear();
+        _clubStationNumbers = Array.Empty<int>();
+        _visibleStationStatsIndex = -1;
+    }
+
+    /// <summary>The Club menu shows only for a one-window club; add and remove keep to 1–6 stations.</summary>
+    private void UpdateClubMenuState()
+    {
+        MenuClub.Visibility = IsClub ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Tab moves to the next node of a one-window club and Shift+Tab to the previous one (the
+    /// master counts as node 0). Not in edit mode, and not while a text box has the key.
+    /// </summary>
+    private bool TryHandleStationCycleKeyDown(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs args)
+    {
+        if (!IsClub || _editMode || args.Key != VirtualKey.Tab || _stationViews.Count == 0
+            || args.OriginalSource is TextBox)
+        {
+            return false;
+        }
+        bool back = Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift)
+            .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+        int count = _stationViews.Count + 1;
+        int current = _activeStation is null ? 0 : _stationViews.IndexOf(_activeStation) + 1;
+        int next = (current + (back ? count - 1 : 1)) % count;
+        SetActiveView(next == 0 ? BodyView : _stationViews[next - 1]);
+        args.Handled = true;
+        return true;
+    }
+
+    private async void OnMenuClubAddStation(object sender, RoutedEventArgs e) => await ChangeClubStationCountAsync(+1);
+
+    private async void OnMenuClubRemoveStation(object sender, RoutedEventArgs e) => await ChangeClubStationCountAsync(-1);
+
+    /// <summary>
+    /// Adds a copy of the last station (new id, so its own battery) or removes the last station,
+    /// writes the club file and reopens it. Stations stay within 1 to ClubAssembler.MaxStations.
+    /// </summary>
+    private async System.Threading.Tasks.Task ChangeClubStationCountAsync(int delta)
+    {
+        string? path = _masterContext.CurrentFilePath;
+        if (!IsClub || path is null)
+        {
+            StatusText.Text = "Save the club to a file before changing its stations.";
+            return;
+        }
+        SaveClub();
+        LayoutBundle club;
+        try { club = LayoutBundleReader.ReadFile(path); }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not read club", ex.Message);
+            return;
+        }
+        int count = club.Nodes.Count + delta;
+        if (club.Nodes.Count == 0 || count < 1 || count > ClubAssembler.MaxStations)
+        {
+            StatusText.Text = $"A club has 1 to {ClubAssembler.MaxStations} stations.";
+            return;
+        }
+        var nodes = club.Manifest.Nodes.ToList();
+        var stations = club.Nodes.ToList();
+        if (delta > 0)
+        {
+            LayoutBundle last = stations[^1];
+            var node = new LayoutNode(NodeRole.Panel, count, ElementId.New(), $"station{count}/", last.Manifest.DipSwitches);
+            nodes.Add(node);
+            stations.Add(new LayoutBundle(last.Manifest with
+            {
+                Id = node.Id,
+                Name = last.Manifest.Name.Replace($"(station {count - 1})", $"(station {count})"),
+            }, last.Assets, last.Roms, null) { ProfileJson = last.ProfileJson });
+        }
+        else
+        {
+            if (!await ConfirmAsync("Remove station?", $"Station {count + 1} leaves the club. Its saved machine state stays on disk.", "Remove", "Cancel"))
+            {
+                return;
+            }
+            nodes.RemoveAt(nodes.FindLastIndex(n => n.Role == NodeRole.Panel));
+            stations.RemoveAt(stations.Count - 1);
+        }
+        var changed = new LayoutBundle(club.Manifest with { Nodes = nodes }, club.Assets, club.Roms, stations) { ProfileJson = club.ProfileJson };
+        try { LayoutBundleWriter.WriteFile(changed, path); }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not save club", ex.Message);
+            return;
+        }
+        RelaunchWith(path);
+    }
+
+    // --- Desktop machine: the cabinet alone on the desktop, without window chrome -----------
+
+    private void OnMenuViewDesktopMachine(object sender, RoutedEventArgs e) => SetDesktopMachine(MenuDesktopMachine.IsChecked);
+
+    private void OnDesktopMachineExitClick(object sender, RoutedEventArgs e) => SetDesktopMachine(false);
+
+    /// <summary>Dragging the grip moves the borderless window, as a title bar would.</summary>
+    private void OnDesktopMachineMoveGripPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
+    {
+        ReleaseCapture();
+        SendMessage(_hwnd, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+        e.Handled = true;
+    }
+
+    /// <summary>Ctrl+Shift+D switches the desktop machine on and off (Esc also leaves it).</summary>
+    private void RegisterDesktopMachineAccelerator() =>
+        AddAppKey(VirtualKey.D, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, () =>
+        {
+            if (!_kioskMode && !_arcadeChromeless) SetDesktopMachine(!_desktopMachine);
+        });
+
+    /// <summary>
+    /// Shows the cabinet on its own: no title bar, border, menu, toolbar or status bar, and the
+    /// desktop visible through the canvas. Leaving restores the normal window.
+    /// </summary>
+    private void SetDesktopMachine(bool on)
+    {
+        if (on && (_editMode || _isFullscreen || _kioskMode))
+        {
+            if (_kioskMode) { MenuDesktopMachine.IsChecked = false; return; }
+            if (_editMode) SetEditMode(false);
+            if (_isFullscreen) SetFullscreen(false);
+        }
+        _desktopMachine = on;
+        MenuDesktopMachine.IsChecked = on;
+        if (AppWindow.Presenter is OverlappedPresenter presenter)
+        {
+            presenter.SetBorderAndTitleBar(!on, !on);
+        }
+        RootGrid.Background = on ? new SolidColorBrush(Microsoft.UI.Colors.Transparent) : null;
+        RootGrid.RowDefinitions[0].Height = on ? new GridLength(0) : GridLength.Auto;
+        ApplyCanvasBackgroundSuppression(on);
+        ApplyBlurBehindAlpha(_hwnd, on);
+        DesktopMachineMoveGrip.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        DesktopMachineExitButton.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        ApplyStatusBarVisibility();
+        ApplyToolbarVisibility();
+    }
 }
