@@ -50,18 +50,18 @@ public sealed partial class MainWindow : Window
                 AddButtonActionRow(vm, b);
                 // A blank caption is stored as null through NullIfEmpty, so "   " clears it; the
                 // sub-caption box shows an empty string when that property is null.
-                AddTextEditor("Caption", b.Caption, value => ApplyEdit(vm, element => element with { Caption = NullIfEmpty(value) }));
-                AddTextEditor("Sub-caption", b.SubCaption ?? string.Empty, value => ApplyEdit(vm, element => element with { SubCaption = NullIfEmpty(value) }));
-                AddKeyCaptureRow(vm, b.Key, chord => ApplyEdit(vm, element => element with { Key = chord }));
-                AddColourEditor("Lit colour (#AARRGGBB)", b.LitColour, value => ApplyEdit(vm, element => element with { LitColour = value }));
-                AddColourEditor("Dim colour (#AARRGGBB)", b.DimColour, value => ApplyEdit(vm, element => element with { DimColour = value }));
+                AddTextEditor("Caption", b.Caption, value => ApplyEdit(vm, (ButtonElement element) => element with { Caption = NullIfEmpty(value) }));
+                AddTextEditor("Sub-caption", b.SubCaption ?? string.Empty, value => ApplyEdit(vm, (ButtonElement element) => element with { SubCaption = NullIfEmpty(value) }));
+                AddKeyCaptureRow(vm, b.Key, chord => ApplyEdit(vm, (ButtonElement element) => element with { Key = chord }));
+                AddColourEditor("Lit colour (#AARRGGBB)", b.LitColour, value => ApplyEdit(vm, (ButtonElement element) => element with { LitColour = value }));
+                AddColourEditor("Dim colour (#AARRGGBB)", b.DimColour, value => ApplyEdit(vm, (ButtonElement element) => element with { DimColour = value }));
                 // The bloom row is seeded with the radius derived by
                 // CabinetEffects.EffectiveButtonBloomRadius, which also takes whether an OnImage
                 // is set, not with the raw BloomRadius, so a null radius still shows a number.
-                AddSliderEditor("Bloom radius", Dorroren.WinUI.Rendering.CabinetEffects.EffectiveButtonBloomRadius(b.BloomRadius, b.OnImage is not null), 0, 40, 1, value => ApplyEdit(vm, element => element with { BloomRadius = value }));
-                AddColourEditor("Glow colour (#AARRGGBB)", b.GlowColour, value => ApplyEdit(vm, element => element with { GlowColour = value }));
+                AddSliderEditor("Bloom radius", Dorroren.WinUI.Rendering.CabinetEffects.EffectiveButtonBloomRadius(b.BloomRadius, b.OnImage is not null), 0, 40, 1, value => ApplyEdit(vm, (ButtonElement element) => element with { BloomRadius = value }));
+                AddColourEditor("Glow colour (#AARRGGBB)", b.GlowColour, value => ApplyEdit(vm, (ButtonElement element) => element with { GlowColour = value }));
                 // A null HaloOpacity is shown as 0.85.
-                AddSliderEditor("Halo opacity", b.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, element => element with { HaloOpacity = value }));
+                AddSliderEditor("Halo opacity", b.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (ButtonElement element) => element with { HaloOpacity = value }));
                 AddButtonLampPickerRow(vm, b);
                 // The two static lambdas tell the shared extract row where to store its results:
                 // one writes OutputStates and the other writes HaloStates, each as a `with` copy
@@ -71,119 +71,119 @@ public sealed partial class MainWindow : Window
                 break;
             case LampElement l:
                 AddLampPickerRow(vm, l);
-                AddTextEditor("Caption", l.Caption ?? string.Empty, value => ApplyEdit(vm, element => element with { Caption = NullIfEmpty(value) }));
-                AddColourEditor("On colour (#AARRGGBB)", l.OnColour, value => ApplyEdit(vm, element => element with { OnColour = value }));
-                AddColourEditor("Off colour (#AARRGGBB)", l.OffColour, value => ApplyEdit(vm, element => element with { OffColour = value }));
+                AddTextEditor("Caption", l.Caption ?? string.Empty, value => ApplyEdit(vm, (LampElement element) => element with { Caption = NullIfEmpty(value) }));
+                AddColourEditor("On colour (#AARRGGBB)", l.OnColour, value => ApplyEdit(vm, (LampElement element) => element with { OnColour = value }));
+                AddColourEditor("Off colour (#AARRGGBB)", l.OffColour, value => ApplyEdit(vm, (LampElement element) => element with { OffColour = value }));
                 // Lamps with no BloomRadius show 14, whereas buttons take their shown default from
                 // CabinetEffects.
-                AddSliderEditor("Bloom radius", l.BloomRadius ?? 14, 0, 40, 1, value => ApplyEdit(vm, element => element with { BloomRadius = value }));
-                AddColourEditor("Glow colour (#AARRGGBB)", l.GlowColour, value => ApplyEdit(vm, element => element with { GlowColour = value }));
-                AddSliderEditor("Halo opacity", l.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, element => element with { HaloOpacity = value }));
+                AddSliderEditor("Bloom radius", l.BloomRadius ?? 14, 0, 40, 1, value => ApplyEdit(vm, (LampElement element) => element with { BloomRadius = value }));
+                AddColourEditor("Glow colour (#AARRGGBB)", l.GlowColour, value => ApplyEdit(vm, (LampElement element) => element with { GlowColour = value }));
+                AddSliderEditor("Halo opacity", l.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (LampElement element) => element with { HaloOpacity = value }));
                 AddBothStatesExtractRow(vm, static (element, outputStates) => element with { OutputStates = outputStates }, static (element, haloStates) => element with { HaloStates = haloStates });
                 AddLampImageRows(vm, l);
                 break;
             case ReelElement r:
                 // Reel index choices are fixed at 0, 1 and 2, and the chosen int is stored
                 // directly into ReelIndex.
-                AddCombo("Reel index", new[] { 0, 1, 2 }, r.ReelIndex, value => ApplyEdit(vm, element => element with { ReelIndex = value }));
+                AddCombo("Reel index", new[] { 0, 1, 2 }, r.ReelIndex, value => ApplyEdit(vm, (ReelElement element) => element with { ReelIndex = value }));
                 AddReelSymbolsInViewRow(vm, r);
                 AddReelSymbolOffsetRow(vm, r);
-                AddCombo("Symbol display", Enum.GetValues<ReelSymbolFit>(), r.SymbolFit, value => ApplyEdit(vm, element => element with { SymbolFit = value }));
+                AddCombo("Symbol display", Enum.GetValues<ReelSymbolFit>(), r.SymbolFit, value => ApplyEdit(vm, (ReelElement element) => element with { SymbolFit = value }));
                 // AddReelThemeEditor takes no element, so its row does not depend on which reel is
                 // selected.
                 AddReelThemeEditor();
                 AddReelRowLampPickers(vm, r);
                 break;
             case SegmentDisplayElement d:
-                AddIntEditor("Channel", d.Channel, value => ApplyEdit(vm, element => element with { Channel = value }));
-                AddIntEditor("Digits", d.Digits, value => ApplyEdit(vm, element => element with { Digits = value }));
-                AddCheckEditor("Reverse digits", d.ReverseDigits, value => ApplyEdit(vm, element => element with { ReverseDigits = value }));
-                AddCheckEditor("Bezel", d.Bezel, value => ApplyEdit(vm, element => element with { Bezel = value }));
-                AddIntEditor("Decimal digit (0=none)", d.DecimalDigit, value => ApplyEdit(vm, element => element with { DecimalDigit = value }));
-                AddCombo("LED style", Enum.GetValues<SegmentLedStyle>(), d.Style, value => ApplyEdit(vm, element => element with { Style = value }));
-                AddColourEditor("Background (transparent / #AARRGGBB)", d.BackgroundColour, value => ApplyEdit(vm, element => element with { BackgroundColour = value }));
-                AddColourEditor("Lit colour (#AARRGGBB)", d.LitColour, value => ApplyEdit(vm, element => element with { LitColour = value }));
-                AddColourEditor("Unlit colour (#AARRGGBB)", d.UnlitColour, value => ApplyEdit(vm, element => element with { UnlitColour = value }));
+                AddIntEditor("Channel", d.Channel, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { Channel = value }));
+                AddIntEditor("Digits", d.Digits, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { Digits = value }));
+                AddCheckEditor("Reverse digits", d.ReverseDigits, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { ReverseDigits = value }));
+                AddCheckEditor("Bezel", d.Bezel, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { Bezel = value }));
+                AddIntEditor("Decimal digit (0=none)", d.DecimalDigit, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { DecimalDigit = value }));
+                AddCombo("LED style", Enum.GetValues<SegmentLedStyle>(), d.Style, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { Style = value }));
+                AddColourEditor("Background (transparent / #AARRGGBB)", d.BackgroundColour, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { BackgroundColour = value }));
+                AddColourEditor("Lit colour (#AARRGGBB)", d.LitColour, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { LitColour = value }));
+                AddColourEditor("Unlit colour (#AARRGGBB)", d.UnlitColour, value => ApplyEdit(vm, (SegmentDisplayElement element) => element with { UnlitColour = value }));
                 break;
             case TextLabelElement t:
-                AddTextEditor("Text", t.Text, value => ApplyEdit(vm, element => element with { Text = value }));
+                AddTextEditor("Text", t.Text, value => ApplyEdit(vm, (TextLabelElement element) => element with { Text = value }));
                 // FontSize is cast to int for the integer editor, which truncates, so 12.7 shows
                 // as 12; a commit writes the whole number back.
-                AddIntEditor("Font size", (int)t.FontSize, value => ApplyEdit(vm, element => element with { FontSize = value }));
-                AddTextEditor("Colour (#AARRGGBB)", t.Colour, value => ApplyEdit(vm, element => element with { Colour = value }));
-                AddTextEditor("Font family", t.FontFamily ?? string.Empty, value => ApplyEdit(vm, element => element with { FontFamily = NullIfEmpty(value) }));
-                AddCheckEditor("Bold", t.Bold, value => ApplyEdit(vm, element => element with { Bold = value }));
-                AddCombo("Align", Enum.GetValues<TextAlign>(), t.Align, value => ApplyEdit(vm, element => element with { Align = value }));
+                AddIntEditor("Font size", (int)t.FontSize, value => ApplyEdit(vm, (TextLabelElement element) => element with { FontSize = value }));
+                AddTextEditor("Colour (#AARRGGBB)", t.Colour, value => ApplyEdit(vm, (TextLabelElement element) => element with { Colour = value }));
+                AddTextEditor("Font family", t.FontFamily ?? string.Empty, value => ApplyEdit(vm, (TextLabelElement element) => element with { FontFamily = NullIfEmpty(value) }));
+                AddCheckEditor("Bold", t.Bold, value => ApplyEdit(vm, (TextLabelElement element) => element with { Bold = value }));
+                AddCombo("Align", Enum.GetValues<TextAlign>(), t.Align, value => ApplyEdit(vm, (TextLabelElement element) => element with { Align = value }));
                 break;
             case PriceOfPlayElement p:
-                AddCombo("Style", Enum.GetValues<PriceOfPlayStyle>(), p.Style, value => ApplyEdit(vm, element => element with { Style = value }));
+                AddCombo("Style", Enum.GetValues<PriceOfPlayStyle>(), p.Style, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { Style = value }));
                 // The fields shown depend on the Style stored when the panel is built. Sticker
                 // shows the play word and the sticker colours, and every other style shows the
                 // formatted-text fields.
                 if (p.Style == PriceOfPlayStyle.Sticker)
                 {
-                    AddTextEditor("Play word", p.PlayLabel, value => ApplyEdit(vm, element => element with { PlayLabel = value }));
-                    AddColourEditor("Fill (#AARRGGBB)", p.StickerFill, value => ApplyEdit(vm, element => element with { StickerFill = value }));
-                    AddColourEditor("Text (#AARRGGBB)", p.StickerTextColour, value => ApplyEdit(vm, element => element with { StickerTextColour = value }));
-                    AddColourEditor("Border (#AARRGGBB)", p.BorderColour, value => ApplyEdit(vm, element => element with { BorderColour = value }));
-                    AddIntEditor("Border thickness", (int)p.BorderThickness, value => ApplyEdit(vm, element => element with { BorderThickness = value }));
+                    AddTextEditor("Play word", p.PlayLabel, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { PlayLabel = value }));
+                    AddColourEditor("Fill (#AARRGGBB)", p.StickerFill, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { StickerFill = value }));
+                    AddColourEditor("Text (#AARRGGBB)", p.StickerTextColour, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { StickerTextColour = value }));
+                    AddColourEditor("Border (#AARRGGBB)", p.BorderColour, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { BorderColour = value }));
+                    AddIntEditor("Border thickness", (int)p.BorderThickness, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { BorderThickness = value }));
                 }
                 else
                 {
                     // Unlike the font family, the format text is stored as typed, so a blank entry
                     // is kept as an empty string rather than cleared to null.
-                    AddTextEditor("Format ({0} = cost)", p.Format, value => ApplyEdit(vm, element => element with { Format = value }));
-                    AddIntEditor("Font size", (int)p.FontSize, value => ApplyEdit(vm, element => element with { FontSize = value }));
-                    AddColourEditor("Colour (#AARRGGBB)", p.Colour, value => ApplyEdit(vm, element => element with { Colour = value }));
-                    AddTextEditor("Font family", p.FontFamily ?? string.Empty, value => ApplyEdit(vm, element => element with { FontFamily = NullIfEmpty(value) }));
-                    AddCheckEditor("Bold", p.Bold, value => ApplyEdit(vm, element => element with { Bold = value }));
-                    AddCombo("Align", Enum.GetValues<TextAlign>(), p.Align, value => ApplyEdit(vm, element => element with { Align = value }));
+                    AddTextEditor("Format ({0} = cost)", p.Format, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { Format = value }));
+                    AddIntEditor("Font size", (int)p.FontSize, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { FontSize = value }));
+                    AddColourEditor("Colour (#AARRGGBB)", p.Colour, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { Colour = value }));
+                    AddTextEditor("Font family", p.FontFamily ?? string.Empty, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { FontFamily = NullIfEmpty(value) }));
+                    AddCheckEditor("Bold", p.Bold, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { Bold = value }));
+                    AddCombo("Align", Enum.GetValues<TextAlign>(), p.Align, value => ApplyEdit(vm, (PriceOfPlayElement element) => element with { Align = value }));
                 }
                 break;
             case StatsPanelElement s:
-                AddCombo("Kind", Enum.GetValues<StatsPanelKind>(), s.Kind, value => ApplyEdit(vm, element => element with { Kind = value }));
+                AddCombo("Kind", Enum.GetValues<StatsPanelKind>(), s.Kind, value => ApplyEdit(vm, (StatsPanelElement element) => element with { Kind = value }));
                 // The style and caption rows are added only for the PandaCreditMeter and
                 // CabinetMeters kinds; any other kind gets only the Kind combo.
                 if (s.Kind is StatsPanelKind.PandaCreditMeter or StatsPanelKind.CabinetMeters)
                 {
-                    AddCombo("Style", Enum.GetValues<ReadoutStyle>(), s.Style, value => ApplyEdit(vm, element => element with { Style = value }));
-                    AddCheckEditor("Show caption", s.ShowCaption, value => ApplyEdit(vm, element => element with { ShowCaption = value }));
+                    AddCombo("Style", Enum.GetValues<ReadoutStyle>(), s.Style, value => ApplyEdit(vm, (StatsPanelElement element) => element with { Style = value }));
+                    AddCheckEditor("Show caption", s.ShowCaption, value => ApplyEdit(vm, (StatsPanelElement element) => element with { ShowCaption = value }));
                     // The LED style and segment colours are added only when the stored readout
                     // Style is Segment.
                     if (s.Style == ReadoutStyle.Segment)
                     {
-                        AddCombo("LED style", Enum.GetValues<SegmentLedStyle>(), s.LedStyle, value => ApplyEdit(vm, element => element with { LedStyle = value }));
-                        AddColourEditor("Background (transparent / #AARRGGBB)", s.BackgroundColour, value => ApplyEdit(vm, element => element with { BackgroundColour = value }));
-                        AddColourEditor("Lit colour (#AARRGGBB)", s.LitColour, value => ApplyEdit(vm, element => element with { LitColour = value }));
-                        AddColourEditor("Unlit colour (#AARRGGBB)", s.UnlitColour, value => ApplyEdit(vm, element => element with { UnlitColour = value }));
+                        AddCombo("LED style", Enum.GetValues<SegmentLedStyle>(), s.LedStyle, value => ApplyEdit(vm, (StatsPanelElement element) => element with { LedStyle = value }));
+                        AddColourEditor("Background (transparent / #AARRGGBB)", s.BackgroundColour, value => ApplyEdit(vm, (StatsPanelElement element) => element with { BackgroundColour = value }));
+                        AddColourEditor("Lit colour (#AARRGGBB)", s.LitColour, value => ApplyEdit(vm, (StatsPanelElement element) => element with { LitColour = value }));
+                        AddColourEditor("Unlit colour (#AARRGGBB)", s.UnlitColour, value => ApplyEdit(vm, (StatsPanelElement element) => element with { UnlitColour = value }));
                     }
                 }
                 break;
             case HopperIndicatorElement h:
                 // Hopper colours use plain text editors, so they have no swatch or picker and
                 // commit the typed text on focus-lost.
-                AddTextEditor("Active colour (#AARRGGBB)", h.ActiveColour, value => ApplyEdit(vm, element => element with { ActiveColour = value }));
-                AddTextEditor("Idle colour (#AARRGGBB)", h.IdleColour, value => ApplyEdit(vm, element => element with { IdleColour = value }));
+                AddTextEditor("Active colour (#AARRGGBB)", h.ActiveColour, value => ApplyEdit(vm, (HopperIndicatorElement element) => element with { ActiveColour = value }));
+                AddTextEditor("Idle colour (#AARRGGBB)", h.IdleColour, value => ApplyEdit(vm, (HopperIndicatorElement element) => element with { IdleColour = value }));
                 break;
             case PayoutChuteElement p:
-                AddCombo("On finish", Enum.GetValues<PayoutChuteFinish>(), p.Finish, value => ApplyEdit(vm, element => element with { Finish = value }));
-                AddCheckEditor("Show tray (pile mode)", p.ShowTray, value => ApplyEdit(vm, element => element with { ShowTray = value }));
+                AddCombo("On finish", Enum.GetValues<PayoutChuteFinish>(), p.Finish, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { Finish = value }));
+                AddCheckEditor("Show tray (pile mode)", p.ShowTray, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { ShowTray = value }));
                 // A null CoinBrightness shows as 1, and a null Weathering shows as 0.
-                AddSliderEditor("Coin brightness", p.CoinBrightness ?? 1, 0.3, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, element => element with { CoinBrightness = value }));
-                AddSliderEditor("Weathering (grimy old coins)", p.Weathering ?? 0, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, element => element with { Weathering = value }));
+                AddSliderEditor("Coin brightness", p.CoinBrightness ?? 1, 0.3, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { CoinBrightness = value }));
+                AddSliderEditor("Weathering (grimy old coins)", p.Weathering ?? 0, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { Weathering = value }));
                 AddPayoutPreviewButton(vm);
                 break;
             case StaticImageElement img:
-                AddCombo("Fit", Enum.GetValues<ImageFit>(), img.Fit, value => ApplyEdit(vm, element => element with { Fit = value }));
+                AddCombo("Fit", Enum.GetValues<ImageFit>(), img.Fit, value => ApplyEdit(vm, (StaticImageElement element) => element with { Fit = value }));
                 AddStaticImageRows(vm, img);
                 break;
             case BackgroundElement b:
-                AddCombo("Fit", Enum.GetValues<ImageFit>(), b.Fit, value => ApplyEdit(vm, element => element with { Fit = value }));
+                AddCombo("Fit", Enum.GetValues<ImageFit>(), b.Fit, value => ApplyEdit(vm, (BackgroundElement element) => element with { Fit = value }));
                 AddBackgroundImageRows(vm, b);
                 break;
             case GlassOverlayElement g:
-                AddImagePickerRow(vm, "Image", g.Image, allowNone: true, path => ApplyEdit(vm, element => element with { Image = path }));
-                AddSliderEditor("Opacity", g.Opacity, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, element => element with { Opacity = value }));
+                AddImagePickerRow(vm, "Image", g.Image, allowNone: true, path => ApplyEdit(vm, (GlassOverlayElement element) => element with { Image = path }));
+                AddSliderEditor("Opacity", g.Opacity, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (GlassOverlayElement element) => element with { Opacity = value }));
                 break;
             // Element types with no case here get only the common controls.
             default:
@@ -237,7 +237,7 @@ public sealed partial class MainWindow : Window
             // Picking an Insert entry keeps the element's existing Button and sets Coin. Picking a
             // Press entry sets Button and writes Coin as null, which turns a coin acceptor back
             // into a plain button.
-            ApplyEdit(vm, element => element with { Button = choice.Button ?? element.Button, Coin = choice.Coin });
+            ApplyEdit(vm, (ButtonElement element) => element with { Button = choice.Button ?? element.Button, Coin = choice.Coin });
         };
         ToolTipService.SetToolTip(combo, "What this button does: press a cabinet button, or insert a coin (making it a coin acceptor that drops that coin on a click or its key).");
         PropertyHost.Children.Add(combo);

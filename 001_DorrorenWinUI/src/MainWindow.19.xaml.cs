@@ -350,5 +350,120 @@ namespace Dorroren.WinUI
                     break;
             }
         }
+
+        /// <summary>
+        /// Hands the element's source, when it is a <typeparamref name="T"/>, to <paramref name="edit"/>
+        /// and commits the result as one undoable step; an unchanged result or another type is ignored.
+        /// </summary>
+        private void CommitIf<T>(EditorElement vm, Func<T, T> edit) where T : LayoutElement
+        {
+            if (_suppressPropertyPanel || vm.Source is not T current)
+            {
+                return;
+            }
+            T next = edit(current);
+            if (!next.Equals(current))
+            {
+                CommitSource(vm, next);
+            }
+        }
+
+        /// <summary>A labelled property row: the caption on the left, the editor filling the rest.</summary>
+        private static Grid Row(string label, UIElement control)
+        {
+            var row = new Grid { ColumnSpacing = 8, Margin = new Thickness(0, 2, 0, 2) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var caption = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+            row.Children.Add(caption);
+            Grid.SetColumn((FrameworkElement)control, 1);
+            row.Children.Add(control);
+            return row;
+        }
+
+        /// <summary>A labelled number box; a cleared box (NaN) commits nothing.</summary>
+        private static NumberBox Num(string label, double value, Action<double> commit)
+        {
+            var box = new NumberBox
+            {
+                Header = label,
+                Value = value,
+                SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
+            };
+            box.ValueChanged += (_, args) =>
+            {
+                if (!double.IsNaN(args.NewValue)) commit(args.NewValue);
+            };
+            return box;
+        }
+
+        /// <summary>A combo of every value of <typeparamref name="T"/>, opened on <paramref name="selected"/>.</summary>
+        private static ComboBox Enum<T>(T? selected) where T : struct, System.Enum
+        {
+            var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            foreach (T value in System.Enum.GetValues<T>()) combo.Items.Add(value);
+            if (selected is { } s) combo.SelectedItem = s;
+            return combo;
+        }
+
+        /// <summary>
+        /// The key choices for a panel button: no key, the digits, the letters and F1–F12 without
+        /// modifiers, plus the current chord when it is none of those. Items are KeyChord values
+        /// (null for none) shown through KeyChordInput.DescribeChord.
+        /// </summary>
+        private static ComboBox KeyCombo(Dorroren.Layout.KeyChord? current)
+        {
+            var chords = new List<Dorroren.Layout.KeyChord?> { null };
+            for (int key = (int)Windows.System.VirtualKey.Number0; key <= (int)Windows.System.VirtualKey.Number9; key++) chords.Add(new(key, 0));
+            for (int key = (int)Windows.System.VirtualKey.A; key <= (int)Windows.System.VirtualKey.Z; key++) chords.Add(new(key, 0));
+            for (int key = (int)Windows.System.VirtualKey.F1; key <= (int)Windows.System.VirtualKey.F12; key++) chords.Add(new(key, 0));
+            if (current is not null && !chords.Contains(current)) chords.Add(current);
+            var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            foreach (var chord in chords)
+            {
+                combo.Items.Add(new ComboBoxItem { Content = KeyChordInput.DescribeChord(chord), Tag = chord });
+            }
+            combo.SelectedIndex = chords.IndexOf(current);
+            return combo;
+        }
+
+        /// <summary>The glass image row: the current asset name and a Browse button that imports a new one.</summary>
+        private FrameworkElement GlassRow(string? image, Action<string> commit)
+        {
+            var name = new TextBlock { Text = image ?? "(none)", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+            var browse = new Button { Content = "Browse…" };
+            browse.Click += (_, _) => BrowseForImageAsync(name, commit);
+            var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            stack.Children.Add(browse);
+            stack.Children.Add(name);
+            return Row("Image", stack);
+        }
+
+        /// <summary>
+        /// Text boxes of the properties pane by slot: TextFor makes one showing a value, Hook commits
+        /// its text (null when blank) when it loses focus or Enter is pressed, once per change.
+        /// </summary>
+        private static class Cap
+        {
+            public static TextBox TextFor(int slot, string? value) =>
+                new() { Text = value ?? string.Empty, Tag = slot, HorizontalAlignment = HorizontalAlignment.Stretch };
+
+            public static void Hook(int slot, TextBox box, Action<string?> commit)
+            {
+                string committed = box.Text;
+                void Commit()
+                {
+                    if (box.Text == committed) return;
+                    committed = box.Text;
+                    commit(string.IsNullOrWhiteSpace(box.Text) ? null : box.Text);
+                }
+                box.Tag = slot;
+                box.LostFocus += (_, _) => Commit();
+                box.KeyDown += (_, e) =>
+                {
+                    if (e.Key == Windows.System.VirtualKey.Enter) { Commit(); e.Handled = true; }
+                };
+            }
+        }
     }
 }
