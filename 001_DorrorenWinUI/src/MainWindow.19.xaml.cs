@@ -407,23 +407,23 @@ namespace Dorroren.WinUI
         }
 
         /// <summary>
-        /// The key choices for a panel button: no key, the digits, the letters and F1–F12 without
-        /// modifiers, plus the current chord when it is none of those. Items are KeyChord values
-        /// (null for none) shown through KeyChordInput.DescribeChord.
+        /// The key choices for a panel button: the digits, the letters and F1–F12 without modifiers,
+        /// plus the current chord when it is none of those. The items are the KeyChord values.
         /// </summary>
         private static ComboBox KeyCombo(Dorroren.Layout.KeyChord? current)
         {
-            var chords = new List<Dorroren.Layout.KeyChord?> { null };
-            for (int key = (int)Windows.System.VirtualKey.Number0; key <= (int)Windows.System.VirtualKey.Number9; key++) chords.Add(new(key, 0));
-            for (int key = (int)Windows.System.VirtualKey.A; key <= (int)Windows.System.VirtualKey.Z; key++) chords.Add(new(key, 0));
-            for (int key = (int)Windows.System.VirtualKey.F1; key <= (int)Windows.System.VirtualKey.F12; key++) chords.Add(new(key, 0));
+            var chords = new List<Dorroren.Layout.KeyChord>();
+            void AddRange(Windows.System.VirtualKey first, Windows.System.VirtualKey last)
+            {
+                for (int key = (int)first; key <= (int)last; key++) chords.Add(new(key, 0));
+            }
+            AddRange(Windows.System.VirtualKey.Number0, Windows.System.VirtualKey.Number9);
+            AddRange(Windows.System.VirtualKey.A, Windows.System.VirtualKey.Z);
+            AddRange(Windows.System.VirtualKey.F1, Windows.System.VirtualKey.F12);
             if (current is not null && !chords.Contains(current)) chords.Add(current);
             var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-            foreach (var chord in chords)
-            {
-                combo.Items.Add(new ComboBoxItem { Content = KeyChordInput.DescribeChord(chord), Tag = chord });
-            }
-            combo.SelectedIndex = chords.IndexOf(current);
+            foreach (var chord in chords) combo.Items.Add(chord);
+            if (current is not null) combo.SelectedItem = current;
             return combo;
         }
 
