@@ -576,4 +576,10 @@ public sealed partial class MainWindow : Window
         row.Children.Add(button);
         PropertyHost.Children.Add(row);
     }
+
+    /// <summary>
+    /// The editors above commit through here: a copy of the element's record, when it is a
+    /// <typeparamref name="T"/>, changed by <paramref name="edit"/>, as one undoable step.
+    /// </summary>
+    private void ApplyEdit<T>(EditorElement vm, Func<T, T> edit) where T : LayoutElement => CommitIf(vm, edit);
 }

@@ -633,4 +633,13 @@ public sealed partial class MainWindow : Window
     // than duplicating its hex-parsing logic inline.
     private static SolidColorBrush MakeSwatchBrush(string hex) =>
         HexColor.Brush(hex, Windows.UI.Color.FromArgb(255, 240, 180, 41));
+
+    /// <summary>Appends a captioned row (caption above the control) to the properties pane.</summary>
+    private void AddRow(string header, FrameworkElement control)
+    {
+        var row = new StackPanel { Spacing = 4 };
+        row.Children.Add(new TextBlock { Text = header, Style = (Style)Application.Current.Resources["CaptionStyle"] });
+        row.Children.Add(control);
+        PropertyHost.Children.Add(row);
+    }
 }

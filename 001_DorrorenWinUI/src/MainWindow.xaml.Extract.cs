@@ -352,4 +352,56 @@ public sealed partial class MainWindow
         // The id returned by AddAsset is what the apply functions write into the element.
         return (_document.AddAsset(pngBytes, "extracted.png"), (cropX, cropY, cropWidth, cropHeight));
     }
+
+    /// <summary>The view presenting the layout being edited, over which extract boxes are drawn.</summary>
+    private Controls.CabinetView? _editorPresenter => ActiveView;
+
+    /// <summary>An element's new record, and whether its box changed too (a resize to the drawn box).</summary>
+    private readonly record struct ElementRefresh(LayoutElement Source, bool Geometry);
+
+    private static ElementRefresh Refresh(LayoutElement edited) => new(edited, false);
+
+    private static ElementRefresh GeometryRefresh(LayoutElement edited) => new(edited, true);
+
+    /// <summary>
+    /// Puts a refreshed record on its element (found by id) as one undoable step; with
+    /// Geometry the element also takes the record's position and size.
+    /// </summary>
+    private void ApplyEdit(ElementRefresh refresh)
+    {
+        if (!TryGetVm(refresh.Source.Id, out EditorElement? vm) || vm is null)
+        {
+            return;
+        }
+        Geom before = Capture(vm);
+        LayoutElement beforeSource = vm.Source;
+        if (refresh.Geometry)
+        {
+            vm.X = refresh.Source.X;
+            vm.Y = refresh.Source.Y;
+            vm.Width = refresh.Source.Width;
+            vm.Height = refresh.Source.Height;
+        }
+        vm.Source = refresh.Source;
+        RebuildElementControl(vm);
+        UpdateHandles();
+        PushAction(new SlotExtractAction(this, vm, before, Capture(vm), beforeSource, refresh.Source));
+        if (vm == Primary)
+        {
+            UpdatePropertyPanel();
+        }
+    }
+
+    /// <summary>
+    /// Finishes any edit still open in the properties pane: moving focus off a text box runs its
+    /// lost-focus commit (the name box pushes its undo step the same way).
+    /// </summary>
+    private void CommitPropertyPanel()
+    {
+        if (RootGrid.XamlRoot is { } root
+            && Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(root) is TextBox)
+        {
+            KeyFocusSink.Focus(FocusState.Programmatic);
+        }
+    }
 }
