@@ -145,16 +145,16 @@ public sealed partial class MainWindow : Window
     private LayoutElement CreateBackground()
     {
         BackgroundElement bg = new();
-        bg.Width = _document.Manifest.CanvasWidth;
-        bg.Height = _document.Manifest.CanvasHeight;
+        bg = bg with { Width = _document.Manifest.CanvasWidth };
+        bg = bg with { Height = _document.Manifest.CanvasHeight };
         return bg;
     }
 
     private LayoutElement CreateGlassOverlay()
     {
         GlassOverlayElement glass = new() ;
-        glass.Width = _document.Manifest.CanvasWidth;
-        glass.Height = _document.Manifest.CanvasHeight;
+        glass = glass with { Width = _document.Manifest.CanvasWidth };
+        glass = glass with { Height = _document.Manifest.CanvasHeight };
         return glass;
     }
 

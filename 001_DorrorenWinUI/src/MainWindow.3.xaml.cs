@@ -1006,4 +1006,18 @@ public sealed partial class MainWindow : Window
         // Only the primary host gets the flag; it is not broadcast to other nodes.
         _host.SimulateLowCash = on;
     }
+
+    /// <summary>
+    /// Edit > Lock: locks every selected element, or unlocks them all when all are already locked.
+    /// A locked element is skipped by select-all and cannot be dragged or resized.
+    /// </summary>
+    private void LockSelection()
+    {
+        if (!_editMode || _selected.Count == 0) return;
+        bool lockAll = _selected.Any(vm => !vm.IsLocked);
+        foreach (EditorElement vm in _selected) vm.IsLocked = lockAll;
+        MarkDirty();
+        OnSelectionChanged();
+        StatusText.Text = lockAll ? $"Locked {_selected.Count} element(s)." : $"Unlocked {_selected.Count} element(s).";
+    }
 }

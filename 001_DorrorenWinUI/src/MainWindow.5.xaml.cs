@@ -754,4 +754,38 @@ public sealed partial class MainWindow : Window
         }
     }
     #endregion
+
+    /// <summary>
+    /// Right-click on an element: selects it (with its group) unless it is already selected, then
+    /// offers the edit and arrange commands for the selection.
+    /// </summary>
+    private void OnAdornerRightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (!_editMode || _extractModeActive || sender is not Rectangle adorner || adorner.Tag is not string id
+            || !TryGetVm(id, out EditorElement? vm) || vm is null)
+        {
+            return;
+        }
+        if (!_selected.Contains(vm))
+        {
+            SelectWithGroup(vm, toggle: false);
+        }
+        var menu = new MenuFlyout();
+        void Item(string text, RoutedEventHandler click)
+        {
+            var item = new MenuFlyoutItem { Text = text };
+            item.Click += click;
+            menu.Items.Add(item);
+        }
+        Item("Cut", OnMenuEditCut);
+        Item("Copy", OnMenuEditCopy);
+        Item("Duplicate", OnMenuEditDuplicate);
+        Item("Delete", OnMenuEditDelete);
+        menu.Items.Add(new MenuFlyoutSeparator());
+        Item("Bring to front", OnMenuArrangeBringToFront);
+        Item("Send to back", OnMenuArrangeSendToBack);
+        Item(_selected.All(s => s.IsLocked) ? "Unlock" : "Lock", OnMenuEditLock);
+        menu.ShowAt(adorner, e.GetPosition(adorner));
+        e.Handled = true;
+    }
 }

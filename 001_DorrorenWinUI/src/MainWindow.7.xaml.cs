@@ -229,14 +229,14 @@ public sealed partial class MainWindow : Window
         UpdateGroupingMenuState();
     }
 
-    private void SelectWithGroup(EditorElement vm, bool additive)
+    private void SelectWithGroup(EditorElement vm, bool toggle)
     {
         var group = GroupContaining(vm.Id);
         // An ungrouped element follows plain selection: toggle when additive, otherwise select
         // only it.
         if (group is null)
         {
-            if (additive) ToggleSelect(vm);
+            if (toggle) ToggleSelect(vm);
             else SelectOnly(vm);
             return;
         }
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         // click changes nothing.
         var members = _editorElements.Where(e => group.Contains(e.Id) && !e.IsLocked && e.IsVisible).ToList();
         if (members.Count == 0) return;
-        if (!additive)
+        if (!toggle)
         {
             _selected.Clear();
             _selected.AddRange(members);
@@ -617,4 +617,17 @@ public sealed partial class MainWindow : Window
         AddRow(header, stack);
     }
 
+    /// <summary>
+    /// One snap probe: when <paramref name="probe"/> (an edge or the centre, <paramref name="offset"/>
+    /// from the element's near edge) lies within <paramref name="best"/> of the target, the element
+    /// snaps so that probe sits on the target, and the target becomes the guide line.
+    /// </summary>
+    private static void ConsiderSnapTarget(double target, double probe, ref double best, ref double snapped, ref double? guide, double offset)
+    {
+        double distance = Math.Abs(probe - target);
+        if (distance > best) return;
+        best = distance;
+        snapped = target - offset;
+        guide = target;
+    }
 }

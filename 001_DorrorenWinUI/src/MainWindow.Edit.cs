@@ -287,4 +287,9 @@ public sealed partial class MainWindow
         // Replacing a background also refreshes the elements anchored to its photo.
         if (newSource is BackgroundElement) RefreshAnchoredFromPhoto();
     }
+
+    // The Background and Glass overlay tools start canvas-sized (bodies in MainWindow.16).
+    private LayoutElement CreateBackgroundTemplate() => CreateBackground();
+
+    private LayoutElement CreateOverlayTemplate() => CreateGlassOverlay();
 }
