@@ -781,5 +781,32 @@ namespace Dorroren.WinUI
             control.CapturePointer(e.Pointer);
             e.Handled = true;
         }
+
+        /// <summary>The payout chute drawn for an element, wherever it sits inside the element's control.</summary>
+        private PayoutChuteView? PayoutChuteFor(EditorElement vm)
+        {
+            if (!_controlById.TryGetValue(vm.Id, out FrameworkElement? control)) return null;
+            while (control is not PayoutChuteView and not null)
+            {
+                control = control switch
+                {
+                    Border border => border.Child as FrameworkElement,
+                    ContentControl content => content.Content as FrameworkElement,
+                    Viewbox box => box.Child as FrameworkElement,
+                    Panel panel => panel.Children.OfType<FrameworkElement>().FirstOrDefault(),
+                    _ => null,
+                };
+            }
+            return control as PayoutChuteView;
+        }
+
+        /// <summary>Drops coins into the chute without a machine: one preview batch per ten coins.</summary>
+        private void PreviewPayout(EditorElement vm, int coins)
+        {
+            if (PayoutChuteFor(vm) is not { } chute) return;
+            for (int batch = 0; batch < Math.Max(1, coins / 10); batch++) chute.Preview();
+        }
+
+        private void ClearPayoutPreview(EditorElement vm) => PayoutChuteFor(vm)?.Clear();
     }
 }

@@ -921,4 +921,7 @@ public sealed partial class MainWindow : Window
     /// so it holds its size when zoomed in.
     /// </summary>
     private double EditorChromeScale => 1.0 / Math.Max(1.0, ActiveView.UserZoom);
+
+    /// <summary>Where this window's dialogs are shown (a Window has no XamlRoot of its own).</summary>
+    private XamlRoot XamlRoot => RootGrid.XamlRoot;
 }

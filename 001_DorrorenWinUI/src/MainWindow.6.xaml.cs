@@ -507,4 +507,7 @@ public sealed partial class MainWindow : Window
         // The window is returned at reel size, and the caller places it at the reel's offset.
         return window;
     }
+
+    /// <summary>A bundle asset decoded as a bitmap, or null when it is missing or does not decode.</summary>
+    private static BitmapImage? BundleBitmap(LayoutBundle bundle, string assetName) => BitmapFromBytes(bundle.Asset(assetName));
 }

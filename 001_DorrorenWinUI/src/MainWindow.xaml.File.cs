@@ -224,4 +224,7 @@ public sealed partial class MainWindow
         context.WorkingManifest = saved;
         context.Dirty = false;
     }
+
+    /// <summary>The Save answer of the leave-edit-mode prompt: saves like File > Save.</summary>
+    private async void OnSaveClick(object sender, RoutedEventArgs e) => await SaveAsync();
 }
