@@ -1016,5 +1016,98 @@ namespace Dorroren.WinUI
             // or fullscreen form.
             RegisterKioskAccelerators();
         }
+
+        /// <summary>Lines describing the last skin import (skipped items, notes written); shown in the status bar.</summary>
+        private List<string> NotesList { get; } = new();
+
+        /// <summary>The folder the last file dialog picked from; the next dialog starts there.</summary>
+        private string? _lastDialogDirectory;
+
+        private void RememberDialogDirectory(string path) => _lastDialogDirectory = Path.GetDirectoryName(path);
+
+        /// <summary>
+        /// An open-file dialog over this window for the given (label, extensions) filters, starting in
+        /// the last-used folder; null when cancelled.
+        /// </summary>
+        private Task<string?> PickFileAsync(params (string Label, string[] Extensions)[] filters)
+        {
+            var patterns = filters.Select(f => (f.Label, string.Join(";", f.Extensions.Select(x => "*" + x)))).ToArray();
+            return Task.FromResult(Dorroren.WinUI.Interop.FileDialog.PickSingleFile(_hwnd, _lastDialogDirectory, patterns, "Open"));
+        }
+
+        /// <summary>Gets the notes file ready to be (re)written: its folder exists and the file is not read-only.</summary>
+        private static bool OpenImportNotesWindow(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            return !File.Exists(path) || !new FileInfo(path).IsReadOnly;
+        }
+
+        /// <summary>
+        /// Copies one face (the base face or a skin) of another layout file into this layout as a new
+        /// cabinet style: the user picks the face and names the style, the face's assets are copied in
+        /// (each once), the editor switches to the new style and the import notes open in Notepad.
+        /// </summary>
+        private async Task ImportSkinFileAsync(string path, string label)
+        {
+            NotesList.Clear();
+            LayoutBundle source;
+            try { source = LayoutBundleReader.ReadFile(path); }
+            catch (Exception ex)
+            {
+                await ShowErrorDialogAsync("Could not read layout", ex.Message);
+                return;
+            }
+            var state = new CloneSkinDialogState
+            {
+                owner = this,
+                faces = BuildSourceFaceList(source),
+                faceCombo = new ComboBox { Header = "Face to copy", HorizontalAlignment = HorizontalAlignment.Stretch },
+                nameBox = new TextBox { Header = "New cabinet style name" },
+                errorBlock = new TextBlock { Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap },
+                previousLabel = string.Empty,
+                oldToNew = new Dictionary<string, string>(),
+                source = source,
+            };
+            foreach (SourceFace face in state.faces) state.faceCombo.Items.Add(face.Label);
+            state.faceCombo.SelectionChanged += state.OnFaceChanged;
+            state.faceCombo.SelectedIndex = 0;
+            var panel = new StackPanel { Spacing = 8 };
+            panel.Children.Add(new TextBlock { Text = label, TextWrapping = TextWrapping.Wrap });
+            panel.Children.Add(state.faceCombo);
+            panel.Children.Add(state.nameBox);
+            panel.Children.Add(state.errorBlock);
+            var dialog = new ContentDialog
+            {
+                Title = "Import cabinet style",
+                Content = panel,
+                PrimaryButtonText = "Import",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = RootGrid.XamlRoot,
+            };
+            dialog.Closing += state.OnDialogClosing;
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+
+            SourceFace chosen = state.faces[state.faceCombo.SelectedIndex];
+            var elements = chosen.Elements.Select(e => RemapElementAssets(e, state.RemapAsset)).ToList();
+            var skin = new LayoutSkin
+            {
+                Id = Guid.NewGuid().ToString("N"),
+                Name = state.nameBox.Text.Trim(),
+                Elements = elements,
+                CanvasWidth = chosen.CanvasW,
+                CanvasHeight = chosen.CanvasH,
+                BackgroundColour = chosen.Background,
+            };
+            _workingManifest = BuildCurrentManifest() with { Skins = _workingManifest!.Skins.Append(skin).ToList() };
+            SwitchActiveSkin(skin.Id);
+            MarkDirty();
+            NotesList.Add($"- Imported \"{chosen.Label}\" as \"{skin.Name}\" with {state.oldToNew.Count} asset(s).");
+            StatusText.Text = string.Join(" ", NotesList).TrimStart('-', ' ');
+            string srcSha = GetDeclaredRomSha256(source.ProfileJson) ?? "(none)";
+            string curSha = GetDeclaredRomSha256(_document.ProfileJson) ?? "(none)";
+            // Notepad keeps the task open until it closes, so the window does not wait for it.
+            _ = WriteImportNotesAsync(path, chosen.Label, srcSha, curSha);
+        }
     }
 }
