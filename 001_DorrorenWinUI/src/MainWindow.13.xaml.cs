@@ -691,4 +691,57 @@ public sealed partial class MainWindow : Window
             w => _spoilersWindow = w,
             () => new SpoilersWindow(_host),
             null);
+
+    /// <summary>
+    /// Takes the key colour out of an imported sprite (as ImportKeyedSpriteAsync does) and returns
+    /// the keyed asset's name; the unkeyed import is dropped.
+    /// </summary>
+    private string KeySprite(string assetId)
+    {
+        byte[] keyed = ChromaKey.MakeTransparentPng(_document.Assets[assetId], (uint)((255 << 8) | 0), 40);
+        string name = _document.AddAsset(keyed, Path.GetFileNameWithoutExtension(assetId) + "-keyed.png");
+        if (name != assetId) _document.RemoveAsset(assetId);
+        return name;
+    }
+
+    /// <summary>
+    /// Adds a photo-style lamp drawn by two sprites, sized to the lit sprite and centred on the
+    /// canvas, bound to port 0 bit 0 until the user retargets it.
+    /// </summary>
+    private Task AddLampFromSpritesAsync((string AssetId, double Width, double Height)? offImage, (string AssetId, double Width, double Height)? onImage)
+    {
+        if (offImage is not { } off || onImage is not { } on) return Task.CompletedTask;
+        AddNewElement(new LampElement
+        {
+            Name = "Sprite lamp",
+            Width = on.Width,
+            Height = on.Height,
+            Lamp = new LampBinding(0, 0),
+            OnImage = KeySprite(on.AssetId),
+            OffImage = KeySprite(off.AssetId),
+        });
+        StatusText.Text = "Added lit/dark lamp sprites at port 0 bit 0.";
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Adds a photo-style panel button from its pressed (lit) and released sprites, sized to the
+    /// pressed sprite and centred, as the credit button on lamp port 0 bit 0.
+    /// </summary>
+    private Task AddButtonFromSpritesAsync((string AssetId, double Width, double Height)? pressedImage, (string AssetId, double Width, double Height)? releasedImage)
+    {
+        if (pressedImage is not { } pressed || releasedImage is not { } released) return Task.CompletedTask;
+        AddNewElement(new ButtonElement
+        {
+            Name = "Sprite button",
+            Width = pressed.Width,
+            Height = pressed.Height,
+            Button = CabinetButton.Credit,
+            Lamp = new LampBinding(0, 0),
+            OnImage = KeySprite(pressed.AssetId),
+            OffImage = KeySprite(released.AssetId),
+        });
+        StatusText.Text = "Added pressed/released button sprites at port 0 bit 0.";
+        return Task.CompletedTask;
+    }
 }

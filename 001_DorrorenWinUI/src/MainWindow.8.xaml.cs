@@ -1109,5 +1109,7 @@ namespace Dorroren.WinUI
             // Notepad keeps the task open until it closes, so the window does not wait for it.
             _ = WriteImportNotesAsync(path, chosen.Label, srcSha, curSha);
         }
+
+            private static VirtualKeyModifiers CurrentModifiers() => KeyChordInput.CurrentModifiers();
     }
 }
