@@ -267,4 +267,58 @@ public sealed partial class MainWindow : Window
 
     /// <summary>File > New from ROM: builds a starter layout around a picked game ROM.</summary>
     private Task NewFromRomAsync() => AddNewGameAsync();
+
+    /// <summary>The Roms folder beside the Layouts folder, when there is one.</summary>
+    private static string? RomsFolder()
+    {
+        string? layouts = LayoutsFolder();
+        string? parent = string.IsNullOrEmpty(layouts) ? null : Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(layouts));
+        string? roms = parent is null ? null : Path.Combine(parent, "Roms");
+        return roms is not null && Directory.Exists(roms) ? roms : null;
+    }
+
+    /// <summary>
+    /// The sound ROM lying beside a picked game ROM: a ROM-named file in the same folder that
+    /// RomScanner takes for the sound board (its name holds "snd" or "sound") and that is the
+    /// 8 KB a sound board holds. (null, null) when there is none or it cannot be read.
+    /// </summary>
+    private static (byte[]? Bytes, string? Name) TryReadSoundRom(string gameRomPath)
+    {
+        try
+        {
+            string? folder = Path.GetDirectoryName(gameRomPath);
+            if (folder is null) return (null, null);
+            var names = Directory.GetFiles(folder).Select(Path.GetFileName).OfType<string>()
+                .Where(BundleEntries.IsRomName).ToList();
+            string? sound = RomScanner.Scan(names).SoundFile;
+            if (sound is null) return (null, null);
+            byte[] bytes = File.ReadAllBytes(Path.Combine(folder, sound));
+            return bytes.Length == 8192 ? (bytes, sound) : (null, null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return (null, null);
+        }
+    }
+
+    /// <summary>
+    /// The profile for a new game ROM: a reference profile for the same ROM (by SHA-256) as it is;
+    /// otherwise the profiler runs once and the user is offered a draft cloned from the nearest
+    /// reference of the same family, or a from-scratch draft when there is none (either way a
+    /// profile.json can be picked by hand instead). Null when the user cancels or nothing results.
+    /// </summary>
+    private async Task<(RomProfile Profile, string Json, string Source)?> ResolveProfileForRomAsync(
+        string fileName, byte[] romBytes, IReadOnlyList<ProfilerReference> references)
+    {
+        string sha = AssetHash.Sha256Hex(romBytes);
+        if (references.FirstOrDefault(r => string.Equals(r.RomSha, sha, StringComparison.OrdinalIgnoreCase)) is { } exact)
+        {
+            return (exact.Profile, exact.ProfileJson, $"Curated profile: {exact.Name}.");
+        }
+        ProfilerResult? initial = await RunProfilerWithProgressAsync(fileName, romBytes, references, runSoak: false);
+        if (initial is null) return null;
+        return initial.Prove.NearestSibling is not null
+            ? await ResolveGeorgeProfileAsync(fileName, romBytes, references, initial)
+            : await OfferFromScratchDraftAsync(initial, fileName, romBytes, references);
+    }
 }

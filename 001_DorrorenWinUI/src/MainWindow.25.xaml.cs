@@ -314,4 +314,58 @@ public sealed partial class MainWindow : Window
         var manifest = BuildCurrentManifest() with { Id = Guid.NewGuid().ToString("N") };
         WriteBundle(manifest, file.Path);
     }
+
+    /// <summary>
+    /// Lets the user pick a profile.json for a ROM with no usable reference. The profile must
+    /// declare this ROM's SHA-256; null when cancelled or when it does not load.
+    /// </summary>
+    private async Task<(Dorroren.Core.RomProfile Profile, string Json, string Note)?> PickManualProfileAsync(byte[] romBytes)
+    {
+        string? path = Dorroren.WinUI.Interop.FileDialog.PickSingleFile(_hwnd, LayoutsFolder(),
+            [("ROM profile (*.json)", "*.json"), ("All files", "*.*")], "Choose a profile.json");
+        if (path is null) return null;
+        try
+        {
+            string json = await File.ReadAllTextAsync(path);
+            Dorroren.Core.RomProfile? profile = BundleProfileLoader.LoadValidated(romBytes, json);
+            if (profile is null)
+            {
+                await ShowErrorDialogAsync("Profile not usable", "The file holds no ROM profile.");
+                return null;
+            }
+            return (profile, json, $"Profile picked by hand: {Path.GetFileName(path)}.");
+        }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Profile not usable", ex.Message);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Writes a draft profile and its findings beside the reference profiles
+    /// (Layouts\profiles\&lt;name&gt;.draft.profile.json and .draft.findings.txt); returns the two
+    /// paths, or null after an error dialog.
+    /// </summary>
+    private async Task<(string, string)?> WriteDraftOutputsAsync(Dorroren.Core.Profiler.ProfilerResult draft)
+    {
+        try
+        {
+            string folder = Path.Combine(LayoutsFolder() ?? DorrorenStorage.DataDirectory, "profiles");
+            Directory.CreateDirectory(folder);
+            string stem = string.Concat((draft.Draft?.Name ?? "draft").Split(Path.GetInvalidFileNameChars())).Trim();
+            string profilePath = Path.Combine(folder, stem + ".draft.profile.json");
+            string findingsPath = Path.Combine(folder, stem + ".draft.findings.txt");
+            await File.WriteAllTextAsync(profilePath, draft.DraftJson ?? string.Empty);
+            var lines = draft.Findings.Select(f => $"{f.Confidence,-9} {f.Field}: {f.Detail}").Prepend(
+                draft.Certification?.Summary ?? "Certification was not completed.");
+            await File.WriteAllLinesAsync(findingsPath, lines);
+            return (profilePath, findingsPath);
+        }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not write the draft profile", ex.Message);
+            return null;
+        }
+    }
 }

@@ -1110,6 +1110,6 @@ namespace Dorroren.WinUI
             _ = WriteImportNotesAsync(path, chosen.Label, srcSha, curSha);
         }
 
-            private static VirtualKeyModifiers CurrentModifiers() => KeyChordInput.CurrentModifiers();
+        private static VirtualKeyModifiers CurrentModifiers() => KeyChordInput.CurrentModifiers();
     }
 }
