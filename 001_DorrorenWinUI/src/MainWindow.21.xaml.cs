@@ -165,4 +165,45 @@ public sealed partial class MainWindow : Window
     private async void OnMenuFileNewClub(object sender, RoutedEventArgs e) => await BuildClubAsync();
 
     private Task<int?> PromptPlayerCountAsync() => PromptSeatCountAsync();
+
+    /// <summary>
+    /// One node of a new club: a layout bundle picked as it is, or a game ROM made into a starter
+    /// layout (its profile resolved as for New from ROM). Returns the bundle and its profile, or
+    /// null when cancelled or unusable.
+    /// </summary>
+    private async Task<(LayoutBundle, RomProfile)?> PickClubNodeAsync(string title)
+    {
+        string? path = Dorroren.WinUI.Interop.FileDialog.PickSingleFile(_hwnd, LayoutsFolder(),
+            [("Layout or game ROM (*.dorroren;*.rom;*.bin)", "*.dorroren;*.rom;*.bin"), ("All files", "*.*")], title);
+        if (path is null) return null;
+        try
+        {
+            if (path.EndsWith(".dorroren", StringComparison.OrdinalIgnoreCase))
+            {
+                LayoutBundle bundle = LayoutBundleReader.ReadFile(path);
+                byte[]? game = bundle.GameRom();
+                RomProfile? bundleProfile = game is null ? null : BundleProfileLoader.LoadValidated(game, bundle.ProfileJson);
+                if (bundleProfile is null)
+                {
+                    await ShowErrorDialogAsync("No game ROM in layout", "This layout bundle has no game ROM and profile to run a club node.");
+                    return null;
+                }
+                return (bundle, bundleProfile);
+            }
+            byte[] rom = await File.ReadAllBytesAsync(path);
+            var references = await Task.Run(() => Dorroren.Core.Profiler.ProfilerReferences.Load(LayoutsFolder(), RomsFolder()));
+            var resolved = await ResolveProfileForRomAsync(Path.GetFileName(path), rom, references);
+            if (resolved is not { } found) return null;
+            (byte[]? sound, string? soundName) = TryReadSoundRom(path);
+            LayoutBundle starter = CabinetLayoutBuilder.BuildStarter(found.Profile, rom, Path.GetFileName(path), sound, soundName,
+                AssetHash.Sha256Hex(rom)[..32], found.Profile.Name, new Dictionary<string, byte[]>(), new Dictionary<int, string>());
+            starter.ProfileJson = found.Json;
+            return (starter, found.Profile);
+        }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not use that file", ex.Message);
+            return null;
+        }
+    }
 }
