@@ -496,4 +496,31 @@ public sealed partial class MainWindow : Window
         dialog.XamlRoot ??= RootGrid.XamlRoot;
         return await dialog.ShowAsync();
     }
+
+    /// <summary>The run history handed to the statistical DIP verifier; no history is kept between runs yet.</summary>
+    private object? _history;
+
+    /// <summary>Shows the progress the worker last recorded: "phase done/total" and the bar.</summary>
+    private void ApplyDipVerifyProgress(TextBlock statusText, ProgressBar progress)
+    {
+        if (_dipVerifyProgress is not { } p) return;
+        statusText.Text = p.Total > 0 ? $"{p.Phase} {p.Done}/{p.Total}" : p.Phase;
+        progress.Value = p.Total > 0 ? 100.0 * Math.Clamp(p.Done, 0, p.Total) / p.Total : 0;
+    }
+
+    /// <summary>
+    /// Called on the worker thread after each report. The 250 ms timer shows ordinary progress;
+    /// only a finished phase is shown at once, so no phase end is missed.
+    /// </summary>
+    private void RequestDipVerifyUpdate(DispatcherQueue dq, TextBlock statusText, ProgressBar progress)
+    {
+        if (_dipVerifyProgress is { } p && p.Total > 0 && p.Done >= p.Total)
+        {
+            dq.TryEnqueue(() => ApplyDipVerifyProgress(statusText, progress));
+        }
+    }
+
+    /// <summary>A report path as written by the verifier, made absolute against the host's root folder.</summary>
+    private static string ReportFullPath(string reportFile, string? root) =>
+        Path.IsPathRooted(reportFile) ? reportFile : Path.GetFullPath(Path.Combine(root ?? AppContext.BaseDirectory, reportFile));
 }
