@@ -152,4 +152,28 @@ public sealed partial class MainWindow
             RestoreUpdateBar();
         }
     }
+
+    /// <summary>The companion updater shipped beside the program, if present; without it the installer runs directly.</summary>
+    private static string? FindCompanionUpdaterPath()
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, "Dorroren.Updater.exe");
+        return File.Exists(path) ? path : null;
+    }
+
+    /// <summary>After a failed install: the bar offers the update again (or closes) and can be dismissed.</summary>
+    private void RestoreUpdateBar()
+    {
+        _updateApplyInProgress = false;
+        UpdateProgress.IsIndeterminate = false;
+        UpdateProgress.Visibility = Visibility.Collapsed;
+        UpdateBar.IsClosable = true;
+        if (_offeredUpdate is { } manifest)
+        {
+            OfferUpdate(manifest);
+        }
+        else
+        {
+            UpdateBar.IsOpen = false;
+        }
+    }
 }

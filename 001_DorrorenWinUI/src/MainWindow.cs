@@ -775,4 +775,31 @@ public sealed partial class MainWindow : Window
         }
         return 0;
     }
+
+    /// <summary>Whether the machine was paused before the rewind dialog began inspecting history.</summary>
+    private bool _pausedBeforeRewindInspect;
+
+    /// <summary>The rewind dialog starts showing a past moment: the live machine holds still meanwhile.</summary>
+    private void BeginRewindInspect()
+    {
+        _pausedBeforeRewindInspect = _host.Paused;
+        _host.Paused = true;
+        StatusText.Text = "Inspecting rewind history…";
+    }
+
+    /// <summary>The rewind dialog stops inspecting: the machine runs again unless it was paused before.</summary>
+    private void EndRewindInspect()
+    {
+        _host.Paused = _pausedBeforeRewindInspect;
+        StatusText.Text = _host.Status;
+    }
+
+    /// <summary>Developer > Logging… reads "Logging (n on)…" while any log channel is on.</summary>
+    private void UpdateLoggingMenuIndicator()
+    {
+        LoggingSettings log = _settings.Logging;
+        int on = new[] { log.George, log.PlaySession, log.SoundCommands, log.PpAlarms, log.PGlyph, log.GameEnable, log.PlayStats }
+            .Count(flag => flag);
+        MenuDevLogging.Text = on > 0 ? $"Logging ({on} on)..." : "Logging...";
+    }
 }

@@ -902,4 +902,39 @@ public sealed partial class MainWindow : Window
         _startupLoadError = _startupLoadError is null ? detail : _startupLoadError + "\n\n" + detail;
         return LoadInertSeedDocument();
     }
+
+    /// <summary>
+    /// Once the window is up: an autosave sidecar newer than the layout file means edits were not
+    /// saved last time; the user may restore them (the layout keeps its path and is dirty) or
+    /// discard them (the sidecar is deleted).
+    /// </summary>
+    private async void OnRootGridLoadedForRecovery(object sender, RoutedEventArgs e)
+    {
+        RootGrid.Loaded -= OnRootGridLoadedForRecovery;
+        string? sidecar = SidecarPath(_currentFilePath);
+        if (sidecar is null || !File.Exists(sidecar) || _arcadeChild)
+        {
+            return;
+        }
+        DateTime savedAt = File.GetLastWriteTimeUtc(sidecar);
+        if (File.Exists(_currentFilePath) && File.GetLastWriteTimeUtc(_currentFilePath!) >= savedAt)
+        {
+            DeleteAutosaveSidecar();
+            return;
+        }
+        bool restore = await ConfirmAsync(
+            "Restore unsaved changes?",
+            $"DORROREN closed before the changes to {Path.GetFileName(_currentFilePath)} were saved. An autosave from {FormatLocalStamp(savedAt)} is available.",
+            "Restore",
+            "Discard");
+        try
+        {
+            if (restore) RestoreFromSidecar(sidecar);
+            else DeleteAutosaveSidecar();
+        }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not restore the autosave", ex.Message);
+        }
+    }
 }
