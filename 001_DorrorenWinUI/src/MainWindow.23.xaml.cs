@@ -261,5 +261,20 @@ namespace Dorroren.WinUI
         private void OnMenuDevFactoryResetAll(object sender, RoutedEventArgs e) => ResetLayouts(sender, e);
 
         private void OnMenuHelpAbout(object sender, RoutedEventArgs e) => ShowAbout(sender, e);
+
+        /// <summary>Starts an About section: a blank line, then the heading in semi-bold.</summary>
+        private static void AppendAboutSection(TextBlock body, string heading)
+        {
+            body.Inlines.Add(new LineBreak());
+            body.Inlines.Add(new LineBreak());
+            body.Inlines.Add(new Run { Text = heading, FontWeight = FontWeights.SemiBold });
+        }
+
+        /// <summary>Adds a paragraph under the current About section, on its own line.</summary>
+        private static void AppendAboutParagraph(TextBlock body, string text)
+        {
+            body.Inlines.Add(new LineBreak());
+            body.Inlines.Add(new Run { Text = text });
+        }
     }
 }
