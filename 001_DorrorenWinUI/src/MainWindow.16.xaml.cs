@@ -252,4 +252,16 @@ public sealed partial class MainWindow : Window
         double CanvasW,
         double CanvasH,
         string? Background);
+
+    /// <summary>The help text being written by WriteHeading and WriteLineInHowTo.</summary>
+    private struct HowToContent
+    {
+        public TextBlock body;
+    }
+
+    /// <summary>The asset paths AddAssetRefs has collected.</summary>
+    private struct ExtractReferenced
+    {
+        public HashSet<string> referenced;
+    }
 }

@@ -29,7 +29,6 @@ using WinRT.Interop;
 using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;
-using UwpUri = global::Windows.Foundation.Uri;
 using DPoint = global::Windows.Foundation.Point;
 using InputPointerPoint = Microsoft.UI.Input.PointerPoint;
 

@@ -617,17 +617,7 @@ public sealed partial class MainWindow : Window
         AddRow(header, stack);
     }
 
-    /// <summary>
-    /// One snap probe: when <paramref name="probe"/> (an edge or the centre, <paramref name="offset"/>
-    /// from the element's near edge) lies within <paramref name="best"/> of the target, the element
-    /// snaps so that probe sits on the target, and the target becomes the guide line.
-    /// </summary>
-    private static void ConsiderSnapTarget(double target, double probe, ref double best, ref double snapped, ref double? guide, double offset)
-    {
-        double distance = Math.Abs(probe - target);
-        if (distance > best) return;
-        best = distance;
-        snapped = target - offset;
-        guide = target;
-    }
+    /// <summary>One snap probe (an edge or the centre, offset from the element's near edge); body in MainWindow.16.</summary>
+    private static void ConsiderSnapTarget(double target, double probe, ref double best, ref double snapped, ref double? guide, double offset) =>
+        TrySnap(target, probe, ref best, ref snapped, ref guide, offset);
 }

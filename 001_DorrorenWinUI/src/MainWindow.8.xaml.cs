@@ -27,9 +27,7 @@ using Dorroren.Core;
 using Dorroren.Layout;
 using WinUIRectInt32 = Windows.Graphics.RectInt32;
 using WinUISize = Windows.Graphics.SizeInt32;
-using WinUIDisplayAreaPlacement = Microsoft.UI.Windowing.DisplayAreaPlacement;
 using WinUIOverlappedPresenter = Microsoft.UI.Windowing.OverlappedPresenterState;
-using WinUISingleMonitor = Microsoft.UI.Windowing.SingleMonitorFallbackBehavior;
 
 namespace Dorroren.WinUI
 {

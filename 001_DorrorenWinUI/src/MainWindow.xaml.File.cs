@@ -226,5 +226,5 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The Save answer of the leave-edit-mode prompt: saves like File > Save.</summary>
-    private async void OnSaveClick(object sender, RoutedEventArgs e) => await SaveAsync();
+    private async void OnSaveClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => await SaveAsync();
 }
