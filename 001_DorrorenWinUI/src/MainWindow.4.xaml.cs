@@ -41,6 +41,18 @@ namespace Dorroren.WinUI;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    private const uint DWM_BB_ENABLE = 0x1;
+    private const uint DWM_BB_BLURREGION = 0x2;
+    private const double MinDockWidth = 160;
+    private const double MaxDockWidth = 640;
+    private Border? _draggingDock;
+    private bool _dockDragIsLeft;
+    private double _dockDragStartX;
+    private double _dockDragStartWidth;
+    private DipOverrideStore _dipStore = null!;
+    private DipSwitchesWindow? _dipWindow;
+    private OperatorSwitchesWindow? _operatorWindow;
+
     /// <summary>
     /// Sets the flag on the body view and on every station view so that all cabinet views draw
     /// their canvas background the same way.
@@ -909,4 +921,7 @@ public sealed partial class MainWindow : Window
     /// so it holds its size when zoomed in.
     /// </summary>
     private double EditorChromeScale => 1.0 / Math.Max(1.0, ActiveView.UserZoom);
+
+    /// <summary>Where this window's dialogs are shown (a Window has no XamlRoot of its own).</summary>
+    private XamlRoot XamlRoot => RootGrid.XamlRoot;
 }

@@ -20,6 +20,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private UpdateManifest? _offeredUpdate;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _updateTimer;
+
     /// <summary>
     /// Subscribe the main window to the periodic / startup update check. Safe to call
     /// once on app start; timers run on the main window's dispatcher queue.
@@ -147,6 +150,30 @@ public sealed partial class MainWindow
             await ShowInfoAsync("Update failed", ex.Message);
             Debug.WriteLine(ex);
             RestoreUpdateBar();
+        }
+    }
+
+    /// <summary>The companion updater shipped beside the program, if present; without it the installer runs directly.</summary>
+    private static string? FindCompanionUpdaterPath()
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, "Dorroren.Updater.exe");
+        return File.Exists(path) ? path : null;
+    }
+
+    /// <summary>After a failed install: the bar offers the update again (or closes) and can be dismissed.</summary>
+    private void RestoreUpdateBar()
+    {
+        _updateApplyInProgress = false;
+        UpdateProgress.IsIndeterminate = false;
+        UpdateProgress.Visibility = Visibility.Collapsed;
+        UpdateBar.IsClosable = true;
+        if (_offeredUpdate is { } manifest)
+        {
+            OfferUpdate(manifest);
+        }
+        else
+        {
+            UpdateBar.IsOpen = false;
         }
     }
 }

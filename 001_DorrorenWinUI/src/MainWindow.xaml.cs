@@ -27,6 +27,20 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const uint WM_SIZING = 0x0214;
+    private const int WMSZ_LEFT = 1, WMSZ_RIGHT = 2, WMSZ_TOP = 3, WMSZ_TOPLEFT = 4, WMSZ_TOPRIGHT = 5, WMSZ_BOTTOM = 6;
+    private bool _arcadeChromeless;
+    private bool _arcadeMenuShown;
+    private bool _arcadeToolbarShown;
+    private bool _editMode;
+    private bool _autosaveDirty;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _autosaveTimer;
+    private double _resizeAspect;
+    private double _masterCanvasAspect;
+    private string? _multiNodeBundlePath;
+    private List<double>? _slaveStationAspects;
+    private string? _startupLoadError;
+
     /// <summary>
     /// The cabinet that should receive gestures and control updates: the
     /// active station when there is one, otherwise the body view.
@@ -887,5 +901,40 @@ public sealed partial class MainWindow : Window
         // earlier startup problem is kept alongside this one.
         _startupLoadError = _startupLoadError is null ? detail : _startupLoadError + "\n\n" + detail;
         return LoadInertSeedDocument();
+    }
+
+    /// <summary>
+    /// Once the window is up: an autosave sidecar newer than the layout file means edits were not
+    /// saved last time; the user may restore them (the layout keeps its path and is dirty) or
+    /// discard them (the sidecar is deleted).
+    /// </summary>
+    private async void OnRootGridLoadedForRecovery(object sender, RoutedEventArgs e)
+    {
+        RootGrid.Loaded -= OnRootGridLoadedForRecovery;
+        string? sidecar = SidecarPath(_currentFilePath);
+        if (sidecar is null || !File.Exists(sidecar) || _arcadeChild)
+        {
+            return;
+        }
+        DateTime savedAt = File.GetLastWriteTimeUtc(sidecar);
+        if (File.Exists(_currentFilePath) && File.GetLastWriteTimeUtc(_currentFilePath!) >= savedAt)
+        {
+            DeleteAutosaveSidecar();
+            return;
+        }
+        bool restore = await ConfirmAsync(
+            "Restore unsaved changes?",
+            $"DORROREN closed before the changes to {Path.GetFileName(_currentFilePath)} were saved. An autosave from {FormatLocalStamp(savedAt)} is available.",
+            "Restore",
+            "Discard");
+        try
+        {
+            if (restore) RestoreFromSidecar(sidecar);
+            else DeleteAutosaveSidecar();
+        }
+        catch (Exception ex)
+        {
+            await ShowErrorDialogAsync("Could not restore the autosave", ex.Message);
+        }
     }
 }
