@@ -33,6 +33,14 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _kioskMode;
+    private bool? _kioskStatsOverride;
+    private bool _simulateLowCash;
+    private bool _testSwitchKeyHeld;
+    private DateTime _testSwitchKeyDownAt;
+    private SettingsWindow? _settingsWindow;
+    private SnapshotsWindow? _snapshotsWindow;
+
     /// <summary>
     /// Row building is left to WinPlanPanel; this passes the active machine's master-box flag and
     /// the window's lamp collections for rows and values along with the DIP switches.
@@ -997,5 +1005,19 @@ public sealed partial class MainWindow : Window
         MenuSimulateLowCash.IsChecked = on;
         // Only the primary host gets the flag; it is not broadcast to other nodes.
         _host.SimulateLowCash = on;
+    }
+
+    /// <summary>
+    /// Edit > Lock: locks every selected element, or unlocks them all when all are already locked.
+    /// A locked element is skipped by select-all and cannot be dragged or resized.
+    /// </summary>
+    private void LockSelection()
+    {
+        if (!_editMode || _selected.Count == 0) return;
+        bool lockAll = _selected.Any(vm => !vm.IsLocked);
+        foreach (EditorElement vm in _selected) vm.IsLocked = lockAll;
+        MarkDirty();
+        OnSelectionChanged();
+        StatusText.Text = lockAll ? $"Locked {_selected.Count} element(s)." : $"Unlocked {_selected.Count} element(s).";
     }
 }
