@@ -33,6 +33,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _saveOnExitPromptOpen;
+    private bool _updateApplyInProgress;
+
     /// <summary>
     /// Does nothing when no update is offered or an apply is already running; the in-progress flag
     /// is set only after the user confirms.
@@ -216,7 +219,7 @@ public sealed partial class MainWindow : Window
 
         // Profiles the same ROM again with certify set to false; a missing result, draft or draft
         // JSON ends the flow with null.
-        var draft = await RunProfilerWithProgressAsync(fileName, romBytes, references, certify: false);
+        var draft = await RunProfilerWithProgressAsync(fileName, romBytes, references, runSoak: false);
         if (draft?.Draft == null || draft.DraftJson == null)
         {
             return null;
