@@ -1,0 +1,49 @@
+/*
+ * Files the program keeps in its data folder: the lifetime drift watermarks beside a battery file,
+ * and the diagnostic log channels (named per day, off until enabled, pruned by age).
+ */
+using Dorroren.WinUI;
+using Xunit;
+
+namespace Dorroren.Tests.WinUI;
+
+[Collection("DataFolder")]
+public class DataFileTests
+{
+    [Fact]
+    public void DriftWatermarksRoundTripBesideTheBattery()
+    {
+        using var folder = new PortableDataFolder();
+        var battery = DorrorenStorage.BatteryPath("battery-x.nvram");
+        var values = new DriftWatermarkValues { LiveMaxDriftLifePence = 1250, LiveMinDriftLifePence = -80, MaxDriftLifeTenP = 31, LongestLosingStreakEver = 9 };
+
+        DriftWatermarkStore.Save(battery, values);
+        Assert.Equal(values, DriftWatermarkStore.Load(battery));
+
+        File.WriteAllText(DriftWatermarkStore.SidecarPath(battery), "{\"LiveMaxDriftLifePence\": ");
+        Assert.Null(DriftWatermarkStore.Load(battery));
+        DriftWatermarkStore.Delete(battery);
+        Assert.False(File.Exists(DriftWatermarkStore.SidecarPath(battery)));
+    }
+
+    [Fact]
+    public void LogChannelsWriteOnlyWhenOnAndOldLogsArePruned()
+    {
+        using var folder = new PortableDataFolder();
+        var logs = Directory.CreateDirectory(Path.Combine(folder.Data, "logs")).FullName;
+        var old = Path.Combine(logs, "george_20200101.log");
+        File.WriteAllText(old, "old");
+        File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-8));
+
+        LogManager.Initialise(new LoggingSettings { PlaySession = true, RetentionDays = 7 });
+
+        Assert.False(File.Exists(old));
+        Assert.Null(LogManager.OpenWriter(LogChannel.George));
+        var path = LogManager.PathFor(LogChannel.PlaySession, "a/b");
+        Assert.Equal(Path.Combine(logs, $"play_log_a_b_{DateTime.Now:yyyyMMdd}.csv"), path);
+        using (var writer = LogManager.OpenWriter(LogChannel.PlaySession, "a/b")!) writer.WriteLine("spin");
+        Assert.Equal("spin", File.ReadAllText(path!).Trim());
+
+        LogManager.Initialise(new LoggingSettings()); // back to all channels off
+    }
+}
