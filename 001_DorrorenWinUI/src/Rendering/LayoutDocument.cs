@@ -12,6 +12,9 @@ using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace Dorroren.WinUI.Rendering;
 
+/// <summary>An image imported by <see cref="LayoutDocument.ImportImageAsync"/>: its asset name and pixel size.</summary>
+public sealed record ImportedImage(string AssetId, double Width, double Height);
+
 /// <summary>An open layout: manifest, catalogue, assets (with their WinUI bitmaps) and ROMs.</summary>
 public sealed class LayoutDocument
 {
@@ -93,14 +96,14 @@ public sealed class LayoutDocument
 
     /// <summary>Import a PNG or JPEG file as an asset; null when the file is neither.
     /// Width and height are the image's pixel size.</summary>
-    public async Task<(string AssetId, double Width, double Height)?> ImportImageAsync(string path)
+    public async Task<ImportedImage?> ImportImageAsync(string path)
     {
         byte[] bytes;
         try { bytes = await File.ReadAllBytesAsync(path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
         if (!IsPng(bytes) && !IsJpeg(bytes)) return null;
         if (ReadPixelSize(bytes) is not var (w, h)) return null;
-        return (AddAsset(bytes, Path.GetFileName(path)), w, h);
+        return new ImportedImage(AddAsset(bytes, Path.GetFileName(path)), w, h);
     }
 
     /// <summary>Pixel size of an asset, or null when it is missing or not a readable image.</summary>
