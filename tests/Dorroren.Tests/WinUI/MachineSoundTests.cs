@@ -1,14 +1,16 @@
 /*
- * Machine-sound clips: WAV files in other encodings become mono 16-bit at the mixing rate, and
- * loudness levelling never pushes a peak past the ceiling.
+ * Machine-sound clips: the shipped WAVs load into the sound bank, WAV files in other encodings
+ * become mono 16-bit at the mixing rate, loudness levelling never pushes a peak past the ceiling,
+ * and the mixer adds the playing clips onto the machine's audio buffers.
  */
 using System.Buffers.Binary;
 using Dorroren.Core;
+using Dorroren.WinUI;
 using Xunit;
 
 namespace Dorroren.Tests.WinUI;
 
-public class WavPcmTests
+public class MachineSoundTests
 {
     [Fact]
     public void StereoEightBitHalfRateBecomesMonoAtMixRate()
@@ -25,6 +27,38 @@ public class WavPcmTests
         Assert.Equal(-32768, samples[4]);         // 0 -> -1
         Assert.Equal(0, samples[6]);              // left and right cancel
         Assert.Throws<InvalidDataException>(() => WavPcm.Decode(Wav(2, 1, 8000, 4, [0], 0))); // ADPCM
+    }
+
+    [Fact]
+    public void ShippedMachineSoundsAllLoad()
+    {
+        var bank = new MachineSoundBank();
+        short[]?[] clips = [bank.CoinIn, bank.CoinDropping, bank.CoinRejected, bank.HopperCoin, bank.HopperMotor, bank.PoundSlide, bank.ReelSpin, bank.TokenSlide];
+        Assert.All(clips, clip => Assert.NotEmpty(clip!));
+    }
+
+    [Fact]
+    public void MixerPlaysOneShotsOnceLoopsUntilStoppedAndNothingWhenOff()
+    {
+        var mixer = new MachineSoundMixer { Volume = 0.5f };
+        mixer.PlayOneShot([1000, 1000]);
+        mixer.StartLoop("reel", [100]);
+        var buffer = new short[4];
+        mixer.MixInto(buffer);
+        Assert.Equal([550, 550, 50, 50], buffer);
+
+        mixer.StopLoop("reel");
+        mixer.PlayOneShot([short.MaxValue]);
+        buffer = [short.MaxValue, 0];
+        mixer.MixInto(buffer);
+        Assert.Equal([short.MaxValue, 0], buffer); // saturates, and the spent one-shot is gone
+
+        mixer.Enabled = false;
+        mixer.PlayOneShot([1000]);
+        buffer = new short[1];
+        mixer.MixInto(buffer);
+        Assert.Equal([0], buffer);
+        Assert.Equal(1, mixer.BuffersSuppressed);
     }
 
     [Fact]
