@@ -31,6 +31,10 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const double GalleryTileWidth = 200;
+    private const double GalleryTileHeight = 150;
+    private LayoutElement? _formatClipboard;
+
     // ----------------------------------------------------------------- gallery
     //
     // The WelcomeOverlay and the GalleryOverlay are built in XAML and shown
@@ -503,4 +507,7 @@ public sealed partial class MainWindow : Window
         // The window is returned at reel size, and the caller places it at the reel's offset.
         return window;
     }
+
+    /// <summary>A bundle asset decoded as a bitmap, or null when it is missing or does not decode.</summary>
+    private static BitmapImage? BundleBitmap(LayoutBundle bundle, string assetName) => BitmapFromBytes(bundle.Asset(assetName));
 }
