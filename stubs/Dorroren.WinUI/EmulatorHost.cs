@@ -324,6 +324,7 @@ public sealed partial class EmulatorHost : IDisposable
     {
         lock (_sync)
         {
+            if (!File.Exists(path)) throw new FileNotFoundException("The snapshot's battery file is missing.", path);
             if (CabinetBattery.Load(_machine, path) is { } notice) throw new InvalidDataException(notice);
             _machine.GamesPlayed = gamesPlayed;
             _machine.WinningsTenP = winningsTenP;
