@@ -41,7 +41,7 @@ public sealed partial class EmulatorHost
     }
 
     /// <summary>The profile's shipped DIP plan.</summary>
-    public DipPlan BaseDipPlan { get; private set; }
+    public DipPlan BaseDipPlan { get; }
 
     /// <summary>The plan in force: the shipped plan with the user's override and the percentage link applied.</summary>
     public DipPlan DipPlan { get; private set; }
