@@ -44,6 +44,27 @@ namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window
     {
+        private const int OverlayHandleZIndex = 2000;
+        private const double ProbeFrameEmaAlpha = 0.05;
+        private const double ProbeFrameOverrunRatio = 1.5;
+        private const double ProbeFrameOverrunFloorUs = 4_000;
+        private const long ProbeResumeGapUs = 250_000;
+        private const long ProbeMotionWindowUs = 500_000;
+        private const long ProbeHeartbeatUs = 1_000_000;
+        private const int ProbeMaxLines = 100_000;
+        private long _probeLastFrameUs;
+        private long _probeLastMotionUs;
+        private long _probeLastPublishUs;
+        private long _probeParkStartUs;
+        private long _probeHeartbeatDueUs;
+        private double _probeFrameEmaUs;
+        private int _probeHeartbeatFrames;
+        private int _probeHeartbeatMovingFrames;
+        private int _probeLinesWritten;
+        private bool _probeLogFailed;
+        private StreamWriter? _probeLog;
+        private PuntersWindow? _puntersWindow;
+
         /// <summary>
         /// Spinner whose arrows step by 1 and page keys by 8; the tooltip repeats the header.
         /// </summary>
@@ -634,7 +655,7 @@ namespace Dorroren.WinUI
         {
             var fill = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 240, 180, 41));
             var stroke = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 21, 17, 11));
-            foreach (Handle handle in Enum.GetValues<Handle>())
+            foreach (Handle handle in Enum.GetValues<Handle>().Distinct())
             {
                 var control = new Dorroren.WinUI.Controls.CursorHandle
                 {
@@ -760,5 +781,32 @@ namespace Dorroren.WinUI
             control.CapturePointer(e.Pointer);
             e.Handled = true;
         }
+
+        /// <summary>The payout chute drawn for an element, wherever it sits inside the element's control.</summary>
+        private PayoutChuteView? PayoutChuteFor(EditorElement vm)
+        {
+            if (!_controlById.TryGetValue(vm.Id, out FrameworkElement? control)) return null;
+            while (control is not PayoutChuteView and not null)
+            {
+                control = control switch
+                {
+                    Border border => border.Child as FrameworkElement,
+                    ContentControl content => content.Content as FrameworkElement,
+                    Viewbox box => box.Child as FrameworkElement,
+                    Panel panel => panel.Children.OfType<FrameworkElement>().FirstOrDefault(),
+                    _ => null,
+                };
+            }
+            return control as PayoutChuteView;
+        }
+
+        /// <summary>Drops coins into the chute without a machine: one preview batch per ten coins.</summary>
+        private void PreviewPayout(EditorElement vm, int coins)
+        {
+            if (PayoutChuteFor(vm) is not { } chute) return;
+            for (int batch = 0; batch < Math.Max(1, coins / 10); batch++) chute.Preview();
+        }
+
+        private void ClearPayoutPreview(EditorElement vm) => PayoutChuteFor(vm)?.Clear();
     }
 }

@@ -27,6 +27,10 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const int OverlayFurnitureZIndex = 1000;
+    private int _activeGuideCount;
+    private bool _snapToGuides;
+
     // Plain three-reel face for machines without a list button: accent gradient
     // behind a dark frame holding three symbol cells (or blank cells).
     private static FrameworkElement BuildClassicThumbnail(string? accentHex, BitmapImage? symbol)
@@ -225,14 +229,14 @@ public sealed partial class MainWindow : Window
         UpdateGroupingMenuState();
     }
 
-    private void SelectWithGroup(EditorElement vm, bool additive)
+    private void SelectWithGroup(EditorElement vm, bool toggle)
     {
         var group = GroupContaining(vm.Id);
         // An ungrouped element follows plain selection: toggle when additive, otherwise select
         // only it.
         if (group is null)
         {
-            if (additive) ToggleSelect(vm);
+            if (toggle) ToggleSelect(vm);
             else SelectOnly(vm);
             return;
         }
@@ -241,7 +245,7 @@ public sealed partial class MainWindow : Window
         // click changes nothing.
         var members = _editorElements.Where(e => group.Contains(e.Id) && !e.IsLocked && e.IsVisible).ToList();
         if (members.Count == 0) return;
-        if (!additive)
+        if (!toggle)
         {
             _selected.Clear();
             _selected.AddRange(members);
@@ -613,4 +617,7 @@ public sealed partial class MainWindow : Window
         AddRow(header, stack);
     }
 
+    /// <summary>One snap probe (an edge or the centre, offset from the element's near edge); body in MainWindow.16.</summary>
+    private static void ConsiderSnapTarget(double target, double probe, ref double best, ref double snapped, ref double? guide, double offset) =>
+        TrySnap(target, probe, ref best, ref snapped, ref guide, offset);
 }

@@ -27,7 +27,6 @@ namespace Dorroren.Layout;
 [JsonDerivedType(typeof(StaticImageElement), "image")]
 [JsonDerivedType(typeof(BackgroundElement), "background")]
 [JsonDerivedType(typeof(GlassOverlayElement), "glassOverlay")]
-[JsonDerivedType(typeof(ImageElement), "photoImage")]
 public abstract record LayoutElement
 {
     public string Id { get; init; } = "";
@@ -38,9 +37,11 @@ public abstract record LayoutElement
 
     public double Y { get; init; }
 
-    public double Width { get; init; }
+    /// <summary>Settable as well as init: the editor sizes new full-canvas layers after creating them.</summary>
+    public double Width { get; set; }
 
-    public double Height { get; init; }
+    /// <summary>Settable as well as init, like <see cref="Width"/>.</summary>
+    public double Height { get; set; }
 
     /// <summary>Shown while editing, hidden when the cabinet is played.</summary>
     public bool HideInViewMode { get; init; }

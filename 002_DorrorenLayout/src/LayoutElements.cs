@@ -55,8 +55,8 @@ public sealed record StatsPanelElement : LayoutElement
 
     public ReadoutStyle Style { get; init; }
 
-    /// <summary>Null means the kind's default caption setting.</summary>
-    public bool? ShowCaption { get; init; }
+    /// <summary>Whether the panel draws its caption; classic meters turn it off.</summary>
+    public bool ShowCaption { get; init; } = true;
 
     public SegmentLedStyle LedStyle { get; init; }
 
@@ -126,9 +126,11 @@ public sealed record SegmentDisplayElement : LayoutElement
 
     public int Digits { get; init; }
 
-    public bool? ReverseDigits { get; init; }
+    /// <summary>Digits are wired right to left.</summary>
+    public bool ReverseDigits { get; init; }
 
-    public bool? Bezel { get; init; }
+    /// <summary>Draws the display in an LED panel bezel.</summary>
+    public bool Bezel { get; init; }
 
     /// <summary>1-based digit that shows the decimal point; 0 means none.</summary>
     public int DecimalDigit { get; init; }
@@ -201,12 +203,4 @@ public sealed record GlassOverlayElement : LayoutElement
 
     /// <summary>0–1.</summary>
     public double Opacity { get; init; } = 1.0;
-}
-
-/// <summary>A picture placed by the photo-skin import: an asset drawn with or without its aspect kept.</summary>
-public sealed record ImageElement : LayoutElement
-{
-    public string Asset { get; init; } = "";
-
-    public bool MaintainAspectRatio { get; init; }
 }
