@@ -157,7 +157,7 @@ internal sealed partial class PuntersWindow : Window
             RomProfile profile;
             try
             {
-                profile = BundleProfileLoader.LoadValidated(rom, bundle.ProfileJson);
+                profile = BundleProfileLoader.LoadValidated(rom, bundle.ProfileJson) ?? throw new InvalidDataException();
             }
             catch
             {
