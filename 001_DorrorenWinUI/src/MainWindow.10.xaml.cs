@@ -103,12 +103,14 @@ public sealed partial class MainWindow : Window
     private string _activeSkinId { get => _active.ActiveSkinId; set => _active.ActiveSkinId = value; }
     private LayoutManifest? _workingManifest { get => _active.WorkingManifest; set => _active.WorkingManifest = value; }
     private UIElement? _glassOverlay { get => _active.GlassOverlay; set => _active.GlassOverlay = value; }
+    private LinearGradientBrush? _glassGlossBrush { get => _active.GlassGlossBrush; set => _active.GlassGlossBrush = value; }
+    private int _glassGen { get => _active.GlassGen; set => _active.GlassGen = value; }
     private List<Action<CabinetSnapshot>>? _pendingUpdaters { get => _active.PendingUpdaters; set => _active.PendingUpdaters = value; }
     private ReelView? _pendingReelView { get => _active.PendingReelView; set => _active.PendingReelView = value; }
     private ReelView? _draggingReel { get => _active.DraggingReel; set => _active.DraggingReel = value; }
     private double _lastReelDragY { get => _active.LastReelDragY; set => _active.LastReelDragY = value; }
-    private ReelMotionSmoother _reelSmoother => _active.ReelSmoother;
-    private ReelInertia _reelInertia => _active.ReelInertia;
+    private Dorroren.Core.Render.ReelMotionSmoother _reelSmoother => _active.ReelSmoother;
+    private Dorroren.Core.Render.ReelInertia _reelInertia => _active.ReelInertia;
     private double[] _renderPositions => _active.RenderPositions;
     private double[] _renderVelocities => _active.RenderVelocities;
     private Dictionary<string, (ReelView ReelView, int ReelIndex)> _reelViewById => _active.ReelViewById;
@@ -166,7 +168,7 @@ public sealed partial class MainWindow : Window
         var catalogue = LoadCatalogue();
         // Decoded assets go to a folder keyed by the manifest id under the data directory, so two
         // bundles with the same id share one cache folder.
-        var assetRoot = Path.Combine(DorrorenStorage.DataDirectory, "layout-cache", bundle.Manifest.Id);
+        var assetRoot = System.IO.Path.Combine(DorrorenStorage.DataDirectory, "layout-cache", bundle.Manifest.Id);
         _document = LayoutDocument.Load(bundle, catalogue, assetRoot);
         _baselineManifest = bundle.Manifest;
         _currentFilePath = filePath;
@@ -215,7 +217,7 @@ public sealed partial class MainWindow : Window
         // Simulated low cash is always switched off on open, whatever the previous layout had.
         SetSimulateLowCash(false);
 
-        StatusText.Text = filePath is not null ? $"Opened {Path.GetFileName(filePath)}" : "New layout created.";
+        StatusText.Text = filePath is not null ? $"Opened {System.IO.Path.GetFileName(filePath)}" : "New layout created.";
         // Track the loaded bundle in this window's recent-files list.
         AddRecentFile(filePath);
     }
@@ -419,7 +421,7 @@ public sealed partial class MainWindow : Window
         if (edits.Count == 0) return;
         // The edits are applied to the live elements first and then recorded as one composite
         // action, so a single undo reverts the whole pin.
-        foreach (var edit in edits) ApplyFormatEdit(edit, toSource: false);
+        foreach (var edit in edits) ApplyFormatEdit(edit, false);
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));
         StatusText.Text = edits.Count == 1
@@ -443,7 +445,7 @@ public sealed partial class MainWindow : Window
             edits.Add(new FormatEdit(vm, vm.Source, src, geom, geom));
         }
         if (edits.Count == 0) return;
-        foreach (var edit in edits) ApplyFormatEdit(edit, toSource: false);
+        foreach (var edit in edits) ApplyFormatEdit(edit, false);
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));
         StatusText.Text = edits.Count == 1

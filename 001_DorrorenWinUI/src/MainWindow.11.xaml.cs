@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
                 AddBackgroundImageRows(vm, b);
                 break;
             case GlassOverlayElement g:
-                AddImagePickerRow(vm, "Image", g.Image, allowNone: true, path => ApplyEdit(vm, (GlassOverlayElement element) => element with { Image = path }));
+                AddImagePickerRow(vm, "Image", g.Image, true, path => ApplyEdit(vm, (GlassOverlayElement element) => element with { Image = path }));
                 AddSliderEditor("Opacity", g.Opacity, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (GlassOverlayElement element) => element with { Opacity = value }));
                 break;
             // Element types with no case here get only the common controls.

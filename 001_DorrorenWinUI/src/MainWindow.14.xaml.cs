@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
             InitialiseClubHosts();
         }
         if (layoutReady)
-            BuildCabinetFrom(ActiveSkinManifest(), replaceOverrides: true);
+            BuildCabinetFrom(ActiveSkinManifest(), true);
         InitialiseEditor();
         UpdateClubMenuState();
 

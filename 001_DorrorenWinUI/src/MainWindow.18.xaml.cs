@@ -442,7 +442,7 @@ namespace Dorroren.WinUI
                 if (!(text == nameOnFocus))
                 {
                     MainWindow.Geom before = MainWindow.Capture(vm);
-                    before.Name = nameOnFocus;
+                    before = before with { Name = nameOnFocus };
                     owner.PushGeometryChange(new (EditorElement, MainWindow.Geom)[1] { (vm, before) });
                     nameOnFocus = text;
                 }
@@ -787,7 +787,7 @@ namespace Dorroren.WinUI
             internal void OnPickClick(object a, RoutedEventArgs b)
             {
                 LampBinding lamp = (vm.Source as LampElement)?.Lamp;
-                owner.OpenLampPicker(button, lamp, exclusive: false, OnLampPicked);
+                owner.OpenLampPicker(button, lamp, false, OnLampPicked);
             }
 
             /// <summary>
@@ -832,7 +832,7 @@ namespace Dorroren.WinUI
             internal void OnPickClick(object a, RoutedEventArgs b)
             {
                 LampBinding lamp = (vm.Source as ButtonElement)?.Lamp;
-                owner.OpenLampPicker(button, lamp, exclusive: true, OnLampPicked);
+                owner.OpenLampPicker(button, lamp, true, OnLampPicked);
             }
 
             /// <summary>

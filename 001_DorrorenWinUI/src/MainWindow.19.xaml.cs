@@ -349,6 +349,16 @@ namespace Dorroren.WinUI
                 }
                     break;
             }
+
+            // A combo of every value of T, opened on the given one. Local, so the class's own
+            // Enum.GetValues calls elsewhere still mean System.Enum.
+            static ComboBox Enum<T>(T? selected) where T : struct, System.Enum
+            {
+                var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+                foreach (T value in System.Enum.GetValues<T>()) combo.Items.Add(value);
+                if (selected is { } s) combo.SelectedItem = s;
+                return combo;
+            }
         }
 
         /// <summary>
@@ -395,15 +405,6 @@ namespace Dorroren.WinUI
                 if (!double.IsNaN(args.NewValue)) commit(args.NewValue);
             };
             return box;
-        }
-
-        /// <summary>A combo of every value of <typeparamref name="T"/>, opened on <paramref name="selected"/>.</summary>
-        private static ComboBox Enum<T>(T? selected) where T : struct, System.Enum
-        {
-            var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-            foreach (T value in System.Enum.GetValues<T>()) combo.Items.Add(value);
-            if (selected is { } s) combo.SelectedItem = s;
-            return combo;
         }
 
         /// <summary>

@@ -711,4 +711,52 @@ public sealed partial class MainWindow
         }
         return true;
     }
+
+    /// <summary>
+    /// A panel button. Its Tag names the cabinet button: a pointer press and release drive the
+    /// node's host (held at least 50 ms), and a Click from the keyboard gives a short press. A coin
+    /// button inserts its coin once per click instead. The button's lamp lights the face.
+    /// </summary>
+    private FrameworkElement BuildButton(ButtonElement element)
+    {
+        EmulatorHost host = _host;
+        Brush lit = HexColor.Brush(element.LitColour, new Windows.UI.Color { A = 255, R = 240, G = 180, B = 41 });
+        Brush dim = HexColor.Brush(element.DimColour, new Windows.UI.Color { A = 255, R = 58, G = 42, B = 15 });
+        var button = new Button
+        {
+            Tag = element.Button.ToString(),
+            Content = BuildButtonContent(element, element.Coin?.ToString()),
+            Background = dim,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+        };
+        if (element.Coin is { } coin)
+        {
+            button.Click += (_, _) => host.InsertCoin(coin);
+        }
+        else
+        {
+            // The Button marks pointer presses handled, so the handlers ask for handled events too.
+            button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((s, _) => OnPlayerButtonPressed(s, host)), true);
+            button.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler((s, _) => OnPlayerButtonReleased(s, host)), true);
+            button.PointerCaptureLost += (s, _) => OnPlayerButtonReleased(s, host);
+            button.Click += (s, _) => OnPlayerButtonClicked(s, host);
+        }
+        if (element.Lamp is { } lamp)
+        {
+            int port = lamp.Port;
+            byte mask = lamp.Mask;
+            int lastLevel = -1;
+            _pendingUpdaters?.Add(snapshot =>
+            {
+                int level = CabinetRenderHelpers.LampLevel(snapshot, port, mask);
+                if (level == lastLevel) return;
+                lastLevel = level;
+                button.Background = level >= 1 ? lit : dim;
+            });
+        }
+        return button;
+    }
 }

@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
             };
             // The lamp is added before extract mode ends, so the status message describes the
             // element that now exists.
-            AddElements(addedLamp);
+            AddElements([addedLamp]);
             CancelExtractMode();
             StatusText.Text = "Extracted lamp - assign its lamp bit and tune the glow.";
         }

@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
             new Dictionary<string, byte[]>(),
             new Dictionary<string, byte[]>(_document!.Roms));
         bundle.ProfileJson = _document.ProfileJson;
-        LoadLayoutFromBundle(bundle);
+        LoadLayoutFromBundle(bundle, null);
     }
 
     private async Task BuildClubAsync()

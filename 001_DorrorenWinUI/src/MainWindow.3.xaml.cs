@@ -446,7 +446,7 @@ public sealed partial class MainWindow : Window
     private void OnMenuBarItemGotFocus(object sender, RoutedEventArgs e)
     {
         // Deferred at low priority so it runs after the bar's own focus handling.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             // In the editor, with no layout open, or before the XAML root exists, focus is left
             // alone.

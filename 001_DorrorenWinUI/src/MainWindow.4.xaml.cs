@@ -903,7 +903,7 @@ public sealed partial class MainWindow : Window
         _redo.Clear();
         // rebaseline: true rebuilds the cabinet from the chosen skin's manifest as the new
         // starting point, and the style menu is then rebuilt to match it.
-        BuildCabinetFrom(ActiveSkinManifest(), rebaseline: true);
+        BuildCabinetFrom(ActiveSkinManifest(), true);
         RebuildCabinetStyleMenu();
 
         // Both dirty flags are cleared and the autosave sidecar deleted, so a restart does not

@@ -641,7 +641,7 @@ public sealed partial class MainWindow : Window
         foreach (EditorElement vm in _selected.ToList())
             RemoveElement(vm);
         _selected.Clear();
-        PushAction(new AddRemoveAction(this, removed, add: false));
+        PushAction(new AddRemoveAction(this, removed, false));
         OnSelectionChanged();
     }
 

@@ -104,7 +104,7 @@ namespace Dorroren.WinUI
                 MenuFlyoutItem drawItem = new() { Text = "Draw a box..." };
                 // BeginMarqueeExtract receives a callback that runs with the drawn area; isArea:
                 // true marks the rectangle as user-drawn rather than the element's own box.
-                drawItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", area => RunSlotExtractAsync(vm, only, area, extractApply, isArea: true));
+                drawItem.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", area => RunSlotExtractAsync(vm, only, area, extractApply, true));
                 flyout.Items.Add(drawItem);
                 return;
             }
@@ -119,7 +119,7 @@ namespace Dorroren.WinUI
                 wholeChild.Click += (_, _) => ExtractIntoSlotUnderElementAsync(vm, captured, extractApply);
                 wholeSub.Items.Add(wholeChild);
                 MenuFlyoutItem drawChild = new() { Text = captured.Label };
-                drawChild.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", area => RunSlotExtractAsync(vm, captured, area, extractApply, isArea: true));
+                drawChild.Click += (_, _) => BeginMarqueeExtract(vm, "into slot", area => RunSlotExtractAsync(vm, captured, area, extractApply, true));
                 drawSub.Items.Add(drawChild);
             }
             // The submenus are attached only after the loop, so each arrives holding all of its
@@ -194,12 +194,12 @@ namespace Dorroren.WinUI
                 new Rect(vm.X, vm.Y, vm.Width, vm.Height),
                 applyOff,
                 applyOn,
-                isArea: false);
+                false);
             flyout.Items.Add(item);
             MenuFlyoutItem drawItem = new() { Text = "Draw a box..." };
             // Same sources as the item above, but the rectangle comes from the marquee the user
             // draws.
-            drawItem.Click += (_, _) => BeginMarqueeExtract(vm, "on + off", area => RunBothStatesExtractAsync(vm, off, on, area, applyOff, applyOn, isArea: true));
+            drawItem.Click += (_, _) => BeginMarqueeExtract(vm, "on + off", area => RunBothStatesExtractAsync(vm, off, on, area, applyOff, applyOn, true));
             flyout.Items.Add(drawItem);
         }
 

@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Window
             }
             // Records one geometry change per drag, pairing the element with _resizeBefore,
             // instead of one change per move event.
-            PushGeometryChange((sel, _resizeBefore));
+            PushGeometryChange([(sel, _resizeBefore)]);
         }
         e.Handled = true;
     }
@@ -400,7 +400,7 @@ public sealed partial class MainWindow : Window
         _workingManifest = BuildCurrentManifest();
         ClearSelection();
         ResetCabinet();
-        BuildCabinetFrom(ActiveSkinManifest(), preserveTransform: true);
+        BuildCabinetFrom(ActiveSkinManifest(), true);
         UpdatePropertyPanel();
     }
 
@@ -629,7 +629,7 @@ public sealed partial class MainWindow : Window
         // Undo and redo are cleared so no step crosses a style switch.
         _undo.Clear();
         _redo.Clear();
-        BuildCabinetFrom(ActiveSkinManifest(), preserveTransform: true);
+        BuildCabinetFrom(ActiveSkinManifest(), true);
         RebuildCabinetStyleMenu();
         UpdatePropertyPanel();
         // First cannot fail here, because resolved has already been checked against the manifest's

@@ -633,7 +633,7 @@ namespace Dorroren.WinUI
                 Text = label.Text,
                 FontSize = label.FontSize,
                 FontWeight = (label.Bold ? FontWeights.SemiBold : FontWeights.Normal),
-                Foreground = HexColor.Brush(label.Colour, this.SecondaryText),
+                Foreground = HexColor.Brush(label.Colour, SecondaryText),
                 TextAlignment = ((label.Align == TextAlign.Center) ? global::Microsoft.UI.Xaml.TextAlignment.Center : ((label.Align == TextAlign.Right) ? global::Microsoft.UI.Xaml.TextAlignment.Right : global::Microsoft.UI.Xaml.TextAlignment.Left)),
                 VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
             };
@@ -653,7 +653,7 @@ namespace Dorroren.WinUI
             {
                 FontSize = element.FontSize,
                 FontWeight = (element.Bold ? FontWeights.SemiBold : FontWeights.Normal),
-                Foreground = HexColor.Brush(element.Colour, this.SecondaryText),
+                Foreground = HexColor.Brush(element.Colour, SecondaryText),
                 TextAlignment = ((element.Align == TextAlign.Center) ? global::Microsoft.UI.Xaml.TextAlignment.Center : ((element.Align == TextAlign.Right) ? global::Microsoft.UI.Xaml.TextAlignment.Right : global::Microsoft.UI.Xaml.TextAlignment.Left)),
                 VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
             };

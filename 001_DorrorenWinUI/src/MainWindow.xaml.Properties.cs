@@ -68,7 +68,7 @@ public sealed partial class MainWindow
             // element's geometry from before this edit.
             Geom before = Capture(vm);
             set(args.NewValue);
-            PushGeometryChange((vm, before));
+            PushGeometryChange([(vm, before)]);
         };
         PropertyHost.Children.Add(box);
         return box;
