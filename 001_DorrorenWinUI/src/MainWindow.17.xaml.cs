@@ -284,4 +284,38 @@ public sealed partial class MainWindow : Window
             "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
             "<Ellipse Fill=\"{Binding Fill, Mode=OneWay}\"/>" +
             "</DataTemplate>");
+
+    /// <summary>
+    /// Undoes a change to one editor field (such as the name) by setting the before or after
+    /// value again; the element is found by Id each time, like the other actions.
+    /// </summary>
+    private sealed class FieldAction<T> : IEditAction
+    {
+        private readonly MainWindow _window;
+        private readonly string _id;
+        private readonly T _before;
+        private readonly T _after;
+        private readonly Action<EditorElement, T> _set;
+
+        public FieldAction(MainWindow window, EditorElement vm, T before, T after, Action<EditorElement, T> set)
+        {
+            _window = window;
+            _id = vm.Id;
+            _before = before;
+            _after = after;
+            _set = set;
+        }
+
+        public void Undo() => Apply(_before);
+
+        public void Redo() => Apply(_after);
+
+        private void Apply(T value)
+        {
+            if (_window.TryGetVm(_id, out EditorElement? vm) && vm is not null)
+            {
+                _set(vm, value);
+            }
+        }
+    }
 }

@@ -1109,5 +1109,8 @@ namespace Dorroren.WinUI
         }
 
         private static VirtualKeyModifiers CurrentModifiers() => KeyChordInput.CurrentModifiers();
+
+        /// <summary>The open document's decoded-bitmap cache (LayoutDocument.Invalidate drops one stale bitmap).</summary>
+        private Rendering.LayoutDocument _assetCache => _document;
     }
 }
