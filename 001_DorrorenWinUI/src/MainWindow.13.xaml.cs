@@ -744,4 +744,147 @@ public sealed partial class MainWindow : Window
         StatusText.Text = "Added pressed/released button sprites at port 0 bit 0.";
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// Developer > Soak: plays the open machine's ROM at its current DIP setting on separate
+    /// machines (the live cabinet is not touched) through the engine's soak run, either once
+    /// (optionally seeded) or over several seeds for an accurate RTP; shows live progress, can be
+    /// stopped, and shows the verdict.
+    /// </summary>
+    private async Task ShowSoakDialogCoreAsync()
+    {
+        if (!_layoutOpen || _host.RomImage.IsEmpty)
+        {
+            await ShowMessageDialogAsync("Soak test", "Open a layout with a game ROM first.");
+            return;
+        }
+        byte[] rom = _host.RomImage.ToArray();
+        RomProfile profile = _host.Profile;
+        string sha = _host.RomSha;
+        string romName = _host.RomName;
+        byte dip = _host.SnapshotDipSwitches().PackedValue ?? 0;
+
+        var spinsBox = new NumberBox { Header = "Spins", Value = 10_000, Minimum = 100, SmallChange = 1000, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var seedBox = new NumberBox { Header = "Seed (blank = unseeded)", SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Value = double.NaN };
+        var accurate = new CheckBox { Content = "Accurate RTP (several seeded runs)" };
+        var seedsBox = new NumberBox { Header = "Seeds", Value = 5, Minimum = 2, Maximum = 32, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, IsEnabled = false };
+        accurate.Checked += (_, _) => { seedsBox.IsEnabled = true; seedBox.IsEnabled = false; };
+        accurate.Unchecked += (_, _) => { seedsBox.IsEnabled = false; seedBox.IsEnabled = true; };
+        var progress = new ProgressBar { Maximum = 100 };
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Consolas") };
+        var result = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, IsTextSelectionEnabled = true };
+        var panel = new StackPanel { Spacing = 8, MinWidth = 480 };
+        panel.Children.Add(new TextBlock { Text = $"{romName}: {DipSettingsLine()}", TextWrapping = TextWrapping.Wrap });
+        foreach (UIElement child in new UIElement[] { spinsBox, seedBox, accurate, seedsBox, progress, status, result }) panel.Children.Add(child);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Soak test",
+            Content = new ScrollViewer { Content = panel, MaxHeight = 560 },
+            PrimaryButtonText = "Run",
+            CloseButtonText = "Close",
+            XamlRoot = RootGrid.XamlRoot,
+        };
+        System.Threading.CancellationTokenSource? cts = null;
+        var dq = DispatcherQueue;
+        dialog.Closing += (_, args) =>
+        {
+            // Run does not close the dialog; it starts a run, or stops the running one.
+            if (args.Result != ContentDialogResult.Primary) { cts?.Cancel(); return; }
+            args.Cancel = true;
+            if (cts is not null) { cts.Cancel(); return; }
+            _ = RunAsync();
+        };
+        await dialog.ShowAsync();
+
+        async Task RunAsync()
+        {
+            cts = new System.Threading.CancellationTokenSource();
+            var token = cts.Token;
+            int spins = double.IsNaN(spinsBox.Value) ? 10_000 : (int)spinsBox.Value;
+            double tolerance = 2.0;
+            bool multi = accurate.IsChecked == true;
+            int seedCount = multi ? (int)(double.IsNaN(seedsBox.Value) ? 5 : seedsBox.Value) : 1;
+            uint? fixedSeed = double.IsNaN(seedBox.Value) ? null : (uint)Math.Max(0, seedBox.Value);
+            dialog.PrimaryButtonText = "Stop";
+            result.Visibility = Visibility.Collapsed;
+            progress.Value = 0;
+            var seeds = new List<SoakResult>();
+            try
+            {
+                for (int i = 0; i < seedCount; i++)
+                {
+                    uint? seed = multi ? (uint)(i + 1) * 2654435761u : fixedSeed;
+                    var config = new DipVerifyConfig
+                    {
+                        OnlyDipByte = dip,
+                        RunStakePhase = false,
+                        Soak = new SoakConfig { TargetSpins = spins, RtpTolerancePercent = tolerance, Seed = seed },
+                    };
+                    int index = i;
+                    var run = await Task.Run(() => DipVerifyRunner.VerifyRom(rom, profile, sha, romName, config, 1,
+                        p => dq.TryEnqueue(() =>
+                        {
+                            if (multi) UpdateAccurateRtpProgress(progress, status, new Dorroren.Core.Soak.AccurateRtpProgress
+                            {
+                                AggregateSpins = (double)index * spins, AggregateTargetSpins = (double)seedCount * spins,
+                                Detail = $"seed {index + 1}/{seedCount}: {p.Phase} {p.Detail}",
+                            });
+                            else status.Text = $"{p.Phase} {p.Detail}";
+                        }), token), token);
+                    seeds.Add(run.Percents.FirstOrDefault()?.Sweep.Soak
+                        ?? SoakResult.From(new SoakProgress { TargetSpins = spins }, tolerance));
+                    if (!multi) UpdateSoakProgress(progress, status, seeds[^1]);
+                }
+                if (multi) ShowAccurateRtpResult(status, result, SummariseAccurateRtp(seeds, spins, tolerance), null, false);
+                else ShowSoakResult(status, result, seeds[0], null, false);
+            }
+            catch (OperationCanceledException)
+            {
+                if (multi && seeds.Count > 0) ShowAccurateRtpResult(status, result, SummariseAccurateRtp(seeds, spins, tolerance), null, true);
+                else if (seeds.Count > 0) ShowSoakResult(status, result, seeds[0], null, true);
+                else status.Text = "Stopped.";
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Soak failed: " + ex.Message;
+            }
+            finally
+            {
+                cts = null;
+                dialog.PrimaryButtonText = "Run";
+            }
+        }
+    }
+
+    /// <summary>
+    /// The accurate-RTP summary of several seeded soaks: the mean and spread over the usable
+    /// seeds, the stalled seeds, the worst drift, and the verdict (ON TARGET within the
+    /// tolerance, RTP MISS outside it, INCONCLUSIVE with fewer than two usable seeds).
+    /// </summary>
+    internal static Dorroren.Core.Soak.AccurateRtpResult SummariseAccurateRtp(IReadOnlyList<SoakResult> seeds, int targetSpins, double tolerance)
+    {
+        var usable = seeds.Where(AccurateSeedUsable).ToList();
+        double? mean = usable.Count > 0 ? usable.Average(s => s.RtpPercent) : null;
+        double? spread = usable.Count > 1 ? usable.Max(s => s.RtpPercent) - usable.Min(s => s.RtpPercent) : null;
+        int target = seeds.Count > 0 ? seeds[0].TargetPercent : 0;
+        var verdict = usable.Count < 2 || mean is null ? Dorroren.Core.Soak.AccurateRtpVerdict.Inconclusive
+            : Math.Abs(mean.Value - target) <= tolerance ? Dorroren.Core.Soak.AccurateRtpVerdict.OnTarget
+            : Dorroren.Core.Soak.AccurateRtpVerdict.RtpMiss;
+        return new Dorroren.Core.Soak.AccurateRtpResult
+        {
+            SeedCount = seeds.Count,
+            UsableCount = usable.Count,
+            StallCount = seeds.Count(s => s.Spins < targetSpins),
+            TargetSpins = targetSpins,
+            MeanRtpPercent = mean,
+            SpreadRtpPercent = spread,
+            TargetPercent = target,
+            RtpTolerancePercent = tolerance,
+            WorstDriftMinTenP = seeds.Count > 0 ? seeds.Min(s => s.DriftMinTenP) : 0,
+            WorstDriftMaxTenP = seeds.Count > 0 ? seeds.Max(s => s.DriftMaxTenP) : 0,
+            Seeds = seeds,
+            Verdict = verdict,
+        };
+    }
 }
