@@ -787,7 +787,7 @@ public sealed partial class MainWindow : Window
         };
         System.Threading.CancellationTokenSource? cts = null;
         var dq = DispatcherQueue;
-        dialog.Closing += (_, args) =>
+        dialog.Closing += (sender, args) =>
         {
             // Run does not close the dialog; it starts a run, or stops the running one.
             if (args.Result != ContentDialogResult.Primary) { cts?.Cancel(); return; }
