@@ -782,7 +782,7 @@ public sealed partial class MainWindow : Window
         if (_lampBanks is null || _lampBanks.Length != lamps.Length)
         {
             _lampBanks = lamps
-                .Select((value, index) => LampBankViewModel.From($"0x{index:X2}", value))
+                .Select((value, index) => LampBankViewModel.From($"0x{index:X2}", value, 0, 8))
                 .ToArray();
             LampBanks.ItemsSource = _lampBanks;
             return;

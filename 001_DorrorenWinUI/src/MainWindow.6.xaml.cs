@@ -431,7 +431,7 @@ public sealed partial class MainWindow : Window
         Place(content, new Image
         {
             Source = cabinet,
-            Stretch = CabinetRenderHelpers.ToStretch(background.Fit)
+            Stretch = Rendering.CabinetRenderHelpers.ToStretch(background.Fit)
         }, background.X - minX, background.Y - minY, background.Width, background.Height);
 
         // Reel windows are drawn only when the theme produced symbols. BuildReelWindow indexes
