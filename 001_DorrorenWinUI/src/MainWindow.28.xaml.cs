@@ -1,7 +1,8 @@
 /*
  * Native interop shapes for the main window: an undo and redo contract, window-composition and
  * margin structs laid out for P/Invoke, a rectangle, eight compass-point resize handles, and a
- * delegate matching a subclassed window procedure.
+ * delegate matching a subclassed window procedure, and the Win32 entry points (window subclassing,
+ * foreground, DPI, DWM blur-behind, GDI regions, caption drag) the window pieces call.
  */
 using System.Runtime.InteropServices;
 using Microsoft.UI.Xaml;
