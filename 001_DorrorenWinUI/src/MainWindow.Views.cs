@@ -934,13 +934,15 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Disposes the club's hosts (saving their batteries) and forgets the stations; the master
+    /// Disposes every host of the club (saving their batteries; Dispose runs once per host, so
+    /// the one already disposed as _host is skipped) and forgets the stations; the master
     /// context becomes the active one again.
     /// </summary>
     private void TeardownClub()
     {
         _active = _masterContext;
         _activeStation = null;
+        _masterContext.Host.Dispose();
         foreach (NodeContext station in _stationContexts)
         {
             station.Host.Dispose();
