@@ -19,6 +19,8 @@ internal static class UpdateChecker
     public const string AddressOption = "Dorroren.UpdateManifestUrl";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    // Installers are large: their download gets its own, longer limit.
+    private static readonly HttpClient Download = new() { Timeout = TimeSpan.FromMinutes(30) };
 
     /// <summary>The configured manifest address, or null when none is set (or it is not http/https).</summary>
     public static Uri? ManifestAddress
@@ -78,7 +80,7 @@ internal static class UpdateChecker
         try
         {
             Directory.CreateDirectory(folder);
-            using var response = await Http.GetAsync(manifest.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, ct)
+            using var response = await Download.GetAsync(manifest.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, ct)
                 .ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 return (null, $"The update server answered {(int)response.StatusCode} {response.ReasonPhrase}.");

@@ -42,11 +42,13 @@ public static class FirstRunFactoryReset
         return true;
     }
 
-    /// <summary>What tells one install from the next: the sentinel's write time and its content
-    /// (installers may write the same text each time, but never at the same moment).</summary>
+    /// <summary>What tells one install from the next: the sentinel's creation and write times and
+    /// its content (an installer may copy the same file with its packaged write time each time, but
+    /// the copy is created anew).</summary>
     private static string SentinelIdentity(string sentinelPath)
     {
-        var written = File.GetLastWriteTimeUtc(sentinelPath).Ticks.ToString(CultureInfo.InvariantCulture);
+        var written = File.GetCreationTimeUtc(sentinelPath).Ticks.ToString(CultureInfo.InvariantCulture) + "/" +
+                      File.GetLastWriteTimeUtc(sentinelPath).Ticks.ToString(CultureInfo.InvariantCulture);
         var content = File.ReadAllText(sentinelPath).Trim().ReplaceLineEndings(" ");
         return written + " " + content;
     }
