@@ -43,6 +43,14 @@ namespace Dorroren.WinUI;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    private const double PlayPanelMinSize = 80;
+    private EditorElement? _statsPanelVm;
+    private CursorHandle? _playGrip;
+    private bool _playResizing;
+    private Windows.Foundation.Point _playResizeStartPointer;
+    private Windows.Foundation.Rect _playResizeStartRect;
+    private Dorroren.WinUI.PacDrive.PacDriveController? _pacDrive;
+
     /// <summary>
     /// The manifest of the layout this window has open, held by the active node context.
     /// </summary>
@@ -73,6 +81,43 @@ public sealed partial class MainWindow : Window
         get => _active.CurrentFilePath;
         set => _active.CurrentFilePath = value;
     }
+
+    /// <summary>
+    /// The cabinet, document, render and editor state below belong to one node and forward to the
+    /// active context in the same way, so a station swap (WithNode) swaps them all.
+    /// </summary>
+    private EmulatorHost _host { get => _active.Host; set => _active.Host = value; }
+    private LayoutDocument _document { get => _active.Document; set => _active.Document = value; }
+    private MachineSoundDirector? _machineSoundDirector { get => _active.MachineSoundDirector; set => _active.MachineSoundDirector = value; }
+    private CabinetEffects? _cabinetEffects { get => _active.CabinetEffects; set => _active.CabinetEffects = value; }
+    private CabinetSnapshot? _lastSmootherSample { get => _active.LastSmootherSample; set => _active.LastSmootherSample = value; }
+    private CabinetSnapshot? _currSnapshot { get => _active.CurrSnapshot; set => _active.CurrSnapshot = value; }
+    private long _lastRenderWallUs { get => _active.LastRenderWallUs; set => _active.LastRenderWallUs = value; }
+    private bool _hasLastRenderWallUs { get => _active.HasLastRenderWallUs; set => _active.HasLastRenderWallUs = value; }
+    private WinPlanPanel? _winPlanPanel { get => _active.WinPlanPanel; set => _active.WinPlanPanel = value; }
+    private WinPlanArrangement _winPlanArrangement { get => _active.WinPlanArrangement; set => _active.WinPlanArrangement = value; }
+    private IReadOnlyList<LampBinding> _winPlanRowLamps { get => _active.WinPlanRowLamps; set => _active.WinPlanRowLamps = value; }
+    private IReadOnlyList<LampBinding> _winPlanValueLamps { get => _active.WinPlanValueLamps; set => _active.WinPlanValueLamps = value; }
+    private byte _lastDipForWinPlan { get => _active.LastDipForWinPlan; set => _active.LastDipForWinPlan = value; }
+    private DiagnosticsPanel? _diagnosticsPanel { get => _active.StatsPanel; set => _active.StatsPanel = value; }
+    private string _activeSkinId { get => _active.ActiveSkinId; set => _active.ActiveSkinId = value; }
+    private LayoutManifest? _workingManifest { get => _active.WorkingManifest; set => _active.WorkingManifest = value; }
+    private UIElement? _glassOverlay { get => _active.GlassOverlay; set => _active.GlassOverlay = value; }
+    private LinearGradientBrush? _glassGlossBrush { get => _active.GlassGlossBrush; set => _active.GlassGlossBrush = value; }
+    private int _glassGen { get => _active.GlassGen; set => _active.GlassGen = value; }
+    private List<Action<CabinetSnapshot>>? _pendingUpdaters { get => _active.PendingUpdaters; set => _active.PendingUpdaters = value; }
+    private ReelView? _pendingReelView { get => _active.PendingReelView; set => _active.PendingReelView = value; }
+    private ReelView? _draggingReel { get => _active.DraggingReel; set => _active.DraggingReel = value; }
+    private double _lastReelDragY { get => _active.LastReelDragY; set => _active.LastReelDragY = value; }
+    private Dorroren.Core.Render.ReelMotionSmoother _reelSmoother => _active.ReelSmoother;
+    private Dorroren.Core.Render.ReelInertia _reelInertia => _active.ReelInertia;
+    private double[] _renderPositions => _active.RenderPositions;
+    private double[] _renderVelocities => _active.RenderVelocities;
+    private Dictionary<string, (ReelView ReelView, int ReelIndex)> _reelViewById => _active.ReelViewById;
+    private System.Collections.ObjectModel.ObservableCollection<EditorElement> _editorElements => _active.EditorElements;
+    private Dictionary<string, FrameworkElement> _controlById => _active.ControlById;
+    private Dictionary<string, Rectangle> _adornerById => _active.AdornerById;
+    private Dictionary<string, List<Action<CabinetSnapshot>>> _updatersById => _active.UpdatersById;
 
     /// <summary>
     /// The hardware catalogue the layout editor picks from, resolved from the startup profile.
@@ -123,7 +168,7 @@ public sealed partial class MainWindow : Window
         var catalogue = LoadCatalogue();
         // Decoded assets go to a folder keyed by the manifest id under the data directory, so two
         // bundles with the same id share one cache folder.
-        var assetRoot = Path.Combine(DorrorenStorage.DataDirectory, "layout-cache", bundle.Manifest.Id);
+        var assetRoot = System.IO.Path.Combine(DorrorenStorage.DataDirectory, "layout-cache", bundle.Manifest.Id);
         _document = LayoutDocument.Load(bundle, catalogue, assetRoot);
         _baselineManifest = bundle.Manifest;
         _currentFilePath = filePath;
@@ -172,7 +217,7 @@ public sealed partial class MainWindow : Window
         // Simulated low cash is always switched off on open, whatever the previous layout had.
         SetSimulateLowCash(false);
 
-        StatusText.Text = filePath is not null ? $"Opened {Path.GetFileName(filePath)}" : "New layout created.";
+        StatusText.Text = filePath is not null ? $"Opened {System.IO.Path.GetFileName(filePath)}" : "New layout created.";
         // Track the loaded bundle in this window's recent-files list.
         AddRecentFile(filePath);
     }
@@ -376,7 +421,7 @@ public sealed partial class MainWindow : Window
         if (edits.Count == 0) return;
         // The edits are applied to the live elements first and then recorded as one composite
         // action, so a single undo reverts the whole pin.
-        foreach (var edit in edits) ApplyFormatEdit(edit, toSource: false);
+        foreach (var edit in edits) ApplyFormatEdit(edit, false);
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));
         StatusText.Text = edits.Count == 1
@@ -400,7 +445,7 @@ public sealed partial class MainWindow : Window
             edits.Add(new FormatEdit(vm, vm.Source, src, geom, geom));
         }
         if (edits.Count == 0) return;
-        foreach (var edit in edits) ApplyFormatEdit(edit, toSource: false);
+        foreach (var edit in edits) ApplyFormatEdit(edit, false);
         UpdateHandles();
         PushAction(new CompositeSourceEditAction(this, edits));
         StatusText.Text = edits.Count == 1

@@ -31,6 +31,14 @@ namespace Dorroren.WinUI;
 /// <summary>The main window: cabinet emulator with the layout designer attached.</summary>
 public sealed partial class MainWindow : Window
 {
+    /// <summary>The bundle name a sound ROM is stored under when its own name will not do.</summary>
+    private const string DefaultSoundRomName = "sound.bin";
+    private SpoilersWindow? _spoilersWindow;
+    private bool _suppressSkinSelector;
+    /// <summary>An embedded browser that can be told to draw through GDI while a long dialog runs; none is attached yet.</summary>
+    private IForceGdiTarget? _browser;
+    private interface IForceGdiTarget { void SetForceGdi(bool on); }
+
     // --- cabinet style ---
 
     private void OnSkinSelectorChanged(object sender, SelectionChangedEventArgs e)
@@ -174,14 +182,14 @@ public sealed partial class MainWindow : Window
             Name = string.IsNullOrWhiteSpace(name) ? "Photo-real" : name,
             Elements = new LayoutElement[]
             {
-                new ImageElement
+                new StaticImageElement
                 {
                     X = 0,
                     Y = 0,
                     Width = image.Width,
                     Height = image.Height,
-                    Asset = image.AssetId,
-                    MaintainAspectRatio = true,
+                    Image = image.AssetId,
+                    Fit = ImageFit.Fit,
                 },
             },
         };
@@ -683,4 +691,200 @@ public sealed partial class MainWindow : Window
             w => _spoilersWindow = w,
             () => new SpoilersWindow(_host),
             null);
+
+    /// <summary>
+    /// Takes the key colour out of an imported sprite (as ImportKeyedSpriteAsync does) and returns
+    /// the keyed asset's name; the unkeyed import is dropped.
+    /// </summary>
+    private string KeySprite(string assetId)
+    {
+        byte[] keyed = ChromaKey.MakeTransparentPng(_document.Assets[assetId], (uint)((255 << 8) | 0), 40);
+        string name = _document.AddAsset(keyed, Path.GetFileNameWithoutExtension(assetId) + "-keyed.png");
+        if (name != assetId) _document.RemoveAsset(assetId);
+        return name;
+    }
+
+    /// <summary>
+    /// Adds a photo-style lamp drawn by two sprites, sized to the lit sprite and centred on the
+    /// canvas, bound to port 0 bit 0 until the user retargets it.
+    /// </summary>
+    private Task AddLampFromSpritesAsync((string AssetId, double Width, double Height)? offImage, (string AssetId, double Width, double Height)? onImage)
+    {
+        if (offImage is not { } off || onImage is not { } on) return Task.CompletedTask;
+        AddNewElement(new LampElement
+        {
+            Name = "Sprite lamp",
+            Width = on.Width,
+            Height = on.Height,
+            Lamp = new LampBinding(0, 0),
+            OnImage = KeySprite(on.AssetId),
+            OffImage = KeySprite(off.AssetId),
+        });
+        StatusText.Text = "Added lit/dark lamp sprites at port 0 bit 0.";
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Adds a photo-style panel button from its pressed (lit) and released sprites, sized to the
+    /// pressed sprite and centred, as the credit button on lamp port 0 bit 0.
+    /// </summary>
+    private Task AddButtonFromSpritesAsync((string AssetId, double Width, double Height)? pressedImage, (string AssetId, double Width, double Height)? releasedImage)
+    {
+        if (pressedImage is not { } pressed || releasedImage is not { } released) return Task.CompletedTask;
+        AddNewElement(new ButtonElement
+        {
+            Name = "Sprite button",
+            Width = pressed.Width,
+            Height = pressed.Height,
+            Button = CabinetButton.Credit,
+            Lamp = new LampBinding(0, 0),
+            OnImage = KeySprite(pressed.AssetId),
+            OffImage = KeySprite(released.AssetId),
+        });
+        StatusText.Text = "Added pressed/released button sprites at port 0 bit 0.";
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Developer > Soak: plays the open machine's ROM at its current DIP setting on separate
+    /// machines (the live cabinet is not touched) through the engine's soak run, either once
+    /// (optionally seeded) or over several seeds for an accurate RTP; shows live progress, can be
+    /// stopped, and shows the verdict.
+    /// </summary>
+    private async Task ShowSoakDialogCoreAsync()
+    {
+        if (!_layoutOpen || _host.RomImage.IsEmpty)
+        {
+            await ShowMessageDialogAsync("Soak test", "Open a layout with a game ROM first.");
+            return;
+        }
+        byte[] rom = _host.RomImage.ToArray();
+        RomProfile profile = _host.Profile;
+        string sha = _host.RomSha;
+        string romName = _host.RomName;
+        byte dip = _host.SnapshotDipSwitches().PackedValue ?? 0;
+
+        var spinsBox = new NumberBox { Header = "Spins", Value = 10_000, Minimum = 100, SmallChange = 1000, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        var seedBox = new NumberBox { Header = "Seed (blank = unseeded)", SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Value = double.NaN };
+        var accurate = new CheckBox { Content = "Accurate RTP (several seeded runs)" };
+        var seedsBox = new NumberBox { Header = "Seeds", Value = 5, Minimum = 2, Maximum = 32, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, IsEnabled = false };
+        accurate.Checked += (_, _) => { seedsBox.IsEnabled = true; seedBox.IsEnabled = false; };
+        accurate.Unchecked += (_, _) => { seedsBox.IsEnabled = false; seedBox.IsEnabled = true; };
+        var progress = new ProgressBar { Maximum = 100 };
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Consolas") };
+        var result = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, IsTextSelectionEnabled = true };
+        var panel = new StackPanel { Spacing = 8, MinWidth = 480 };
+        panel.Children.Add(new TextBlock { Text = $"{romName}: {DipSettingsLine()}", TextWrapping = TextWrapping.Wrap });
+        foreach (UIElement child in new UIElement[] { spinsBox, seedBox, accurate, seedsBox, progress, status, result }) panel.Children.Add(child);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Soak test",
+            Content = new ScrollViewer { Content = panel, MaxHeight = 560 },
+            PrimaryButtonText = "Run",
+            CloseButtonText = "Close",
+            XamlRoot = RootGrid.XamlRoot,
+        };
+        System.Threading.CancellationTokenSource? cts = null;
+        var dq = DispatcherQueue;
+        dialog.Closing += (sender, args) =>
+        {
+            // Run does not close the dialog; it starts a run, or stops the running one.
+            if (args.Result != ContentDialogResult.Primary) { cts?.Cancel(); return; }
+            args.Cancel = true;
+            if (cts is not null) { cts.Cancel(); return; }
+            _ = RunAsync();
+        };
+        await dialog.ShowAsync();
+
+        async Task RunAsync()
+        {
+            cts = new System.Threading.CancellationTokenSource();
+            var token = cts.Token;
+            int spins = double.IsNaN(spinsBox.Value) ? 10_000 : (int)spinsBox.Value;
+            double tolerance = 2.0;
+            bool multi = accurate.IsChecked == true;
+            int seedCount = multi ? (int)(double.IsNaN(seedsBox.Value) ? 5 : seedsBox.Value) : 1;
+            uint? fixedSeed = double.IsNaN(seedBox.Value) ? null : (uint)Math.Max(0, seedBox.Value);
+            dialog.PrimaryButtonText = "Stop";
+            result.Visibility = Visibility.Collapsed;
+            progress.Value = 0;
+            var seeds = new List<SoakResult>();
+            try
+            {
+                for (int i = 0; i < seedCount; i++)
+                {
+                    uint? seed = multi ? (uint)(i + 1) * 2654435761u : fixedSeed;
+                    var config = new DipVerifyConfig
+                    {
+                        OnlyDipByte = dip,
+                        RunStakePhase = false,
+                        Soak = new SoakConfig { TargetSpins = spins, RtpTolerancePercent = tolerance, Seed = seed },
+                    };
+                    int index = i;
+                    var run = await Task.Run(() => DipVerifyRunner.VerifyRom(rom, profile, sha, romName, config, 1,
+                        p => dq.TryEnqueue(() =>
+                        {
+                            if (multi) UpdateAccurateRtpProgress(progress, status, new Dorroren.Core.Soak.AccurateRtpProgress
+                            {
+                                AggregateSpins = (double)index * spins, AggregateTargetSpins = (double)seedCount * spins,
+                                Detail = $"seed {index + 1}/{seedCount}: {p.Phase} {p.Detail}",
+                            });
+                            else status.Text = $"{p.Phase} {p.Detail}";
+                        }), token), token);
+                    seeds.Add(run.Percents.FirstOrDefault()?.Sweep.Soak
+                        ?? SoakResult.From(new SoakProgress { TargetSpins = spins }, tolerance));
+                    if (!multi) UpdateSoakProgress(progress, status, seeds[^1]);
+                }
+                if (multi) ShowAccurateRtpResult(status, result, SummariseAccurateRtp(seeds, spins, tolerance), null, false);
+                else ShowSoakResult(status, result, seeds[0], null, false);
+            }
+            catch (OperationCanceledException)
+            {
+                if (multi && seeds.Count > 0) ShowAccurateRtpResult(status, result, SummariseAccurateRtp(seeds, spins, tolerance), null, true);
+                else if (seeds.Count > 0) ShowSoakResult(status, result, seeds[0], null, true);
+                else status.Text = "Stopped.";
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Soak failed: " + ex.Message;
+            }
+            finally
+            {
+                cts = null;
+                dialog.PrimaryButtonText = "Run";
+            }
+        }
+    }
+
+    /// <summary>
+    /// The accurate-RTP summary of several seeded soaks: the mean and spread over the usable
+    /// seeds, the stalled seeds, the worst drift, and the verdict (ON TARGET within the
+    /// tolerance, RTP MISS outside it, INCONCLUSIVE with fewer than two usable seeds).
+    /// </summary>
+    internal static Dorroren.Core.Soak.AccurateRtpResult SummariseAccurateRtp(IReadOnlyList<SoakResult> seeds, int targetSpins, double tolerance)
+    {
+        var usable = seeds.Where(AccurateSeedUsable).ToList();
+        double? mean = usable.Count > 0 ? usable.Average(s => s.RtpPercent) : null;
+        double? spread = usable.Count > 1 ? usable.Max(s => s.RtpPercent) - usable.Min(s => s.RtpPercent) : null;
+        int target = seeds.Count > 0 ? seeds[0].TargetPercent : 0;
+        var verdict = usable.Count < 2 || mean is null ? Dorroren.Core.Soak.AccurateRtpVerdict.Inconclusive
+            : Math.Abs(mean.Value - target) <= tolerance ? Dorroren.Core.Soak.AccurateRtpVerdict.OnTarget
+            : Dorroren.Core.Soak.AccurateRtpVerdict.RtpMiss;
+        return new Dorroren.Core.Soak.AccurateRtpResult
+        {
+            SeedCount = seeds.Count,
+            UsableCount = usable.Count,
+            StallCount = seeds.Count(s => s.Spins < targetSpins),
+            TargetSpins = targetSpins,
+            MeanRtpPercent = mean,
+            SpreadRtpPercent = spread,
+            TargetPercent = target,
+            RtpTolerancePercent = tolerance,
+            WorstDriftMinTenP = seeds.Count > 0 ? seeds.Min(s => s.DriftMinTenP) : 0,
+            WorstDriftMaxTenP = seeds.Count > 0 ? seeds.Max(s => s.DriftMaxTenP) : 0,
+            Seeds = seeds,
+            Verdict = verdict,
+        };
+    }
 }

@@ -44,6 +44,20 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    private const uint WM_ENTERSIZEMOVE = 0x0231;
+    private const uint WM_DISPLAYCHANGE = 0x007E;
+    private nint _hwnd;
+    private bool _arcadeChild;
+    private bool _oneWindowClub;
+    private bool _renderFaulted;
+    private bool _renderingPaused;
+    private System.Runtime.GCLatencyMode? _priorLatencyMode;
+    private LampBankViewModel[]? _lampBanks;
+    private bool _lampMatrixShown;
+    private byte[]? _lastLamps;
+    private bool _stablePainted;
+    private bool _lastIsStable;
+
     private void OnWelcomeClearRecentClick(object sender, RoutedEventArgs e)
     {
         // Clears the stored list, saves it, then rebuilds both the Open Recent menu and the
@@ -144,7 +158,7 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<(int Code, int Export), CoinDenomination> _coinKeyMap = new();
 
     // Physical key code held down per button, with the time of the key-down.
-    private readonly Dictionary<int, (EmulatorHost Host, CabinetButton Button, DateTime Pressed)> _heldButtonKeys = new();
+    private readonly Dictionary<int, (EmulatorHost Host, CabinetButton Button, DateTime DownAt)> _heldButtonKeys = new();
     private readonly HashSet<int> _heldCoinKeys = new();
     private readonly List<KeyboardAccelerator> _layoutAccelerators = new();
     // Key chords handled by OnLayoutKeyDownFallback.
@@ -267,7 +281,7 @@ public sealed partial class MainWindow : Window
             InitialiseClubHosts();
         }
         if (layoutReady)
-            BuildCabinetFrom(ActiveSkinManifest(), replaceOverrides: true);
+            BuildCabinetFrom(ActiveSkinManifest(), true);
         InitialiseEditor();
         UpdateClubMenuState();
 
@@ -768,7 +782,7 @@ public sealed partial class MainWindow : Window
         if (_lampBanks is null || _lampBanks.Length != lamps.Length)
         {
             _lampBanks = lamps
-                .Select((value, index) => LampBankViewModel.From($"0x{index:X2}", value))
+                .Select((value, index) => LampBankViewModel.From($"0x{index:X2}", value, 0, 8))
                 .ToArray();
             LampBanks.ItemsSource = _lampBanks;
             return;

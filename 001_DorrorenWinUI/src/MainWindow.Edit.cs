@@ -26,6 +26,9 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private Func<LayoutElement>? _draggingToolboxFactory;
+    private Button? _extractToolVisual;
+
     // === Toolbox palette: new elements appear centred on tap, or at the drop point when dragged ===
 
     private void PopulateToolbox()
@@ -284,4 +287,9 @@ public sealed partial class MainWindow
         // Replacing a background also refreshes the elements anchored to its photo.
         if (newSource is BackgroundElement) RefreshAnchoredFromPhoto();
     }
+
+    // The Background and Glass overlay tools start canvas-sized (bodies in MainWindow.16).
+    private LayoutElement CreateBackgroundTemplate() => CreateBackground();
+
+    private LayoutElement CreateOverlayTemplate() => CreateGlassOverlay();
 }

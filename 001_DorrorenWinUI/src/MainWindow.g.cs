@@ -36,6 +36,13 @@ namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
+        private byte[]? _startupGameRom;
+        private byte[]? _startupSoundRom;
+        private byte[]? _startupGamePageBRom;
+        private string _startupBatteryPath = string.Empty;
+        private RomProfile? _startupProfile;
+        private byte? _startupDipSwitches;
+
         private LayoutDocument LoadBundleDocument(string bundlePath)
         {
             this._currentFilePath = bundlePath;
@@ -626,7 +633,7 @@ namespace Dorroren.WinUI
                 Text = label.Text,
                 FontSize = label.FontSize,
                 FontWeight = (label.Bold ? FontWeights.SemiBold : FontWeights.Normal),
-                Foreground = HexColor.Brush(label.Colour, this.SecondaryText),
+                Foreground = HexColor.Brush(label.Colour, SecondaryText),
                 TextAlignment = ((label.Align == TextAlign.Center) ? global::Microsoft.UI.Xaml.TextAlignment.Center : ((label.Align == TextAlign.Right) ? global::Microsoft.UI.Xaml.TextAlignment.Right : global::Microsoft.UI.Xaml.TextAlignment.Left)),
                 VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
             };
@@ -646,7 +653,7 @@ namespace Dorroren.WinUI
             {
                 FontSize = element.FontSize,
                 FontWeight = (element.Bold ? FontWeights.SemiBold : FontWeights.Normal),
-                Foreground = HexColor.Brush(element.Colour, this.SecondaryText),
+                Foreground = HexColor.Brush(element.Colour, SecondaryText),
                 TextAlignment = ((element.Align == TextAlign.Center) ? global::Microsoft.UI.Xaml.TextAlignment.Center : ((element.Align == TextAlign.Right) ? global::Microsoft.UI.Xaml.TextAlignment.Right : global::Microsoft.UI.Xaml.TextAlignment.Left)),
                 VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
             };

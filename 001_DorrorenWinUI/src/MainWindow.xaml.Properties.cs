@@ -16,6 +16,8 @@ namespace Dorroren.WinUI;
 
 public sealed partial class MainWindow
 {
+    private NumberBox? _xBox, _yBox, _wBox, _hBox;
+
     private void AddHideInViewModeRow(EditorElement vm)
     {
         CheckBox hide = new()
@@ -66,7 +68,7 @@ public sealed partial class MainWindow
             // element's geometry from before this edit.
             Geom before = Capture(vm);
             set(args.NewValue);
-            PushGeometryChange((vm, before));
+            PushGeometryChange([(vm, before)]);
         };
         PropertyHost.Children.Add(box);
         return box;

@@ -157,7 +157,7 @@ internal sealed partial class PuntersWindow : Window
             RomProfile profile;
             try
             {
-                profile = BundleProfileLoader.LoadValidated(rom, bundle.ProfileJson);
+                profile = BundleProfileLoader.LoadValidated(rom, bundle.ProfileJson) ?? throw new InvalidDataException();
             }
             catch
             {
@@ -327,6 +327,17 @@ internal sealed partial class PuntersWindow : Window
                 Close();
             });
         });
+    }
+
+    /// <summary>
+    /// A user close stops the polling timer and a running floor (off the UI thread). After a
+    /// take-over the timer is already stopped and the floor with it, so nothing is stopped twice.
+    /// </summary>
+    private void OnWindowClosed(object sender, WindowEventArgs args)
+    {
+        if (!_refreshTimer.IsEnabled) return;
+        _refreshTimer.Stop();
+        if (_started) Task.Run(_floor.Stop);
     }
 
     private void OnRefreshTick(object sender, object e)

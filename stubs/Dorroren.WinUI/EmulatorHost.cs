@@ -174,12 +174,6 @@ public sealed partial class EmulatorHost : IDisposable
         lock (_sync) _machine.ReleaseButton(button);
     }
 
-    /// <summary>The buttons held down now.</summary>
-    public IReadOnlyCollection<CabinetButton> HeldButtons
-    {
-        get { lock (_sync) return _machine.HeldButtons.ToArray(); }
-    }
-
     /// <summary>Inserts a coin; a coin the machine's loom does not take is refused and <see cref="CoinRefused"/> is called.</summary>
     public void InsertCoin(CoinDenomination coin)
     {
@@ -330,6 +324,7 @@ public sealed partial class EmulatorHost : IDisposable
     {
         lock (_sync)
         {
+            if (!File.Exists(path)) throw new FileNotFoundException("The snapshot's battery file is missing.", path);
             if (CabinetBattery.Load(_machine, path) is { } notice) throw new InvalidDataException(notice);
             _machine.GamesPlayed = gamesPlayed;
             _machine.WinningsTenP = winningsTenP;
@@ -393,7 +388,7 @@ public sealed partial class EmulatorHost : IDisposable
         {
             if (_disposed) return;
             _disposed = true;
-            GeorgeEngaged = false;
+            DisengageGeorge();
             if (_ownsBattery && !BatterySaveOnDisposeSuppressed)
             {
                 CabinetBattery.Save(_machine, BatteryPath);
