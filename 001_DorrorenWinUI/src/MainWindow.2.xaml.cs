@@ -277,7 +277,7 @@ public sealed partial class MainWindow
     /// <summary>The in-glass glow level: zero at the lowest visual effects quality or with the glow switched off,
     /// otherwise the configured intensity.</summary>
     private int SegmentGlowStrength() =>
-        _settings.VisualEffectsQuality == VisualEffectsQuality.Low || !_settings.SegmentGlow
+        _settings.VisualEffectsQuality == VisualEffectsQuality.Off || !_settings.SegmentGlow
             ? 0
             : _settings.SegmentGlowIntensity;
 

@@ -152,7 +152,7 @@ public sealed record PayoutChuteElement : LayoutElement
 {
     public PayoutChuteFinish Finish { get; init; }
 
-    public bool? ShowTray { get; init; }
+    public bool ShowTray { get; init; }
 
     /// <summary>0.3–1; null means 1.</summary>
     public double? CoinBrightness { get; init; }

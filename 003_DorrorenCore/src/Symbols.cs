@@ -57,7 +57,7 @@ public sealed record SymbolPlan
 public sealed record ReelBands
 {
     /// <summary>Symbols round one reel.</summary>
-    public byte SymbolsPerReel { get; init; }
+    public int SymbolsPerReel { get; init; }
 
     /// <summary>Motor steps from one symbol to the next.</summary>
     public double StepsPerSymbol { get; init; }

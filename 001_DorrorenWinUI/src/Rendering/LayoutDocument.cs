@@ -72,7 +72,7 @@ public sealed class LayoutDocument
         for (var n = 2; _assets.ContainsKey(key); n++) key = $"{stem}-{n}{ext}";
 
         _assets[key] = bytes;
-        Forget(key);
+        Invalidate(key);
         WriteCacheFile(key, bytes);
         return key;
     }
@@ -89,7 +89,7 @@ public sealed class LayoutDocument
     public void RemoveAsset(string name)
     {
         if (!_assets.Remove(name)) return;
-        Forget(name);
+        Invalidate(name);
         try { File.Delete(CachePath(name)); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
@@ -160,7 +160,8 @@ public sealed class LayoutDocument
         return 1.0;
     }
 
-    private void Forget(string name)
+    /// <summary>Drops the decoded bitmap and pixel size kept for one asset, so the next read decodes it afresh.</summary>
+    public void Invalidate(string name)
     {
         _bitmaps.Remove(name);
         lock (_sizes) _sizes.Remove(name);
