@@ -708,7 +708,7 @@ public sealed partial class MainWindow : Window
     /// Adds a photo-style lamp drawn by two sprites, sized to the lit sprite and centred on the
     /// canvas, bound to port 0 bit 0 until the user retargets it.
     /// </summary>
-    private Task AddLampFromSpritesAsync((string AssetId, double Width, double Height)? offImage, (string AssetId, double Width, double Height)? onImage)
+    private Task AddLampFromSpritesAsync(Rendering.ImportedImage? offImage, Rendering.ImportedImage? onImage)
     {
         if (offImage is not { } off || onImage is not { } on) return Task.CompletedTask;
         AddNewElement(new LampElement
@@ -728,7 +728,7 @@ public sealed partial class MainWindow : Window
     /// Adds a photo-style panel button from its pressed (lit) and released sprites, sized to the
     /// pressed sprite and centred, as the credit button on lamp port 0 bit 0.
     /// </summary>
-    private Task AddButtonFromSpritesAsync((string AssetId, double Width, double Height)? pressedImage, (string AssetId, double Width, double Height)? releasedImage)
+    private Task AddButtonFromSpritesAsync(Rendering.ImportedImage? pressedImage, Rendering.ImportedImage? releasedImage)
     {
         if (pressedImage is not { } pressed || releasedImage is not { } released) return Task.CompletedTask;
         AddNewElement(new ButtonElement
