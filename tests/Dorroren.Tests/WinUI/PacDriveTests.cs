@@ -3,8 +3,8 @@
  * assigned in Settings, resolved through the ROM's lamp map, and switching the feature off drives
  * every output off. The board is the recording stand-in.
  */
-using System.Reflection;
 using Dorroren.Core;
+using Dorroren.Core.Storage;
 using Dorroren.WinUI;
 using Dorroren.WinUI.PacDrive;
 using Xunit;
@@ -24,10 +24,14 @@ public class PacDriveTests
             ModelName = "test",
             Lamps = new LampMap { Start = new LampAddress(2, 0), Collect = new LampAddress(2, 1), Hold1 = new LampAddress(3, 5), InsertCoin = null },
         };
-        using var host = new EmulatorHost(new byte[0x4000], null, Path.Combine(folder.Root, "battery.nvram"), profile, null, null);
-        var machine = (Machine)typeof(EmulatorHost).GetField("_machine", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host)!;
-        machine.Lamps[2] = 0b01;       // Start lit, Collect dark
-        machine.Lamps[3] = 1 << 5;     // Hold 1 lit
+        // The lamps come up lit from the machine's battery: Start lit, Collect dark, Hold 1 lit.
+        var rom = new byte[0x4000];
+        var battery = Path.Combine(folder.Root, "battery.nvram");
+        var machine = new Machine(rom, profile, null, null);
+        machine.Lamps[2] = 0b01;
+        machine.Lamps[3] = 1 << 5;
+        CabinetBattery.Save(machine, battery);
+        using var host = new EmulatorHost(rom, null, battery, profile, null, null);
 
         var settings = new PacDriveSettings
         {
