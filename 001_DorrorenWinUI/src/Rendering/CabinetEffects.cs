@@ -160,7 +160,16 @@ public sealed class CabinetEffects
             double h = _target.ActualHeight > 0 ? _target.ActualHeight : height;
             _sprite.Size = new Vector2((float)Math.Max(0, w), (float)Math.Max(0, h));
             // The ring spans the root; centre the glow on the target within it.
-            var offset = _target.TransformToVisual(_ring).TransformPoint(new Windows.Foundation.Point(0, 0));
+            Windows.Foundation.Point offset;
+            try
+            {
+                offset = _target.TransformToVisual(_ring).TransformPoint(default);
+            }
+            catch (ArgumentException)
+            {
+                // Not laid out in one tree yet; the next SizeChanged places it.
+                offset = default;
+            }
             _sprite.Offset = new Vector3((float)offset.X, (float)offset.Y, 0);
         }
 

@@ -38,7 +38,7 @@ public static class GlassOverlayBuilder
             var info = SixLabors.ImageSharp.Image.Identify(photo);
             return info is null ? new Detection(0, 0) : new Detection(info.Width, info.Height);
         }
-        catch (SixLabors.ImageSharp.UnknownImageFormatException)
+        catch (SixLabors.ImageSharp.ImageFormatException)
         {
             return new Detection(0, 0);
         }
