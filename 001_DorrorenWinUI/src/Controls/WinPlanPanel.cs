@@ -64,16 +64,15 @@ public sealed class WinPlanPanel : UserControl
         var rows = new List<PaytableRowViewModel>(count);
         for (int i = 0; i < count; i++)
         {
-            string label = isMultiNodeMaster
-                ? (i == 0 ? "JACKPOT" : $"PRIZE {i + 1}")
-                : string.Join("  ", Enumerable.Repeat(symbols.Glyph(winning[i]), 3));
-            string prize = i < ladder.Count
-                ? $"£{ladder[i]}" + (i == 0 && jackpotInTokens ? " TOKENS" : "")
+            string prize = isMultiNodeMaster
+                ? (i == 0 ? "Jackpot" : $"Prize {i + 1}")
+                : $"3 x {symbols.Glyph(winning[i])}";
+            string value = i < ladder.Count
+                ? $"£{ladder[i]}" + (i == 0 && jackpotInTokens ? " tokens" : "")
                 : "";
             rows.Add(new PaytableRowViewModel(
-                label,
                 prize,
-                isMultiNodeMaster ? null : winning[i],
+                value,
                 rowLamps is not null && i < rowLamps.Count ? rowLamps[i] : null,
                 valueLamps is not null && i < valueLamps.Count ? valueLamps[i] : null));
         }
@@ -96,8 +95,8 @@ public sealed class WinPlanPanel : UserControl
         for (int i = 0; i < rows.Count; i++)
         {
             var row = rows[i];
-            var label = new TextBlock { Text = row.Label, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(TextIdle) };
-            var prize = new TextBlock { Text = row.Prize, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(TextIdle), Margin = new Thickness(12, 0, 0, 0) };
+            var label = new TextBlock { Text = row.Prize, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(TextIdle) };
+            var prize = new TextBlock { Text = row.Value, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(TextIdle), Margin = new Thickness(12, 0, 0, 0) };
             var line = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
             line.Children.Add(label);
             line.Children.Add(prize);
@@ -127,9 +126,10 @@ public sealed class WinPlanPanel : UserControl
     {
         foreach (var (row, box, label, prize) in _rows)
         {
-            bool rowLit = row.RowLamp is { } rl && lampLevel(rl.Port, rl.Mask) >= 1;
             // A row without its own value lamp lights its value with the row.
-            bool valueLit = row.ValueLamp is { } vl ? lampLevel(vl.Port, vl.Mask) >= 1 : rowLit;
+            row.ApplyLampState(lampLevel);
+            bool rowLit = row.RowLevel >= 1;
+            bool valueLit = row.ValueLevel >= 1;
             ((SolidColorBrush)box.Background).Color = rowLit ? RowLit : RowIdle;
             ((SolidColorBrush)label.Foreground).Color = rowLit ? TextLit : TextIdle;
             ((SolidColorBrush)prize.Foreground).Color = valueLit || rowLit ? (rowLit ? TextLit : RowLit) : TextIdle;
