@@ -694,14 +694,22 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Takes the key colour out of an imported sprite (as ImportKeyedSpriteAsync does) and returns
-    /// the keyed asset's name; the unkeyed import is dropped.
+    /// the keyed asset's name. The unkeyed import is left for <see cref="DropUnkeyedSprites"/>.
     /// </summary>
     private string KeySprite(string assetId)
     {
         byte[] keyed = ChromaKey.MakeTransparentPng(_document.Assets[assetId], (uint)((255 << 8) | 0), 40);
-        string name = _document.AddAsset(keyed, Path.GetFileNameWithoutExtension(assetId) + "-keyed.png");
-        if (name != assetId) _document.RemoveAsset(assetId);
-        return name;
+        return _document.AddAsset(keyed, Path.GetFileNameWithoutExtension(assetId) + "-keyed.png");
+    }
+
+    /// <summary>
+    /// Drops the unkeyed imports once the sprite element is added, unless something else (an
+    /// asset the layout already had, or the same file picked twice) still uses them.
+    /// </summary>
+    private void DropUnkeyedSprites(string first, string second)
+    {
+        PruneAssetIfUnreferenced(first);
+        PruneAssetIfUnreferenced(second);
     }
 
     /// <summary>
@@ -720,6 +728,7 @@ public sealed partial class MainWindow : Window
             OnImage = KeySprite(on.AssetId),
             OffImage = KeySprite(off.AssetId),
         });
+        DropUnkeyedSprites(on.AssetId, off.AssetId);
         StatusText.Text = "Added lit/dark lamp sprites at port 0 bit 0.";
         return Task.CompletedTask;
     }
@@ -741,6 +750,7 @@ public sealed partial class MainWindow : Window
             OnImage = KeySprite(pressed.AssetId),
             OffImage = KeySprite(released.AssetId),
         });
+        DropUnkeyedSprites(pressed.AssetId, released.AssetId);
         StatusText.Text = "Added pressed/released button sprites at port 0 bit 0.";
         return Task.CompletedTask;
     }

@@ -174,6 +174,9 @@ public sealed partial class MainWindow : Window
         // ROM. The win plan panel, if shown, is then rebuilt from the fresh DIP snapshot.
         _host.SetJackpotInTokens(flags, _dipStore.Get(_host.RomSha));
         _winPlanPanel?.Update(BuildWinPlanRows(_host.SnapshotDipSwitches()));
+        // The open layout's profile takes the flags too, so a later Save writes them rather than
+        // the profile as it was loaded.
+        _document.ProfileJson = BundleProfileTokenWriter.SetFlags(_document.ProfileJson, flags) ?? _document.ProfileJson;
 
         if (_currentFilePath is not null
             && File.Exists(_currentFilePath)

@@ -339,14 +339,15 @@ namespace Dorroren.WinUI
         }
 
         /// <summary>
-        /// Any open layout is closed before the picker appears. If the picker is then cancelled,
-        /// the method returns with the layout already closed.
+        /// Needs an open layout, which receives the imported style. If the picker is cancelled,
+        /// nothing changes.
         /// </summary>
         private async void OnMenuImportSkin(object sender, RoutedEventArgs e)
         {
-            if (_layoutOpen)
+            // The style is copied into the open layout, so that layout stays open.
+            if (!_layoutOpen)
             {
-                await CloseLayoutAsync();
+                return;
             }
 
             string? path = await PickFileAsync(

@@ -69,6 +69,11 @@ public sealed partial class MainWindow
 
     private async Task SaveAsAsync()
     {
+        if (IsClub)
+        {
+            await SaveAsClubAsync();      // a club's copy keeps its stations, under fresh ids
+            return;
+        }
         var picker = new FileSavePicker();
         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
         // .elay is the only file type the picker offers.

@@ -164,8 +164,9 @@ internal sealed partial class PuntersWindow : Window
                 continue; // ROM + embedded encoding don't validate together — skip
             }
 
-            // The battery file name comes from the manifest id, not from the archive's file name.
-            var batteryPath = DorrorenStorage.BatteryPath("battery-" + bundle.Manifest.Id + ".nvram");
+            // The battery file name comes from the manifest id, not from the archive's file name,
+            // by the rule the main window opens the bundle with, so a take-over hands on this file.
+            var batteryPath = DorrorenStorage.BatteryPath(bundle.Manifest.UsesDefaultBatteryFile ? "battery.nvram" : "battery-" + bundle.Manifest.Id + ".nvram");
 
             result.Add(new BundleInfo(path, batteryPath, new FloorMachineSpec
             {

@@ -91,12 +91,34 @@ public static class BundleProfileTokenWriter
     public static bool Write(string path, bool[] jackpotInTokens)
     {
         ArgumentNullException.ThrowIfNull(jackpotInTokens);
-        return BundlePatch.EditJson(path, BundleEntries.Profile, profile =>
+        return BundlePatch.Update(path, zip =>
         {
-            if (profile["dip"] is not JsonObject dip) profile["dip"] = dip = new JsonObject();
-            dip["jackpotInTokensByIndex"] = new JsonArray(jackpotInTokens.Select(f => (JsonNode?)JsonValue.Create(f)).ToArray());
+            var entry = zip.GetEntry(BundleEntries.Profile);
+            if (entry is null || SetFlags(LayoutBundleReader.ReadText(entry), jackpotInTokens) is not { } updated) return false;
+            BundlePatch.Replace(zip, BundleEntries.Profile, new System.Text.UTF8Encoding(false).GetBytes(updated));
             return true;
         });
+    }
+
+    /// <summary>
+    /// The profile JSON with its jackpot-in-tokens flags set, so the open layout's copy of the
+    /// profile keeps what the bundle was patched with; null when there is no usable profile.
+    /// </summary>
+    public static string? SetFlags(string? profileJson, bool[] jackpotInTokens)
+    {
+        ArgumentNullException.ThrowIfNull(jackpotInTokens);
+        if (string.IsNullOrWhiteSpace(profileJson)) return null;
+        try
+        {
+            if (JsonNode.Parse(profileJson) is not JsonObject profile) return null;
+            if (profile["dip"] is not JsonObject dip) profile["dip"] = dip = new JsonObject();
+            dip["jackpotInTokensByIndex"] = new JsonArray(jackpotInTokens.Select(f => (JsonNode?)JsonValue.Create(f)).ToArray());
+            return BundlePatch.Indent(profile);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 }
 
