@@ -2,8 +2,8 @@
  * Builds a club: a multi-node bundle of one master (the top box) and 1–6 player stations. The
  * master's manifest lists a Master node for itself and a Panel node per station; each station is
  * a copy of the player bundle stored under its node's entry prefix, with the node's id as its
- * manifest id so every station keeps its own battery file. CloneWithFreshIds gives a copy new ids
- * throughout, for "save a copy" of a club.
+ * manifest id (and never the shared default battery) so every station keeps its own battery
+ * file. CloneWithFreshIds gives a copy new ids throughout, for "save a copy" of a club.
  */
 namespace Dorroren.Layout;
 
@@ -69,19 +69,21 @@ public static class ClubAssembler
                 Name = $"{player.Manifest.Name} (station {i})",
                 DipSwitches = node.DipSwitches,
                 Nodes = Array.Empty<LayoutNode>(),
+                UsesDefaultBatteryFile = false,
             }, null));
         }
 
         var features = topBox.Manifest.RequiredFeatures.Contains("multiNode")
             ? topBox.Manifest.RequiredFeatures
             : topBox.Manifest.RequiredFeatures.Append("multiNode").ToList();
-        var master = topBox.Manifest with { Id = masterId, Nodes = nodes, RequiredFeatures = features };
+        var master = topBox.Manifest with { Id = masterId, Nodes = nodes, RequiredFeatures = features, UsesDefaultBatteryFile = false };
         return Copy(topBox, master, stations);
     }
 
     /// <summary>
     /// A copy with a new manifest id and new node ids; each station's manifest id follows its
-    /// node's new id, so no battery file is shared with the original.
+    /// node's new id, and no node keeps the shared default battery, so no battery file is shared
+    /// with the original.
     /// </summary>
     public static LayoutBundle CloneWithFreshIds(LayoutBundle bundle)
     {
@@ -97,7 +99,7 @@ public static class ClubAssembler
             var id = i < prefixed.Count ? prefixed[i].Id : clone.Manifest.Id;
             return Copy(clone, clone.Manifest with { Id = id }, clone.Nodes);
         }).ToList();
-        return Copy(bundle, bundle.Manifest with { Id = masterId, Nodes = nodes }, stations);
+        return Copy(bundle, bundle.Manifest with { Id = masterId, Nodes = nodes, UsesDefaultBatteryFile = false }, stations);
     }
 
     private static LayoutBundle Copy(LayoutBundle source, LayoutManifest manifest, IReadOnlyList<LayoutBundle>? nodes) =>

@@ -117,5 +117,10 @@ public sealed class LayoutBundleTests : IDisposable
         Assert.All(copy.Nodes, s => Assert.DoesNotContain(s.Manifest.Id, ids));
         Assert.Equal(copy.Manifest.Nodes.Skip(1).Select(n => n.Id), copy.Nodes.Select(s => s.Manifest.Id));
         Assert.Throws<ArgumentOutOfRangeException>(() => ClubAssembler.Build(club, club, 7, false));
+
+        // A machine on the shared default battery still gives every node a battery of its own.
+        var shared = Machine("Shared");
+        var sharedClub = ClubAssembler.Build(shared, new(shared.Manifest with { UsesDefaultBatteryFile = true }, null, shared.Roms), 1, false);
+        Assert.All(sharedClub.Nodes.Append(sharedClub), b => Assert.False(b.Manifest.UsesDefaultBatteryFile));
     }
 }
