@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
         LaunchArcade(selection,
             Math.Max(1, _settings.ArcadeColumns), Math.Max(1, _settings.ArcadeRows),
             ParseArcadeAnchor(_settings.ArcadeAnchor), _settings.ArcadeStartGeorge,
-            _settings.DefaultSoundOn, _settings.ArcadeIncludeStats);
+            _settings.ArcadeSound, _settings.ArcadeIncludeStats);
         // The launcher closes only after LaunchArcade returns, so the children have already been
         // started.
         if (_settings.ArcadeCloseLauncher)
