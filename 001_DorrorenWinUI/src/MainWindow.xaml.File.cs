@@ -76,8 +76,8 @@ public sealed partial class MainWindow
         }
         var picker = new FileSavePicker();
         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        // .elay is the only file type the picker offers.
-        picker.FileTypeChoices.Add("Dorroren layout", [".elay"]);
+        // .dorroren is the only file type the picker offers.
+        picker.FileTypeChoices.Add("Dorroren layout", [".dorroren"]);
         picker.SuggestedFileName = _currentFilePath is not null
             ? Path.GetFileNameWithoutExtension(_currentFilePath)
             : "layout";
