@@ -94,7 +94,11 @@ internal sealed class RollbackListController<TItem, TRow> where TRow : class, IR
         var choice = await DorrorenDialogs.ShowAsync(_xamlRoot(), $"Restore \"{row.Name}\"?", _restoreConfirmText(row),
             "Restore", defaultChoice: DorrorenDialogChoice.Cancel, isPrimaryDestructive: true);
         if (choice != DorrorenDialogChoice.Primary) return;
-        _restore(row.Item);
+        try { _restore(row.Item); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            await DorrorenDialogs.ShowMessageAsync(_xamlRoot(), $"Restore \"{row.Name}\"", "Could not restore: " + ex.Message);
+        }
     }
 
     /// <summary>Ask for a new name for the selected row.</summary>

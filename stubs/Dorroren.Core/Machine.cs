@@ -139,14 +139,18 @@ public sealed class Machine
         return !anyWired || line is not null;
     }
 
-    /// <summary>Clears RAM and the volatile state, as a cold boot with a flat battery would.</summary>
+    /// <summary>
+    /// Clears RAM and the volatile state, as a cold boot with a flat battery would: credit, audit
+    /// meters, play counters and the cash position (hopper and cashbox) all go back to zero.
+    /// </summary>
     public void ClearRam()
     {
         Array.Clear(Ram);
         Array.Clear(Lamps);
         Array.Clear(ReelPositions);
         _held.Clear();
-        CreditPence = 0;
+        CreditPence = GamesPlayed = CashInTenP = CashOutTenP = TokensInTenP = TokensOutTenP = RefillsTenP = 0;
+        WageredTenP = WinningsTenP = CoinsValidated = CoinsToCashbox = CoinsReturned = CashboxPence = HopperLevelPence = 0;
         Touch();
     }
 

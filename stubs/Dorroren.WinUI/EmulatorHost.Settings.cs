@@ -91,7 +91,8 @@ public sealed partial class EmulatorHost
 
     /// <summary>
     /// The stand-in's DIP roundtrip: lays the current DIP byte's checks out from the plan
-    /// (nothing is measured, so every check is "not probed").
+    /// (nothing is measured, so every check is "not probed") and writes them as a report in the
+    /// dipverify-results folder beside the battery.
     /// </summary>
     public DipVerifyRoundtrip RunDipVerifyRoundtrip()
     {
@@ -99,7 +100,15 @@ public sealed partial class EmulatorHost
             return new DipVerifyRoundtrip(false, "No ROM is loaded, so there is nothing to verify.", "", new DipVerifyRomResult());
         var config = new DipVerifyConfig { OnlyDipByte = SnapshotDipSwitches().PackedValue, Soak = new SoakConfig { TargetSpins = 0 } };
         var rom = DipVerifyRunner.VerifyRom(_gameRom, Profile with { Dip = DipPlan }, RomSha, RomName, config, 1, _ => { }, CancellationToken.None);
-        return new DipVerifyRoundtrip(true, StandInNote + "; nothing was measured.", "", rom);
+        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+        var (report, _, _) = DipVerifyReport.Write(new DipVerifyReportData
+        {
+            Roms = [rom],
+            TargetSpins = config.Soak.TargetSpins,
+            RtpTolerancePercent = config.Soak.RtpTolerancePercent,
+            Threads = 1,
+        }, Path.Combine(Root, "dipverify-results"), stamp);
+        return new DipVerifyRoundtrip(true, StandInNote + "; nothing was measured.", report, rom);
     }
 
     // ---- OSR community percentage ----

@@ -115,11 +115,8 @@ public sealed partial class EmulatorHost : IDisposable
     /// <summary>Turbo in force: asked for, running and not paused.</summary>
     public bool EffectiveTurbo => Turbo && _started && !_paused;
 
-    public bool SoundEnabled
-    {
-        get => MachineSounds.Enabled;
-        set => MachineSounds.Enabled = value;
-    }
+    /// <summary>The machine's own sound output (Machine > Sound); the machine-sound mixer has its own switch.</summary>
+    public bool SoundEnabled { get; set; } = true;
 
     /// <summary>Status-bar text: what is loaded and that nothing runs it.</summary>
     public string Status
@@ -156,10 +153,10 @@ public sealed partial class EmulatorHost : IDisposable
         }
     }
 
-    /// <summary>Cold boot with RAM cleared.</summary>
+    /// <summary>Cold boot with RAM cleared: meters, cash position and losing streaks start from zero.</summary>
     public void ClearRamAndReset()
     {
-        lock (_sync) { _machine.ClearRam(); Changed(); }
+        lock (_sync) { _machine.ClearRam(); _currentLosingStreak = _longestLosingStreak = 0; Changed(); }
     }
 
     // ---- input ----
@@ -185,14 +182,17 @@ public sealed partial class EmulatorHost : IDisposable
     public OperatorSwitchMap OperatorSwitches { get; }
 
     /// <summary>
-    /// The stand-in's own switch input: port 0, one bit per switch in the enum's order. Door
-    /// defeat is a key on the door switch, not a line of its own.
+    /// The stand-in's own switch input: one bit per switch in the enum's order, the door switch on
+    /// port 1 (so its defeat key is offered) and the rest on port 0. Door defeat is a key on the
+    /// door switch, not a line of its own; no top-up switch is fitted, so the hopper is refilled
+    /// through the model (RefloatHopperModelOnly).
     /// </summary>
     private static OperatorSwitchMap StandInSwitchMap()
     {
         var lines = new Dictionary<OperatorSwitch, OperatorSwitchLine>();
         foreach (var s in Enum.GetValues<OperatorSwitch>().Distinct())
-            if (s != OperatorSwitch.DoorDefeat) lines[s] = new OperatorSwitchLine(0, (byte)(1 << (int)s));
+            if (s is not (OperatorSwitch.DoorDefeat or OperatorSwitch.HopperTopUp))
+                lines[s] = new OperatorSwitchLine(s == OperatorSwitch.DoorOpen ? 1 : 0, (byte)(1 << (int)s));
         return new OperatorSwitchMap(lines);
     }
 
