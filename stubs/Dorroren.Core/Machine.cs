@@ -101,19 +101,17 @@ public sealed class Machine
     public void ReleaseButton(CabinetButton button) { if (_held.Remove(button)) Touch(); }
 
     /// <summary>
-    /// Takes a coin: refused (and returned) when the profile's coin loom has no line for it,
-    /// otherwise credited at face value, counted on the cash-in meter and dropped in the cashbox.
+    /// Takes a coin: refused at the slot when the profile's coin loom has no line for it or the
+    /// coin lockout is in force (credit at or above the lockout's MaxCredit, in pence here); a
+    /// refused coin never reaches the game, so no counter moves. Otherwise it is credited at face
+    /// value, counted on the cash-in meter and dropped in the cashbox.
     /// </summary>
     /// <returns>False when the coin was refused.</returns>
     public bool InsertCoin(CoinDenomination coin)
     {
         var pence = CoinDenominations.ValuePence(coin);
+        if (!Accepts(coin) || Profile?.CoinLockout is { } lockout && CreditPence >= lockout.MaxCredit) return false;
         Touch();
-        if (!Accepts(coin))
-        {
-            CoinsReturned++;
-            return false;
-        }
         CoinsValidated++;
         CoinsToCashbox++;
         CashboxPence += pence;
