@@ -39,6 +39,15 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 	{
 		_host = host;
 		InitializeComponent();
+		// A Button marks its pointer presses and releases handled, so the momentary buttons also
+		// listen for handled ones (a second call of a handler changes nothing).
+		TestButton.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(OnTestPointerPressed), true);
+		TestButton.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(OnTestPointerUp), true);
+		HopperTopUpButton.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(OnHopperTopUpPointerPressed), true);
+		HopperTopUpButton.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(OnHopperTopUpPointerUp), true);
+		HopperLevelsButton.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(OnHopperLevelsPointerPressed), true);
+		HopperLevelsButton.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(OnHopperLevelsPointerUp), true);
+		RefillHopperButton.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(OnRefillHopperPointerPressed), true);
 		DorrorenWindowChrome.TryApplyMica(this);
 		base.Title = "Doors & Keys";
 		Microsoft.UI.Windowing.OverlappedPresenter? presenter = base.AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter;
