@@ -319,13 +319,18 @@ public sealed partial class EmulatorHost : IDisposable
         lock (_sync) CabinetBattery.Save(_machine, snapshotBatteryPath);
     }
 
-    /// <summary>Loads a snapshot's battery file and puts the meters back to what the snapshot recorded.</summary>
+    /// <summary>
+    /// Loads a snapshot's battery file and puts the meters back to what the snapshot recorded. The
+    /// DIP switches are hardware, not battery, so they stay as they are set now.
+    /// </summary>
     public void RestoreBatterySnapshot(string path, int gamesPlayed, long winningsTenP)
     {
         lock (_sync)
         {
             if (!File.Exists(path)) throw new FileNotFoundException("The snapshot's battery file is missing.", path);
+            var dip = (byte)(_machine.DipSwitches.PackedValue ?? 0);
             if (CabinetBattery.Load(_machine, path) is { } notice) throw new InvalidDataException(notice);
+            _machine.DipSwitches.LoadByte(dip);
             _machine.GamesPlayed = gamesPlayed;
             _machine.WinningsTenP = winningsTenP;
             Changed();
