@@ -101,19 +101,17 @@ public sealed class Machine
     public void ReleaseButton(CabinetButton button) { if (_held.Remove(button)) Touch(); }
 
     /// <summary>
-    /// Takes a coin: refused (and returned) when the profile's coin loom has no line for it,
-    /// otherwise credited at face value, counted on the cash-in meter and dropped in the cashbox.
+    /// Takes a coin: refused at the slot when the profile's coin loom has no line for it or the
+    /// coin lockout is in force (credit at or above the lockout's MaxCredit, in pence here); a
+    /// refused coin never reaches the game, so no counter moves. Otherwise it is credited at face
+    /// value, counted on the cash-in meter and dropped in the cashbox.
     /// </summary>
     /// <returns>False when the coin was refused.</returns>
     public bool InsertCoin(CoinDenomination coin)
     {
         var pence = CoinDenominations.ValuePence(coin);
+        if (!Accepts(coin) || Profile?.CoinLockout is { } lockout && CreditPence >= lockout.MaxCredit) return false;
         Touch();
-        if (!Accepts(coin))
-        {
-            CoinsReturned++;
-            return false;
-        }
         CoinsValidated++;
         CoinsToCashbox++;
         CashboxPence += pence;
@@ -139,14 +137,18 @@ public sealed class Machine
         return !anyWired || line is not null;
     }
 
-    /// <summary>Clears RAM and the volatile state, as a cold boot with a flat battery would.</summary>
+    /// <summary>
+    /// Clears RAM and the volatile state, as a cold boot with a flat battery would: credit, audit
+    /// meters, play counters and the cash position (hopper and cashbox) all go back to zero.
+    /// </summary>
     public void ClearRam()
     {
         Array.Clear(Ram);
         Array.Clear(Lamps);
         Array.Clear(ReelPositions);
         _held.Clear();
-        CreditPence = 0;
+        CreditPence = GamesPlayed = CashInTenP = CashOutTenP = TokensInTenP = TokensOutTenP = RefillsTenP = 0;
+        WageredTenP = WinningsTenP = CoinsValidated = CoinsToCashbox = CoinsReturned = CashboxPence = HopperLevelPence = 0;
         Touch();
     }
 
