@@ -1015,9 +1015,11 @@ public sealed partial class MainWindow : Window
     {
         if (!_editMode || _selected.Count == 0) return;
         bool lockAll = _selected.Any(vm => !vm.IsLocked);
-        foreach (EditorElement vm in _selected) vm.IsLocked = lockAll;
+        // A copy: locking an element takes it out of _selected (OnEditorElementChanged).
+        List<EditorElement> targets = _selected.ToList();
+        foreach (EditorElement vm in targets) vm.IsLocked = lockAll;
         MarkDirty();
         OnSelectionChanged();
-        StatusText.Text = lockAll ? $"Locked {_selected.Count} element(s)." : $"Unlocked {_selected.Count} element(s).";
+        StatusText.Text = lockAll ? $"Locked {targets.Count} element(s)." : $"Unlocked {targets.Count} element(s).";
     }
 }

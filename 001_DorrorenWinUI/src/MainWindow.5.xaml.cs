@@ -784,7 +784,11 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(new MenuFlyoutSeparator());
         Item("Bring to front", OnMenuArrangeBringToFront);
         Item("Send to back", OnMenuArrangeSendToBack);
-        Item(_selected.All(s => s.IsLocked) ? "Unlock" : "Lock", OnMenuEditLock);
+        // A locked element is never selected, so it is unlocked directly; it can then be selected.
+        if (vm.IsLocked) Item("Unlock", (_, _) => vm.IsLocked = false);
+        else Item("Lock", OnMenuEditLock);
+        Item("Pin to photo", (_, _) => PinSelectionToPhoto());
+        Item("Unpin from photo", (_, _) => UnpinSelectionFromPhoto());
         menu.ShowAt(adorner, e.GetPosition(adorner));
         e.Handled = true;
     }

@@ -463,7 +463,13 @@ public sealed partial class MainWindow : Window
         AddImagePickerRow(vm, "Image", bg.Image, allowClear: true,
             commit: path => CommitIf<BackgroundElement>(vm, b => b with { Image = path }));
         AddImagePickerRow(vm, "Lit twin (extract source)", bg.LitImage, allowClear: true,
-            commit: path => CommitIf<BackgroundElement>(vm, b => b with { LitImage = path }));
+            commit: path =>
+            {
+                // A replaced or cleared lit twin leaves the bundle once nothing else uses it.
+                string? oldLit = (vm.Source as BackgroundElement)?.LitImage;
+                CommitIf<BackgroundElement>(vm, b => b with { LitImage = path });
+                if (oldLit is not null && oldLit != path) PruneAssetIfUnreferenced(oldLit);
+            });
     }
 
     private void AddStaticImageRows(EditorElement vm, StaticImageElement img)

@@ -221,7 +221,9 @@ public sealed partial class MainWindow
             CancelExtractMode();                       // deactivate the mode now that the box is drawn
             return pending.Complete(box);
         }
-        return ExtractLampFromAsync(box);
+        // The toolbox tool clears the selection, so with nothing picked (in the layers list) the
+        // box becomes a new photo-anchored lamp.
+        return Primary is not null ? ExtractLampFromAsync(box) : ExtractLampFromCanvasAsync(box);
     }
 
     /// <summary>The shared pipeline for the drag extract modes: crop the source out under
