@@ -288,6 +288,13 @@ public sealed partial class MainWindow
             if (_desktopMachine)
             {
                 SetDesktopMachine(false);
+                return;
+            }
+            // This accelerator is registered before the editor's own Escape and marks the key
+            // handled, so the editor's Escape (cancel extract, clear selection) runs from here.
+            if (_editMode && !IsTextInputFocused())
+            {
+                OnEditEscape();
             }
         });
         RegisterDesktopMachineAccelerator();
