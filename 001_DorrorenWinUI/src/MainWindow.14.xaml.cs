@@ -335,6 +335,7 @@ public sealed partial class MainWindow : Window
         }
 
         Closed += OnWindowClosed;
+        AppWindow.Closing += OnAppWindowClosing;
         // The frame loop, the low-latency GC mode and the minimise gate come last, so the first
         // frame only runs after the host, the cabinet and the settings are all in place.
         Microsoft.UI.Xaml.Media.CompositionTarget.Rendering += OnCompositionRendering;

@@ -189,6 +189,18 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Closing the window with unsaved layout changes holds the close and asks first; the window
+    /// then closes once the changes are saved or discarded (a cancelled Save As keeps it open).
+    /// </summary>
+    private async void OnAppWindowClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
+    {
+        if (!_dirty) return;
+        args.Cancel = true;
+        await PromptSaveOnExitAsync();
+        if (!_dirty) Close();
+    }
+
     // No curated donor of the same game is installed: offer to derive a from-scratch draft
     // profile, or to pick a profile manually, instead of ending the job.
     private async System.Threading.Tasks.Task<(RomProfile Profile, string Json, string Note)?> OfferFromScratchDraftAsync(

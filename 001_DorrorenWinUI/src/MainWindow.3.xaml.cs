@@ -857,7 +857,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// The settings window gets the live settings object and one apply callback per group of
-    /// options, so each change takes effect without a restart.
+    /// options, so each change takes effect without a restart; closing it writes settings.json.
     /// </summary>
     private void OnMenuSettings(object sender, RoutedEventArgs e) =>
         DorrorenWindowChrome.OpenOrFocus(
@@ -878,7 +878,8 @@ public sealed partial class MainWindow : Window
                 ApplyVisualEffects,
                 ApplyGlassReflection,
                 ApplySaveGameStateOnFinish,
-                ApplyPacDriveSettings));
+                ApplyPacDriveSettings),
+            w => w.Closed += (_, _) => SaveSettings());
 
     private void OnMenuMachineSound(object sender, RoutedEventArgs e)
     {

@@ -97,7 +97,10 @@ public sealed partial class MainWindow
         var manifest = _offeredUpdate ?? await UpdateChecker.FetchManifestAsync();
         if (manifest is null)
         {
-            await ShowInfoAsync("No update available", $"DORROREN {AppVersionInfo.InstalledVersion} is up to date.");
+            // No answer is not "up to date": say whether no address is set or it could not be read.
+            await ShowInfoAsync("Could not check for updates", UpdateChecker.ManifestAddress is null
+                ? "No update address is set for this build, so DORROREN cannot check for updates."
+                : "The update server could not be reached, or did not answer with an update manifest. Try again later.");
             return;
         }
         if (!UpdatePolicy.IsUpgrade(AppVersionInfo.InstalledVersion, manifest.Version))

@@ -100,6 +100,7 @@ public sealed partial class MainWindow
             _baselineManifest = manifest;
             _workingManifest = manifest;
             _dirty = false;
+            _autosaveDirty = false;
             UpdateTitle();
             DeleteAutosaveSidecar();
             AddRecentFile(path);

@@ -904,9 +904,9 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Once the window is up: an autosave sidecar newer than the layout file means edits were not
-    /// saved last time; the user may restore them (the layout keeps its path and is dirty) or
-    /// discard them (the sidecar is deleted).
+    /// Once the window is up: an autosave sidecar beside the layout means edits were not saved
+    /// last time (saving, reverting and a clean close delete it); the user may restore them (the
+    /// layout keeps its path and is dirty) or discard them (the sidecar is deleted).
     /// </summary>
     private async void OnRootGridLoadedForRecovery(object sender, RoutedEventArgs e)
     {
@@ -917,11 +917,6 @@ public sealed partial class MainWindow : Window
             return;
         }
         DateTime savedAt = File.GetLastWriteTimeUtc(sidecar);
-        if (File.Exists(_currentFilePath) && File.GetLastWriteTimeUtc(_currentFilePath!) >= savedAt)
-        {
-            DeleteAutosaveSidecar();
-            return;
-        }
         bool restore = await ConfirmAsync(
             "Restore unsaved changes?",
             $"DORROREN closed before the changes to {Path.GetFileName(_currentFilePath)} were saved. An autosave from {FormatLocalStamp(savedAt)} is available.",
