@@ -454,9 +454,9 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            // Arcade children never restore placement, and neither does a multi-node master unless
-            // it is a one-window club.
-            if (_arcadeChild || (_isMultiNodeMaster && !_oneWindowClub)) return;
+            // Arcade children and off-screen runs never restore placement, and neither does a
+            // multi-node master unless it is a one-window club.
+            if (_arcadeChild || IsOffScreenRequested() || (_isMultiNodeMaster && !_oneWindowClub)) return;
             var s = _settings;
             // Zero or negative sizes and any negative coordinate skip the restore, which also
             // covers settings where no placement was ever saved.
@@ -479,10 +479,10 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            // Skips the same multi-node case as restore, and also kiosk mode, leaving any saved
-            // placement as it was.
+            // Skips the same multi-node case as restore, and also kiosk mode and off-screen runs,
+            // leaving any saved placement as it was.
             if (_isMultiNodeMaster && !_oneWindowClub) return;
-            if (_kioskMode) return;
+            if (_kioskMode || IsOffScreenRequested()) return;
             var pos = AppWindow.Position;
             var size = AppWindow.Size;
             bool maximized = AppWindow.Presenter is OverlappedPresenter ovp
