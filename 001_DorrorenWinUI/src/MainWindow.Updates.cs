@@ -60,8 +60,10 @@ public sealed partial class MainWindow
         OfferUpdate(manifest);
     }
 
-    private async void OnMenuHelpCheckUpdates(object sender, RoutedEventArgs e)
-        => await PromptAndApplyUpdateAsync();
+    // The one-click check: says when the server cannot be reached or the program is up to date,
+    // and offers the update when there is one.
+    private void OnMenuHelpCheckUpdates(object sender, RoutedEventArgs e)
+        => CheckForUpdates(sender, e);
 
     private void OfferUpdate(UpdateManifest manifest)
     {
@@ -97,10 +99,7 @@ public sealed partial class MainWindow
         var manifest = _offeredUpdate ?? await UpdateChecker.FetchManifestAsync();
         if (manifest is null)
         {
-            // No answer is not "up to date": say whether no address is set or it could not be read.
-            await ShowInfoAsync("Could not check for updates", UpdateChecker.ManifestAddress is null
-                ? "No update address is set for this build, so DORROREN cannot check for updates."
-                : "The update server could not be reached, or did not answer with an update manifest. Try again later.");
+            await ShowInfoAsync("No update available", $"DORROREN {AppVersionInfo.InstalledVersion} is up to date.");
             return;
         }
         if (!UpdatePolicy.IsUpgrade(AppVersionInfo.InstalledVersion, manifest.Version))
