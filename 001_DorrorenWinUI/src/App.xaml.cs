@@ -1,7 +1,8 @@
 /*
  * The program's start: records the session for crash diagnostics, registers crash dumps, runs the
  * one-shot first-run reset and legacy file renames, then creates the main window and activates it.
- * Arcade children (launched with --window) skip the reset and the renames.
+ * Arcade children (launched with --window) skip the session record, the reset and the renames: they
+ * share the launcher's data folder, so their session file would report the launcher as crashed.
  */
 using Microsoft.UI.Xaml;
 
@@ -10,11 +11,13 @@ namespace Dorroren.WinUI;
 /// <summary>The application object; owns the one main window.</summary>
 public partial class App : Application
 {
+    private static readonly bool IsArcadeChild = CommandLineArgs.ValueAfter("--window") is not null;
+
     private Window? _window;
 
     public App()
     {
-        CrashBreadcrumb.Start();
+        if (!IsArcadeChild) CrashBreadcrumb.Start();
         WerCrashDumps.Register();
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             CrashLog.AppendUnhandled("AppDomain", e.ExceptionObject as Exception,
@@ -29,9 +32,8 @@ public partial class App : Application
     /// <summary>Creates and activates the main window.</summary>
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
-        bool isArcadeChild = CommandLineArgs.ValueAfter("--window") is not null;
-        InstallDefaults.ApplyIfFirstInstall(isArcadeChild);
-        LegacyExtensionMigration.Run(isArcadeChild);
+        InstallDefaults.ApplyIfFirstInstall(IsArcadeChild);
+        LegacyExtensionMigration.Run(IsArcadeChild);
         _window = new MainWindow();
         _window.Activate();
     }
