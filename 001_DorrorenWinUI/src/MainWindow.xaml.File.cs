@@ -194,6 +194,7 @@ public sealed partial class MainWindow
             {
                 UpdateNodeBaseline(_stationContexts[i], stationManifests[i]);
             }
+            _autosaveDirty = false;
             UpdateTitle();
             DeleteAutosaveSidecar();
             AddRecentFile(path);
