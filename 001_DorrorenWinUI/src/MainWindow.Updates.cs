@@ -60,8 +60,10 @@ public sealed partial class MainWindow
         OfferUpdate(manifest);
     }
 
-    private async void OnMenuHelpCheckUpdates(object sender, RoutedEventArgs e)
-        => await PromptAndApplyUpdateAsync();
+    // The one-click check: says when the server cannot be reached or the program is up to date,
+    // and offers the update when there is one.
+    private void OnMenuHelpCheckUpdates(object sender, RoutedEventArgs e)
+        => CheckForUpdates(sender, e);
 
     private void OfferUpdate(UpdateManifest manifest)
     {

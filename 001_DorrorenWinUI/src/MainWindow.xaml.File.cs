@@ -105,6 +105,7 @@ public sealed partial class MainWindow
             _baselineManifest = manifest;
             _workingManifest = manifest;
             _dirty = false;
+            _autosaveDirty = false;
             UpdateTitle();
             DeleteAutosaveSidecar();
             AddRecentFile(path);
@@ -193,6 +194,7 @@ public sealed partial class MainWindow
             {
                 UpdateNodeBaseline(_stationContexts[i], stationManifests[i]);
             }
+            _autosaveDirty = false;
             UpdateTitle();
             DeleteAutosaveSidecar();
             AddRecentFile(path);
