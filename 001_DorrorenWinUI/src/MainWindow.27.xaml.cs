@@ -32,6 +32,9 @@ public sealed partial class MainWindow : Window
     /// <summary>The latest progress a DIP verification worker reported; the UI timer applies it.</summary>
     private (string Phase, int Done, int Total)? _dipVerifyProgress;
 
+    /// <summary>Developer > Statistical DIP verify: the scoped, statistical run of <see cref="OnDipVerify"/>.</summary>
+    private async void OnMenuDevStatisticalDipVerify(object sender, RoutedEventArgs e) => await OnDipVerify();
+
     private async Task OnDipVerify()
     {
         // Without a host there is no machine to copy, so no dialog is shown and the pause/resume
