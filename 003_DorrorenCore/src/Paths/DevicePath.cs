@@ -1,13 +1,8 @@
 /*
- * Device paths as Windows names them ("\\?\..." interface paths, "\\.\" device names). The first
- * commit names this type only in a using alias; it offers the one check such paths need.
+ * Windows device paths ("\\?\..." interface paths, "\\.\" device names). The program names this
+ * type only in a using alias and uses no member of it.
  */
 namespace Dorroren.Core.Paths;
 
-/// <summary>Windows device path helpers.</summary>
-public static class DevicePath
-{
-    /// <summary>True for a Win32 device or device-interface path (\\?\ or \\.\).</summary>
-    public static bool IsDevicePath(string? path) =>
-        path is not null && (path.StartsWith(@"\\?\", StringComparison.Ordinal) || path.StartsWith(@"\\.\", StringComparison.Ordinal));
-}
+/// <summary>Windows device paths; named only by a using alias, no member is used.</summary>
+public static class DevicePath;
