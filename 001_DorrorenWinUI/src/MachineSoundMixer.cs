@@ -50,9 +50,6 @@ public sealed class MachineSoundMixer
     /// <summary>Buffers left untouched because machine sounds were off.</summary>
     public long BuffersSuppressed => Interlocked.Read(ref _buffersSuppressed);
 
-    /// <summary>Loops currently running.</summary>
-    public int ActiveLoops { get { lock (_sync) return _loops.Count; } }
-
     /// <summary>Play <paramref name="sample"/> once (ignored while disabled).</summary>
     public void PlayOneShot(short[] sample)
     {

@@ -96,7 +96,8 @@ internal static class FileDialog
         }
     }
 
-    // ----- Win32 declarations (shobjidl_core.h) -----
+    // ----- Win32 declarations (shobjidl_core.h); each COM interface is declared up to the last
+    // method called, in vtable order -----
 
     private const int HRESULT_CANCELLED = unchecked((int)0x800704C7); // HRESULT_FROM_WIN32(ERROR_CANCELLED)
 
@@ -161,7 +162,6 @@ internal static class FileDialog
         void SetFilter(nint pFilter);
         // IFileOpenDialog
         void GetResults(out IShellItemArray ppenum);
-        void GetSelectedItems(out IShellItemArray ppsai);
     }
 
     [ComImport, Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -170,8 +170,6 @@ internal static class FileDialog
         void BindToHandler(nint pbc, ref Guid bhid, ref Guid riid, out nint ppv);
         void GetParent(out IShellItem ppsi);
         void GetDisplayName(SIGDN sigdnName, out nint ppszName);
-        void GetAttributes(uint sfgaoMask, out uint psfgaoAttribs);
-        void Compare(IShellItem psi, uint hint, out int piOrder);
     }
 
     [ComImport, Guid("b63ea76d-1f85-456f-a19c-48159efa858b"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -183,6 +181,5 @@ internal static class FileDialog
         void GetAttributes(int attribFlags, uint sfgaoMask, out uint psfgaoAttribs);
         void GetCount(out uint pdwNumItems);
         void GetItemAt(uint dwIndex, out IShellItem ppsi);
-        void EnumItems(out nint ppenumShellItems);
     }
 }
