@@ -3,7 +3,7 @@
  * fitted to a photographed cabinet (the photo background's drawn area, found from the photo's
  * pixel size and the background's fit); and the legacy gloss, a diagonal white sheen over the
  * whole canvas. Reading the photo's size runs off the UI thread; a photo whose header cannot be
- * read gives no photo overlay, and the caller falls back to the legacy gloss.
+ * read (not PNG, JPEG, BMP or GIF) gives no photo overlay, and the caller falls back to the legacy gloss.
  */
 using Dorroren.Layout;
 using Microsoft.UI.Xaml;
@@ -30,19 +30,9 @@ public static class GlassOverlayBuilder
             .OrderByDescending(b => b.Width * b.Height)
             .FirstOrDefault();
 
-    /// <summary>Reads the photo's pixel size from its header, off the UI thread.</summary>
+    /// <summary>Reads the photo's pixel size from its header (as <see cref="LayoutDocument"/> reads asset sizes), off the UI thread.</summary>
     public static Task<Detection> DetectAsync(byte[] photo) => Task.Run(() =>
-    {
-        try
-        {
-            var info = SixLabors.ImageSharp.Image.Identify(photo);
-            return info is null ? new Detection(0, 0) : new Detection(info.Width, info.Height);
-        }
-        catch (SixLabors.ImageSharp.ImageFormatException)
-        {
-            return new Detection(0, 0);
-        }
-    });
+        LayoutDocument.ReadPixelSize(photo) is var (w, h) ? new Detection(w, h) : new Detection(0, 0));
 
     /// <summary>
     /// A gloss over the area where the photo is drawn on the canvas, or null when the photo's size
@@ -81,26 +71,18 @@ public static class GlassOverlayBuilder
 
     /// <summary>
     /// Where a photo of <paramref name="pixelWidth"/>×<paramref name="pixelHeight"/> is drawn inside
-    /// the box under <paramref name="fit"/> (centred, as an Image draws it); Cover is clipped to the box.
+    /// the box under <paramref name="fit"/>: the photo's frame (<see cref="PhotoAnchorGeometry.Frame"/>)
+    /// clipped to the box, so Cover and an oversized None show only the box. Empty when either has no size.
     /// </summary>
     internal static (double X, double Y, double Width, double Height) DrawnArea(
         double x, double y, double width, double height, ImageFit fit, int pixelWidth, int pixelHeight)
     {
-        double w, h;
-        switch (fit)
-        {
-            case ImageFit.Fit:
-                double scale = Math.Min(width / pixelWidth, height / pixelHeight);
-                (w, h) = (pixelWidth * scale, pixelHeight * scale);
-                break;
-            case ImageFit.None:
-                (w, h) = (Math.Min(width, pixelWidth), Math.Min(height, pixelHeight));
-                break;
-            default: // Fill and Cover both cover the whole box.
-                (w, h) = (width, height);
-                break;
-        }
-        return (x + ((width - w) / 2), y + ((height - h) / 2), w, h);
+        var frame = PhotoAnchorGeometry.Frame(x, y, width, height, fit, pixelWidth, pixelHeight);
+        if (!frame.IsUsable) return (x, y, 0, 0);
+        double left = Math.Max(x, frame.OffsetX), top = Math.Max(y, frame.OffsetY);
+        double right = Math.Min(x + width, frame.OffsetX + (pixelWidth * frame.ScaleX));
+        double bottom = Math.Min(y + height, frame.OffsetY + (pixelHeight * frame.ScaleY));
+        return (left, top, right - left, bottom - top);
     }
 
     /// <summary>A white sheen from the top-left, strongest near the top and gone by mid-height.</summary>
