@@ -23,9 +23,9 @@ internal static class UpdateApplier
         var (installer, error) = await UpdateChecker.DownloadInstallerAsync(manifest, null, CancellationToken.None);
         if (installer is null) return new UpdateOutcome(false, error ?? "The update could not be downloaded.");
 
-        try
+        if (launcherPath is not null && File.Exists(launcherPath))
         {
-            if (launcherPath is not null && File.Exists(launcherPath))
+            try
             {
                 var start = new ProcessStartInfo(launcherPath) { UseShellExecute = false };
                 start.ArgumentList.Add("--installer");
@@ -38,14 +38,15 @@ internal static class UpdateApplier
                 return new UpdateOutcome(true,
                     $"DORROREN {manifest.Version} is downloaded and verified. DORROREN will now close; the updater installs it and starts DORROREN again.");
             }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+            {
+                return new UpdateOutcome(false, "Could not start the installer: " + ex.Message);
+            }
+        }
 
-            Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
-            return new UpdateOutcome(true,
+        return UpdateChecker.StartInstaller(installer) is { } failure
+            ? new UpdateOutcome(false, failure)
+            : new UpdateOutcome(true,
                 $"DORROREN {manifest.Version} is downloaded and verified. DORROREN will now close so the installer can finish.");
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
-            return new UpdateOutcome(false, "Could not start the installer: " + ex.Message);
-        }
     }
 }

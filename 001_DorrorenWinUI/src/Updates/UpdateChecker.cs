@@ -56,7 +56,12 @@ internal static class UpdateChecker
     public static async Task<string?> DownloadAndLaunchAsync(UpdateManifest manifest, IProgress<double> progress, CancellationToken ct)
     {
         var (path, error) = await DownloadInstallerAsync(manifest, progress, ct).ConfigureAwait(false);
-        if (path is null) return error;
+        return path is null ? error : StartInstaller(path);
+    }
+
+    /// <summary>Start a downloaded installer. Null when it started, else the reason it did not.</summary>
+    internal static string? StartInstaller(string path)
+    {
         try
         {
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
