@@ -17,7 +17,7 @@ internal static class AppVersionInfo
     /// <summary>e.g. "1.4.2" (informational version, build metadata dropped).</summary>
     public static string InstalledVersion { get; } = ReadVersion();
 
-    /// <summary>True only for signed public release builds.</summary>
+    /// <summary>True only for builds made with DorrorenPublicRelease=true (public releases).</summary>
     public static bool IsPublicRelease { get; } = Self.GetCustomAttributes<AssemblyMetadataAttribute>()
         .Any(a => a.Key == "DorrorenPublicRelease" && string.Equals(a.Value, "true", StringComparison.OrdinalIgnoreCase));
 

@@ -75,7 +75,7 @@ internal sealed class RollbackListController<TItem, TRow> where TRow : class, IR
     /// <summary>Ask for a name and save the current machine under it.</summary>
     public async Task SaveCurrentAsync(string title, string prompt, string suggestedName)
     {
-        var name = await PromptAsync(title, prompt, suggestedName, "Save");
+        var name = await TextPromptDialog.PromptAsync(_xamlRoot(), title, suggestedName, "Save", prompt);
         if (name is null) return;
         TItem saved;
         try { saved = _save(name); }
@@ -105,7 +105,7 @@ internal sealed class RollbackListController<TItem, TRow> where TRow : class, IR
     public async Task RenameSelectedAsync(string title, string prompt)
     {
         if (Selected is not { } row) return;
-        var name = await PromptAsync(title, prompt, row.Name, "Rename");
+        var name = await TextPromptDialog.PromptAsync(_xamlRoot(), title, row.Name, "Rename", prompt);
         if (name is null || name == row.Name) return;
         try { _rename(row.Item, name); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -125,25 +125,5 @@ internal sealed class RollbackListController<TItem, TRow> where TRow : class, IR
         if (choice != DorrorenDialogChoice.Primary) return;
         _delete(row.Item);
         Refresh(null);
-    }
-
-    /// <summary>A name prompt: the prompt text heads the box, the suggestion starts selected;
-    /// the answer is trimmed, and null on Cancel or when left blank.</summary>
-    private async Task<string?> PromptAsync(string title, string prompt, string initial, string primaryText)
-    {
-        var box = new TextBox { Header = prompt, Text = initial, MinWidth = 320 };
-        box.Loaded += (_, _) => { box.Focus(FocusState.Programmatic); box.SelectAll(); };
-        var dialog = new ContentDialog
-        {
-            XamlRoot = _xamlRoot(),
-            Title = title,
-            Content = box,
-            PrimaryButtonText = primaryText,
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
-        var text = box.Text.Trim();
-        return text.Length > 0 ? text : null;
     }
 }

@@ -13,11 +13,11 @@ public static class TextPromptDialog
 {
     /// <summary>
     /// Shows the prompt and returns the trimmed text on <paramref name="primaryText"/>, or null on
-    /// Cancel.
+    /// Cancel. <paramref name="header"/>, when given, heads the text box.
     /// </summary>
-    public static async Task<string?> PromptAsync(XamlRoot xamlRoot, string title, string initial, string primaryText)
+    public static async Task<string?> PromptAsync(XamlRoot xamlRoot, string title, string initial, string primaryText, string? header = null)
     {
-        var box = new TextBox { Text = initial, MinWidth = 320 };
+        var box = new TextBox { Header = header, Text = initial, MinWidth = 320 };
         var dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
