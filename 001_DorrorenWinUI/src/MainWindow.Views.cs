@@ -963,7 +963,7 @@ public sealed partial class MainWindow
         _visibleStationStatsIndex = -1;
     }
 
-    /// <summary>The Club menu shows only for a one-window club; add and remove keep to 1–6 stations.</summary>
+    /// <summary>The Club menu shows only for a one-window club.</summary>
     private void UpdateClubMenuState()
     {
         MenuClub.Visibility = IsClub ? Visibility.Visible : Visibility.Collapsed;
