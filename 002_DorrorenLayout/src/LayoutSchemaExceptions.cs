@@ -1,6 +1,6 @@
 /*
  * The refusals LayoutSchema throws: a manifest from a newer schema version, or one that requires
- * a feature this build does not support. Both say what was found so the caller can tell the user.
+ * a feature this build does not support. Both messages say what was found so the caller can tell the user.
  */
 namespace Dorroren.Layout;
 
@@ -10,13 +10,7 @@ public sealed class UnsupportedSchemaVersionException : Exception
     public UnsupportedSchemaVersionException(int found, int supported)
         : base($"This layout uses schema version {found}; this version of the program reads up to version {supported}. Update the program to open it.")
     {
-        Found = found;
-        Supported = supported;
     }
-
-    public int Found { get; }
-
-    public int Supported { get; }
 }
 
 /// <summary>The manifest lists required features this build does not support.</summary>
@@ -25,9 +19,5 @@ public sealed class UnsupportedFeatureException : Exception
     public UnsupportedFeatureException(IReadOnlyList<string> features)
         : base($"This layout requires features this version of the program does not support: {string.Join(", ", features)}.")
     {
-        Features = features;
     }
-
-    /// <summary>Every unsupported feature the manifest listed.</summary>
-    public IReadOnlyList<string> Features { get; }
 }

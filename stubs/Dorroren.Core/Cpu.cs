@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the machine engine's CPU and security chip: this file executes no ROM code.
- * Z80 and SecEntropy keep only the two randomness sources a seeded soak run swaps out; the
- * stand-in Machine reads them once when it is built and records the values it got.
+ * Z80 and SecEntropy keep only the two randomness sources a seeded soak run swaps out; with no
+ * CPU or security chip running, nothing in the stand-in reads them.
  */
 namespace Dorroren.Core.Cpu;
 

@@ -22,14 +22,14 @@ public enum DipVerificationScope
     Stake,
 }
 
-/// <summary>A ROM's name split into the parts a layout names it by.</summary>
-public sealed record LayoutRom(string FileName, string BaseName, string Extension)
+/// <summary>A ROM's file name and the base name its reports are named by.</summary>
+public sealed record LayoutRom(string FileName, string BaseName)
 {
-    /// <summary>Splits a ROM file name such as "game_v2.p1" into its base name and extension.</summary>
+    /// <summary>Takes the file name of a ROM path such as "roms/game_v2.p1" and its name without the extension.</summary>
     public static LayoutRom Parse(string romName)
     {
         var file = Path.GetFileName(romName ?? "");
-        return new LayoutRom(file, Path.GetFileNameWithoutExtension(file), Path.GetExtension(file).TrimStart('.'));
+        return new LayoutRom(file, Path.GetFileNameWithoutExtension(file));
     }
 }
 
@@ -42,16 +42,13 @@ public sealed class CpuIntrospection(string romSha, byte dipByte, byte[] ram)
     public string RomSha { get; } = romSha;
     public byte DipByte { get; } = dipByte;
     public ReadOnlyMemory<byte> Ram { get; } = ram;
-
-    /// <summary>Always false: the stand-in engine runs no ROM code.</summary>
-    public bool ExecutesRomCode => false;
 }
 
 /// <summary>One DIP setting's line in a verification report.</summary>
 public sealed record DipVerifierCheck(byte DipByte, int SpinsPlayed, int SpinsAsked, bool Consistent, string Note);
 
 /// <summary>The outcome of a verification run.</summary>
-public sealed record DipVerifierReport(LayoutRom Rom, DipVerificationScope Scope, IReadOnlyList<DipVerifierCheck> Checks, string ReportFile)
+public sealed record DipVerifierReport(IReadOnlyList<DipVerifierCheck> Checks, string ReportFile)
 {
     /// <summary>True only when there were checks and every one was found consistent.</summary>
     public bool AllPass => Checks.Count > 0 && Checks.All(c => c.Consistent);
@@ -78,7 +75,7 @@ public static class DipVerifier
 
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
         var relative = Path.Combine("dipverify", $"{rom.BaseName}-{stamp}.txt");
-        var report = new DipVerifierReport(rom, scope, checks, relative);
+        var report = new DipVerifierReport(checks, relative);
         var full = Path.Combine(root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         File.WriteAllText(full, $"DIP verification of {rom.FileName} (SHA-256 {cpu.RomSha}), scope {scope}, " +

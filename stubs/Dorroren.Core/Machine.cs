@@ -9,7 +9,6 @@
  * and resume files hold.
  */
 using System.Security.Cryptography;
-using Dorroren.Core.Cpu;
 
 namespace Dorroren.Core;
 
@@ -41,9 +40,6 @@ public sealed class Machine
         SoundRom = soundRom;
         GamePageBRom = gamePageBRom;
         RomSha = Convert.ToHexStringLower(SHA256.HashData(gameRom));
-        // Read once, as a real machine would at reset, so a seeded run is reproducible.
-        ResetR = Z80.ResetRSource();
-        SecSeed = SecEntropy.SeedSource();
         ReelPositions = new int[ReelCount(profile)];
     }
 
@@ -54,10 +50,6 @@ public sealed class Machine
 
     /// <summary>SHA-256 of the game ROM, lower-case hex.</summary>
     public string RomSha { get; }
-
-    /// <summary>The R register value and security-chip seed read at construction.</summary>
-    public byte ResetR { get; }
-    public uint SecSeed { get; }
 
     public DipSwitches DipSwitches { get; } = new();
 

@@ -28,7 +28,7 @@ public enum FindingConfidence
 public sealed record ProfilerFinding(string Field, string Detail, FindingConfidence Confidence);
 
 /// <summary>The certification pass's verdict.</summary>
-public sealed record ProfilerCertification(bool Passed, string Summary);
+public sealed record ProfilerCertification(string Summary);
 
 /// <summary>A reference the ROM was proved close to.</summary>
 public sealed record ProfilerSibling(string Name, string RomSha);

@@ -55,7 +55,7 @@ public class LayoutManifestTests
     {
         var ex = Assert.Throws<UnsupportedSchemaVersionException>(() =>
             LayoutJson.Deserialize("""{ "schemaVersion": 2, "elements": [ { "type": "hologram" } ] }"""));
-        Assert.Equal(2, ex.Found);
+        Assert.Contains("schema version 2", ex.Message);
     }
 
     [Fact]
@@ -63,6 +63,6 @@ public class LayoutManifestTests
     {
         var ex = Assert.Throws<UnsupportedFeatureException>(() =>
             LayoutJson.Deserialize("""{ "requiredFeatures": [ "skins", "teleport", "MultiNode" ] }"""));
-        Assert.Equal(new[] { "teleport", "MultiNode" }, ex.Features);
+        Assert.EndsWith("not support: teleport, MultiNode.", ex.Message);
     }
 }
