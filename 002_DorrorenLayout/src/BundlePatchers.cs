@@ -178,7 +178,7 @@ public static class BundleSoundRomWriter
             foreach (var entry in zip.Entries.Where(e => BundleEntries.IsRomName(e.FullName) && !e.FullName.Contains('/')).ToList())
             {
                 if (string.Equals(entry.FullName, oldName, StringComparison.OrdinalIgnoreCase)
-                    || LayoutBundle.LooksLikeSound(entry.FullName)
+                    || RomScanner.IsSoundName(entry.FullName)
                     || (oldSha is not null && string.Equals(AssetHash.Sha256Hex(LayoutBundleReader.ReadBytes(entry)), oldSha, StringComparison.OrdinalIgnoreCase)))
                 {
                     entry.Delete();

@@ -64,7 +64,7 @@ public sealed class LayoutBundle
         if (bound is not null) return bound;
         var otherRoles = Manifest.Roms.Where(r => r.Role != RomRole.Game && !string.IsNullOrEmpty(r.Sha256))
             .Select(r => r.Sha256!).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return _roms.Where(r => !LooksLikeSound(r.Key) && !otherRoles.Contains(AssetHash.Sha256Hex(r.Value)))
+        return _roms.Where(r => !RomScanner.IsSoundName(r.Key) && !otherRoles.Contains(AssetHash.Sha256Hex(r.Value)))
             .OrderBy(r => r.Key, StringComparer.OrdinalIgnoreCase)
             .Select(r => r.Value).FirstOrDefault();
     }
@@ -75,7 +75,7 @@ public sealed class LayoutBundle
         var bound = ByBinding(RomRole.Sound);
         if (bound is not null) return bound;
         if (ProfileSoundRomName() is { } name && _roms.TryGetValue(name, out var named)) return named;
-        return _roms.Where(r => LooksLikeSound(r.Key))
+        return _roms.Where(r => RomScanner.IsSoundName(r.Key))
             .OrderBy(r => r.Key, StringComparer.OrdinalIgnoreCase)
             .Select(r => r.Value).FirstOrDefault();
     }
@@ -93,11 +93,4 @@ public sealed class LayoutBundle
 
     private string? ProfileSoundRomName() =>
         string.IsNullOrWhiteSpace(ProfileJson) ? null : BundleSoundRomWriter.ReadSoundRom(ProfileJson);
-
-    /// <summary>True for a ROM entry named as a sound ROM ("snd" or "sound" in its name).</summary>
-    internal static bool LooksLikeSound(string name)
-    {
-        var lower = name.ToLowerInvariant();
-        return lower.Contains("snd") || lower.Contains("sound");
-    }
 }
