@@ -23,23 +23,15 @@ public enum OperatorSwitch
 public sealed record OperatorSwitchLine(int Port, byte Mask);
 
 /// <summary>Which input line each operator switch is wired to on one machine, and its label.</summary>
-public sealed class OperatorSwitchMap
+public sealed class OperatorSwitchMap(IReadOnlyDictionary<OperatorSwitch, OperatorSwitchLine> lines)
 {
-    private readonly IReadOnlyDictionary<OperatorSwitch, OperatorSwitchLine> _lines;
-    private readonly IReadOnlyDictionary<OperatorSwitch, string> _labels;
-
-    public OperatorSwitchMap(IReadOnlyDictionary<OperatorSwitch, OperatorSwitchLine> lines,
-        IReadOnlyDictionary<OperatorSwitch, string>? labels = null)
-    {
-        _lines = lines;
-        _labels = labels ?? new Dictionary<OperatorSwitch, string>();
-    }
+    private readonly IReadOnlyDictionary<OperatorSwitch, OperatorSwitchLine> _lines = lines;
 
     /// <summary>The line the switch is wired to, or null when the machine has no such switch.</summary>
     public OperatorSwitchLine? Line(OperatorSwitch which) => _lines.GetValueOrDefault(which);
 
-    /// <summary>The machine's own label for the switch, else a plain English name.</summary>
-    public string Label(OperatorSwitch which) => _labels.TryGetValue(which, out var label) ? label : which switch
+    /// <summary>The switch's plain English name.</summary>
+    public string Label(OperatorSwitch which) => which switch
     {
         OperatorSwitch.DoorOpen => "Door open",
         OperatorSwitch.CashboxDoor => "Cashbox door open",

@@ -62,9 +62,9 @@ public sealed record SoakResult : SoakProgress
     /// Builds the verdict from the totals: no spins is a skip, a stuck winnings meter a failure, an
     /// RTP outside <paramref name="tolerancePercent"/> of the target an advisory, otherwise a pass.
     /// </summary>
-    public static SoakResult From(SoakProgress totals, double tolerancePercent, IReadOnlyList<string>? failures = null)
+    public static SoakResult From(SoakProgress totals, double tolerancePercent)
     {
-        var fails = new List<string>(failures ?? []);
+        var fails = new List<string>();
         var warnings = new List<string>();
         var stuck = totals.Spins > 0 && totals.WinningsTenP == 0;
         if (stuck) fails.Add("winnings meter never moved");
