@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the machine engine: this file executes no ROM code. A Machine here is the state the
- * program reads and writes about one cabinet: the ROM images it was given (with their SHA-256
- * computed from the bytes), the DIP switches, the buttons held, the coin
+ * program reads and writes about one cabinet: the ROM images it was given (the game ROM's SHA-256
+ * computed from its bytes), the DIP switches, the buttons held, the coin
  * and audit counters, the lamp latches and reel positions (all off and at rest, since nothing
  * drives them) and a battery-backed RAM image. Coins are credited by their face value; nothing
  * is played, so games, wagers and winnings only change when a saved state says so.
