@@ -32,7 +32,7 @@ public static class ProfilerEngine
             DraftJson = match?.ProfileJson,
             Findings = findings,
             Certification = null,
-            Prove = new ProfilerProof(match?.Profile.ElcId, match is null ? null : new ProfilerSibling(match.Name, match.RomSha)),
+            Prove = new ProfilerProof(match?.Profile.ElcId, match is null ? null : new ProfilerSibling(match.Name)),
             GeorgeMapFullyRePinned = false,
         };
     }

@@ -31,7 +31,7 @@ public sealed record ProfilerFinding(string Field, string Detail, FindingConfide
 public sealed record ProfilerCertification(string Summary);
 
 /// <summary>A reference the ROM was proved close to.</summary>
-public sealed record ProfilerSibling(string Name, string RomSha);
+public sealed record ProfilerSibling(string Name);
 
 /// <summary>Which family the ROM was proved to belong to.</summary>
 public sealed record ProfilerProof(string? ElcId, ProfilerSibling? NearestSibling);
