@@ -61,12 +61,12 @@ public sealed class PuntersFloor
         {
             var seats = _running ? ActivePunters : 0;
             var result = new List<FloorMachineStatus>(_machines.Count);
-            foreach (var (spec, m) in _machines)
+            foreach (var (spec, _) in _machines)
             {
                 var taken = _takenOver.Contains(spec.Name);
                 var seated = !taken && spec.Profile.SoakDrivable && seats > 0;
                 if (seated) seats--;
-                result.Add(new FloorMachineStatus(spec.Name, seated, taken, m.GamesPlayed));
+                result.Add(new FloorMachineStatus(spec.Name, seated, taken));
             }
             return result;
         }

@@ -34,7 +34,7 @@ public sealed class CabinetFloorPersistence(IReadOnlyDictionary<string, string> 
 /// <summary>What the floor reports about one machine.</summary>
 /// <param name="HasPunter">A simulated punter is at the machine.</param>
 /// <param name="TakenOver">The machine has been handed to the player and left the floor.</param>
-public sealed record FloorMachineStatus(string Name, bool HasPunter, bool TakenOver, int GamesPlayed);
+public sealed record FloorMachineStatus(string Name, bool HasPunter, bool TakenOver);
 
 /// <summary>One row of the floor window: the machine's name and its "play this" button.</summary>
 public sealed class FloorMachineRow(string name, bool soakDrivable) : INotifyPropertyChanged
