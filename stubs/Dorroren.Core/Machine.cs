@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the machine engine: this file executes no ROM code. A Machine here is the state the
- * program reads and writes about one cabinet: the ROM images it was given (with their SHA-256
- * computed from the bytes), the DIP switches, the buttons held, the coin
+ * program reads and writes about one cabinet: the ROM images it was given (the game ROM's SHA-256
+ * computed from its bytes), the DIP switches, the buttons held, the coin
  * and audit counters, the lamp latches and reel positions (all off and at rest, since nothing
  * drives them) and a battery-backed RAM image. Coins are credited by their face value; nothing
  * is played, so games, wagers and winnings only change when a saved state says so.
@@ -9,7 +9,6 @@
  * and resume files hold.
  */
 using System.Security.Cryptography;
-using Dorroren.Core.Cpu;
 
 namespace Dorroren.Core;
 
@@ -41,9 +40,6 @@ public sealed class Machine
         SoundRom = soundRom;
         GamePageBRom = gamePageBRom;
         RomSha = Convert.ToHexStringLower(SHA256.HashData(gameRom));
-        // Read once, as a real machine would at reset, so a seeded run is reproducible.
-        ResetR = Z80.ResetRSource();
-        SecSeed = SecEntropy.SeedSource();
         ReelPositions = new int[ReelCount(profile)];
     }
 
@@ -54,10 +50,6 @@ public sealed class Machine
 
     /// <summary>SHA-256 of the game ROM, lower-case hex.</summary>
     public string RomSha { get; }
-
-    /// <summary>The R register value and security-chip seed read at construction.</summary>
-    public byte ResetR { get; }
-    public uint SecSeed { get; }
 
     public DipSwitches DipSwitches { get; } = new();
 

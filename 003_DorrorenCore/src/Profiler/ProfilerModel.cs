@@ -28,10 +28,10 @@ public enum FindingConfidence
 public sealed record ProfilerFinding(string Field, string Detail, FindingConfidence Confidence);
 
 /// <summary>The certification pass's verdict.</summary>
-public sealed record ProfilerCertification(bool Passed, string Summary);
+public sealed record ProfilerCertification(string Summary);
 
 /// <summary>A reference the ROM was proved close to.</summary>
-public sealed record ProfilerSibling(string Name, string RomSha);
+public sealed record ProfilerSibling(string Name);
 
 /// <summary>Which family the ROM was proved to belong to.</summary>
 public sealed record ProfilerProof(string? ElcId, ProfilerSibling? NearestSibling);
