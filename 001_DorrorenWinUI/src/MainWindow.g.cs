@@ -254,8 +254,7 @@ namespace Dorroren.WinUI
                 return;
             }
             this.ConfigurePlayResizeGrip();
-            this.AddClubStationKeyBindings();
-            this.RegisterLayoutAccelerators();
+            this.RefreshLayoutKeyBindings();
             this.FocusKeySink();
         }
         private void ResetCabinet()
