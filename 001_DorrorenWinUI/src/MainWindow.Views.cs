@@ -883,8 +883,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Gives every station a stats panel of its own, stacked under the master's panel in the
-    /// right-hand dock; only the active station's panel shows.
+    /// Gives every station a stats panel of its own, stacked under the master's panel in its
+    /// column of the body grid; only the active station's panel shows.
     /// </summary>
     private void BuildClubStatsDock()
     {
@@ -895,7 +895,6 @@ public sealed partial class MainWindow
         int slot = dock.Children.IndexOf(StatsPanel);
         dock.Children.RemoveAt(slot);
         var stack = new StackPanel { Spacing = 8 };
-        Grid.SetRow(stack, Grid.GetRow(StatsPanel));
         stack.Children.Add(StatsPanel);
         for (int i = 0; i < _stationContexts.Count; i++)
         {
@@ -904,7 +903,9 @@ public sealed partial class MainWindow
             _stationStatsPanels.Add(panel);
             stack.Children.Add(panel);
         }
-        dock.Children.Insert(slot, new ScrollViewer { Content = stack });
+        var scroller = new ScrollViewer { Content = stack };
+        Grid.SetColumn(scroller, Grid.GetColumn(StatsPanel));
+        dock.Children.Insert(slot, scroller);
     }
 
     /// <summary>Points each station panel's buttons at its own station and seeds its drift watermarks.</summary>
