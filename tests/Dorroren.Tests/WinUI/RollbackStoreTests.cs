@@ -1,6 +1,7 @@
 /*
  * Battery snapshots and save states as the snapshots window uses them: created beside the battery
- * file with their statistics, listed newest first, renamed and deleted.
+ * file with their statistics, listed newest first (a save state's row showing its ROM and games),
+ * renamed and deleted.
  */
 using Dorroren.WinUI;
 using Xunit;
@@ -44,6 +45,7 @@ public class RollbackStoreTests
         var state = SaveStateStore.Create(battery, "Save state 09:30", "ab12", "game.rom", 7, new SnapshotStats { GamesPlayed = 7, WinningsTenP = 90 });
         var info = SaveStateStore.ReadInfo(state)!;
         Assert.Equal(("ab12", "game.rom", 7, 90L), (info.RomSha, info.RomName, info.GamesPlayed, info.Stats!.WinningsTenP));
+        Assert.Equal("game.rom · 7 games", new SaveStateRow(state).Detail); // the save-state list's third column
 
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(state.StatePath)!, "broken.json"), "{ not json");
         Assert.Equal([state.Id], SaveStateStore.List(battery).Select(s => s.Id));
