@@ -332,7 +332,8 @@ namespace Dorroren.WinUI
                                                     StatsPanelElement statsPanelElement = element as StatsPanelElement;
                                                     if (statsPanelElement == null)
                                                     {
-                                                        frameworkElement = null;
+                                                        // A glass overlay gets an empty box to select and move; AddGlassOverlay draws the glass.
+                                                        frameworkElement = element is GlassOverlayElement ? new Border() : null;
                                                     }
                                                     else
                                                     {
