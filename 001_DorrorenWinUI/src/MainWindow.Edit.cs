@@ -33,7 +33,7 @@ public sealed partial class MainWindow
 
     private void PopulateToolbox()
     {
-        AddTool("Button", () => LayoutPalette.Lamp());
+        AddTool("Button", () => LayoutPalette.Button());
         AddTool("Lamp", () => LayoutPalette.Lamp());
         AddTool("Reel", () => LayoutPalette.Reel());
         AddTool("Display", () => LayoutPalette.Display());

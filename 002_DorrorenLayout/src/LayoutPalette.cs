@@ -15,6 +15,12 @@ public static class LayoutPalette
         Lamp = new LampBinding(17, 0), OnColour = "#FFFFD24A", OffColour = "#553A2A0F",
     };
 
+    /// <summary>A plain panel button; it presses START.</summary>
+    public static LayoutElement Button() => new ButtonElement
+    {
+        Id = ElementId.New(), Name = "Button", Width = 96, Height = 56, Button = CabinetButton.Start, Caption = "START",
+    };
+
     public static LayoutElement Reel() => new ReelElement
     {
         Id = ElementId.New(), Name = "Reel", Width = 96, Height = 288, ReelIndex = 0, SymbolsInView = 3.0,

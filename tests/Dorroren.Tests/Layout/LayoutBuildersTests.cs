@@ -95,7 +95,7 @@ public class LayoutBuildersTests
     {
         Func<LayoutElement>[] tools =
         [
-            LayoutPalette.Lamp, LayoutPalette.Reel, LayoutPalette.Display, LayoutPalette.CoinSlot, LayoutPalette.Hopper,
+            LayoutPalette.Lamp, LayoutPalette.Button, LayoutPalette.Reel, LayoutPalette.Display, LayoutPalette.CoinSlot, LayoutPalette.Hopper,
             LayoutPalette.PayoutTray, LayoutPalette.Image, LayoutPalette.Text, LayoutPalette.PriceOfPlay,
             LayoutPalette.PriceSticker, LayoutPalette.CreditMeter, LayoutPalette.WinBank,
         ];
@@ -105,6 +105,7 @@ public class LayoutBuildersTests
         Assert.Equal(made.Count, made.Select(e => e.Id).Distinct().Count());
         Assert.All(made, e => Assert.True(e.Width > 0 && e.Height > 0 && e.Name.Length > 0));
         Assert.Equal(PriceOfPlayStyle.Sticker, Assert.IsType<PriceOfPlayElement>(LayoutPalette.PriceSticker()).Style);
+        Assert.Null(Assert.IsType<ButtonElement>(LayoutPalette.Button()).Coin);
     }
 
     [Fact]
