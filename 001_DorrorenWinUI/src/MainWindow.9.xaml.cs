@@ -91,14 +91,13 @@ public sealed partial class MainWindow : Window
         string LampLabelFor(LampElement e) => LampLabel(e.Lamp);
         var button = new Button { Content = LampLabelFor(current), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         // With allowNone false the picker never offers "(none)", so binding is never null here and
-        // the null-forgiving operator holds. The picker's highlight and the committed record both
-        // start from current as captured when this row was built.
+        // the null-forgiving operator holds. The picker's highlight starts from current as captured
+        // when this row was built.
         button.Click += (_, _) => OpenLampPicker(button, current.Lamp, allowNone: false, binding =>
         {
-            // The with expression copies the element record with only Lamp replaced, and that copy
-            // is what CommitSource receives. The caption is then refreshed from the same new
-            // value.
-            CommitSource(vm, current with { Lamp = binding! });
+            // Only Lamp is replaced on the element's record as it is now, so edits made in this
+            // panel since it was built are kept. The caption is then refreshed from the new value.
+            CommitIf<LampElement>(vm, e => e with { Lamp = binding! });
             button.Content = LampLabelFor(current with { Lamp = binding! });
         });
         AddRow("Lamp", button);
@@ -117,8 +116,8 @@ public sealed partial class MainWindow : Window
         button.Click += (_, _) => OpenLampPicker(button, current.Lamp, allowNone: true, binding =>
         {
             // Here binding can be null when "(none)" is picked, which commits the button with its
-            // glow lamp removed.
-            CommitSource(vm, current with { Lamp = binding });
+            // glow lamp removed. The element's record as it is now is the one changed.
+            CommitIf<ButtonElement>(vm, e => e with { Lamp = binding });
             button.Content = Label(current with { Lamp = binding });
         });
         AddRow("Lamp (glow)", button);
