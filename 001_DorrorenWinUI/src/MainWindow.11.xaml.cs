@@ -64,9 +64,8 @@ public sealed partial class MainWindow : Window
                 AddSliderEditor("Halo opacity", b.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (ButtonElement element) => element with { HaloOpacity = value }));
                 AddButtonLampPickerRow(vm, b);
                 // The two static lambdas tell the shared extract row where to store its results:
-                // one writes OutputStates and the other writes HaloStates, each as a `with` copy
-                // of the element.
-                AddBothStatesExtractRow(vm, static (element, outputStates) => element with { OutputStates = outputStates }, static (element, haloStates) => element with { HaloStates = haloStates });
+                // the off crop becomes OffImage and the lit crop OnImage, the faces the button draws.
+                AddBothStatesExtractRow(vm, static (src, path) => src is ButtonElement sb ? sb with { OffImage = path } : src, static (src, path) => src is ButtonElement sb ? sb with { OnImage = path } : src);
                 AddButtonImageRows(vm, b);
                 break;
             case LampElement l:
@@ -79,7 +78,7 @@ public sealed partial class MainWindow : Window
                 AddSliderEditor("Bloom radius", l.BloomRadius ?? 14, 0, 40, 1, value => ApplyEdit(vm, (LampElement element) => element with { BloomRadius = value }));
                 AddColourEditor("Glow colour (#AARRGGBB)", l.GlowColour, value => ApplyEdit(vm, (LampElement element) => element with { GlowColour = value }));
                 AddSliderEditor("Halo opacity", l.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (LampElement element) => element with { HaloOpacity = value }));
-                AddBothStatesExtractRow(vm, static (element, outputStates) => element with { OutputStates = outputStates }, static (element, haloStates) => element with { HaloStates = haloStates });
+                AddBothStatesExtractRow(vm, static (src, path) => src is LampElement sl ? sl with { OffImage = path } : src, static (src, path) => src is LampElement sl ? sl with { OnImage = path } : src);
                 AddLampImageRows(vm, l);
                 break;
             case ReelElement r:

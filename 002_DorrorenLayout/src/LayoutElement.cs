@@ -57,12 +57,6 @@ public abstract record LayoutElement
     /// </summary>
     public PhotoAnchor? PhotoAnchor { get; init; }
 
-    /// <summary>Asset id of the image shown while the element's output is on (extracted "on" state).</summary>
-    public string? OutputStates { get; init; }
-
-    /// <summary>Asset id of the halo image drawn around the element while it is lit.</summary>
-    public string? HaloStates { get; init; }
-
     /// <summary>Fields written by a newer version, kept verbatim.</summary>
     [JsonExtensionData]
     public IDictionary<string, JsonElement>? ExtensionData { get; init; }
