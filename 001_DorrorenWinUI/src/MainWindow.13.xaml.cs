@@ -131,6 +131,7 @@ public sealed partial class MainWindow : Window
             };
             // The new skin was appended, so [^1] is its id.
             SwitchActiveSkin(_workingManifest.Skins[^1].Id);
+            MarkDirty();
         }
         FocusKeySink();
     }
@@ -155,6 +156,7 @@ public sealed partial class MainWindow : Window
         skins.Add(new LayoutSkin { Id = "photo", Name = "Photo-real", Elements = elements });
         _workingManifest = _workingManifest with { Skins = skins };
         SwitchActiveSkin("photo");
+        MarkDirty();
     }
 
     private async void OnMenuDevAddPhotoSkinFromImage(object sender, RoutedEventArgs e)
@@ -198,6 +200,7 @@ public sealed partial class MainWindow : Window
             Skins = _workingManifest.Skins.Append(skin).ToList(),
         };
         SwitchActiveSkin(skinId);
+        MarkDirty();
     }
 
     private async void OnMenuDevAddLampFromSprites(object sender, RoutedEventArgs e)
