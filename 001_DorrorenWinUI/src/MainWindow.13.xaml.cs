@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
             Name = string.IsNullOrWhiteSpace(name) ? "Photo-real" : name,
             Elements = new LayoutElement[]
             {
-                new StaticImageElement
+                new BackgroundElement
                 {
                     X = 0,
                     Y = 0,
