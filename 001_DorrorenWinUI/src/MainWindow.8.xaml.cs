@@ -454,6 +454,7 @@ namespace Dorroren.WinUI
                 BackgroundElement background => background with
                 {
                     Image = remap(background.Image),
+                    LitImage = remap(background.LitImage),
                 },
                 ButtonElement button => button with
                 {

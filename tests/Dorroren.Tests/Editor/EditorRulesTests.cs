@@ -1,7 +1,8 @@
 /*
  * The layout editor's rules that run without a window: marquee hits and the locked background
  * (select), grid and guide snapping (move), copy/paste format, the lock and hide-in-view flags,
- * the lamp picker's reads, the photo crop mapping (extract) and photo anchoring (pin to photo).
+ * the lamp picker's reads, the photo crop mapping (extract), photo anchoring (pin to photo) and
+ * the asset remap of an imported cabinet style.
  * MainWindow's private static helpers are reached by reflection; the window is never created.
  */
 using System.Reflection;
@@ -124,5 +125,16 @@ public class EditorRulesTests
         var derived = PhotoAnchorGeometry.DeriveBoxes(elements, path => path == "photo.png" ? (200, 100) : null);
         Assert.Equal((210.0, 110.0, 80.0, 40.0), (derived[1].X, derived[1].Y, derived[1].Width, derived[1].Height));
         Assert.Same(elements[2], derived[2]);
+    }
+
+    [Fact]
+    public void ImportedStyleRemapsTheBackgroundAndItsLitTwin()
+    {
+        var background = new BackgroundElement { Id = "bg", Image = "photo.png", LitImage = "lit.png" };
+        Func<string, string> remap = path => "new/" + path;
+
+        var imported = Assert.IsType<BackgroundElement>(Call("RemapElementAssets", background, remap));
+
+        Assert.Equal(("new/photo.png", "new/lit.png"), (imported.Image, imported.LitImage));
     }
 }
