@@ -73,8 +73,12 @@ public sealed partial class EmulatorHost
     /// <summary>Decoded switch groups for machines whose DIPs are not the standard economics; the profile names none.</summary>
     public IReadOnlyList<DipEconomicGroup> DipEconomicGroups => [];
 
-    /// <summary>The switches set cost, percentage, prize and payout: the plan names costs.</summary>
-    public bool DipsControlEconomics => BaseDipPlan.CostOptions.Count > 0;
+    /// <summary>
+    /// The switches set cost, percentage, prize and payout: the plan names the four costs (DIP 1/2),
+    /// the four prize structures and their four ladders (DIP 6/7) that the economics editor shows.
+    /// </summary>
+    public bool DipsControlEconomics =>
+        BaseDipPlan is { CostOptions.Count: >= 4, PrizeStructures.Count: >= 4, PrizeLadders.Count: >= 4 };
 
     /// <summary>The percentage is set by links (a forced table row) rather than DIP 3-5.</summary>
     public bool PercentLinksSettable => BaseDipPlan.ForcedPercentIndex is not null && BaseDipPlan.Percentages.Count > 1;
