@@ -31,7 +31,7 @@ public sealed partial class EmulatorHost : IDisposable
     private long _snapshotVersion = -1;
     private long _refreshes;
     private long _hostVersion;
-    private bool _started, _paused, _disposed, _ownsBattery = true;
+    private bool _started, _paused, _disposed, _ownsBattery = true, _simulateLowCash;
     private int _currentLosingStreak, _longestLosingStreak;
     private bool _clubGrouped, _osrRing;
 
@@ -214,8 +214,12 @@ public sealed partial class EmulatorHost : IDisposable
 
     public bool EmulateHopperLevels { get; set; }
 
-    /// <summary>When set, the hopper reads as empty.</summary>
-    public bool SimulateLowCash { get; set; }
+    /// <summary>When set, the hopper reads as empty (from the next snapshot on).</summary>
+    public bool SimulateLowCash
+    {
+        get => _simulateLowCash;
+        set { lock (_sync) { _simulateLowCash = value; Changed(); } }
+    }
 
     public void EmptyCashbox()
     {
@@ -276,7 +280,7 @@ public sealed partial class EmulatorHost : IDisposable
             DipSwitches: (byte)(dips.PackedValue ?? 0), CoinsValidated: m.CoinsValidated, CoinsToHopper: 0, CoinsToCashbox: m.CoinsToCashbox,
             CoinsReturned: m.CoinsReturned, HopperCoinsPaid: 0, HopperMotorOn: false, TokenHopperCoinsPaid: 0, TokenHopperMotorOn: false,
             Refreshes: ++_refreshes, IsStable: true, GamesPlayed: m.GamesPlayed, StakePence: price, TargetPercent: DipPlan.Percent(dips),
-            HopperLevelPence: SimulateLowCash ? 0 : m.HopperLevelPence, CashboxPence: m.CashboxPence, TokenHopperLevelPence: null,
+            HopperLevelPence: _simulateLowCash ? 0 : m.HopperLevelPence, CashboxPence: m.CashboxPence, TokenHopperLevelPence: null,
             CoinDivertToCashbox: true, WageredTenP: m.WageredTenP, WinningsTenP: m.WinningsTenP, ReelsHeld: false, HoldLampFlashOn: false,
             Compensator: null, PricePence: price)
         {
