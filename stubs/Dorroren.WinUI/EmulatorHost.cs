@@ -5,9 +5,12 @@
  * from them), holds everything the program reads and writes (buttons, coins and credit, meters,
  * operator and DIP switches and the DIP plan derived from the ROM profile, pause/turbo/sound and
  * the George settings) and answers from that state. Lamps stay off and reels at rest because
- * nothing drives them. Battery RAM is loaded from and saved to the battery path it is given;
- * snapshots and save states are bytes of the held state and restore it.
+ * nothing drives them. The emulated clock runs while the machine is started and not paused;
+ * snapshots carry its time and a fresh one is published each 20 ms frame of it. Battery RAM is
+ * loaded from and saved to the battery path it is given; battery snapshots and save states are
+ * bytes of the held state and restore it.
  */
+using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using Dorroren.Core;
@@ -22,13 +25,18 @@ public sealed partial class EmulatorHost : IDisposable
 {
     private const string StandInNote = "Stand-in engine: no ROM code runs";
 
+    /// <summary>One 50 Hz frame of emulated time: while the machine runs, a snapshot is published at least this often.</summary>
+    private const long FrameUs = 20_000;
+
     private readonly object _sync = new();
     private readonly Machine _machine;
     private readonly byte[]? _gameRom;
     private readonly Dictionary<OperatorSwitch, bool> _operatorSwitches = [];
     private readonly List<(EmulatorHost Host, int Number)> _clubStations = [];
+    /// <summary>The emulated clock: runs while the machine is started and not paused.</summary>
+    private readonly Stopwatch _runClock = new();
     private CabinetSnapshot? _snapshot;
-    private long _snapshotVersion = -1;
+    private long _snapshotVersion = -1, _snapshotFrame = -1;
     private long _refreshes;
     private long _hostVersion;
     private bool _started, _paused, _disposed, _ownsBattery = true, _simulateLowCash;
@@ -101,13 +109,22 @@ public sealed partial class EmulatorHost : IDisposable
 
     public void Start()
     {
-        lock (_sync) { _started = true; Changed(); }
+        lock (_sync) { _started = true; if (!_paused) _runClock.Start(); Changed(); }
     }
 
     public bool Paused
     {
         get => _paused;
-        set { lock (_sync) { _paused = value; Changed(); } }
+        set
+        {
+            lock (_sync)
+            {
+                _paused = value;
+                if (value) _runClock.Stop();
+                else if (_started) _runClock.Start();
+                Changed();
+            }
+        }
     }
 
     public bool Turbo { get; set; }
@@ -246,24 +263,27 @@ public sealed partial class EmulatorHost : IDisposable
     // ---- snapshot ----
 
     /// <summary>
-    /// The state as the views draw it. The same instance comes back until something changes.
+    /// The state as the views draw it, stamped with the emulated time. The same instance comes back
+    /// until something changes or, while the machine runs, the next frame of emulated time begins.
     /// </summary>
     public bool TryCaptureSnapshot(out CabinetSnapshot snapshot)
     {
         lock (_sync)
         {
             var version = _machine.Version + _hostVersion;
-            if (_snapshot is null || version != _snapshotVersion)
+            var emulatedUs = (long)_runClock.Elapsed.TotalMicroseconds;
+            if (_snapshot is null || version != _snapshotVersion || emulatedUs / FrameUs != _snapshotFrame)
             {
-                _snapshot = BuildSnapshot();
+                _snapshot = BuildSnapshot(emulatedUs);
                 _snapshotVersion = version;
+                _snapshotFrame = emulatedUs / FrameUs;
             }
             snapshot = _snapshot;
             return true;
         }
     }
 
-    private CabinetSnapshot BuildSnapshot()
+    private CabinetSnapshot BuildSnapshot(long emulatedUs)
     {
         var m = _machine;
         var dips = SnapshotDipSwitches();
@@ -274,7 +294,7 @@ public sealed partial class EmulatorHost : IDisposable
         var price = PricePence(DipPlan.Cost(dips));
         return new CabinetSnapshot(
             Columns: new byte[16], Strobes: new byte[16], Lamps: (byte[])m.Lamps.Clone(), ReelPositions: (int[])m.ReelPositions.Clone(),
-            EmulatedUs: 0, HoldLamps: new bool[3], ReelsLocked: new bool[m.ReelPositions.Length], NudgeOffered: false, HoldOffered: false,
+            EmulatedUs: emulatedUs, HoldLamps: new bool[3], ReelsLocked: new bool[m.ReelPositions.Length], NudgeOffered: false, HoldOffered: false,
             SpinTrigger: 0, CashMeter: m.CashInTenP, Bank: m.CreditPence, CashOut: m.CashOutTenP, TokensIn: m.TokensInTenP,
             TokensOut: m.TokensOutTenP, Refills: m.RefillsTenP, WinLineSymbols: symbols, WinLineIndex: -1, WinLineNoWin: 0,
             DipSwitches: (byte)(dips.PackedValue ?? 0), CoinsValidated: m.CoinsValidated, CoinsToHopper: 0, CoinsToCashbox: m.CoinsToCashbox,

@@ -1,9 +1,12 @@
 /*
  * The machine stand-in driven the way the program drives it: a coin and a button press reach the
  * machine-sound director through the program's own sound pump and snapshots, and the battery is
- * kept across hosts and rolled back through a snapshot the way the snapshot window does it.
+ * kept across hosts and rolled back through a snapshot the way the snapshot window does it; the
+ * reel smoother gets timed samples from a running machine as the render loop feeds it.
  */
+using System.Diagnostics;
 using Dorroren.Core;
+using Dorroren.Core.Render;
 using Dorroren.WinUI;
 using Xunit;
 
@@ -71,5 +74,23 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.NotNull(host.BatteryNotice);
         host.TryCaptureSnapshot(out var snap);
         Assert.Equal(0, snap.Bank);
+    }
+
+    [Fact]
+    public void RunningMachineGivesTheReelSmootherTwoSamples()
+    {
+        using var host = new EmulatorHost(Rom, null, Path.Combine(_dir, "battery.nvram"), null, null, null);
+        host.Start();
+        var smoother = new ReelMotionSmoother();
+        var positions = new double[3];
+        CabinetSnapshot? last = null;
+        // As MainWindow.RenderNodeCore feeds it: each distinct snapshot once, then positions for the wall clock.
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            host.TryCaptureSnapshot(out var snap);
+            if (!ReferenceEquals(snap, last)) smoother.AddSample(snap.EmulatedUs, snap.ReelPositions);
+            last = snap;
+            return smoother.TryGetPositions((long)(Stopwatch.GetTimestamp() * (1_000_000.0 / Stopwatch.Frequency)), positions);
+        }, 1000));
     }
 }
