@@ -2,7 +2,8 @@
  * STAND-IN for the machine engine (continued): this file executes no ROM code. The DIP switches
  * and the DIP plan derived from the ROM profile, the George autoplay settings, and the club and
  * community (OXO/OSR) wiring between hosts. George cannot play a machine that runs nothing: once
- * engaged it reports the machine stuck after a short wait and lets go.
+ * engaged it reports the machine stuck after a short wait and lets go. Engaging and letting go are
+ * written to the George log channel.
  */
 using System.Globalization;
 using Dorroren.Core;
@@ -166,19 +167,24 @@ public sealed partial class EmulatorHost
                     if (!GeorgeEngaged || _machine.GamesPlayed != gamesAtStart) return;
                     GeorgeEngaged = false;
                 }
+                Log(LogChannel.George, "let go: machine stuck, no spin started in 2 s");
                 GeorgeStoppedOnMachineStuck?.Invoke();
             }, null, 2000, Timeout.Infinite);
         }
+        Log(LogChannel.George, $"engaged, play style {GeorgePlayStyle}");
     }
 
     public void DisengageGeorge()
     {
+        bool wasEngaged;
         lock (_sync)
         {
+            wasEngaged = GeorgeEngaged;
             GeorgeEngaged = false;
             _georgeWatch?.Dispose();
             _georgeWatch = null;
         }
+        if (wasEngaged) Log(LogChannel.George, "disengaged");
     }
 
     public void SetGeorgePlayStyle(GeorgePlayStyle style) => GeorgePlayStyle = style;

@@ -8,7 +8,10 @@
  * nothing drives them. The emulated clock runs while the machine is started and not paused;
  * snapshots carry its time and a fresh one is published each 20 ms frame of it. Battery RAM is
  * loaded from and saved to the battery path it is given; battery snapshots and save states are
- * bytes of the held state and restore it.
+ * bytes of the held state and restore it. Button presses and coins go to the play-session log
+ * channel, George engaging and letting go to the George channel (through LogManager, so only a
+ * channel that is on takes them); no ROM runs, so the sound, alarm, glyph and game-enable channels
+ * take nothing.
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -181,6 +184,7 @@ public sealed partial class EmulatorHost : IDisposable
     public void PressButton(CabinetButton button)
     {
         lock (_sync) _machine.PressButton(button);
+        Log(LogChannel.PlaySession, $"press,{button}");
     }
 
     public void ReleaseButton(CabinetButton button)
@@ -193,6 +197,7 @@ public sealed partial class EmulatorHost : IDisposable
     {
         bool accepted;
         lock (_sync) accepted = _machine.InsertCoin(coin);
+        Log(LogChannel.PlaySession, $"{(accepted ? "coin" : "coin-refused")},{coin}");
         if (!accepted) CoinRefused?.Invoke();
     }
 
@@ -423,6 +428,25 @@ public sealed partial class EmulatorHost : IDisposable
                 CabinetBattery.Save(_machine, BatteryPath);
                 if (SaveResumeStateOnFinish) ResumeState.TrySave(_machine, BatteryPath);
             }
+        }
+    }
+
+    // ---- log channels ----
+
+    /// <summary>One line at a time across hosts, so stations of a club share a channel's file.</summary>
+    private static readonly object LogSync = new();
+
+    /// <summary>
+    /// Appends one time-stamped line to a log channel through <see cref="LogManager"/> (play-session
+    /// lines as CSV); a channel that is off takes nothing.
+    /// </summary>
+    private void Log(LogChannel channel, string text)
+    {
+        var stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+        lock (LogSync)
+        {
+            using var writer = LogManager.OpenWriter(channel, RomName);
+            writer?.WriteLine(channel == LogChannel.PlaySession ? $"{stamp},{text}" : $"{stamp} {text}");
         }
     }
 

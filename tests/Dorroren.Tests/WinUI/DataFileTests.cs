@@ -1,7 +1,9 @@
 /*
  * Files the program keeps in its data folder: the lifetime drift watermarks beside a battery file,
- * and the diagnostic log channels (named per day, off until enabled, pruned by age).
+ * and the diagnostic log channels (named per day, off until enabled, pruned by age), which the
+ * machine fills while they are on.
  */
+using Dorroren.Core;
 using Dorroren.WinUI;
 using Xunit;
 
@@ -45,5 +47,25 @@ public class DataFileTests
         Assert.Equal("spin", File.ReadAllText(path!).Trim());
 
         LogManager.Initialise(new LoggingSettings()); // back to all channels off
+    }
+
+    [Fact]
+    public void MachineFillsOnlyTheChannelsThatAreOn()
+    {
+        using var folder = new PortableDataFolder();
+        using var host = new EmulatorHost([1, 2, 3], null, DorrorenStorage.BatteryPath("battery.nvram"), null, null, null);
+        foreach (var settings in new[] { new LoggingSettings { George = true }, new LoggingSettings { PlaySession = true } })
+        {
+            LogManager.Initialise(settings);
+            host.PressButton(CabinetButton.Start);
+            host.InsertCoin(CoinDenomination.Coin20p);
+            host.EngageGeorge();
+            host.DisengageGeorge();
+        }
+        LogManager.Initialise(new LoggingSettings());
+
+        var logs = Path.Combine(folder.Data, "logs");
+        Assert.Equal(2, File.ReadAllLines(Directory.GetFiles(logs, "george_*").Single()).Length);
+        Assert.Equal(2, File.ReadAllLines(Directory.GetFiles(logs, "play_log_*").Single()).Length);
     }
 }
