@@ -2,7 +2,8 @@
  * STAND-IN for the machine engine (continued): this file executes no ROM code. The DIP switches
  * and the DIP plan derived from the ROM profile, the George autoplay settings, and the club and
  * community (OXO/OSR) wiring between hosts. George cannot play a machine that runs nothing: once
- * engaged it reports the machine stuck after a short wait and lets go.
+ * engaged it reports the machine stuck after a short wait and lets go. Engaging and letting go are
+ * written to the George log channel.
  */
 using System.Globalization;
 using Dorroren.Core;
@@ -73,8 +74,12 @@ public sealed partial class EmulatorHost
     /// <summary>Decoded switch groups for machines whose DIPs are not the standard economics; the profile names none.</summary>
     public IReadOnlyList<DipEconomicGroup> DipEconomicGroups => [];
 
-    /// <summary>The switches set cost, percentage, prize and payout: the plan names costs.</summary>
-    public bool DipsControlEconomics => BaseDipPlan.CostOptions.Count > 0;
+    /// <summary>
+    /// The switches set cost, percentage, prize and payout: the plan names the four costs (DIP 1/2),
+    /// the four prize structures and their four ladders (DIP 6/7) that the economics editor shows.
+    /// </summary>
+    public bool DipsControlEconomics =>
+        BaseDipPlan is { CostOptions.Count: >= 4, PrizeStructures.Count: >= 4, PrizeLadders.Count: >= 4 };
 
     /// <summary>The percentage is set by links (a forced table row) rather than DIP 3-5.</summary>
     public bool PercentLinksSettable => BaseDipPlan.ForcedPercentIndex is not null && BaseDipPlan.Percentages.Count > 1;
@@ -162,19 +167,24 @@ public sealed partial class EmulatorHost
                     if (!GeorgeEngaged || _machine.GamesPlayed != gamesAtStart) return;
                     GeorgeEngaged = false;
                 }
+                Log(LogChannel.George, "let go: machine stuck, no spin started in 2 s");
                 GeorgeStoppedOnMachineStuck?.Invoke();
             }, null, 2000, Timeout.Infinite);
         }
+        Log(LogChannel.George, $"engaged, play style {GeorgePlayStyle}");
     }
 
     public void DisengageGeorge()
     {
+        bool wasEngaged;
         lock (_sync)
         {
+            wasEngaged = GeorgeEngaged;
             GeorgeEngaged = false;
             _georgeWatch?.Dispose();
             _georgeWatch = null;
         }
+        if (wasEngaged) Log(LogChannel.George, "disengaged");
     }
 
     public void SetGeorgePlayStyle(GeorgePlayStyle style) => GeorgePlayStyle = style;

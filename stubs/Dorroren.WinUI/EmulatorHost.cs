@@ -5,9 +5,15 @@
  * from them), holds everything the program reads and writes (buttons, coins and credit, meters,
  * operator and DIP switches and the DIP plan derived from the ROM profile, pause/turbo/sound and
  * the George settings) and answers from that state. Lamps stay off and reels at rest because
- * nothing drives them. Battery RAM is loaded from and saved to the battery path it is given;
- * snapshots and save states are bytes of the held state and restore it.
+ * nothing drives them. The emulated clock runs while the machine is started and not paused;
+ * snapshots carry its time and a fresh one is published each 20 ms frame of it. Battery RAM is
+ * loaded from and saved to the battery path it is given; battery snapshots and save states are
+ * bytes of the held state and restore it. Button presses and coins go to the play-session log
+ * channel, George engaging and letting go to the George channel (through LogManager, so only a
+ * channel that is on takes them); no ROM runs, so the sound, alarm, glyph and game-enable channels
+ * take nothing.
  */
+using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using Dorroren.Core;
@@ -22,16 +28,21 @@ public sealed partial class EmulatorHost : IDisposable
 {
     private const string StandInNote = "Stand-in engine: no ROM code runs";
 
+    /// <summary>One 50 Hz frame of emulated time: while the machine runs, a snapshot is published at least this often.</summary>
+    private const long FrameUs = 20_000;
+
     private readonly object _sync = new();
     private readonly Machine _machine;
     private readonly byte[]? _gameRom;
     private readonly Dictionary<OperatorSwitch, bool> _operatorSwitches = [];
     private readonly List<(EmulatorHost Host, int Number)> _clubStations = [];
+    /// <summary>The emulated clock: runs while the machine is started and not paused.</summary>
+    private readonly Stopwatch _runClock = new();
     private CabinetSnapshot? _snapshot;
-    private long _snapshotVersion = -1;
+    private long _snapshotVersion = -1, _snapshotFrame = -1;
     private long _refreshes;
     private long _hostVersion;
-    private bool _started, _paused, _disposed, _ownsBattery = true;
+    private bool _started, _paused, _disposed, _ownsBattery = true, _simulateLowCash;
     private int _currentLosingStreak, _longestLosingStreak;
     private bool _clubGrouped, _osrRing;
 
@@ -101,13 +112,22 @@ public sealed partial class EmulatorHost : IDisposable
 
     public void Start()
     {
-        lock (_sync) { _started = true; Changed(); }
+        lock (_sync) { _started = true; if (!_paused) _runClock.Start(); Changed(); }
     }
 
     public bool Paused
     {
         get => _paused;
-        set { lock (_sync) { _paused = value; Changed(); } }
+        set
+        {
+            lock (_sync)
+            {
+                _paused = value;
+                if (value) _runClock.Stop();
+                else if (_started) _runClock.Start();
+                Changed();
+            }
+        }
     }
 
     public bool Turbo { get; set; }
@@ -164,6 +184,7 @@ public sealed partial class EmulatorHost : IDisposable
     public void PressButton(CabinetButton button)
     {
         lock (_sync) _machine.PressButton(button);
+        Log(LogChannel.PlaySession, $"press,{button}");
     }
 
     public void ReleaseButton(CabinetButton button)
@@ -176,6 +197,7 @@ public sealed partial class EmulatorHost : IDisposable
     {
         bool accepted;
         lock (_sync) accepted = _machine.InsertCoin(coin);
+        Log(LogChannel.PlaySession, $"{(accepted ? "coin" : "coin-refused")},{coin}");
         if (!accepted) CoinRefused?.Invoke();
     }
 
@@ -214,8 +236,12 @@ public sealed partial class EmulatorHost : IDisposable
 
     public bool EmulateHopperLevels { get; set; }
 
-    /// <summary>When set, the hopper reads as empty.</summary>
-    public bool SimulateLowCash { get; set; }
+    /// <summary>When set, the hopper reads as empty (from the next snapshot on).</summary>
+    public bool SimulateLowCash
+    {
+        get => _simulateLowCash;
+        set { lock (_sync) { _simulateLowCash = value; Changed(); } }
+    }
 
     public void EmptyCashbox()
     {
@@ -242,24 +268,27 @@ public sealed partial class EmulatorHost : IDisposable
     // ---- snapshot ----
 
     /// <summary>
-    /// The state as the views draw it. The same instance comes back until something changes.
+    /// The state as the views draw it, stamped with the emulated time. The same instance comes back
+    /// until something changes or, while the machine runs, the next frame of emulated time begins.
     /// </summary>
     public bool TryCaptureSnapshot(out CabinetSnapshot snapshot)
     {
         lock (_sync)
         {
             var version = _machine.Version + _hostVersion;
-            if (_snapshot is null || version != _snapshotVersion)
+            var emulatedUs = (long)_runClock.Elapsed.TotalMicroseconds;
+            if (_snapshot is null || version != _snapshotVersion || emulatedUs / FrameUs != _snapshotFrame)
             {
-                _snapshot = BuildSnapshot();
+                _snapshot = BuildSnapshot(emulatedUs);
                 _snapshotVersion = version;
+                _snapshotFrame = emulatedUs / FrameUs;
             }
             snapshot = _snapshot;
             return true;
         }
     }
 
-    private CabinetSnapshot BuildSnapshot()
+    private CabinetSnapshot BuildSnapshot(long emulatedUs)
     {
         var m = _machine;
         var dips = SnapshotDipSwitches();
@@ -270,13 +299,13 @@ public sealed partial class EmulatorHost : IDisposable
         var price = PricePence(DipPlan.Cost(dips));
         return new CabinetSnapshot(
             Columns: new byte[16], Strobes: new byte[16], Lamps: (byte[])m.Lamps.Clone(), ReelPositions: (int[])m.ReelPositions.Clone(),
-            EmulatedUs: 0, HoldLamps: new bool[3], ReelsLocked: new bool[m.ReelPositions.Length], NudgeOffered: false, HoldOffered: false,
+            EmulatedUs: emulatedUs, HoldLamps: new bool[3], ReelsLocked: new bool[m.ReelPositions.Length], NudgeOffered: false, HoldOffered: false,
             SpinTrigger: 0, CashMeter: m.CashInTenP, Bank: m.CreditPence, CashOut: m.CashOutTenP, TokensIn: m.TokensInTenP,
             TokensOut: m.TokensOutTenP, Refills: m.RefillsTenP, WinLineSymbols: symbols, WinLineIndex: -1, WinLineNoWin: 0,
             DipSwitches: (byte)(dips.PackedValue ?? 0), CoinsValidated: m.CoinsValidated, CoinsToHopper: 0, CoinsToCashbox: m.CoinsToCashbox,
             CoinsReturned: m.CoinsReturned, HopperCoinsPaid: 0, HopperMotorOn: false, TokenHopperCoinsPaid: 0, TokenHopperMotorOn: false,
             Refreshes: ++_refreshes, IsStable: true, GamesPlayed: m.GamesPlayed, StakePence: price, TargetPercent: DipPlan.Percent(dips),
-            HopperLevelPence: SimulateLowCash ? 0 : m.HopperLevelPence, CashboxPence: m.CashboxPence, TokenHopperLevelPence: null,
+            HopperLevelPence: _simulateLowCash ? 0 : m.HopperLevelPence, CashboxPence: m.CashboxPence, TokenHopperLevelPence: null,
             CoinDivertToCashbox: true, WageredTenP: m.WageredTenP, WinningsTenP: m.WinningsTenP, ReelsHeld: false, HoldLampFlashOn: false,
             Compensator: null, PricePence: price)
         {
@@ -399,6 +428,25 @@ public sealed partial class EmulatorHost : IDisposable
                 CabinetBattery.Save(_machine, BatteryPath);
                 if (SaveResumeStateOnFinish) ResumeState.TrySave(_machine, BatteryPath);
             }
+        }
+    }
+
+    // ---- log channels ----
+
+    /// <summary>One line at a time across hosts, so stations of a club share a channel's file.</summary>
+    private static readonly object LogSync = new();
+
+    /// <summary>
+    /// Appends one time-stamped line to a log channel through <see cref="LogManager"/> (play-session
+    /// lines as CSV); a channel that is off takes nothing.
+    /// </summary>
+    private void Log(LogChannel channel, string text)
+    {
+        var stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+        lock (LogSync)
+        {
+            using var writer = LogManager.OpenWriter(channel, RomName);
+            writer?.WriteLine(channel == LogChannel.PlaySession ? $"{stamp},{text}" : $"{stamp} {text}");
         }
     }
 
