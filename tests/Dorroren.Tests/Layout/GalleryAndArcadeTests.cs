@@ -16,12 +16,12 @@ public sealed class GalleryAndArcadeTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private string Bundle(string file, string name, string? family, int? rank, int? jackpot)
+    private string Bundle(string file, string name, string? family, int? rank, int? jackpot, string? model = null)
     {
         var path = Path.Combine(_dir, file);
         RomProfile? profile = family is null ? null : new RomProfile
         {
-            Name = file, Family = family, FamilyRank = rank,
+            Name = file, ModelName = model, Family = family, FamilyRank = rank,
             Dip = new DipPlan { CostOptions = ["10p"], PrizeLadders = [[jackpot ?? 0]] },
         };
         LayoutBundleWriter.WriteFile(new LayoutBundle(new LayoutManifest { Name = name }, null, null)
@@ -34,17 +34,19 @@ public sealed class GalleryAndArcadeTests : IDisposable
     [Fact]
     public void GalleryGroupsFamiliesByRankAndMachinesByJackpotSkippingBadFiles()
     {
-        Bundle("a.dorroren", "Bells", "Zeta", 1, 10);
-        Bundle("b.dorroren", "Apples", "Zeta", 0, 5);
-        Bundle("c.dorroren", "Untitled", "Alpha", 2, 4);
-        Bundle("d.dorroren", "Loose", null, null, null);
+        Bundle("a.dorroren", "Bells", "Zeta", 1, 5);
+        Bundle("b.dorroren", "Apples", "Zeta", 0, 10);
+        Bundle("c.dorroren", "Untitled", "Alpha", 2, 4, model: "Gold Rush");
+        Bundle("d.dorroren", "Untitled", null, null, null);
         File.WriteAllText(Path.Combine(_dir, "bad.dorroren"), "not a zip");
 
         var gallery = GalleryCatalogue.Scan(Directory.EnumerateFiles(_dir).Order());
 
         Assert.Equal(new[] { "Zeta", "Alpha", "Other" }, gallery.Families.Select(f => f.Name));
-        Assert.Equal(new[] { "Apples", "Bells" }, gallery.Families[0].Machines.Select(m => m.DisplayName));
-        Assert.Equal("c", gallery.Families[1].Machines[0].DisplayName);
+        Assert.Equal(new[] { "Bells", "Apples" }, gallery.Families[0].Machines.Select(m => m.DisplayName));
+        // An untitled layout takes the profile's model name, else its file name.
+        Assert.Equal("Gold Rush", gallery.Families[1].Machines[0].DisplayName);
+        Assert.Equal("d", gallery.Families[2].Machines[0].DisplayName);
         Assert.Equal("£10", gallery.Families[0].Machines[1].JackpotLabel);
         Assert.Equal(4, gallery.AllMachines.Count());
     }
