@@ -61,6 +61,10 @@ public class LayoutBuildersTests
         Assert.Equal(120, reels[0].X);
         Assert.Equal(-0.25, reels[0].SymbolOffset);
         Assert.Equal(7, manifest.Elements.OfType<ButtonElement>().Count(b => b.Coin is null));
+        // 1p, 2p, 5p and 10p on the keys 7, 8, 9 and 0.
+        Assert.Equal(
+            [(CoinDenomination.Coin1p, 55), (CoinDenomination.Coin2p, 56), (CoinDenomination.Coin5p, 57), (CoinDenomination.Coin10p, 48)],
+            manifest.Elements.OfType<ButtonElement>().Where(b => b.Coin is not null).Select(b => (b.Coin!.Value, b.Key.Key)));
         Assert.Equal(5, manifest.Elements.OfType<LampElement>().Count());
         Assert.Same(game, bundle.GameRom());
         Assert.Same(sound, bundle.SoundRom());
