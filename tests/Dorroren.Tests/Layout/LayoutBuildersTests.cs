@@ -114,15 +114,14 @@ public class LayoutBuildersTests
     [Fact]
     public void ChromaKeyClearsOnlyPixelsNearTheKey()
     {
-        using var source = new Image<Rgba32>(2, 1);
-        source[0, 0] = new Rgba32(30, 230, 10);
-        source[1, 0] = new Rgba32(30, 180, 10);
+        // Near the green key in every channel, then too far in green, red and blue alone.
+        Rgba32[] pixels = [new(30, 230, 10), new(30, 180, 10), new(60, 230, 10), new(30, 230, 60)];
+        using var source = Image.LoadPixelData<Rgba32>(pixels, pixels.Length, 1);
         using var png = new MemoryStream();
         source.SaveAsPng(png);
 
         using var result = Image.Load<Rgba32>(ChromaKey.MakeTransparentPng(png.ToArray()));
 
-        Assert.Equal(0, result[0, 0].A);
-        Assert.Equal(255, result[1, 0].A);
+        Assert.Equal(new byte[] { 0, 255, 255, 255 }, Enumerable.Range(0, pixels.Length).Select(x => result[x, 0].A));
     }
 }
