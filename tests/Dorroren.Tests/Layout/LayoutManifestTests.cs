@@ -1,6 +1,7 @@
 /*
  * Loading and saving layout.json through LayoutJson/LayoutSchema: the round trip of a manifest
- * with elements, a hex DIP byte and fields this build does not know, and the two refusals.
+ * with elements, a hex DIP byte, empty lists and fields this build does not know, and the two
+ * refusals.
  */
 using Dorroren.Core;
 using Dorroren.Layout;
@@ -18,6 +19,8 @@ public class LayoutManifestTests
           "dipSwitches": "0x1F",
           "roms": [ { "role": "Game", "sha256": "ab" } ],
           "reelTheme": { "3": "bell.bmp" },
+          "requiredFeatures": [],
+          "nodes": [],
           "elements": [
             { "name": "Start", "button": "Start", "key": { "key": 32, "modifiers": 0 }, "type": "button", "glint": 7 },
             { "type": "lamp", "lamp": { "port": 20, "bit": 4 }, "photoAnchor": { "x": 1, "y": 2, "width": 3, "height": 4 } }
@@ -42,7 +45,9 @@ public class LayoutManifestTests
 
         var json = LayoutJson.Serialize(manifest);
         Assert.Contains("\"0x1F\"", json);
+        // The empty lists are not written back.
         Assert.DoesNotContain("\"nodes\"", json);
+        Assert.DoesNotContain("\"requiredFeatures\"", json);
         var again = LayoutJson.Deserialize(json);
         Assert.True(again.ExtensionData!["futureField"].GetProperty("kept").GetBoolean());
         Assert.Equal(7, again.Elements[0].ExtensionData!["glint"].GetInt32());
