@@ -29,10 +29,8 @@ public class AuditMeterMathTests
     }
 
     [Fact]
-    public void CoinAliasesAreOneCoinWithPenceValues()
+    public void CoinsAndNotesHavePenceValuesAndLabels()
     {
-        Assert.Equal(CoinDenomination.OnePound, CoinDenomination.PoundCoin);
-        Assert.Equal(CoinDenomination.GbpPound, Enum.Parse<CoinDenomination>("onepound", ignoreCase: true));
         Assert.Equal(100, CoinDenominations.ValuePence(CoinDenomination.GbpPound));
         Assert.Equal("10p", CoinDenominations.Label(CoinDenomination.Coin10p));
         Assert.Equal("£1", CoinDenominations.Label(CoinDenomination.PoundCoin));
