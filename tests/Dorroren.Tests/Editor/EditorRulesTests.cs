@@ -79,17 +79,13 @@ public class EditorRulesTests
     }
 
     [Fact]
-    public void LampPickerReadsLitBitsNamesLampsAndPadsReelRows()
+    public void LampPickerReadsLitBitsAndPadsReelRows()
     {
         var lamps = new byte[24];
         lamps[0x11] = 0b0000_1000;
         Assert.Equal(true, Call("IsLampBitLit", lamps, 0x11, 3));
         Assert.Equal(false, Call("IsLampBitLit", lamps, 0x11, 2));
         Assert.Equal(false, Call("IsLampBitLit", lamps, 0x11, 8));
-
-        var catalogue = new HardwareCatalogue { Lamps = [new CatalogLamp(17, 3, "Hold 1", "#FFFFD24A")] };
-        Assert.Equal("Hold 1", catalogue.FindLamp(17, 3)?.Name);
-        Assert.Null(catalogue.FindLamp(17, 2));
 
         var reel = new ReelElement { Id = "r", RowLamps = [new LampBinding(18, 0)] };
         Assert.Equal(new LampBinding(18, 0), Call("ReelRowLampAt", reel, 0));

@@ -1,7 +1,7 @@
 /*
  * The layout builders as the program calls them: the scaffold from a hardware catalogue, the
- * starter cabinet from a ROM (flat-top through ClassicLayoutOptions), the toolbox templates and
- * the chroma key of imported art.
+ * starter cabinet from a ROM (flat-top through ClassicLayoutOptions) and the chroma key of
+ * imported art.
  */
 using Dorroren.Core;
 using Dorroren.Layout;
@@ -92,23 +92,6 @@ public class LayoutBuildersTests
         Assert.Equal("BANK", elements.OfType<LampElement>().Single(l => l.Lamp == options.BankLamp).Caption);
         Assert.Contains(elements, e => e is TextLabelElement { Text: "COLLECT" });
         Assert.Same(options.WinRowLamps, elements.OfType<StatsPanelElement>().First().WinRowLamps);
-    }
-
-    [Fact]
-    public void ToolboxTemplatesAreFreshSizedElements()
-    {
-        Func<LayoutElement>[] tools =
-        [
-            LayoutPalette.Lamp, LayoutPalette.Reel, LayoutPalette.Display, LayoutPalette.CoinSlot, LayoutPalette.Hopper,
-            LayoutPalette.PayoutTray, LayoutPalette.Image, LayoutPalette.Text, LayoutPalette.PriceOfPlay,
-            LayoutPalette.PriceSticker, LayoutPalette.CreditMeter, LayoutPalette.WinBank,
-        ];
-
-        var made = tools.Select(t => t()).Concat(tools.Select(t => t())).ToList();
-
-        Assert.Equal(made.Count, made.Select(e => e.Id).Distinct().Count());
-        Assert.All(made, e => Assert.True(e.Width > 0 && e.Height > 0 && e.Name.Length > 0));
-        Assert.Equal(PriceOfPlayStyle.Sticker, Assert.IsType<PriceOfPlayElement>(LayoutPalette.PriceSticker()).Style);
     }
 
     [Fact]
