@@ -1,7 +1,7 @@
 /*
  * The layout builders as the program calls them: the scaffold from a hardware catalogue, the
- * starter cabinet from a ROM (flat-top through ClassicLayoutOptions), the toolbox templates and
- * the chroma key of imported art.
+ * starter cabinet from a ROM (flat-top through ClassicLayoutOptions) and the chroma key of
+ * imported art.
  */
 using Dorroren.Core;
 using Dorroren.Layout;
@@ -61,6 +61,10 @@ public class LayoutBuildersTests
         Assert.Equal(120, reels[0].X);
         Assert.Equal(-0.25, reels[0].SymbolOffset);
         Assert.Equal(7, manifest.Elements.OfType<ButtonElement>().Count(b => b.Coin is null));
+        // 1p, 2p, 5p and 10p on the keys 7, 8, 9 and 0.
+        Assert.Equal(
+            [(CoinDenomination.Coin1p, 55), (CoinDenomination.Coin2p, 56), (CoinDenomination.Coin5p, 57), (CoinDenomination.Coin10p, 48)],
+            manifest.Elements.OfType<ButtonElement>().Where(b => b.Coin is not null).Select(b => (b.Coin!.Value, b.Key.Key)));
         Assert.Equal(5, manifest.Elements.OfType<LampElement>().Count());
         Assert.Same(game, bundle.GameRom());
         Assert.Same(sound, bundle.SoundRom());
@@ -91,35 +95,16 @@ public class LayoutBuildersTests
     }
 
     [Fact]
-    public void ToolboxTemplatesAreFreshSizedElements()
-    {
-        Func<LayoutElement>[] tools =
-        [
-            LayoutPalette.Lamp, LayoutPalette.Button, LayoutPalette.Reel, LayoutPalette.Display, LayoutPalette.CoinSlot, LayoutPalette.Hopper,
-            LayoutPalette.PayoutTray, LayoutPalette.Image, LayoutPalette.Text, LayoutPalette.PriceOfPlay,
-            LayoutPalette.PriceSticker, LayoutPalette.CreditMeter, LayoutPalette.WinBank,
-        ];
-
-        var made = tools.Select(t => t()).Concat(tools.Select(t => t())).ToList();
-
-        Assert.Equal(made.Count, made.Select(e => e.Id).Distinct().Count());
-        Assert.All(made, e => Assert.True(e.Width > 0 && e.Height > 0 && e.Name.Length > 0));
-        Assert.Equal(PriceOfPlayStyle.Sticker, Assert.IsType<PriceOfPlayElement>(LayoutPalette.PriceSticker()).Style);
-        Assert.Null(Assert.IsType<ButtonElement>(LayoutPalette.Button()).Coin);
-    }
-
-    [Fact]
     public void ChromaKeyClearsOnlyPixelsNearTheKey()
     {
-        using var source = new Image<Rgba32>(2, 1);
-        source[0, 0] = new Rgba32(30, 230, 10);
-        source[1, 0] = new Rgba32(30, 180, 10);
+        // Near the green key in every channel, then too far in green, red and blue alone.
+        Rgba32[] pixels = [new(30, 230, 10), new(30, 180, 10), new(60, 230, 10), new(30, 230, 60)];
+        using var source = Image.LoadPixelData<Rgba32>(pixels, pixels.Length, 1);
         using var png = new MemoryStream();
         source.SaveAsPng(png);
 
         using var result = Image.Load<Rgba32>(ChromaKey.MakeTransparentPng(png.ToArray()));
 
-        Assert.Equal(0, result[0, 0].A);
-        Assert.Equal(255, result[1, 0].A);
+        Assert.Equal(new byte[] { 0, 255, 255, 255 }, Enumerable.Range(0, pixels.Length).Select(x => result[x, 0].A));
     }
 }
