@@ -1,8 +1,9 @@
 /*
  * The machine stand-in driven the way the program drives it: a coin and a button press reach the
- * machine-sound director through the program's own sound pump and snapshots, and the battery is
- * kept across hosts and rolled back through a snapshot the way the snapshot window does it; the
- * reel smoother gets timed samples from a running machine as the render loop feeds it.
+ * machine-sound director through the program's own sound pump and snapshots (a refused coin's
+ * clank only outside turbo), the battery is kept across hosts and rolled back through a snapshot
+ * the way the snapshot window does it, and the reel smoother gets timed samples from a running
+ * machine as the render loop feeds it.
  */
 using System.Diagnostics;
 using Dorroren.Core;
@@ -39,6 +40,22 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Equal(20, snap.Bank);
         Assert.Equal(1, snap.CoinsToCashbox);
         Assert.Contains("no ROM code runs", host.Status);
+    }
+
+    [Fact]
+    public void RefusedCoinClanksUnlessTheLastUpdateRanInTurbo()
+    {
+        using var host = new EmulatorHost(Rom, null, Path.Combine(_dir, "battery.nvram"), null, null, null);
+        var director = new MachineSoundDirector(host.MachineSounds, new MachineSoundBank(), host.Cabinet, host.SlideFromBankDisplay, host.PayoutFromTubes);
+        host.TryCaptureSnapshot(out var snap);
+
+        director.Update(snap, turbo: true);
+        director.NotifyCoinRefused();
+        Assert.Equal(0, host.MachineSounds.VoicesStarted);
+
+        director.Update(snap, turbo: false);
+        director.NotifyCoinRefused();
+        Assert.Equal(1, host.MachineSounds.VoicesStarted);
     }
 
     [Fact]
