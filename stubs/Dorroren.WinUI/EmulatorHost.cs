@@ -39,7 +39,7 @@ public sealed partial class EmulatorHost : IDisposable
     /// <summary>The emulated clock: runs while the machine is started and not paused.</summary>
     private readonly Stopwatch _runClock = new();
     private CabinetSnapshot? _snapshot;
-    private long _snapshotVersion = -1, _snapshotFrame = -1;
+    private long _snapshotVersion = -1;
     private long _refreshes;
     private long _hostVersion;
     private bool _started, _paused, _disposed, _ownsBattery = true, _simulateLowCash;
@@ -277,11 +277,10 @@ public sealed partial class EmulatorHost : IDisposable
         {
             var version = _machine.Version + _hostVersion;
             var emulatedUs = (long)_runClock.Elapsed.TotalMicroseconds;
-            if (_snapshot is null || version != _snapshotVersion || emulatedUs / FrameUs != _snapshotFrame)
+            if (_snapshot is null || version != _snapshotVersion || emulatedUs / FrameUs != _snapshot.EmulatedUs / FrameUs)
             {
                 _snapshot = BuildSnapshot(emulatedUs);
                 _snapshotVersion = version;
-                _snapshotFrame = emulatedUs / FrameUs;
             }
             snapshot = _snapshot;
             return true;
