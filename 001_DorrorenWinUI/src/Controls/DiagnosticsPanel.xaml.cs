@@ -786,7 +786,7 @@ public sealed partial class DiagnosticsPanel : UserControl
         // Only three symbols have fallback labels, and any other symbol shows "?".
         return symbol switch
         {
-            ReelSymbol.Bell => "BAR",
+            ReelSymbol.Bell => "BELL",
             ReelSymbol.Feature => "X",
             ReelSymbol.Seven => "7",
             _ => "?"
