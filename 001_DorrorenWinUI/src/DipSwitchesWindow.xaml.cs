@@ -928,6 +928,7 @@ public sealed partial class DipSwitchesWindow : Window
 		catch (Exception ex)
 		{
 			CrashLog.AppendUnhandled(nameof(OnAnalyseWinPlanClicked), ex);
+			DipAnalyseButton.IsEnabled = true;
 			DipEditStatus.Text = "Analyse failed: " + ex.Message;
 		}
 	}
