@@ -2,8 +2,8 @@
  * Turns the shared LoggingSettings into log file paths and open writers. Initialise stores the
  * settings, creates the log folder and prunes old files. Until Initialise runs, every channel
  * reports off, so PathFor and OpenWriter return null. PathFor builds a dated file name per
- * channel, OpenWriter opens that file for appending, and PruneOldLogs deletes any file in the
- * folder older than the retention age.
+ * channel, OpenWriter opens that file for appending, and PruneOldLogs deletes any channel log
+ * file in the folder older than the retention age.
  */
 using System.Text;
 
@@ -129,13 +129,13 @@ internal static class LogManager
         {
             var dir = LogDirectory;
             if (!Directory.Exists(dir)) return 0;
-            // Every file in the folder is checked, not only the channel files, so anything else
-            // placed in the log folder is pruned by age too.
+            // Only the channel files are pruned by age; anything else placed in the log folder
+            // is left alone.
             foreach (var f in Directory.EnumerateFiles(dir))
             {
                 try
                 {
-                    if (File.GetLastWriteTimeUtc(f) < cutoff)
+                    if (IsChannelFile(Path.GetFileName(f)) && File.GetLastWriteTimeUtc(f) < cutoff)
                     {
                         File.Delete(f);
                         deleted++;
@@ -148,6 +148,15 @@ internal static class LogManager
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
         return deleted;
+    }
+
+    private static bool IsChannelFile(string name)
+    {
+        var ext = Path.GetExtension(name);
+        if (ext != ".log" && ext != ".csv" && ext != ".jsonl") return false;
+        foreach (var p in new[] { "george_", "play_log_", "sound_commands_", "pp_alarms_", "pp_pwrite_", "game_enable_" })
+            if (name.StartsWith(p, StringComparison.Ordinal)) return true;
+        return false;
     }
 
     private static string SanitiseFileName(string name)

@@ -1,7 +1,7 @@
 /*
  * Files the program keeps in its data folder: the lifetime drift watermarks beside a battery file,
- * and the diagnostic log channels (named per day, off until enabled, pruned by age), which the
- * machine fills while they are on.
+ * and the diagnostic log channels (named per day, off until enabled, their own files pruned by
+ * age), which the machine fills while they are on.
  */
 using Dorroren.Core;
 using Dorroren.WinUI;
@@ -36,10 +36,14 @@ public class DataFileTests
         var old = Path.Combine(logs, "george_20200101.log");
         File.WriteAllText(old, "old");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-8));
+        var userFile = Path.Combine(logs, "notes.txt");
+        File.WriteAllText(userFile, "mine");
+        File.SetLastWriteTimeUtc(userFile, DateTime.UtcNow.AddDays(-8));
 
         LogManager.Initialise(new LoggingSettings { PlaySession = true, RetentionDays = 7 });
 
         Assert.False(File.Exists(old));
+        Assert.True(File.Exists(userFile));
         Assert.Null(LogManager.OpenWriter(LogChannel.George));
         var path = LogManager.PathFor(LogChannel.PlaySession, "a/b");
         Assert.Equal(Path.Combine(logs, $"play_log_a_b_{DateTime.Now:yyyyMMdd}.csv"), path);
