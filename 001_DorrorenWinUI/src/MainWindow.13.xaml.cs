@@ -316,8 +316,8 @@ public sealed partial class MainWindow : Window
             "Import photo-real cabinet style"));
         // A null path means the dialog was cancelled.
         if (path == null) return null;
-        // Normalise the separators before handing the path to StorageFile.
-        return await Windows.Storage.StorageFile.GetFileFromPathAsync(path.Replace('\\', '/'));
+        // Hand the path to StorageFile with its separators as the dialog returned them.
+        return await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
     }
 
     /// <summary>
