@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
         EnterRenderLatencyMode();
         _renderingPaused = false;
         // Repaint at once so the restored window shows a current frame.
-        RenderSnapshot();
+        if (!_renderFaulted) RenderSnapshot();
     }
 
     private void EnterRenderLatencyMode()
