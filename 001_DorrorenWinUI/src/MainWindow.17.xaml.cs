@@ -151,8 +151,12 @@ public sealed partial class MainWindow : Window
         /// </summary>
         private void Apply(LayoutElement source)
         {
-            _vm.Source = source;
-            _window.RebuildElementControl(_vm);
+            if (!_window.TryGetVm(_vm.Id, out var vm))
+            {
+                return;
+            }
+            vm.Source = source;
+            _window.RebuildElementControl(vm);
             _window.UpdateHandles();
             if (source is BackgroundElement)
             {
