@@ -194,12 +194,13 @@ namespace Dorroren.WinUI
                 running = true;
                 runButton.Content = "Cancel";
                 openButton.IsEnabled = false;
+                reportPath = null;
                 SetInputsEnabled(enabled: false);
                 resultText.Visibility = Visibility.Collapsed;
                 progress.IsIndeterminate = true;
                 // Spins are clamped to 100 to 10,000,000, e.g. 50 gives 100 and 25,000,000 gives
                 // 10,000,000.
-                int spins = (int)Math.Clamp(spinsBox.Value, 100.0, 1E+07);
+                int spins = (int)(double.IsNaN(spinsBox.Value) ? 100.0 : Math.Clamp(spinsBox.Value, 100.0, 1E+07));
                 // An empty NumberBox reports NaN, which gives the default 2.0; any other tolerance
                 // is at least 0.5, e.g. 0.2 gives 0.5 and 3 stays 3.
                 double tolerance = (double.IsNaN(tolBox.Value) ? 2.0 : Math.Max(0.5, tolBox.Value));
