@@ -168,7 +168,7 @@ public sealed partial class MainWindow
 
         var georgeCheck = new CheckBox { Content = "Start George on every machine", IsChecked = _settings.ArcadeStartGeorge };
         var soundCheck = new CheckBox { Content = "Launch with sound", IsChecked = _settings.DefaultSoundOn };
-        var statsCheck = new CheckBox { Content = "Include stats panel", IsChecked = false };
+        var statsCheck = new CheckBox { Content = "Include stats panel", IsChecked = _settings.ArcadeIncludeStats };
         var closeCheck = new CheckBox { Content = "Close this window when the arcade launches", IsChecked = _settings.ArcadeCloseLauncher };
 
         // Machine choice is the ticked machines only.
@@ -187,7 +187,7 @@ public sealed partial class MainWindow
         // product exceeds `ArcadeSelector.MaxInstances`.
         Action refreshCount = () =>
         {
-            var y = Convert.ToInt32(colsBox.Value) * Convert.ToInt32(rowsBox.Value);
+            var y = (double.IsNaN(colsBox.Value) ? 1 : Convert.ToInt32(colsBox.Value)) * (double.IsNaN(rowsBox.Value) ? 1 : Convert.ToInt32(rowsBox.Value));
             countText.Text = $"{machineList.SelectedItems.Count} selected - {y} slot{(y == 1 ? "" : "s")}.";
             var capped = y > ArcadeSelector.MaxInstances;
             capText.Text = $"The OS runs out of controller bandwidth past {ArcadeSelector.MaxInstances} machine instances - {y} requested. Shrink the grid.";
@@ -270,6 +270,15 @@ public sealed partial class MainWindow
         // Raising the dialog's width limit lets the panel's 560 minimum width plus its 16 right
         // margin fit without squeezing.
         dialog.Resources["ContentDialogMaxWidth"] = 760.0;
+        dialog.PrimaryButtonClick += (_, args) =>
+        {
+            if (machineList.SelectedItems.Count == 0)
+            {
+                warnText.Text = "Tick at least one machine to launch.";
+                warnText.Visibility = Visibility.Visible;
+                args.Cancel = true;
+            }
+        };
 
         // One initial call fills in the count text, because no change event has fired yet when the
         // dialog opens.
