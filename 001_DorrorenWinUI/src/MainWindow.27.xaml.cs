@@ -167,11 +167,11 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            // Any spins value below 1 becomes 0 samples; otherwise the value is truncated, e.g.
-            // 2500.7 becomes 2500.
-            int samples = spinsBox.Value < 1 ? 0 : (int)spinsBox.Value;
-            // A zero tolerance falls back to 2%.
-            double tolerance = tolBox.Value == 0 ? 2.0 : tolBox.Value;
+            // Any spins value below 1, or a cleared box, becomes 0 samples; otherwise the value is
+            // truncated, e.g. 2500.7 becomes 2500.
+            int samples = !(spinsBox.Value >= 1) ? 0 : (int)spinsBox.Value;
+            // A zero or cleared tolerance falls back to 2%.
+            double tolerance = double.IsNaN(tolBox.Value) || tolBox.Value == 0 ? 2.0 : tolBox.Value;
             // Checked in order Everything, Percentage, Current; if none of those is checked, the
             // scope is Stake.
             var scope = scopeEverything.IsChecked == true ? DipVerificationScope.Everything
@@ -278,7 +278,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var process = new System.Diagnostics.Process();
+            using var process = new System.Diagnostics.Process();
             // UseShellExecute opens the report with the application Windows associates with its
             // file type.
             process.StartInfo = new System.Diagnostics.ProcessStartInfo
