@@ -779,6 +779,7 @@ public sealed partial class MainWindow : Window
     {
         DropTurbo();
         // The machine stays paused while the state is mounted.
+        var wasPaused = _host.Paused;
         _host.Paused = true;
         byte[] bytes;
         try
@@ -794,7 +795,7 @@ public sealed partial class MainWindow : Window
             catch (IOException ex)
             {
                 // Read errors are shown in a dialog and end the restore; the finally block still
-                // unpauses.
+                // puts back the earlier pause state.
                 await ShowRestoreErrorAsync("Could not read the save-state file: " + ex.Message);
                 return;
             }
@@ -825,9 +826,9 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            // Runs on every exit, including the error returns, and always leaves the machine
-            // unpaused whatever its state before the restore.
-            _host.Paused = false;
+            // Runs on every exit, including the error returns, and puts back the pause state
+            // the machine had before the restore.
+            _host.Paused = wasPaused;
         }
     }
 
