@@ -421,7 +421,8 @@ public sealed partial class MainWindow : Window
         Rect rect = _marquee is not null
             ? new Rect(
                 Canvas.GetLeft(_marquee), Canvas.GetTop(_marquee),
-                _marquee.Width, _marquee.Height)
+                double.IsNaN(_marquee.Width) ? 0 : _marquee.Width,
+                double.IsNaN(_marquee.Height) ? 0 : _marquee.Height)
             : default;
 
         if (_marquee is not null)
