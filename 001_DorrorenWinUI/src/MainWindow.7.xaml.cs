@@ -156,11 +156,11 @@ public sealed partial class MainWindow : Window
             return null;
         try
         {
-            var stream = new InMemoryRandomAccessStream();
+            using var stream = new InMemoryRandomAccessStream();
             // The wrapper stream buffers writes, so Flush is needed before the bytes reach the
             // in-memory stream, and Seek(0) rewinds past the written data so the decoder reads
             // from the start.
-            var writer = stream.AsStreamForWrite();
+            using var writer = stream.AsStreamForWrite();
             writer.Write(bytes, 0, bytes.Length);
             writer.Flush();
             stream.Seek(0);
