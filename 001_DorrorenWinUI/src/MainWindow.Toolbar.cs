@@ -149,7 +149,7 @@ public sealed partial class MainWindow
     private double WidthOf(FrameworkElement fe, double fallback)
         => _toolbarWidth.TryGetValue(fe, out var w) && w > 0
             ? w
-            : (fe.ActualWidth > 0 ? _toolbarWidth[fe] = fe.ActualWidth : fallback);
+            : (fe.ActualWidth > 0 && fe.Parent != OverflowPanel ? _toolbarWidth[fe] = fe.ActualWidth : fallback);
 
     /// <summary>In-strip width of a command: measured if available, estimated otherwise.</summary>
     private double CommandWidth(FrameworkElement c) => WidthOf(c,
