@@ -86,6 +86,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task PromptAndApplyUpdateAsync()
     {
+        if (_updateApplyInProgress) return;
         if (!AppVersionInfo.IsPublicRelease)
         {
             // Only release builds can apply updates.
