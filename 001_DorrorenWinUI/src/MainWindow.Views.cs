@@ -760,7 +760,7 @@ public sealed partial class MainWindow
         }
 
         _turntableRowWidth = rowWidth;
-        double masterHeight = grid.ActualHeight * 0.5 / AdornerStrokeThickness;
+        double masterHeight = grid.ActualHeight * 0.5 / 1.5;
         double aspect = MasterCanvasAspect();
         // The frame is at most two columns wide: a 1200-wide row with 4 columns caps it at 600,
         // and the lower bound is min(600, 180) = 180.
