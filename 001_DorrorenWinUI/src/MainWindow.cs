@@ -458,9 +458,9 @@ public sealed partial class MainWindow : Window
             // multi-node master unless it is a one-window club.
             if (_arcadeChild || IsOffScreenRequested() || (_isMultiNodeMaster && !_oneWindowClub)) return;
             var s = _settings;
-            // Zero or negative sizes and any negative coordinate skip the restore, which also
-            // covers settings where no placement was ever saved.
-            if (s.WindowWidth <= 0 || s.WindowHeight <= 0 || s.WindowX < 0 || s.WindowY < 0) return;
+            // Zero or negative sizes skip the restore, which also covers settings where no
+            // placement was ever saved.
+            if (s.WindowWidth <= 0 || s.WindowHeight <= 0) return;
             var rect = new RectInt32(s.WindowX, s.WindowY, s.WindowWidth, s.WindowHeight);
             // The saved bounds are applied first and then pulled onto a visible screen. Maximising
             // comes last so it happens where the window now sits.
