@@ -432,7 +432,7 @@ namespace Dorroren.WinUI
             if (frameworkElement != null) {
                 frameworkElement.Width = rec.Width;
                 frameworkElement.Height = rec.Height;
-                ((global::Microsoft.UI.Xaml.UIElement)frameworkElement).IsHitTestVisible = (rec is ButtonElement || rec is ReelElement);
+                ((global::Microsoft.UI.Xaml.UIElement)frameworkElement).IsHitTestVisible = (rec is ButtonElement || rec is ReelElement || rec is PayoutChuteElement);
                 StatsPanelElement sp = rec as StatsPanelElement;
                 if (sp != null && sp.Kind == StatsPanelKind.WinPlan) {
                     this.ApplyWinPlanGeometry(frameworkElement);
