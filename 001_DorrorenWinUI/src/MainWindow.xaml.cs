@@ -272,7 +272,14 @@ public sealed partial class MainWindow : Window
         // such entries are treated as exited and dropped.
         _arcadeProcesses.RemoveAll(p =>
         {
-            try { return p.HasExited; } catch { return true; }
+            bool exited;
+            try { exited = p.HasExited; } catch { exited = true; }
+            if (exited)
+            {
+                p.Exited -= OnArcadeProcessExited;
+                p.Dispose();
+            }
+            return exited;
         });
     }
 
