@@ -118,6 +118,7 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 	private void OnTestPointerPressed(object sender, PointerRoutedEventArgs e)
 	{
 		_testPressedAt = DateTime.UtcNow;
+		_testReleasePending = false;
 		_host.SetOperatorSwitch(OperatorSwitch.Test, value: true);
 	}
 
@@ -140,6 +141,7 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 		if (TestLatchCheck.IsChecked != true && !_testReleasePending)
 		{
 			_testReleasePending = true;
+			DateTime pressedAt = _testPressedAt;
 			try
 			{
 				int num = (int)(DateTime.UtcNow - _testPressedAt).TotalMilliseconds;
@@ -147,11 +149,17 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 				{
 					await Task.Delay(TestMinHoldMs - num);
 				}
-				_host.SetOperatorSwitch(OperatorSwitch.Test, value: false);
+				if (_testPressedAt == pressedAt)
+				{
+					_host.SetOperatorSwitch(OperatorSwitch.Test, value: false);
+				}
 			}
 			finally
 			{
-				_testReleasePending = false;
+				if (_testPressedAt == pressedAt)
+				{
+					_testReleasePending = false;
+				}
 			}
 		}
 	}
