@@ -41,6 +41,8 @@ internal sealed class PayoutCoinTally
         if (poundInstrumentCoins is { } instrument)
         {
             FoldInstrument(instrument, ref _poundInstrumentSeen, ref _poundCoins);
+            _cashOutSeenTenP = cashOutTenP ?? -1;
+            _cashOutRemainderTenP = 0;
         }
         else
         {
@@ -49,6 +51,8 @@ internal sealed class PayoutCoinTally
         if (tokenInstrumentCoins is { } tokenInstrument)
         {
             FoldInstrument(tokenInstrument, ref _tokenInstrumentSeen, ref _tokenCoins);
+            _tokensOutSeenTenP = tokensOutTenP ?? -1;
+            _tokensOutRemainderTenP = 0;
         }
         else
         {

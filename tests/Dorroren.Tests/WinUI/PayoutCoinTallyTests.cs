@@ -31,4 +31,14 @@ public class PayoutCoinTallyTests
         Assert.Equal(7, tally.PoundCoins);
         Assert.Equal(1, tally.TokenCoins);
     }
+
+    [Fact]
+    public void MeterTakingOverFromTheInstrumentCountsOnlyNewCoins()
+    {
+        var tally = new PayoutCoinTally();
+        tally.Observe(0, 0, null, null);
+        tally.Observe(3, 30, null, null);
+        tally.Observe(null, 40, null, null);
+        Assert.Equal(4, tally.PoundCoins);
+    }
 }
