@@ -97,10 +97,14 @@ public sealed partial class SpoilersWindow : Window
             return;
         }
         int delta = snap.GamesPlayed - _lastGamesPlayed;
-        // No change, or a counter lower than the baseline, records nothing and leaves the baseline
-        // as it was.
+        // No change, or a counter lower than the baseline, records nothing; a lower counter becomes
+        // the new baseline.
         if (delta <= 0)
         {
+            if (delta < 0)
+            {
+                _lastGamesPlayed = snap.GamesPlayed;
+            }
             return;
         }
         _lastGamesPlayed = snap.GamesPlayed;
