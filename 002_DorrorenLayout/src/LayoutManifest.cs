@@ -69,7 +69,7 @@ public sealed record LayoutManifest
     /// </summary>
     public double CanvasWidth { get; init; } = 4096;
 
-    public double CanvasHeight { get; init; } = 4095;
+    public double CanvasHeight { get; init; } = 4096;
 
     /// <summary>
     /// Kept as a string; its format is not checked here.
