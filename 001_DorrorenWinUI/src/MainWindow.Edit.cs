@@ -288,7 +288,7 @@ public sealed partial class MainWindow
         if (newSource is BackgroundElement) RefreshAnchoredFromPhoto();
     }
 
-    // The Background and Glass overlay tools start canvas-sized (bodies in MainWindow.16).
+    // The Background and Glass overlay tools start canvas-sized (bodies in MainWindow.CanvasShared).
     private LayoutElement CreateBackgroundTemplate() => CreateBackground();
 
     private LayoutElement CreateOverlayTemplate() => CreateGlassOverlay();

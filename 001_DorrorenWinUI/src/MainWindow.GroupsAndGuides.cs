@@ -623,7 +623,7 @@ public sealed partial class MainWindow : Window
         AddRow(header, stack);
     }
 
-    /// <summary>One snap probe (an edge or the centre, offset from the element's near edge); body in MainWindow.16.</summary>
+    /// <summary>One snap probe (an edge or the centre, offset from the element's near edge); body in MainWindow.CanvasShared.</summary>
     private static void ConsiderSnapTarget(double target, double probe, ref double best, ref double snapped, ref double? guide, double offset) =>
         TrySnap(target, probe, ref best, ref snapped, ref guide, offset);
 }
