@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
                 AddSliderEditor("Bloom radius", Dorroren.WinUI.Rendering.CabinetEffects.EffectiveButtonBloomRadius(b.BloomRadius, b.OnImage is not null), 0, 40, 1, value => ApplyEdit(vm, (ButtonElement element) => element with { BloomRadius = value }));
                 AddColourEditor("Glow colour (#AARRGGBB)", b.GlowColour, value => ApplyEdit(vm, (ButtonElement element) => element with { GlowColour = value }));
                 // A null HaloOpacity is shown as 0.85.
-                AddSliderEditor("Halo opacity", b.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (ButtonElement element) => element with { HaloOpacity = value }));
+                AddSliderEditor("Halo opacity", b.HaloOpacity ?? 0.85, 0, 1, 0.05, value => ApplyEdit(vm, (ButtonElement element) => element with { HaloOpacity = value }));
                 AddButtonLampPickerRow(vm, b);
                 // The two static lambdas tell the shared extract row where to store its results:
                 // the off crop becomes OffImage and the lit crop OnImage, the faces the button draws.
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
                 // CabinetEffects.
                 AddSliderEditor("Bloom radius", l.BloomRadius ?? 14, 0, 40, 1, value => ApplyEdit(vm, (LampElement element) => element with { BloomRadius = value }));
                 AddColourEditor("Glow colour (#AARRGGBB)", l.GlowColour, value => ApplyEdit(vm, (LampElement element) => element with { GlowColour = value }));
-                AddSliderEditor("Halo opacity", l.HaloOpacity ?? 0.85, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (LampElement element) => element with { HaloOpacity = value }));
+                AddSliderEditor("Halo opacity", l.HaloOpacity ?? 0.85, 0, 1, 0.05, value => ApplyEdit(vm, (LampElement element) => element with { HaloOpacity = value }));
                 AddBothStatesExtractRow(vm, static (src, path) => src is LampElement sl ? sl with { OffImage = path } : src, static (src, path) => src is LampElement sl ? sl with { OnImage = path } : src);
                 AddLampImageRows(vm, l);
                 break;
@@ -168,8 +168,8 @@ public sealed partial class MainWindow : Window
                 AddCombo("On finish", Enum.GetValues<PayoutChuteFinish>(), p.Finish, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { Finish = value }));
                 AddCheckEditor("Show tray (pile mode)", p.ShowTray, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { ShowTray = value }));
                 // A null CoinBrightness shows as 1, and a null Weathering shows as 0.
-                AddSliderEditor("Coin brightness", p.CoinBrightness ?? 1, 0.3, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { CoinBrightness = value }));
-                AddSliderEditor("Weathering (grimy old coins)", p.Weathering ?? 0, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { Weathering = value }));
+                AddSliderEditor("Coin brightness", p.CoinBrightness ?? 1, 0.3, 1, 0.05, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { CoinBrightness = value }));
+                AddSliderEditor("Weathering (grimy old coins)", p.Weathering ?? 0, 0, 1, 0.05, value => ApplyEdit(vm, (PayoutChuteElement element) => element with { Weathering = value }));
                 AddPayoutPreviewButton(vm);
                 break;
             case StaticImageElement img:
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
                 break;
             case GlassOverlayElement g:
                 AddImagePickerRow(vm, "Image", g.Image, true, path => ApplyEdit(vm, (GlassOverlayElement element) => element with { Image = path }));
-                AddSliderEditor("Opacity", g.Opacity, 0, 1, ProbeFrameEmaAlpha, value => ApplyEdit(vm, (GlassOverlayElement element) => element with { Opacity = value }));
+                AddSliderEditor("Opacity", g.Opacity, 0, 1, 0.05, value => ApplyEdit(vm, (GlassOverlayElement element) => element with { Opacity = value }));
                 break;
             // Element types with no case here get only the common controls.
             default:
