@@ -118,7 +118,7 @@ public sealed partial class MainWindow
             Maximum = 999,
             Value = _settings.ArcadeColumns > 0 ? _settings.ArcadeColumns : suggestedCols,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
-            Width = GalleryTileWidth,
+            Width = 200,
         };
         var rowsBox = new NumberBox
         {
@@ -127,7 +127,7 @@ public sealed partial class MainWindow
             Maximum = 999,
             Value = _settings.ArcadeRows > 0 ? _settings.ArcadeRows : suggestedRows,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
-            Width = GalleryTileWidth,
+            Width = 200,
         };
         var suggestButton = new Button
         {
@@ -343,7 +343,7 @@ public sealed partial class MainWindow
         {
             Text = commands,
             FontFamily = new FontFamily("Consolas"),
-            FontSize = FallbackSeparatorWidth,
+            FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
             IsTextSelectionEnabled = true,
         };
