@@ -187,10 +187,10 @@ public sealed partial class MainWindow
         // product exceeds `ArcadeSelector.MaxInstances`.
         Action refreshCount = () =>
         {
-            var y = (double.IsNaN(colsBox.Value) ? 1 : Convert.ToInt32(colsBox.Value)) * (double.IsNaN(rowsBox.Value) ? 1 : Convert.ToInt32(rowsBox.Value));
-            countText.Text = $"{machineList.SelectedItems.Count} selected - {y} slot{(y == 1 ? "" : "s")}.";
-            var capped = y > ArcadeSelector.MaxInstances;
-            capText.Text = $"The OS runs out of controller bandwidth past {ArcadeSelector.MaxInstances} machine instances - {y} requested. Shrink the grid.";
+            var slotCount = (double.IsNaN(colsBox.Value) ? 1 : Convert.ToInt32(colsBox.Value)) * (double.IsNaN(rowsBox.Value) ? 1 : Convert.ToInt32(rowsBox.Value));
+            countText.Text = $"{machineList.SelectedItems.Count} selected - {slotCount} slot{(slotCount == 1 ? "" : "s")}.";
+            var capped = slotCount > ArcadeSelector.MaxInstances;
+            capText.Text = $"The OS runs out of controller bandwidth past {ArcadeSelector.MaxInstances} machine instances - {slotCount} requested. Shrink the grid.";
             capText.Foreground = new SolidColorBrush(Colors.OrangeRed);
             capText.Visibility = capped ? Visibility.Visible : Visibility.Collapsed;
         };
@@ -228,9 +228,9 @@ public sealed partial class MainWindow
             }
             // `ArcadeMachines` holds one path per slot, repeats included, so this loop can meet
             // the same path more than once.
-            foreach (var use in _settings.ArcadeMachines)
+            foreach (var bundlePath in _settings.ArcadeMachines)
             {
-                if (byPath.TryGetValue(use, out var candidate))
+                if (byPath.TryGetValue(bundlePath, out var candidate))
                 {
                     machineList.SelectedItems.Add(candidate);
                 }
