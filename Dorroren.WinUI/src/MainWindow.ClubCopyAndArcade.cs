@@ -303,7 +303,7 @@ public sealed partial class MainWindow
 
         // Selection order is discarded; the ticked machines are spread across the slots at random.
         var slots =
-            ArcadeSelector.Expand((IReadOnlyList<ArcadeCandidate>)machineList.SelectedItems.Cast<ArcadeCandidate>().ToList(), columns * rows, System.Random.Shared);
+            ArcadeSelector.Expand(machineList.SelectedItems.Cast<ArcadeCandidate>().ToList(), columns * rows, System.Random.Shared);
 
         _settings.ArcadeColumns = columns;
         _settings.ArcadeRows = rows;
