@@ -206,8 +206,8 @@ public sealed partial class MainWindow
     {
         if (_undo.Count == 0) return;
         // Last in, first out; the action moves to the other stack so it can be replayed.
-        var a = _undo[^1]; _undo.RemoveAt(_undo.Count - 1);
-        a.Undo(); _redo.Add(a);
+        var action = _undo[^1]; _undo.RemoveAt(_undo.Count - 1);
+        action.Undo(); _redo.Add(action);
         // The action may have moved or removed selected elements, so selection-dependent UI is
         // refreshed.
         OnSelectionChanged();
@@ -216,8 +216,8 @@ public sealed partial class MainWindow
     private void Redo()
     {
         if (_redo.Count == 0) return;
-        var a = _redo[^1]; _redo.RemoveAt(_redo.Count - 1);
-        a.Redo(); _undo.Add(a);
+        var action = _redo[^1]; _redo.RemoveAt(_redo.Count - 1);
+        action.Redo(); _undo.Add(action);
         OnSelectionChanged();
     }
 
