@@ -268,8 +268,7 @@ public sealed partial class MainWindow
 
     private EditorElement AddElementFromRecord(LayoutElement record)
     {
-        var vm = BuildElement(record);
-        return vm;
+        return BuildElement(record);
     }
 
     /// <summary>
