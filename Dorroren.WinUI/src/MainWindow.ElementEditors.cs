@@ -319,12 +319,12 @@ public sealed partial class MainWindow : Window
         double height = Math.Max(1, reel.SymbolsInView * vm.Width / aspect);
         // The Y shift keeps the vertical centre fixed: with Y 100 and Height 160, growing to 200
         // moves Y to 100 + (160 − 200) / 2 = 80.
-        double centre = vm.Y + (vm.Height - height) / 2;
+        double top = vm.Y + (vm.Height - height) / 2;
         // The snapshot must be taken before Height and Y change, or the "before" state handed to
         // PushGeometryChange would already hold the new geometry.
         Geom before = Capture(vm);
         vm.Height = height;
-        vm.Y = centre;
+        vm.Y = top;
         PushGeometryChange([(vm, before)]);
     }
 
