@@ -404,7 +404,7 @@ public sealed partial class MainWindow
         {
             // A fixed translucent dark body, so the tile looks the same whatever the lamp colours
             // are.
-            var starburstBody = new SolidColorBrush(Windows.UI.Color.FromArgb(0x99, 0x1A, 0x12, 0x08));
+            var tileBody = new SolidColorBrush(Windows.UI.Color.FromArgb(0x99, 0x1A, 0x12, 0x08));
             var text = new TextBlock
             {
                 Text = element.Caption,
@@ -423,7 +423,7 @@ public sealed partial class MainWindow
                 CornerRadius = new CornerRadius(4),
                 BorderThickness = new Thickness(1),
                 BorderBrush = _borderDimBrush,
-                Background = starburstBody,
+                Background = tileBody,
                 Padding = new Thickness(2),
                 Child = text
             };
