@@ -357,17 +357,17 @@ public sealed partial class MainWindow : Window
     {
         // The current static randomness sources are saved first, so the finally block can restore
         // them even if the Machine constructor throws.
-        var rand = Z80.ResetRSource;
-        var seen = SecEntropy.SeedSource;
+        var savedResetSource = Z80.ResetRSource;
+        var savedSeedSource = SecEntropy.SeedSource;
         try
         {
             // With no seed, the Machine is built with whatever sources were already installed.
             // With a seed, both sources return fixed values: for example seed 0x1234 gives 0x34 to
             // Z80.ResetRSource and the full 0x1234 to SecEntropy.SeedSource.
-            if (seed is { } sv)
+            if (seed is { } seedValue)
             {
-                Z80.ResetRSource = () => (byte)sv;
-                SecEntropy.SeedSource = () => sv;
+                Z80.ResetRSource = () => (byte)seedValue;
+                SecEntropy.SeedSource = () => seedValue;
             }
             var cabinet = new Machine(rom, profile, null, null);
             // The DIP switches are loaded from a single byte after construction, so every seeded
@@ -377,8 +377,8 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            Z80.ResetRSource = rand;
-            SecEntropy.SeedSource = seen;
+            Z80.ResetRSource = savedResetSource;
+            SecEntropy.SeedSource = savedSeedSource;
         }
     }
 
