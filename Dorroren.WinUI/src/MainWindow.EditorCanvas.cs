@@ -453,8 +453,8 @@ public sealed partial class MainWindow : Window
         {
             if (element.IsLocked)
                 continue;
-            Rect adorner = new(element.X, element.Y, element.Width, element.Height);
-            if (Intersects(rect, adorner))
+            Rect bounds = new(element.X, element.Y, element.Width, element.Height);
+            if (Intersects(rect, bounds))
                 _selected.Add(element);
         }
         OnSelectionChanged();
