@@ -81,26 +81,26 @@ public sealed partial class MainWindow : Window
     /// the top and each later heading gets a blank line above it. The trailing break puts the
     /// following text on its own line.
     /// </summary>
-    private static void WriteHeading(string text, ref HowToContent a)
+    private static void WriteHeading(string text, ref HowToContent content)
     {
-        if (a.body.Inlines.Count > 0)
+        if (content.body.Inlines.Count > 0)
         {
-            a.body.Inlines.Add(new LineBreak());
-            a.body.Inlines.Add(new LineBreak());
+            content.body.Inlines.Add(new LineBreak());
+            content.body.Inlines.Add(new LineBreak());
         }
 
-        a.body.Inlines.Add(new Run { Text = text, FontWeight = FontWeights.SemiBold });
-        a.body.Inlines.Add(new LineBreak());
+        content.body.Inlines.Add(new Run { Text = text, FontWeight = FontWeights.SemiBold });
+        content.body.Inlines.Add(new LineBreak());
     }
 
     /// <summary>
     /// Writes one plain line and ends it with a break, so consecutive calls stack the lines
     /// vertically.
     /// </summary>
-    private static void WriteLineInHowTo(string text, ref HowToContent a)
+    private static void WriteLineInHowTo(string text, ref HowToContent content)
     {
-        a.body.Inlines.Add(new Run { Text = text });
-        a.body.Inlines.Add(new LineBreak());
+        content.body.Inlines.Add(new Run { Text = text });
+        content.body.Inlines.Add(new LineBreak());
     }
 
     /// <summary>
@@ -119,9 +119,9 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Null or empty paths are skipped, so only real paths reach the referenced collection.
     /// </summary>
-    private static void AddAssetRefs(string? path, ref ExtractReferenced a)
+    private static void AddAssetRefs(string? path, ref ExtractReferenced collected)
     {
-        if (!string.IsNullOrEmpty(path)) a.referenced.Add(path);
+        if (!string.IsNullOrEmpty(path)) collected.referenced.Add(path);
     }
     private bool IsActiveSkin(LayoutSkin s) => s.Id == _activeSkinId;
 
