@@ -466,9 +466,9 @@ namespace Dorroren.WinUI
                     OnImage = remap(lamp.OnImage),
                     OffImage = remap(lamp.OffImage),
                 },
-                StaticImageElement glass => glass with
+                StaticImageElement image => image with
                 {
-                    Image = remap(glass.Image),
+                    Image = remap(image.Image),
                 },
                 HopperIndicatorElement hopper => hopper with
                 {
@@ -507,7 +507,7 @@ namespace Dorroren.WinUI
                 Process? notepad = null;
                 try
                 {
-                    if (OpenImportNotesWindow(path))
+                    if (PrepareImportNotesFile(path))
                     {
                         File.WriteAllText(path, body);
                     }
@@ -1036,7 +1036,7 @@ namespace Dorroren.WinUI
         }
 
         /// <summary>Gets the notes file ready to be (re)written: its folder exists and the file is not read-only.</summary>
-        private static bool OpenImportNotesWindow(string path)
+        private static bool PrepareImportNotesFile(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             return !File.Exists(path) || !new FileInfo(path).IsReadOnly;
