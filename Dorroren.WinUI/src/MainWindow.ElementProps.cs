@@ -63,11 +63,11 @@ namespace Dorroren.WinUI
                         // price-of-play strings further down instead store string.Empty for null.
                         Cap.Hook(0, capt, t => CommitIf<ButtonElement>(vm, s => s with { Caption = NullIfEmpty(t) }));
                         p.Children.Add(Row("Caption", capt));
-                        Alignment? sa = b.CaptionAlign;
+                        Alignment? captionAlign = b.CaptionAlign;
                         // ButtonSnap doubles as the display value for an unset alignment, so a
                         // null CaptionAlign opens the combo on ButtonSnap.
-                        Dorroren.Layout.Alignment? sv = sa.HasValue ? sa : Dorroren.Layout.Alignment.ButtonSnap;
-                        ComboBox capAlign = Enum<Dorroren.Layout.Alignment>(sv);
+                        Dorroren.Layout.Alignment? shownCaptionAlign = captionAlign.HasValue ? captionAlign : Dorroren.Layout.Alignment.ButtonSnap;
+                        ComboBox capAlign = Enum<Dorroren.Layout.Alignment>(shownCaptionAlign);
                         // The handler is subscribed only after Enum has returned, so the initial
                         // selection never commits. The reverse mapping turns a pick of ButtonSnap
                         // back into null. For example, null shows ButtonSnap, picking ButtonSnap
@@ -85,11 +85,11 @@ namespace Dorroren.WinUI
                         TextBox sub0 = Cap.TextFor(1, b.SubCaption);
                         Cap.Hook(1, sub0, t => CommitIf<ButtonElement>(vm, s => s with { SubCaption = NullIfEmpty(t) }));
                         p.Children.Add(Row("Sub-caption", sub0));
-                        Alignment? sb = b.SubCaptionAlign;
+                        Alignment? subCaptionAlign = b.SubCaptionAlign;
                         // The sub-caption alignment uses the same ButtonSnap-as-null round trip as
                         // the caption alignment.
-                        Dorroren.Layout.Alignment? sw = sb.HasValue ? sb : Dorroren.Layout.Alignment.ButtonSnap;
-                        ComboBox subAlign = Enum<Dorroren.Layout.Alignment>(sw);
+                        Dorroren.Layout.Alignment? shownSubCaptionAlign = subCaptionAlign.HasValue ? subCaptionAlign : Dorroren.Layout.Alignment.ButtonSnap;
+                        ComboBox subAlign = Enum<Dorroren.Layout.Alignment>(shownSubCaptionAlign);
                         subAlign.SelectionChanged += (_, _) =>
                             CommitIf<ButtonElement>(vm, s => s with
                             {
