@@ -21,13 +21,11 @@ using Windows.System;
 using Windows.UI;
 using System.Diagnostics;
 using System.Text.Json;
-using CtkPoint = Microsoft.UI.Input.PointerPoint;
 using System.Security.Cryptography;
 using Dorroren.Core;
 using Dorroren.Layout;
 using WinUIRectInt32 = Windows.Graphics.RectInt32;
 using WinUISize = Windows.Graphics.SizeInt32;
-using WinUIOverlappedPresenter = Microsoft.UI.Windowing.OverlappedPresenterState;
 
 namespace Dorroren.WinUI
 {

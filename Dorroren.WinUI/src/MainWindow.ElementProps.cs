@@ -28,8 +28,6 @@ using Dorroren.Layout;
 using Microsoft.UI.Input;
 using System.Collections.Concurrent;
 
-using muic = Microsoft.UI.Colors;
-
 namespace Dorroren.WinUI
 {
     public sealed partial class MainWindow : Window
