@@ -80,9 +80,9 @@ namespace Dorroren.WinUI
                         p.Children.Add(Row("Caption align", capAlign));
 
                         // Same pattern as the caption, on slot 1.
-                        TextBox sub0 = Cap.TextFor(1, b.SubCaption);
-                        Cap.Hook(1, sub0, t => CommitIf<ButtonElement>(vm, s => s with { SubCaption = NullIfEmpty(t) }));
-                        p.Children.Add(Row("Sub-caption", sub0));
+                        TextBox subCaption = Cap.TextFor(1, b.SubCaption);
+                        Cap.Hook(1, subCaption, t => CommitIf<ButtonElement>(vm, s => s with { SubCaption = NullIfEmpty(t) }));
+                        p.Children.Add(Row("Sub-caption", subCaption));
                         Alignment? subCaptionAlign = b.SubCaptionAlign;
                         // The sub-caption alignment uses the same ButtonSnap-as-null round trip as
                         // the caption alignment.
