@@ -227,10 +227,10 @@ public sealed partial class MainWindow
         // Only elements whose snapshot actually changed are recorded; if none changed, no action
         // is pushed, so a click without movement adds no undo step.
         var changes = new List<(EditorElement El, Geom Before, Geom After)>();
-        foreach (var (el, before0) in before)
+        foreach (var (el, snapshot) in before)
         {
             var after = Capture(el);
-            if (!after.Equals(before0)) changes.Add((el, before0, after));
+            if (!after.Equals(snapshot)) changes.Add((el, snapshot, after));
         }
         if (changes.Count > 0)
         {
