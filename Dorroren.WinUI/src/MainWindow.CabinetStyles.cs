@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
     {
         if (!_layoutOpen) return;
         // Starts from BuildCurrentManifest rather than the stored _workingManifest, then records
-        // the default. The drawn style is stored as a null DefaultSoundRomName-free default, so
+        // the default. The drawn style is stored as a null default, so
         // Classic is the fallback whenever DefaultSkinId is null.
         _workingManifest = BuildCurrentManifest() with
         {
