@@ -831,11 +831,11 @@ namespace Dorroren.WinUI
                 }
                 else
                 {
-                    string normal = FriendlyButtonName(button.Button);
+                    string label = FriendlyButtonName(button.Button);
                     name = string.IsNullOrWhiteSpace(button.Caption)
-                        ? normal
+                        ? label
                         : Combine(button.Caption, button.SubCaption);
-                    action = "Press " + normal;
+                    action = "Press " + label;
                 }
                 // The row is keyed on vm.Id, which is what ApplyButtonKeyChange later receives
                 // back.
