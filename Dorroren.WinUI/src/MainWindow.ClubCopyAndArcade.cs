@@ -333,7 +333,7 @@ public sealed partial class MainWindow
         // The command text is built once. Both the displayed text and the clipboard copy use this
         // same string.
         var commands = BuildCliCommandsText();
-        var text = new TextBlock
+        var introText = new TextBlock
         {
             Text = "Run these in PowerShell from the DORROREN checkout. The percentage sweep uses every CPU core and writes a coloured HTML matrix (plus JSON/CSV) to sweep-results\\. Use a spin count well above 5000 for a real percentage check (the RTP band only enforces past convergence).",
             TextWrapping = TextWrapping.Wrap,
@@ -377,7 +377,7 @@ public sealed partial class MainWindow
         };
 
         var panel = new StackPanel { Spacing = 12, MinWidth = 660 };
-        panel.Children.Add(text);
+        panel.Children.Add(introText);
         panel.Children.Add(box);
         panel.Children.Add(copyButton);
 
