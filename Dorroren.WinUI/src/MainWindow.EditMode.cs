@@ -528,18 +528,18 @@ public sealed partial class MainWindow : Window
         EditModeToggle.IsChecked = on;
         // One visibility value drives every editor-only control, so the docks, splitters, overlay
         // and edit buttons always appear and disappear together.
-        var v = on ? Visibility.Visible : Visibility.Collapsed;
-        LeftDockPanel.Visibility = v;
-        RightDockPanel.Visibility = v;
-        LeftDockSplitter.Visibility = v;
-        RightDockSplitter.Visibility = v;
-        EditOverlay.Visibility = v;
-        PauseToggle.Visibility = v;
-        SaveButton.Visibility = v;
-        RevertButton.Visibility = v;
-        GuideSnapToggle.Visibility = v;
-        LearnLampBitsToggle.Visibility = v;
-        ZoomDropDown.Visibility = v;
+        var editorVisibility = on ? Visibility.Visible : Visibility.Collapsed;
+        LeftDockPanel.Visibility = editorVisibility;
+        RightDockPanel.Visibility = editorVisibility;
+        LeftDockSplitter.Visibility = editorVisibility;
+        RightDockSplitter.Visibility = editorVisibility;
+        EditOverlay.Visibility = editorVisibility;
+        PauseToggle.Visibility = editorVisibility;
+        SaveButton.Visibility = editorVisibility;
+        RevertButton.Visibility = editorVisibility;
+        GuideSnapToggle.Visibility = editorVisibility;
+        LearnLampBitsToggle.Visibility = editorVisibility;
+        ZoomDropDown.Visibility = editorVisibility;
         BodyView.EditModeActive = on;
         foreach (var view in _stationViews)
         {
