@@ -70,11 +70,11 @@ namespace Dorroren.WinUI
         // Deferred to RootGrid.Loaded: a XamlRoot must exist before the error dialog can be shown.
         internal void RegisterStartupLoadErrorCheck()
         {
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.RootGrid)).Loaded += (global::Microsoft.UI.Xaml.RoutedEventHandler)this.OnRootGridLoadedForStartupError;
+            this.RootGrid.Loaded += this.OnRootGridLoadedForStartupError;
         }
         private async void OnRootGridLoadedForStartupError(object sender, RoutedEventArgs e)
         {
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.RootGrid)).Loaded -= (global::Microsoft.UI.Xaml.RoutedEventHandler)this.OnRootGridLoadedForStartupError;
+            this.RootGrid.Loaded -= this.OnRootGridLoadedForStartupError;
             string error = this._startupLoadError;
             if (error == null)
             {
@@ -222,13 +222,13 @@ namespace Dorroren.WinUI
             ResourceDictionary res = global::Microsoft.UI.Xaml.Application.Current.Resources;
             this._borderLitBrush = (Brush)res["LampBorderLit"];
             this._borderDimBrush = (Brush)res["LampBorderDim"];
-            ((global::Microsoft.UI.Xaml.FrameworkElement)this.CabinetCanvas).Width = manifest.CanvasWidth;
-            ((global::Microsoft.UI.Xaml.FrameworkElement)this.CabinetCanvas).Height = manifest.CanvasHeight;
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.EditOverlay)).Width = manifest.CanvasWidth;
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.EditOverlay)).Height = manifest.CanvasHeight;
+            this.CabinetCanvas.Width = manifest.CanvasWidth;
+            this.CabinetCanvas.Height = manifest.CanvasHeight;
+            this.EditOverlay.Width = manifest.CanvasWidth;
+            this.EditOverlay.Height = manifest.CanvasHeight;
             this._spriteAssetScale = this._document.AssetScale(manifest);
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.GlowOverlay)).Width = manifest.CanvasWidth;
-            ((global::Microsoft.UI.Xaml.FrameworkElement)(this.GlowOverlay)).Height = manifest.CanvasHeight;
+            this.GlowOverlay.Width = manifest.CanvasWidth;
+            this.GlowOverlay.Height = manifest.CanvasHeight;
             this.ActiveView.SetCanvasBackground(HexColor.Brush(manifest.BackgroundColour, Color.FromArgb(255, 21, 17, 11)));
             this.ComputeWinPlanLayout();
             foreach (LayoutElement element in manifest.Elements)
@@ -278,20 +278,20 @@ namespace Dorroren.WinUI
             this._lastDipForWinPlan = 255;
             this._glassOverlay = null;
             this._glassGlossBrush = null;
-            ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Clear();
-            ((global::Microsoft.UI.Xaml.Controls.Panel)(this.GlowOverlay)).Children.Clear();
-            ((global::Microsoft.UI.Xaml.Controls.Panel)(this.EditOverlay)).Children.Clear();
+            this.CabinetCanvas.Children.Clear();
+            this.GlowOverlay.Children.Clear();
+            this.EditOverlay.Children.Clear();
             this.ResetGuideLines();
             foreach (CursorHandle handle in this._handles.Values)
             {
-                (((global::Microsoft.UI.Xaml.FrameworkElement)handle).Parent as global::Microsoft.UI.Xaml.Controls.Canvas)?.Children.Remove((global::Microsoft.UI.Xaml.UIElement)handle);
-                ((global::Microsoft.UI.Xaml.UIElement)handle).Visibility = global::Microsoft.UI.Xaml.Visibility.Collapsed;
-                ((global::Microsoft.UI.Xaml.Controls.Panel)(this.EditOverlay)).Children.Add((global::Microsoft.UI.Xaml.UIElement)handle);
+                (handle.Parent as global::Microsoft.UI.Xaml.Controls.Canvas)?.Children.Remove(handle);
+                handle.Visibility = global::Microsoft.UI.Xaml.Visibility.Collapsed;
+                this.EditOverlay.Children.Add(handle);
             }
             this.ResetPlayResizeOverlay();
             foreach (KeyboardAccelerator accelerator in this._layoutAccelerators)
             {
-                ((global::Microsoft.UI.Xaml.UIElement)(this.RootGrid)).KeyboardAccelerators.Remove(accelerator);
+                this.RootGrid.KeyboardAccelerators.Remove(accelerator);
             }
             this._layoutAccelerators.Clear();
             this._fallbackKeyChords.Clear();
@@ -420,8 +420,8 @@ namespace Dorroren.WinUI
             if (this._controlById.TryGetValue(vm.Id, out existing))
             {
                 this._cabinetEffects.DetachForRoot(existing);
-                index = ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.IndexOf((global::Microsoft.UI.Xaml.UIElement)existing);
-                ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Remove((global::Microsoft.UI.Xaml.UIElement)existing);
+                index = this.CabinetCanvas.Children.IndexOf(existing);
+                this.CabinetCanvas.Children.Remove(existing);
             }
             this._controlById.Remove(vm.Id);
             this._updatersById.Remove(vm.Id);
@@ -432,18 +432,18 @@ namespace Dorroren.WinUI
             if (frameworkElement != null) {
                 frameworkElement.Width = rec.Width;
                 frameworkElement.Height = rec.Height;
-                ((global::Microsoft.UI.Xaml.UIElement)frameworkElement).IsHitTestVisible = (rec is ButtonElement || rec is ReelElement || rec is PayoutChuteElement);
+                frameworkElement.IsHitTestVisible = (rec is ButtonElement || rec is ReelElement || rec is PayoutChuteElement);
                 StatsPanelElement sp = rec as StatsPanelElement;
                 if (sp != null && sp.Kind == StatsPanelKind.WinPlan) {
                     this.ApplyWinPlanGeometry(frameworkElement);
                 }
                 Canvas.SetLeft(frameworkElement, rec.X);
                 Canvas.SetTop(frameworkElement, rec.Y);
-                if (index >= 0 && index < (((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Count)) {
-                    ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Insert(index, (global::Microsoft.UI.Xaml.UIElement)frameworkElement);
+                if (index >= 0 && index < (this.CabinetCanvas.Children.Count)) {
+                    this.CabinetCanvas.Children.Insert(index, frameworkElement);
                 }
                 else {
-                    ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Add((global::Microsoft.UI.Xaml.UIElement)frameworkElement);
+                    this.CabinetCanvas.Children.Add(frameworkElement);
                 }
                 this._controlById[vm.Id] = frameworkElement;
                 this._updatersById[vm.Id] = this._pendingUpdaters;
@@ -514,22 +514,22 @@ namespace Dorroren.WinUI
                 return;
             }
             if (this._editMode) {
-                ((global::Microsoft.UI.Xaml.UIElement)view).Opacity = HiddenInPlayOpacity;
-                ((global::Microsoft.UI.Xaml.UIElement)view).Visibility = (vm.IsVisible ? global::Microsoft.UI.Xaml.Visibility.Visible : global::Microsoft.UI.Xaml.Visibility.Collapsed);
+                view.Opacity = HiddenInPlayOpacity;
+                view.Visibility = (vm.IsVisible ? global::Microsoft.UI.Xaml.Visibility.Visible : global::Microsoft.UI.Xaml.Visibility.Collapsed);
             }
             else
             {
-                ((global::Microsoft.UI.Xaml.UIElement)view).Visibility = global::Microsoft.UI.Xaml.Visibility.Collapsed;
+                view.Visibility = global::Microsoft.UI.Xaml.Visibility.Collapsed;
             }
         }
         private void Place(FrameworkElement view, LayoutElement element)
         {
             view.Width = element.Width;
             view.Height = element.Height;
-            ((global::Microsoft.UI.Xaml.UIElement)view).IsHitTestVisible = (element is ButtonElement || element is ReelElement || element is PayoutChuteElement);
+            view.IsHitTestVisible = (element is ButtonElement || element is ReelElement || element is PayoutChuteElement);
             Canvas.SetLeft(view, element.X);
             Canvas.SetTop(view, element.Y);
-            ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Add((global::Microsoft.UI.Xaml.UIElement)(object)view);
+            this.CabinetCanvas.Children.Add(view);
         }
         /// <summary>
         /// Inserts the glass reflection overlay when the setting is on.
@@ -541,7 +541,7 @@ namespace Dorroren.WinUI
             if (!this._settings.GlassReflection) {
                 return;
             }
-            GlassOverlayElement overlay = Enumerable.FirstOrDefault(Enumerable.OfType<GlassOverlayElement>((System.Collections.IEnumerable)manifest.Elements));
+            GlassOverlayElement overlay = Enumerable.FirstOrDefault(Enumerable.OfType<GlassOverlayElement>(manifest.Elements));
             double intensity = this._settings.GlassIntensity / 100.0 * (overlay?.Opacity ?? 1.0);
             string overlaySprite = overlay?.Image;
             if (overlaySprite != null)
@@ -602,17 +602,17 @@ namespace Dorroren.WinUI
         }
         private void InsertGlassOverlay(UIElement overlay)
         {
-            ((global::Microsoft.UI.Xaml.UIElement)overlay).IsHitTestVisible = false;
+            overlay.IsHitTestVisible = false;
             Canvas.SetLeft(overlay, 0.0);
             Canvas.SetTop(overlay, 0.0);
             this._glassOverlay = overlay;
-            ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Add((global::Microsoft.UI.Xaml.UIElement)(object)overlay);
+            this.CabinetCanvas.Children.Add(overlay);
         }
         private void RemoveGlassOverlay()
         {
             if (this._glassOverlay != null)
             {
-                ((global::Microsoft.UI.Xaml.Controls.Panel)(this.CabinetCanvas)).Children.Remove((global::Microsoft.UI.Xaml.UIElement)(this._glassOverlay));
+                this.CabinetCanvas.Children.Remove(this._glassOverlay);
                 this._glassOverlay = null;
             }
             this._glassGlossBrush = null;
@@ -621,7 +621,7 @@ namespace Dorroren.WinUI
         {
             return new global::Microsoft.UI.Xaml.Controls.Image
             {
-                Source = (global::Microsoft.UI.Xaml.Media.ImageSource)(object)(this._document.Image(path)),
+                Source = this._document.Image(path),
                 Stretch = CabinetRenderHelpers.ToStretch(fit),
                 IsHitTestVisible = false
             };
@@ -667,15 +667,15 @@ namespace Dorroren.WinUI
             {
                 return FormatPriceOfPlay(format, plan.Cost(dips), plan.Percent(dips));
             }
-            ((TextBlock)textBlock).Text = FormatCaption(plan, dips);
+            textBlock.Text = FormatCaption(plan, dips);
             this.WireDipCost(delegate(CabinetSnapshot snapshot)
             {
                 DipSwitches dips2 = new DipSwitches();
                 dips2.LoadByte(snapshot.DipSwitches);
                 DipPlan plan2 = this._host.DipPlan;
-                ((TextBlock)textBlock).Text = FormatCaption(plan2, dips2);
+                textBlock.Text = FormatCaption(plan2, dips2);
             });
-            return (global::Microsoft.UI.Xaml.Controls.TextBlock)textBlock;
+            return textBlock;
         }
     }
 }
