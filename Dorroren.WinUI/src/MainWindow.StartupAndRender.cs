@@ -664,12 +664,12 @@ public sealed partial class MainWindow : Window
 
     private void RenderNodeCore(bool updateChrome)
     {
-        CabinetSnapshot? freshSnapshot = null;
+        CabinetSnapshot? snapshot = null;
         bool gotFreshSnapshot = false;
 
         if (_host.TryCaptureSnapshot(out CabinetSnapshot fresh))
         {
-            freshSnapshot = fresh;
+            snapshot = fresh;
             // The host returns the same snapshot between ticks; feed the smoother each one once.
             if (!ReferenceEquals(fresh, _lastSmootherSample))
             {
@@ -684,14 +684,13 @@ public sealed partial class MainWindow : Window
         {
             // Between ticks with no capture, the last snapshot is drawn again. Before any snapshot
             // has arrived, the frame is skipped completely.
-            freshSnapshot = _currSnapshot;
+            snapshot = _currSnapshot;
         }
         else
         {
             return;
         }
 
-        CabinetSnapshot snapshot = freshSnapshot;
         _currSnapshot = snapshot;
 
         if (snapshot.OxoEngineerText is not null)

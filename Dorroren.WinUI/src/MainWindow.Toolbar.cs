@@ -127,8 +127,7 @@ public sealed partial class MainWindow
             overflow = ComputeOverflow(available - WidthOf(OverflowButton, 48));
         // An unchanged partition skips the rebuild entirely, so the panels are not torn down on
         // every resize.
-        var sig = LayoutChanged(overflow);
-        if (!sig) return;
+        if (!LayoutChanged(overflow)) return;
         RebuildStripAndDrawer(overflow);
     }
 
