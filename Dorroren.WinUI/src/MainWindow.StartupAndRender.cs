@@ -437,12 +437,12 @@ public sealed partial class MainWindow : Window
         ShowWindow(ourHwnd, 5); // SW_SHOW
 
         // Briefly topmost, then back to the user's always-on-top setting.
-        if (AppWindow.Presenter is OverlappedPresenter owner)
+        if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
             // Setting topmost and then restoring the user's setting raises the window in the
             // z-order without keeping it pinned.
-            owner.IsAlwaysOnTop = true;
-            owner.IsAlwaysOnTop = _settings.AlwaysOnTop;
+            presenter.IsAlwaysOnTop = true;
+            presenter.IsAlwaysOnTop = _settings.AlwaysOnTop;
         }
 
         IntPtr foreground = GetForegroundWindow();
