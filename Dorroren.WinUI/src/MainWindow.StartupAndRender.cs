@@ -437,12 +437,12 @@ public sealed partial class MainWindow : Window
         ShowWindow(ourHwnd, 5); // SW_SHOW
 
         // Briefly topmost, then back to the user's always-on-top setting.
-        if (AppWindow.Presenter is OverlappedPresenter owner)
+        if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
             // Setting topmost and then restoring the user's setting raises the window in the
             // z-order without keeping it pinned.
-            owner.IsAlwaysOnTop = true;
-            owner.IsAlwaysOnTop = _settings.AlwaysOnTop;
+            presenter.IsAlwaysOnTop = true;
+            presenter.IsAlwaysOnTop = _settings.AlwaysOnTop;
         }
 
         IntPtr foreground = GetForegroundWindow();
@@ -664,12 +664,12 @@ public sealed partial class MainWindow : Window
 
     private void RenderNodeCore(bool updateChrome)
     {
-        CabinetSnapshot? freshSnapshot = null;
+        CabinetSnapshot? snapshot = null;
         bool gotFreshSnapshot = false;
 
         if (_host.TryCaptureSnapshot(out CabinetSnapshot fresh))
         {
-            freshSnapshot = fresh;
+            snapshot = fresh;
             // The host returns the same snapshot between ticks; feed the smoother each one once.
             if (!ReferenceEquals(fresh, _lastSmootherSample))
             {
@@ -684,14 +684,13 @@ public sealed partial class MainWindow : Window
         {
             // Between ticks with no capture, the last snapshot is drawn again. Before any snapshot
             // has arrived, the frame is skipped completely.
-            freshSnapshot = _currSnapshot;
+            snapshot = _currSnapshot;
         }
         else
         {
             return;
         }
 
-        CabinetSnapshot snapshot = freshSnapshot;
         _currSnapshot = snapshot;
 
         if (snapshot.OxoEngineerText is not null)
