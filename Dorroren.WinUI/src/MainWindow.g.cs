@@ -167,8 +167,7 @@ namespace Dorroren.WinUI
             if (wanted.Length == 0) {
                 return null;
             }
-            IEnumerable<string> files = Directory.EnumerateFiles(folder, "*.dorroren");
-            foreach (string file in files) {
+            foreach (string file in Directory.EnumerateFiles(folder, "*.dorroren")) {
                 if (NormaliseLayoutName(Path.GetFileName(file)) == wanted) {
                     return file;
                 }
@@ -178,10 +177,9 @@ namespace Dorroren.WinUI
         private static string NormaliseLayoutName(string s)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(s.Length);
-            string text = s;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = text[i];
+                char c = s[i];
                 if (char.IsAsciiLetterOrDigit(c)) {
                     sb.Append(char.ToLowerInvariant(c));
                 }
@@ -644,8 +642,7 @@ namespace Dorroren.WinUI
         }
         private FrameworkElement BuildPriceOfPlay(PriceOfPlayElement element)
         {
-            FrameworkElement view = ((element.Style == PriceOfPlayStyle.Sticker) ? this.BuildPriceSticker(element) : this.BuildPriceCaption(element));
-            return view;
+            return ((element.Style == PriceOfPlayStyle.Sticker) ? this.BuildPriceSticker(element) : this.BuildPriceCaption(element));
         }
         private global::Microsoft.UI.Xaml.Controls.TextBlock BuildPriceCaption(PriceOfPlayElement element)
         {
@@ -670,10 +667,10 @@ namespace Dorroren.WinUI
             textBlock.Text = FormatCaption(plan, dips);
             this.WireDipCost(delegate(CabinetSnapshot snapshot)
             {
-                DipSwitches dips2 = new DipSwitches();
-                dips2.LoadByte(snapshot.DipSwitches);
-                DipPlan plan2 = this._host.DipPlan;
-                textBlock.Text = FormatCaption(plan2, dips2);
+                DipSwitches snapshotDips = new DipSwitches();
+                snapshotDips.LoadByte(snapshot.DipSwitches);
+                DipPlan currentPlan = this._host.DipPlan;
+                textBlock.Text = FormatCaption(currentPlan, snapshotDips);
             });
             return textBlock;
         }
