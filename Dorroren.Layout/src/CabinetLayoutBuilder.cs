@@ -249,10 +249,10 @@ public static class CabinetLayoutBuilder
         var reelTop = ClassicReelTop;
         // This is the nudge-row Y: the reel bottom plus a 22 gap. At aspect 1.0 it is 196 + 288 +
         // 22 = 506.
-        var reelBottom = System.Math.Round(reelTop + reelH + 22.0, 1);
-        // This is the button-row Y despite its name: the nudge row plus the lamp height plus 22,
+        var nudgeY = System.Math.Round(reelTop + reelH + 22.0, 1);
+        // This is the button-row Y: the nudge row plus the lamp height plus 22,
         // for example 506 + 40 + 22 = 568.
-        var nudgeY = System.Math.Round(reelBottom + NudgeLampH + 22.0, 1);
+        var buttonY = System.Math.Round(nudgeY + NudgeLampH + 22.0, 1);
 
         var list = new System.Collections.Generic.List<LayoutElement>();
 
@@ -395,66 +395,66 @@ public static class CabinetLayoutBuilder
             double nx = ReelGap + reelShift;
             if (nudge.NudgeNow is { } nn)
             {
-                list.Add(ClassicNudgeLamp(nn, "NUDGE NOW", nx, 68, reelBottom));
+                list.Add(ClassicNudgeLamp(nn, "NUDGE NOW", nx, 68, nudgeY));
                 nx += 80;
             }
             if (nudge.One is { } nOne)
             {
-                list.Add(ClassicNudgeLamp(nOne, "1", nx, NudgeLampH, reelBottom));
+                list.Add(ClassicNudgeLamp(nOne, "1", nx, NudgeLampH, nudgeY));
                 nx += 52;
             }
             if (nudge.Two is { } nTwo)
             {
-                list.Add(ClassicNudgeLamp(nTwo, "2", nx, NudgeLampH, reelBottom));
+                list.Add(ClassicNudgeLamp(nTwo, "2", nx, NudgeLampH, nudgeY));
                 nx += 52;
             }
             if (nudge.Three is { } nThree)
             {
-                list.Add(ClassicNudgeLamp(nThree, "3", nx, NudgeLampH, reelBottom));
+                list.Add(ClassicNudgeLamp(nThree, "3", nx, NudgeLampH, nudgeY));
                 nx += 52;
             }
             if (nudge.TakeNudges is { } nTake)
             {
                 // TAKE NUDGES comes last, so X is not advanced after it.
-                list.Add(ClassicNudgeLamp(nTake, "TAKE NUDGES", nx, 76, reelBottom));
+                list.Add(ClassicNudgeLamp(nTake, "TAKE NUDGES", nx, 76, nudgeY));
             }
         }
         else
         {
             // Nudge-lamp row under the reels; nudge-now is also the nudge deduct lamp.
-            list.Add(ClassicNudgeLamp(new LampBinding(Port: 20, Bit: 4), "NUDGE NOW", ReelGap, 68, reelBottom));
+            list.Add(ClassicNudgeLamp(new LampBinding(Port: 20, Bit: 4), "NUDGE NOW", ReelGap, 68, nudgeY));
             // These fixed X values repeat the flat-top spacing starting from 12: 12 + 80 = 92,
             // then 144, 196 and 248. The last lamp is 76 wide and ends at 324.
-            list.Add(ClassicNudgeLamp(new LampBinding(Port: 21, Bit: 5), "1", 92, NudgeLampH, reelBottom));
-            list.Add(ClassicNudgeLamp(new LampBinding(Port: 22, Bit: 6), "2", 144, NudgeLampH, reelBottom));
-            list.Add(ClassicNudgeLamp(new LampBinding(Port: 17, Bit: 1), "3", 196, NudgeLampH, reelBottom));
-            list.Add(ClassicNudgeLamp(new LampBinding(Port: 19, Bit: 3), "TAKE NUDGES", 248, 76, reelBottom));
+            list.Add(ClassicNudgeLamp(new LampBinding(Port: 21, Bit: 5), "1", 92, NudgeLampH, nudgeY));
+            list.Add(ClassicNudgeLamp(new LampBinding(Port: 22, Bit: 6), "2", 144, NudgeLampH, nudgeY));
+            list.Add(ClassicNudgeLamp(new LampBinding(Port: 17, Bit: 1), "3", 196, NudgeLampH, nudgeY));
+            list.Add(ClassicNudgeLamp(new LampBinding(Port: 19, Bit: 3), "TAKE NUDGES", 248, 76, nudgeY));
         }
 
         // Button bank below the nudge row: hold 1/2/3, cancel/collect, auto start, start.
         if (flatTop)
         {
             // Flat-top: CANCEL and COLLECT are separate buttons at either end of the holds.
-            list.Add(ClassicButton(0, CabinetButton.Cancel, "CANCEL", null, 22, 7, OrangeLit, OrangeDim, VkBacktick, nudgeY));
+            list.Add(ClassicButton(0, CabinetButton.Cancel, "CANCEL", null, 22, 7, OrangeLit, OrangeDim, VkBacktick, buttonY));
             // The holds take columns 1 to 3 on keys 1 to 3, between CANCEL on backtick and COLLECT
             // on C. That makes the row seven buttons wide, so the canvas width uses column 6.
-            list.Add(ClassicButton(1, CabinetButton.Hold1, "HOLD", "NUDGE", 20, 7, RedLit, RedDim, Vk1, nudgeY));
-            list.Add(ClassicButton(2, CabinetButton.Hold2, "HOLD", "NUDGE", 20, 6, RedLit, RedDim, Vk2, nudgeY));
-            list.Add(ClassicButton(3, CabinetButton.Hold3, "HOLD", "NUDGE", 20, 5, RedLit, RedDim, Vk3, nudgeY));
-            list.Add(ClassicButton(4, CabinetButton.Collect, "COLLECT", null, 23, 6, OrangeLit, OrangeDim, VkC, nudgeY));
-            list.Add(ClassicButton(5, CabinetButton.AutoStart, "AUTO", "START", 17, 6, GreenLit, GreenDim, VkA, nudgeY));
-            list.Add(ClassicButton(6, CabinetButton.Start, "START", null, 17, 7, RedLit, RedDim, VkSpace, nudgeY));
+            list.Add(ClassicButton(1, CabinetButton.Hold1, "HOLD", "NUDGE", 20, 7, RedLit, RedDim, Vk1, buttonY));
+            list.Add(ClassicButton(2, CabinetButton.Hold2, "HOLD", "NUDGE", 20, 6, RedLit, RedDim, Vk2, buttonY));
+            list.Add(ClassicButton(3, CabinetButton.Hold3, "HOLD", "NUDGE", 20, 5, RedLit, RedDim, Vk3, buttonY));
+            list.Add(ClassicButton(4, CabinetButton.Collect, "COLLECT", null, 23, 6, OrangeLit, OrangeDim, VkC, buttonY));
+            list.Add(ClassicButton(5, CabinetButton.AutoStart, "AUTO", "START", 17, 6, GreenLit, GreenDim, VkA, buttonY));
+            list.Add(ClassicButton(6, CabinetButton.Start, "START", null, 17, 7, RedLit, RedDim, VkSpace, buttonY));
         }
         else
         {
-            list.Add(ClassicButton(0, CabinetButton.Hold1, "HOLD", "NUDGE", 20, 7, RedLit, RedDim, Vk1, nudgeY));
-            list.Add(ClassicButton(1, CabinetButton.Hold2, "HOLD", "NUDGE", 20, 6, RedLit, RedDim, Vk2, nudgeY));
-            list.Add(ClassicButton(2, CabinetButton.Hold3, "HOLD", "NUDGE", 20, 5, RedLit, RedDim, Vk3, nudgeY));
+            list.Add(ClassicButton(0, CabinetButton.Hold1, "HOLD", "NUDGE", 20, 7, RedLit, RedDim, Vk1, buttonY));
+            list.Add(ClassicButton(1, CabinetButton.Hold2, "HOLD", "NUDGE", 20, 6, RedLit, RedDim, Vk2, buttonY));
+            list.Add(ClassicButton(2, CabinetButton.Hold3, "HOLD", "NUDGE", 20, 5, RedLit, RedDim, Vk3, buttonY));
             // A single CANCEL/COLLECT button drives the Collect input on the backtick key, so the
             // plain row has six buttons and the canvas width uses column 5.
-            list.Add(ClassicButton(3, CabinetButton.Collect, "CANCEL", "COLLECT", 22, 7, OrangeLit, OrangeDim, VkBacktick, nudgeY));
-            list.Add(ClassicButton(4, CabinetButton.AutoStart, "AUTO", "START", 17, 6, GreenLit, GreenDim, VkA, nudgeY));
-            list.Add(ClassicButton(5, CabinetButton.Start, "START", null, 17, 7, RedLit, RedDim, VkSpace, nudgeY));
+            list.Add(ClassicButton(3, CabinetButton.Collect, "CANCEL", "COLLECT", 22, 7, OrangeLit, OrangeDim, VkBacktick, buttonY));
+            list.Add(ClassicButton(4, CabinetButton.AutoStart, "AUTO", "START", 17, 6, GreenLit, GreenDim, VkA, buttonY));
+            list.Add(ClassicButton(5, CabinetButton.Start, "START", null, 17, 7, RedLit, RedDim, VkSpace, buttonY));
         }
 
         // Width is the last button column plus its width plus a 12 margin: 552 + 96 + 12 = 660 on
@@ -462,7 +462,7 @@ public static class CabinetLayoutBuilder
         var canvasW = BtnX(flatTop ? 6 : 5) + BtnW + ReelGap;
         // Height is the button-row Y plus the button height plus a 24 bottom margin: at aspect
         // 1.0, 568 + 56 + 24 = 648.
-        var canvasH = nudgeY + BtnH + 24.0;
+        var canvasH = buttonY + BtnH + 24.0;
 
         return (list, canvasW, canvasH);
     }
@@ -514,7 +514,7 @@ public static class CabinetLayoutBuilder
     }
 
     /// <summary>
-    /// Width comes before y in the parameter list. Callers pass the nudge row's reelBottom as y,
+    /// Width comes before y in the parameter list. Callers pass the nudge-row Y as y,
     /// and every lamp is NudgeLampH high.
     /// </summary>
     private static LampElement ClassicNudgeLamp(LampBinding lamp, string caption, double x, double w, double y)
