@@ -102,7 +102,7 @@ public static class CabinetLayoutBuilder
     private const double ClassicCoinRowPitch = 38.0;
 
     /// <summary>Classic geometry the renderer applies inside each reel window.</summary>
-    private static double ReelX(int i) => ReelGap + (i * (ReelW + 12.0));
+    private static double ReelX(int i) => ReelGap + (i * (ReelW + ReelGap));
 
     /// <summary>
     /// Uses the same 108 pitch as ReelX, so column i starts at 12 + 108·i: column 5 starts at 552
@@ -161,7 +161,7 @@ public static class CabinetLayoutBuilder
         // the exact bytes embedded below.
         var manifest = new LayoutManifest
         {
-            SchemaVersion = 1,
+            SchemaVersion = LayoutManifest.CurrentSchemaVersion,
             Id = id,
             Name = name,
             Cabinet = profile.Cabinet,
@@ -327,7 +327,7 @@ public static class CabinetLayoutBuilder
             // A lone last coin is centred between the two columns.
             var orificeX = (i == count - 1 && count % 2 == 1) ? ClassicCoinCentreX
                 : col == 0 ? ClassicCoinLeftX : ClassicCoinRightX;
-            var orificeY = 46.0 + (row * 38.0);
+            var orificeY = ClassicCoinRow0Y + (row * ClassicCoinRowPitch);
             var (denom, vk) = coinsLowToHigh[i];
             // Orifices set only Coin, position, size and Key: no Button, Caption or Lamp. An empty
             // coin table adds no orifices.
@@ -346,7 +346,7 @@ public static class CabinetLayoutBuilder
         }
 
         // Price-of-play legend sits below the last coin row.
-        var pricePlayY = 46.0 + (((count - 1) / 2) * 38.0) + CoinH + 8.0;
+        var pricePlayY = ClassicCoinRow0Y + (((count - 1) / 2) * ClassicCoinRowPitch) + CoinH + 8.0;
         // pricePlayY is the last row's Y plus the coin height plus 8: four coins give 46 + 38 + 34
         // + 8 = 126. With no coins, (0 - 1) / 2 truncates to 0 in C#, so the result matches one
         // row, at 88.
@@ -374,7 +374,7 @@ public static class CabinetLayoutBuilder
                 Name = $"Reel {i + 1}",
                 X = ReelX(i) + reelShift,
                 Y = reelTop,
-                Width = 96.0,
+                Width = ReelW,
                 Height = reelH,
                 ReelIndex = i,
                 // Three visible rows for every game.
