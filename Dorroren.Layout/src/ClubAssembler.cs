@@ -24,13 +24,13 @@ public static class ClubAssembler
     public const int MaxStations = 6;
 
     /// <summary>
-    /// Recognised master catalogue id → station catalogue ids. The first commit ships no
-    /// recognised pair, so every pairing reads Unknown until one is added here.
+    /// Recognised master catalogue id → station catalogue ids. No recognised pair is listed,
+    /// so every pairing reads Unknown until one is added here.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, IReadOnlySet<string>> RecognisedPairs =
         new Dictionary<string, IReadOnlySet<string>>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Station catalogue ids whose ROM reads no DIP switches. None is known in the first commit.</summary>
+    /// <summary>Station catalogue ids whose ROM reads no DIP switches. None is known.</summary>
     private static readonly IReadOnlySet<string> StationsWithoutDip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     public static ClubCompatibility Compatibility(string topCatalogueId, string playerCatalogueId) =>
