@@ -150,12 +150,12 @@ public static class CabinetLayoutBuilder
             (CoinDenomination.Coin1p, Vk7), (CoinDenomination.Coin2p, Vk8),
             (CoinDenomination.Coin5p, Vk9), (CoinDenomination.Coin10p, Vk0),
         };
-        var state = BuildClassicElements(coins, aspect, profile.ReelRenderSymbolOffset,
+        var built = BuildClassicElements(coins, aspect, profile.ReelRenderSymbolOffset,
             classic ? new ClassicLayoutOptions { FlatTop = true } : null);
         // Item1 is the element list; Item2 and Item3 are the canvas width and height.
-        var elements = state.Item1;
-        var canvasW = state.Item2;
-        var canvasH = state.Item3;
+        var elements = built.Item1;
+        var canvasW = built.Item2;
+        var canvasH = built.Item3;
         // The Sound binding is always listed, with a null hash when no sound ROM is given, while
         // GamePageB is added only when page-B bytes are supplied. Each hash is the SHA-256 hex of
         // the exact bytes embedded below.
