@@ -40,8 +40,8 @@ public sealed partial class MainWindow : Window
         }
         // The NumberBox limits clamp typed sizes to 320–7680 by 240–4320; the starting 960 × 720
         // matches the Small preset.
-        NumberBox widthBox = new() { Minimum = 320, Maximum = 7680, Value = 960, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Header = "Width", Width = GalleryTileWidth };
-        NumberBox heightBox = new() { Minimum = 240, Maximum = 4320, Value = 720, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Header = "Height", Width = GalleryTileWidth };
+        NumberBox widthBox = new() { Minimum = 320, Maximum = 7680, Value = 960, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Header = "Width", Width = 200 };
+        NumberBox heightBox = new() { Minimum = 240, Maximum = 4320, Value = 720, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Header = "Height", Width = 200 };
 
         Button smallBtn = new() { Content = "Small (960 x 720)" };
         Button mediumBtn = new() { Content = "Medium (1280 x 960)" };

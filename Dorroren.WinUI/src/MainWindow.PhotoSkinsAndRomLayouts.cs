@@ -113,11 +113,11 @@ public sealed partial class MainWindow : Window
         string? offAsset = off is null ? null : await ImportKeyedSpriteAsync(off);
         if (off is not null && offAsset is null)
             return;
-        // New buttons get a fallback width, a height of 40, the credit button and lamp port 0 bit
+        // New buttons get a width of 96, a height of 40, the credit button and lamp port 0 bit
         // 0. The user retargets these in the editor afterwards.
         AddNewElement(new ButtonElement
         {
-            Width = FallbackZoomWidth,
+            Width = 96,
             Height = 40,
             Button = CabinetButton.Credit,
             Lamp = new LampBinding(0, 0),
@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
         // Same defaults as a button, except no cabinet button is bound.
         AddNewElement(new LampElement
         {
-            Width = FallbackZoomWidth,
+            Width = 96,
             Height = 40,
             Lamp = new LampBinding(0, 0),
             OnImage = onAsset,
