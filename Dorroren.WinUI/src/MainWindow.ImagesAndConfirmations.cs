@@ -303,12 +303,8 @@ public sealed partial class MainWindow : Window
             {
                 // With a live photo frame, the stored box is derived from
                 // the lamp's own anchor.
-                (double deriveX, double deriveY, double deriveW, double deriveH) =
+                (storedX, storedY, storedWidth, storedHeight) =
                     PhotoAnchorGeometry.DeriveBox(lampPhotoAnchor, ref photoFrame);
-                storedX = deriveX;
-                storedY = deriveY;
-                storedWidth = deriveW;
-                storedHeight = deriveH;
             }
             // Only the off image is set from the crop; OnImage stays null and BloomRadius takes
             // the clamped default.

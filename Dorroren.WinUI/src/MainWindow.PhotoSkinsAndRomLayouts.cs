@@ -167,12 +167,11 @@ public sealed partial class MainWindow : Window
         if (_dirty && !await ConfirmDiscardAsync())
             return;
 
-        IntPtr hwnd = _hwnd;
         // The picker starts in the ROMs folder when one is available, otherwise in the layouts
         // folder.
         string? initialDir = RomsFolder() ?? LayoutsFolder();
         string? picked = FileDialog.PickSingleFile(
-            hwnd, initialDir,
+            _hwnd, initialDir,
             [
                 ("Game ROM (*.rom;*.bin)", "*.rom;*.bin"),
                 ("All files", "*.*"),
