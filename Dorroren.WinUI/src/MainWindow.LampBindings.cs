@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
         // ShouldConstrainToRootBounds false lets the flyout extend past the window's edges, so the
         // 320-wide panel can open under a button near the window's edge.
         var flyout = new Flyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft, ShouldConstrainToRootBounds = false };
-        var cp = new StackPanel { Spacing = 8, Width = 320 };
+        var pickerPanel = new StackPanel { Spacing = 8, Width = 320 };
 
         // Filter box + "only lit" toggle, shared by both tabs (only the Named
         // panel actually filters - the All grid always renders every lamp).
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         var filterRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         filterRow.Children.Add(searchBox);
         filterRow.Children.Add(showLitCheck);
-        cp.Children.Add(filterRow);
+        pickerPanel.Children.Add(filterRow);
 
         // Named-lamp tab: a scrollable list of dot + name + "0xPP.b" + colour
         // swatch rows, one per catalogue lamp - the first (default) tab, since
@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window
         var tabs = new TabView { IsAddTabButtonVisible = false, TabWidthMode = TabViewWidthMode.SizeToContent };
         tabs.TabItems.Add(namedTab);
         tabs.TabItems.Add(allTab);
-        cp.Children.Add(tabs);
+        pickerPanel.Children.Add(tabs);
 
         // Only the optional rows get this entry. It passes null to pick, so the Lamp element's
         // callback never sees null.
@@ -372,10 +372,10 @@ public sealed partial class MainWindow : Window
                 pick(null);
                 flyout.Hide();
             };
-            cp.Children.Add(noneButton);
+            pickerPanel.Children.Add(noneButton);
         }
 
-        flyout.Content = cp;
+        flyout.Content = pickerPanel;
 
         // Initial fill (before the first live-refresh tick below fires).
         PopulateNamedList(namedTabPanel, namedDots, lampBytes, current, searchBox, showLitCheck, pick, flyout);

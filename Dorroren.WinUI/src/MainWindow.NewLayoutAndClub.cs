@@ -84,13 +84,13 @@ public sealed partial class MainWindow : Window
 
         // A cleared NumberBox reports NaN, so an emptied width box falls back to 960 and an
         // emptied height box to 720.
-        double design = double.IsNaN(widthBox.Value) || widthBox.Value <= 0 ? 960 : widthBox.Value;
+        double width = double.IsNaN(widthBox.Value) || widthBox.Value <= 0 ? 960 : widthBox.Value;
         double height = double.IsNaN(heightBox.Value) || heightBox.Value <= 0 ? 720 : heightBox.Value;
         // The scaffold gets a 32-digit hex GUID with no hyphens and the title "Untitled"; the
         // third argument is a new dictionary filled from the current document's ROMs, so the new
         // layout keeps them without sharing the map.
         LayoutBundle bundle = new(
-            LayoutScaffold.Build(LoadCatalogue(), design, height, Guid.NewGuid().ToString("N"), "Untitled", _baselineManifest!.Roms),
+            LayoutScaffold.Build(LoadCatalogue(), width, height, Guid.NewGuid().ToString("N"), "Untitled", _baselineManifest!.Roms),
             new Dictionary<string, byte[]>(),
             new Dictionary<string, byte[]>(_document!.Roms));
         bundle.ProfileJson = _document.ProfileJson;
