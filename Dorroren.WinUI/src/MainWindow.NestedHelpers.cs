@@ -142,8 +142,7 @@ namespace Dorroren.WinUI
             /// </summary>
             internal void UpdateSpinsVisibility()
             {
-                bool flag = scopeCurrent.IsChecked ?? false;
-                bool value = flag || (scopePercent.IsChecked ?? false) || (scopeEverything.IsChecked ?? false);
+                bool value = (scopeCurrent.IsChecked ?? false) || (scopePercent.IsChecked ?? false) || (scopeEverything.IsChecked ?? false);
                 spinsBox.Visibility = (value ? Visibility.Visible : Visibility.Collapsed);
             }
 
@@ -373,12 +372,6 @@ namespace Dorroren.WinUI
             /// </summary>
             internal DipVerifyRomResult Run()
             {
-                byte[] rRom = rom;
-                RomProfile rProfile = profile;
-                string rSha = sha;
-                string rRomFile = romFile;
-                DipVerifyConfig rConfig = config;
-                int rThreads = threads;
                 Action<DipVerifyProgress> obj = dialog.progressHandler ?? (dialog.progressHandler = delegate (DipVerifyProgress p)
                 {
                     dialog.dq.TryEnqueue(delegate
@@ -388,7 +381,7 @@ namespace Dorroren.WinUI
                         dialog.statusText.Text = $"{p.Phase} {p.Completed}/{p.Total}: {p.Detail}";
                     });
                 });
-                return DipVerifyRunner.VerifyRom(rRom, rProfile, rSha, rRomFile, rConfig, rThreads, obj, ct);
+                return DipVerifyRunner.VerifyRom(rom, profile, sha, romFile, config, threads, obj, ct);
             }
         }
 
@@ -496,9 +489,7 @@ namespace Dorroren.WinUI
             /// </summary>
             internal byte[] GetAsset(string path)
             {
-                string key;
-
-                if (path != null && path.Length > 0 && bundle.Assets.TryGetValue(key = path, out var value))
+                if (path != null && path.Length > 0 && bundle.Assets.TryGetValue(path, out var value))
                 {
                     return value;
                 }
@@ -843,8 +834,7 @@ namespace Dorroren.WinUI
             internal void OnLampPicked(LampBinding binding)
             {
                 owner.CommitIf(vm, (ButtonElement s) => s with { Lamp = binding });
-                Button obj = button;
-                obj.Content = ((binding == null) ? ((object)"(none)") : ((object)owner.LampLabel(binding)));
+                button.Content = ((binding == null) ? "(none)" : owner.LampLabel(binding));
             }
         }
 
@@ -940,8 +930,7 @@ namespace Dorroren.WinUI
             {
                 owner.DispatcherQueue.TryEnqueue(delegate
                 {
-                    TextBlock obj = progressText;
-                    obj.Text += "\n" + line;
+                    progressText.Text += "\n" + line;
                 });
             }
         }
@@ -974,8 +963,7 @@ namespace Dorroren.WinUI
             /// </summary>
             internal void Append()
             {
-                TextBlock obj = dialog.progressText;
-                obj.Text = obj.Text + "\n" + line;
+                dialog.progressText.Text += "\n" + line;
             }
         }
 
