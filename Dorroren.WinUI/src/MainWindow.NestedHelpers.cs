@@ -142,8 +142,8 @@ namespace Dorroren.WinUI
             /// </summary>
             internal void UpdateSpinsVisibility()
             {
-                bool value = (scopeCurrent.IsChecked ?? false) || (scopePercent.IsChecked ?? false) || (scopeEverything.IsChecked ?? false);
-                spinsBox.Visibility = (value ? Visibility.Visible : Visibility.Collapsed);
+                bool showSpins = (scopeCurrent.IsChecked ?? false) || (scopePercent.IsChecked ?? false) || (scopeEverything.IsChecked ?? false);
+                spinsBox.Visibility = (showSpins ? Visibility.Visible : Visibility.Collapsed);
             }
 
             /// <summary>
@@ -372,7 +372,7 @@ namespace Dorroren.WinUI
             /// </summary>
             internal DipVerifyRomResult Run()
             {
-                Action<DipVerifyProgress> obj = dialog.progressHandler ?? (dialog.progressHandler = delegate (DipVerifyProgress p)
+                Action<DipVerifyProgress> onProgress = dialog.progressHandler ?? (dialog.progressHandler = delegate (DipVerifyProgress p)
                 {
                     dialog.dq.TryEnqueue(delegate
                     {
@@ -381,7 +381,7 @@ namespace Dorroren.WinUI
                         dialog.statusText.Text = $"{p.Phase} {p.Completed}/{p.Total}: {p.Detail}";
                     });
                 });
-                return DipVerifyRunner.VerifyRom(rom, profile, sha, romFile, config, threads, obj, ct);
+                return DipVerifyRunner.VerifyRom(rom, profile, sha, romFile, config, threads, onProgress, ct);
             }
         }
 
@@ -432,13 +432,13 @@ namespace Dorroren.WinUI
                     return;
                 }
 
-                string text = owner._nameBox.Text;
-                if (!(text == nameOnFocus))
+                string name = owner._nameBox.Text;
+                if (!(name == nameOnFocus))
                 {
                     MainWindow.Geom before = MainWindow.Capture(vm);
                     before = before with { Name = nameOnFocus };
                     owner.PushGeometryChange(new (EditorElement, MainWindow.Geom)[1] { (vm, before) });
-                    nameOnFocus = text;
+                    nameOnFocus = name;
                 }
             }
 
@@ -593,8 +593,8 @@ namespace Dorroren.WinUI
             internal void OnFaceChanged(object s, SelectionChangedEventArgs args)
             {
                 MainWindow.SourceFace sourceFace = faces[faceCombo.SelectedIndex];
-                string strB = nameBox.Text.Trim();
-                if (string.IsNullOrEmpty(strB) || string.Equals(strB, previousLabel, StringComparison.OrdinalIgnoreCase))
+                string typedName = nameBox.Text.Trim();
+                if (string.IsNullOrEmpty(typedName) || string.Equals(typedName, previousLabel, StringComparison.OrdinalIgnoreCase))
                 {
                     nameBox.Text = sourceFace.Label;
                     nameBox.SelectionStart = 0;
@@ -615,11 +615,11 @@ namespace Dorroren.WinUI
                     return;
                 }
 
-                string strA = nameBox.Text.Trim();
-                string text = owner.ValidateSkinName(strA);
-                if (text != null)
+                string name = nameBox.Text.Trim();
+                string error = owner.ValidateSkinName(name);
+                if (error != null)
                 {
-                    errorBlock.Text = text;
+                    errorBlock.Text = error;
                     errorBlock.Visibility = Visibility.Visible;
                     args.Cancel = true;
                 }
@@ -638,16 +638,16 @@ namespace Dorroren.WinUI
                     return oldPath;
                 }
 
-                if (oldToNew.TryGetValue(oldPath, out var value))
+                if (oldToNew.TryGetValue(oldPath, out var copiedId))
                 {
-                    return value;
+                    return copiedId;
                 }
-                if (!source.Assets.TryGetValue(oldPath, out var value2))
+                if (!source.Assets.TryGetValue(oldPath, out var bytes))
                 {
                     return oldPath;
                 }
 
-                string newAssetId = owner._document.AddAsset(value2, System.IO.Path.GetFileName(oldPath));
+                string newAssetId = owner._document.AddAsset(bytes, System.IO.Path.GetFileName(oldPath));
                 oldToNew[oldPath] = newAssetId;
                 return newAssetId;
             }
@@ -877,13 +877,13 @@ namespace Dorroren.WinUI
             /// </summary>
             internal void OnOpenClick(object a, RoutedEventArgs b)
             {
-                string text = (string.IsNullOrWhiteSpace(dirBox.Text) ? LogManager.LogDirectory : dirBox.Text);
+                string folder = (string.IsNullOrWhiteSpace(dirBox.Text) ? LogManager.LogDirectory : dirBox.Text);
                 try
                 {
-                    Directory.CreateDirectory(text);
+                    Directory.CreateDirectory(folder);
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                     {
-                        FileName = text,
+                        FileName = folder,
                         UseShellExecute = true
                     });
                 }
