@@ -33,37 +33,37 @@ public sealed class OxoStationWinPresentation
 			Reset();
 		}
 		_lastElapsedMs = elapsedMs;
-		int num = Math.Max(0, bankPence);
-		int num2 = Math.Max(0, winPence);
-		int num3 = Math.Max(0, countUpRemainingPence);
+		int bank = Math.Max(0, bankPence);
+		int win = Math.Max(0, winPence);
+		int remaining = Math.Max(0, countUpRemainingPence);
 		if (!presentWinBeforeBank)
 		{
-			_lastRemainingPence = num3;
+			_lastRemainingPence = remaining;
 			_active = false;
-			if (num3 > 0)
+			if (remaining > 0)
 			{
-				return Math.Max(0, num - num3);
+				return Math.Max(0, bank - remaining);
 			}
-			return num;
+			return bank;
 		}
 		// A new win starts when the remaining count-up appears from zero or rises above the
 		// previous call's value.
-		if (num2 > 0 && num3 > 0 && (_lastRemainingPence <= 0 || num3 > _lastRemainingPence))
+		if (win > 0 && remaining > 0 && (_lastRemainingPence <= 0 || remaining > _lastRemainingPence))
 		{
-			_presentedWinPence = num2;
-			_targetBankPence = num;
-			_bankBeforeWinPence = Math.Max(0, num - num2);
+			_presentedWinPence = win;
+			_targetBankPence = bank;
+			_bankBeforeWinPence = Math.Max(0, bank - win);
 			_holdUntilMs = elapsedMs + WinHoldMilliseconds;
 			_active = true;
 		}
-		_lastRemainingPence = num3;
+		_lastRemainingPence = remaining;
 		if (!_active)
 		{
-			if (num3 > 0)
+			if (remaining > 0)
 			{
-				return Math.Max(0, num - num3);
+				return Math.Max(0, bank - remaining);
 			}
-			return num;
+			return bank;
 		}
 		if (elapsedMs < _holdUntilMs)
 		{
@@ -71,13 +71,13 @@ public sealed class OxoStationWinPresentation
 		}
 		// With 200 before the win and a target of 250, 50 ms past the hold gives step 1, showing
 		// 210. At 400 ms it reaches step 5, showing 250, and the presentation ends.
-		long num4 = (elapsedMs - _holdUntilMs) / BankStepMilliseconds + 1;
-		int num5 = (int)Math.Min(_targetBankPence, _bankBeforeWinPence + num4 * 10);
-		if (num5 >= _targetBankPence)
+		long steps = (elapsedMs - _holdUntilMs) / BankStepMilliseconds + 1;
+		int shown = (int)Math.Min(_targetBankPence, _bankBeforeWinPence + steps * 10);
+		if (shown >= _targetBankPence)
 		{
 			_active = false;
 		}
-		return num5;
+		return shown;
 	}
 
 	private void Reset()
