@@ -73,8 +73,8 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 		ConfigureToggle(RefillToggle, OperatorSwitch.HopperRefillPending, map);
 		ConfigureToggle(CashboxToggle, OperatorSwitch.CashboxDoor, map);
 		// Door defeat is offered only when the door switch's line is on Port 1.
-		bool doorOnPort2 = map.Line(OperatorSwitch.DoorOpen) is { Port: 1 };
-		DoorDefeatPanel.Visibility = doorOnPort2 ? Visibility.Visible : Visibility.Collapsed;
+		bool doorOnPort1 = map.Line(OperatorSwitch.DoorOpen) is { Port: 1 };
+		DoorDefeatPanel.Visibility = doorOnPort1 ? Visibility.Visible : Visibility.Collapsed;
 		DoorDefeatToggle.IsOn = _host.GetOperatorSwitch(OperatorSwitch.DoorDefeat);
 		// When Test and HopperTopUp are mapped but HopperLevelOk is not, the Test panel is hidden
 		// as well.
@@ -144,10 +144,10 @@ public sealed partial class OperatorSwitchesWindow : Microsoft.UI.Xaml.Window
 			DateTime pressedAt = _testPressedAt;
 			try
 			{
-				int num = (int)(DateTime.UtcNow - _testPressedAt).TotalMilliseconds;
-				if (num < TestMinHoldMs)
+				int heldMs = (int)(DateTime.UtcNow - _testPressedAt).TotalMilliseconds;
+				if (heldMs < TestMinHoldMs)
 				{
-					await Task.Delay(TestMinHoldMs - num);
+					await Task.Delay(TestMinHoldMs - heldMs);
 				}
 				if (_testPressedAt == pressedAt)
 				{
