@@ -13,7 +13,7 @@ public sealed class PacDriveSettings
 
 	public List<PacDriveLampId> Slots { get; set; } = new(PacDriveOutput.DefaultSlots());
 	public PacDriveLampId[] NormalisedSlots() {
-		var result = new PacDriveLampId[16];
+		var result = new PacDriveLampId[PacDriveOutput.SlotCount];
 		for (var index = 0; index < result.Length; index++) {
 			result[index] = index < Slots.Count ? Slots[index] : PacDriveLampId.None;
 		}

@@ -855,7 +855,7 @@ namespace Dorroren.WinUI
 
             // Clearing first means a rebuild replaces the rows instead of adding 16 more.
             PacDriveMappingPanel.Children.Clear();
-            for (var output = 0; output < 16; output++)
+            for (var output = 0; output < PacDriveOutput.SlotCount; output++)
             {
                 var row = new Grid { ColumnSpacing = 12 };
                 // A fixed 74-pixel label column, with the combo filling the rest of the row.
