@@ -65,7 +65,7 @@ public sealed partial class MachineInfoWindow : Window
         MachineProfileDetails.Children.Clear();
         MachineProfileDetails.RowDefinitions.Clear();
         // The DIP switch snapshot is read once per rebuild and feeds both percentage forms below.
-        var fixes = _host.SnapshotDipSwitches();
+        var switches = _host.SnapshotDipSwitches();
         AddProfileRow("Name", profile.Name);
         AddProfileRow("Catalogue", profile.CatalogueId);
         AddProfileRow("Cabinet", CabinetLabel(profile.Cabinet));
@@ -82,8 +82,8 @@ public sealed partial class MachineInfoWindow : Window
         AddProfileRow("Symbols", profile.Symbols.Name);
         // A fixed percentage switch is labelled as such.
         AddProfileRow("DIP plan", profile.Dip.PercentageIsFixed
-            ? $"{profile.Dip.Name}  ({profile.Dip.Percent(fixes)}% fixed - percentage switch non-functional)"
-            : $"{profile.Dip.Name}  ({profile.Dip.Percent(fixes)}% at current switches)");
+            ? $"{profile.Dip.Name}  ({profile.Dip.Percent(switches)}% fixed - percentage switch non-functional)"
+            : $"{profile.Dip.Name}  ({profile.Dip.Percent(switches)}% at current switches)");
         AddProfileRow("Steps / revolution", profile.StepsPerRevolution.ToString());
         AddProfileRow("Home window", $"{profile.HomeWindowSteps} steps");
         AddProfileRow("Re-home at boot", profile.ReelsRehomeAtBoot ? "Yes" : "No");

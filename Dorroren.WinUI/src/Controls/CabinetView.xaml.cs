@@ -606,12 +606,12 @@ public sealed partial class CabinetView : UserControl, IDisposable
         // fixed "{0} play" is used.
         string format = _host.DipsControlEconomics ? element.Format : "{0} play";
         DipPlan plan = _host.DipPlan;
-        DipSwitches dsnow = _host.SnapshotDipSwitches();
+        DipSwitches switches = _host.SnapshotDipSwitches();
         // Filled once from the current DIP switches so the caption has text before the first tick.
         block.Text = FormatPriceOfPlay(
             format,
-            plan.Cost(dsnow),
-            plan.Percent(dsnow));
+            plan.Cost(switches),
+            plan.Percent(switches));
 
         // Rebuilt from the snapshot's DIP byte and the plan active at that moment, because the
         // plan itself can be swapped.
