@@ -272,13 +272,13 @@ public sealed partial class CabinetView : UserControl, IDisposable
         // With a master node, or with no elements, the whole canvas is shown; otherwise only the
         // bounding box of the elements.
         bool hasMasterNode = manifest.Nodes.Any(n => n.Role == NodeRole.Master);
-        double offsetX, offsetY, contentWidth, contentHeight;
+        double offsetX, offsetY, contentRight, contentBottom;
         if (manifest.Elements.Count == 0 || hasMasterNode)
         {
             offsetX = 0;
             offsetY = 0;
-            contentWidth = manifest.CanvasWidth;
-            contentHeight = manifest.CanvasHeight;
+            contentRight = manifest.CanvasWidth;
+            contentBottom = manifest.CanvasHeight;
         }
         else
         {
@@ -296,8 +296,8 @@ public sealed partial class CabinetView : UserControl, IDisposable
 
             offsetX = minX;
             offsetY = minY;
-            contentWidth = maxX;
-            contentHeight = maxY;
+            contentRight = maxX;
+            contentBottom = maxY;
         }
 
         // Taking the minimum only ever raises the visible top; an override below the element top
@@ -305,8 +305,8 @@ public sealed partial class CabinetView : UserControl, IDisposable
         if (contentTopOverride.HasValue)
             offsetY = Math.Min(offsetY, contentTopOverride.Value);
 
-        ContentRoot.Width = contentWidth - offsetX;
-        ContentRoot.Height = contentHeight - offsetY;
+        ContentRoot.Width = contentRight - offsetX;
+        ContentRoot.Height = contentBottom - offsetY;
         // The same translate, or none when both offsets are zero, goes to all four canvases, so
         // overlays drawn in canvas coordinates stay lined up with the cabinet.
         Transform? offset = offsetX != 0 || offsetY != 0
@@ -1049,7 +1049,7 @@ public sealed partial class CabinetView : UserControl, IDisposable
 
         if (!string.IsNullOrEmpty(element.Caption))
         {
-            var captionForeground = new SolidColorBrush(Color.FromArgb(0x99, 0x1A, 0x12, 0x08));
+            var captionBackground = new SolidColorBrush(Color.FromArgb(0x99, 0x1A, 0x12, 0x08));
             var text = new TextBlock
             {
                 Text = element.Caption,
@@ -1070,7 +1070,7 @@ public sealed partial class CabinetView : UserControl, IDisposable
                 CornerRadius = new(4),
                 BorderThickness = new(1),
                 BorderBrush = _borderDimBrush,
-                Background = captionForeground,
+                Background = captionBackground,
                 Padding = new(2),
                 Child = text,
             };
