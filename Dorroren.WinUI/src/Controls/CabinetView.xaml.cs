@@ -813,7 +813,7 @@ public sealed partial class CabinetView : UserControl, IDisposable
         CabinetButton.Help => _host.Lamps.Cancel,
         CabinetButton.Start => _host.Lamps.Start,
         CabinetButton.Auto => _host.Lamps.Auto,
-        _ => (LampAddress?)null,
+        _ => null,
     };
 
     private static UIElement BuildButtonContent(ButtonElement element, string? coinFallback = null)
