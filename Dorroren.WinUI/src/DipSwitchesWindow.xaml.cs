@@ -875,7 +875,7 @@ public sealed partial class DipSwitchesWindow : Window
 		DipEditStatus.Text = "Analysing win plan and price of play...";
 		// A failed reverse-engineering decode falls back to WinPlanGeorgeProbe.Observe; the price
 		// measurement runs whether or not either decode worked.
-		var (winPlan, pricesFixed) = await Task.Run(() =>
+		var (winPlan, fixedPlan) = await Task.Run(() =>
 		{
 			var report = WinPlanAnalyzer.Analyze(rom, profile);
 			if (!report.Decoded)
@@ -899,7 +899,7 @@ public sealed partial class DipSwitchesWindow : Window
 		var dialog = new ContentDialog
 		{
 			Title = "DIP-switch analyser",
-			Content = BuildReportContent(winPlan, pricesFixed),
+			Content = BuildReportContent(winPlan, fixedPlan),
 			CloseButtonText = "Close",
 			XamlRoot = Content.XamlRoot,
 		};

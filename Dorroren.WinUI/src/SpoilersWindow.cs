@@ -202,18 +202,18 @@ public sealed partial class SpoilersWindow : Window
         // PaidRaw is in units of PaidUnitTenP times 10 pence, and casting to long first keeps the
         // product from overflowing int. Example: PaidRaw 150 with PaidUnitTenP 2 gives 3000 pence,
         // shown as £30.00.
-        long playedPence = (long)c.PaidRaw * c.PaidUnitTenP * 10;
+        long paidPence = (long)c.PaidRaw * c.PaidUnitTenP * 10;
         long stakedPence = ((long)c.Spins) * snap.PricePence;
-        LedgerText.Text = $"{FormatPence(playedPence)} paid over {c.Spins:N0} spins";
+        LedgerText.Text = $"{FormatPence(paidPence)} paid over {c.Spins:N0} spins";
         // Both must be positive so the percentage never divides by a zero stake.
         if (c.Spins > 0 && snap.PricePence > 0)
         {
-            double paidPercent = playedPence * 100.0 / stakedPence;
+            double paidPercent = paidPence * 100.0 / stakedPence;
             PayoutVsTargetText.Text = $"{paidPercent:0.0}% paid vs {snap.TargetPercent}% target";
             // Target payout rounded to whole pence, minus what was paid. Example: 100 spins at 20p
             // is 2000p staked; at a 78% target that is 1560p, and 1500p paid leaves 60p behind,
             // shown as HOT owing £0.60.
-            long behind = (long)Math.Round(stakedPence * snap.TargetPercent / 100.0) - playedPence;
+            long behind = (long)Math.Round(stakedPence * snap.TargetPercent / 100.0) - paidPence;
             TemperatureText.Text = behind > 0
                 ? $"HOT - owes {FormatPence(behind)}, steering towards wins"
                 : behind < 0
