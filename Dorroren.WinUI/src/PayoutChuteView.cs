@@ -227,12 +227,11 @@ internal sealed class PayoutChuteView : Canvas
         // The raw pixels are copied so the shared source stays untouched for other looks.
         var pixels = new byte[source.Length];
         Buffer.BlockCopy(source, 0, pixels, 0, source.Length);
-        var amount = weathering;
-        var blackBlend = 0.6 * amount;
-        var keep = 1 - 0.3 * amount;
-        var tint = 0.25 * amount;
+        var blackBlend = 0.6 * weathering;
+        var keep = 1 - 0.3 * weathering;
+        var tint = 0.25 * weathering;
         // At full brightness with no weathering the pixels are copied through as they are.
-        if (brightness < 1 || amount > 0)
+        if (brightness < 1 || weathering > 0)
         {
             for (var i = 0; i < pixels.Length; i += 4)
             {
@@ -270,7 +269,7 @@ internal sealed class PayoutChuteView : Canvas
                     // depth to 0, 1/3, 2/3 or the full 0.45 × weathering darkening.
                     if ((n & 7) == 0)
                     {
-                        double scratchKeep = 1 - 0.45 * amount * (((n >> 3) & 3) / 3.0);
+                        double scratchKeep = 1 - 0.45 * weathering * (((n >> 3) & 3) / 3.0);
                         r *= scratchKeep;
                         g *= scratchKeep;
                         b *= scratchKeep;
