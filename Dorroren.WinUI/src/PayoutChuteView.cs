@@ -472,10 +472,10 @@ internal sealed class PayoutChuteView : Canvas
                     coin.X = right;
                     coin.Vx = -coin.Vx * WallRestitution;
                 }
-                var galleryY = floorY - coin.R;
-                if (coin.Y > galleryY)
+                var restY = floorY - coin.R;
+                if (coin.Y > restY)
                 {
-                    coin.Y = galleryY;
+                    coin.Y = restY;
                     // Only downward motion is reversed, so a coin that is already rising off the
                     // floor is not pushed back down.
                     if (coin.Vy > 0)
