@@ -30,10 +30,10 @@ internal sealed class MachineSoundPump : IDisposable
     private bool _disposed;
     private readonly object _iterationLock = new();
     /// <summary>
-    /// LastMachineStep is the last snapshot delivered to that director; it starts null so the first
+    /// LastDelivered is the last snapshot delivered to that director; it starts null so the first
     /// capture is always delivered.
     /// </summary>
-    private readonly List<(EmulatorHost Host, MachineSoundDirector Director, CabinetSnapshot? LastMachineStep)> _registrations = new();
+    private readonly List<(EmulatorHost Host, MachineSoundDirector Director, CabinetSnapshot? LastDelivered)> _registrations = new();
     // read as a plain volatile bool so the thread exits without taking the iteration
     // lock first; Dispose sets it inside the lock
     private volatile bool _running = true;
@@ -130,10 +130,10 @@ internal sealed class MachineSoundPump : IDisposable
             {
                 for (int i = 0; i < _registrations.Count; i++)
                 {
-                    (EmulatorHost host, MachineSoundDirector director, CabinetSnapshot? lastMachineStep) = _registrations[i];
+                    (EmulatorHost host, MachineSoundDirector director, CabinetSnapshot? lastDelivered) = _registrations[i];
                     // Compared by reference, so a host that returns the same snapshot object again
                     // produces no Update.
-                    if (host.TryCaptureSnapshot(out CabinetSnapshot current) && !ReferenceEquals(current, lastMachineStep))
+                    if (host.TryCaptureSnapshot(out CabinetSnapshot current) && !ReferenceEquals(current, lastDelivered))
                     {
                         _registrations[i] = (host, director, current);
                         director.Update(current, host.EffectiveTurbo);
