@@ -81,7 +81,7 @@ internal static class LogManager
         var day = DateTime.Now.ToString("yyyyMMdd");
         // PlayStats has its own setting but no case here, so it maps to an empty name and PathFor
         // returns null for it.
-        var (basename, ext, dailyPerSession) = ch switch
+        var (basename, ext, perRom) = ch switch
         {
             LogChannel.George        => ("george",       ".log", false),
             LogChannel.PlaySession   => ("play_log",     ".csv", true ),
@@ -95,7 +95,7 @@ internal static class LogManager
 
         // Only the play-session channel puts the ROM in the name: a ROM named a/b gives
         // play_log_a_b_YYYYMMDD.csv, and a blank name becomes rom.
-        var filename = !dailyPerSession
+        var filename = !perRom
             ? $"{basename}_{day}{ext}"
             : $"{basename}_{SanitiseFileName(string.IsNullOrWhiteSpace(romName) ? "rom" : romName!)}_{day}{ext}";
         return Path.Combine(LogDirectory, filename);
