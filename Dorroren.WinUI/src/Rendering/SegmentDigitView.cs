@@ -87,10 +87,10 @@ internal static class SegmentDigitView
 
         // Brushes are in a–g order to match Segments, and these polygons become children 0–6, the
         // indices Update writes to.
-        var hotLit = new Brush[] { model.A, model.B, model.C, model.D, model.E, model.F, model.G };
+        var fills = new Brush[] { model.A, model.B, model.C, model.D, model.E, model.F, model.G };
         for (int i = 0; i < Segments.Length; i++)
         {
-            grid.Children.Add(Poly(Segments[i], hotLit[i]));
+            grid.Children.Add(Poly(Segments[i], fills[i]));
         }
 
         // The decimal point becomes child 7; its centre is shifted by Pad like the polygons, to
@@ -158,12 +158,12 @@ internal static class SegmentDigitView
         // Child 0 of the slot is the scaled canvas; the casts throw if the view was not produced
         // by Build.
         var grid = (Grid)((Grid)view).Children[0];
-        var hotLit = new Brush[] { model.A, model.B, model.C, model.D, model.E, model.F, model.G };
-        for (int i = 0; i < hotLit.Length; i++)
+        var fills = new Brush[] { model.A, model.B, model.C, model.D, model.E, model.F, model.G };
+        for (int i = 0; i < fills.Length; i++)
         {
-            ((Polygon)grid.Children[i]).Fill = hotLit[i];
+            ((Polygon)grid.Children[i]).Fill = fills[i];
         }
-        ((Path)grid.Children[hotLit.Length]).Fill = model.Dp;
+        ((Path)grid.Children[fills.Length]).Fill = model.Dp;
 
         // No Tag means Build skipped the glow, so only the fills change.
         if (grid.Tag is Grid glowLayer)
