@@ -484,8 +484,8 @@ internal sealed class RevMasterDiagnostics
         if (_lastScriptMask == 0 && value != 0)
         {
             _activeCommand = _pendingCommand;
-            var script = CommandClass(_activeCommand);
-            _started[script]++;
+            var commandClass = CommandClass(_activeCommand);
+            _started[commandClass]++;
             if (_activeCommand >= 0)
             {
                 _startedByCommand[_activeCommand]++;
@@ -496,8 +496,8 @@ internal sealed class RevMasterDiagnostics
         {
             // A completion is classed by the command that started the script, not by any command
             // recorded since. A completion with no known start goes to class 2.
-            var script = CommandClass(_activeCommand);
-            _completed[script]++;
+            var commandClass = CommandClass(_activeCommand);
+            _completed[commandClass]++;
             if (_activeCommand >= 0)
             {
                 _completedByCommand[_activeCommand]++;
