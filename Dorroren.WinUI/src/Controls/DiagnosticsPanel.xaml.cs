@@ -429,22 +429,22 @@ public sealed partial class DiagnosticsPanel : UserControl
         int? tinS = _lastTokensInLife == null ? null : 0;
         int? toutS = _lastTokensOutLife == null ? null : 0;
         int? refS = _lastRefillsLife == null ? null : 0;
-        int? tkn = AuditMeterMath.TotalMoneyTaken(inS, tinS);
-        int? pao = AuditMeterMath.TotalMoneyPaidOut(outS, toutS);
+        int? takenSess = AuditMeterMath.TotalMoneyTaken(inS, tinS);
+        int? paidSess = AuditMeterMath.TotalMoneyPaidOut(outS, toutS);
         CashInSessText.Text = FormatPounds(inS);
         CashOutSessText.Text = FormatPounds(outS);
         TokensInSessText.Text = FormatPounds(tinS);
         TokensOutSessText.Text = FormatPounds(toutS);
         RefillsSessText.Text = FormatPounds(refS);
-        TotalTakenSessText.Text = FormatPounds(tkn);
-        TotalPaidSessText.Text = FormatPounds(pao);
-        PnlSessText.Text = FormatPoundsSigned(AuditMeterMath.ProfitAndLoss(tkn, pao));
-        PercentSessText.Text = FormatPercent(pao, tkn);
+        TotalTakenSessText.Text = FormatPounds(takenSess);
+        TotalPaidSessText.Text = FormatPounds(paidSess);
+        PnlSessText.Text = FormatPoundsSigned(AuditMeterMath.ProfitAndLoss(takenSess, paidSess));
+        PercentSessText.Text = FormatPercent(paidSess, takenSess);
         // The three drift cells show a signed zero only when both session totals exist; otherwise
         // they show a dash, like the other unknown cells.
-        DriftSessText.Text = tkn == null || pao == null ? "-" : FormatPoundsSigned(0);
-        MaxDriftSessText.Text = tkn == null || pao == null ? "-" : FormatPoundsSigned(0);
-        MinDriftSessText.Text = tkn == null || pao == null ? "-" : FormatPoundsSigned(0);
+        DriftSessText.Text = takenSess == null || paidSess == null ? "-" : FormatPoundsSigned(0);
+        MaxDriftSessText.Text = takenSess == null || paidSess == null ? "-" : FormatPoundsSigned(0);
+        MinDriftSessText.Text = takenSess == null || paidSess == null ? "-" : FormatPoundsSigned(0);
         LoseStreakText.Text = "0";
         CurrentLoseStreakText.Text = "0";
     }
