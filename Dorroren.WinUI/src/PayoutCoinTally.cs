@@ -76,20 +76,20 @@ internal sealed class PayoutCoinTally
     private static void FoldPayoutSlide(int? meterTenP, int coinTenP, ref int seen, ref int remainder, ref long total)
     {
         // A missing reading leaves the baseline and the remainder as they were.
-        if (meterTenP is not { } ten)
+        if (meterTenP is not { } reading)
         {
             return;
         }
-        if (seen < 0 || ten < seen)
+        if (seen < 0 || reading < seen)
         {
-            seen = ten;
+            seen = reading;
             remainder = 0;
             return;
         }
         // For example, a token meter going from 30 to 45 adds 7 tokens and carries 1, while a
         // pound meter making the same move adds 1 coin and carries 5.
-        remainder += ten - seen;
-        seen = ten;
+        remainder += reading - seen;
+        seen = reading;
         total += remainder / coinTenP;
         remainder %= coinTenP;
     }
