@@ -521,16 +521,14 @@ public sealed partial class MainWindow
     {
         switch (element.Kind)
         {
-            // Building the WIN PLAN panel stores it and its lamp lists in fields and fills its
-            // rows from the current DIP switches; UpdateCabinet keeps rows and lamps current.
+            // Building the WIN PLAN panel only stores it and its lamp lists in fields;
+            // UpdateCabinet fills its rows and lamps on later snapshots.
             case StatsPanelKind.WinPlan:
                 _winPlanPanel = new WinPlanPanel { Arrangement = _winPlanArrangement };
                 _winPlanRowLamps = element.WinRowLamps;
                 _winPlanValueLamps = element.WinRowValueLamps;
-                _winPlanPanel.Update(BuildWinPlanRows(_host.SnapshotDipSwitches()));
-                // Resets the recorded DIP byte, so the rows are rebuilt at the next update whose
-                // DIP byte differs from it.
-                _lastDipForWinPlan = 0xFF;
+                // Clears the recorded DIP byte, so the rows are built at the next update.
+                _lastDipForWinPlan = null;
                 return _winPlanPanel;
             case StatsPanelKind.CreditMeter:
                 if (element.Style == ReadoutStyle.SegmentLed)

@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
 
         public IReadOnlyList<LampBinding> WinPlanRowLamps = null!;
         public IReadOnlyList<LampBinding> WinPlanValueLamps = null!;
-        public byte LastDipForWinPlan = 255;
+        public byte? LastDipForWinPlan;
 
         public DiagnosticsPanel? StatsPanel;
 

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
     private WinPlanArrangement _winPlanArrangement { get => _active.WinPlanArrangement; set => _active.WinPlanArrangement = value; }
     private IReadOnlyList<LampBinding> _winPlanRowLamps { get => _active.WinPlanRowLamps; set => _active.WinPlanRowLamps = value; }
     private IReadOnlyList<LampBinding> _winPlanValueLamps { get => _active.WinPlanValueLamps; set => _active.WinPlanValueLamps = value; }
-    private byte _lastDipForWinPlan { get => _active.LastDipForWinPlan; set => _active.LastDipForWinPlan = value; }
+    private byte? _lastDipForWinPlan { get => _active.LastDipForWinPlan; set => _active.LastDipForWinPlan = value; }
     private DiagnosticsPanel? _diagnosticsPanel { get => _active.StatsPanel; set => _active.StatsPanel = value; }
     private string _activeSkinId { get => _active.ActiveSkinId; set => _active.ActiveSkinId = value; }
     private LayoutManifest? _workingManifest { get => _active.WorkingManifest; set => _active.WorkingManifest = value; }

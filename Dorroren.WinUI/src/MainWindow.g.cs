@@ -273,7 +273,7 @@ namespace Dorroren.WinUI
             this._cabinetEffects.DetachAll();
             this._winPlanPanel = null;
             this._lastLinkedStationNumbers = Array.Empty<int>();
-            this._lastDipForWinPlan = 255;
+            this._lastDipForWinPlan = null;
             this._glassOverlay = null;
             this._glassGlossBrush = null;
             this.CabinetCanvas.Children.Clear();

@@ -85,11 +85,10 @@ public sealed partial class CabinetView : UserControl, IDisposable
     private CabinetSnapshot? _lastSmootherSample;
     private CabinetSnapshot? _currSnapshot;
     /// <summary>
-    /// 255 is the starting value; the win plan rows are rebuilt whenever the snapshot's DIP byte
-    /// differs from it, or when the rows have not been built yet.
+    /// Null until the win plan rows are built; they are rebuilt whenever the snapshot's DIP byte
+    /// differs from it.
     /// </summary>
-    private byte _lastDipForWinPlan = 255;
-    private bool _winPlanRowsBuilt;
+    private byte? _lastDipForWinPlan;
     /// <summary>
     /// Wall-clock microseconds of the previous render, for the per-frame delta; the flag marks
     /// whether one exists yet.
@@ -1173,8 +1172,7 @@ public sealed partial class CabinetView : UserControl, IDisposable
                 _winPlanRowLamps = element.WinRowLamps;
                 _winPlanValueLamps = element.WinRowValueLamps;
                 // Resetting the marker makes the next UpdateCabinet fill the new panel's rows.
-                _lastDipForWinPlan = 255;
-                _winPlanRowsBuilt = false;
+                _lastDipForWinPlan = null;
                 return _winPlanPanel;
 
             case StatsPanelKind.CreditMeter:
@@ -1318,13 +1316,12 @@ public sealed partial class CabinetView : UserControl, IDisposable
 
         // Rows are rebuilt only when the DIP byte changes, while lamp highlights are applied to
         // the existing rows on every frame.
-        if (_winPlanPanel is not null && (!_winPlanRowsBuilt || snapshot.DipSwitches != _lastDipForWinPlan))
+        if (_winPlanPanel is not null && snapshot.DipSwitches != _lastDipForWinPlan)
         {
             var dip = new DipSwitches();
             dip.LoadByte(snapshot.DipSwitches);
             _winPlanPanel.Update(BuildWinPlanRows(dip));
             _lastDipForWinPlan = snapshot.DipSwitches;
-            _winPlanRowsBuilt = true;
         }
 
         _winPlanPanel?.ApplyLampState((p, m) => CabinetRenderHelpers.LampLevel(snapshot, p, m));
