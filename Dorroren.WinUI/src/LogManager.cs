@@ -79,18 +79,7 @@ internal static class LogManager
         // The date comes from local time, so a session that runs past midnight gets a new file on
         // the next PathFor call.
         var day = DateTime.Now.ToString("yyyyMMdd");
-        // PlayStats has its own setting but no case here, so it maps to an empty name and PathFor
-        // returns null for it.
-        var (basename, ext, perRom) = ch switch
-        {
-            LogChannel.George        => ("george",       ".log", false),
-            LogChannel.PlaySession   => ("play_log",     ".csv", true ),
-            LogChannel.SoundCommands => ("sound_commands", ".csv", false),
-            LogChannel.PpAlarms      => ("pp_alarms",    ".jsonl", false),
-            LogChannel.PGlyph        => ("pp_pwrite",    ".jsonl", false),
-            LogChannel.GameEnable    => ("game_enable",  ".jsonl", false),
-            _ => (string.Empty, string.Empty, false),
-        };
+        var (basename, ext, perRom) = FileNameParts(ch);
         if (basename.Length == 0) return null;
 
         // Only the play-session channel puts the ROM in the name: a ROM named a/b gives
@@ -100,6 +89,20 @@ internal static class LogManager
             : $"{basename}_{SanitiseFileName(string.IsNullOrWhiteSpace(romName) ? "rom" : romName!)}_{day}{ext}";
         return Path.Combine(LogDirectory, filename);
     }
+
+    /// <summary>A channel's file name stem and extension, and whether the ROM goes in the name.
+    /// PlayStats has its own setting but no case here, so it maps to an empty name and PathFor
+    /// returns null for it.</summary>
+    private static (string Basename, string Ext, bool PerRom) FileNameParts(LogChannel ch) => ch switch
+        {
+            LogChannel.George        => ("george",       ".log", false),
+            LogChannel.PlaySession   => ("play_log",     ".csv", true ),
+            LogChannel.SoundCommands => ("sound_commands", ".csv", false),
+            LogChannel.PpAlarms      => ("pp_alarms",    ".jsonl", false),
+            LogChannel.PGlyph        => ("pp_pwrite",    ".jsonl", false),
+            LogChannel.GameEnable    => ("game_enable",  ".jsonl", false),
+            _ => (string.Empty, string.Empty, false),
+        };
 
     /// <summary>Opens an appending, auto-flushing UTF-8 writer for the
     /// channel. Returns null if the channel is off OR the file can't be
@@ -150,14 +153,12 @@ internal static class LogManager
         return deleted;
     }
 
-    private static bool IsChannelFile(string name)
-    {
-        var ext = Path.GetExtension(name);
-        if (ext != ".log" && ext != ".csv" && ext != ".jsonl") return false;
-        foreach (var p in new[] { "george_", "play_log_", "sound_commands_", "pp_alarms_", "pp_pwrite_", "game_enable_" })
-            if (name.StartsWith(p, StringComparison.Ordinal)) return true;
-        return false;
-    }
+    /// <summary>Whether a file name is one that PathFor gives some channel: its stem, then an
+    /// underscore, ending in that channel's extension.</summary>
+    private static bool IsChannelFile(string name) =>
+        Enum.GetValues<LogChannel>().Select(FileNameParts).Any(f => f.Basename.Length > 0
+            && name.StartsWith(f.Basename + "_", StringComparison.Ordinal)
+            && name.EndsWith(f.Ext, StringComparison.Ordinal));
 
     private static string SanitiseFileName(string name)
     {
