@@ -97,17 +97,13 @@ public sealed partial class SpoilersWindow : Window
             return;
         }
         int delta = snap.GamesPlayed - _lastGamesPlayed;
-        // No change, or a counter lower than the baseline, records nothing; a lower counter becomes
-        // the new baseline.
+        // The counter always becomes the new baseline; no change, or a counter lower than the
+        // baseline (a restored state), records nothing.
+        _lastGamesPlayed = snap.GamesPlayed;
         if (delta <= 0)
         {
-            if (delta < 0)
-            {
-                _lastGamesPlayed = snap.GamesPlayed;
-            }
             return;
         }
-        _lastGamesPlayed = snap.GamesPlayed;
         // Example: 40 then 43 games played gives delta 3, so two unknown entries are recorded and
         // then the snapshot's own outcome as the third, since only the latest spin's win line can
         // be read.
