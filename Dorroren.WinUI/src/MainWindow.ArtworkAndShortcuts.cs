@@ -467,6 +467,10 @@ namespace Dorroren.WinUI
                 {
                     Image = remap(image.Image),
                 },
+                GlassOverlayElement glass => glass with
+                {
+                    Image = remap(glass.Image),
+                },
                 HopperIndicatorElement hopper => hopper with
                 {
                     ActiveImage = remap(hopper.ActiveImage),

@@ -124,7 +124,7 @@ public class EditorRulesTests
     }
 
     [Fact]
-    public void ImportedStyleRemapsTheBackgroundAndItsLitTwin()
+    public void ImportedStyleRemapsTheBackgroundItsLitTwinAndTheGlass()
     {
         var background = new BackgroundElement { Id = "bg", Image = "photo.png", LitImage = "lit.png" };
         Func<string, string> remap = path => "new/" + path;
@@ -132,5 +132,8 @@ public class EditorRulesTests
         var imported = Assert.IsType<BackgroundElement>(Call("RemapElementAssets", background, remap));
 
         Assert.Equal(("new/photo.png", "new/lit.png"), (imported.Image, imported.LitImage));
+
+        var glass = new GlassOverlayElement { Id = "glass", Image = "glass.png" };
+        Assert.Equal("new/glass.png", Assert.IsType<GlassOverlayElement>(Call("RemapElementAssets", glass, remap)).Image);
     }
 }
